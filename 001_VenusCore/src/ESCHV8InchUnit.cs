@@ -1,5 +1,3 @@
-using OpenSEMI.ClassLibrary;
-using OpenSEMI.Ctrlib;
 using Venus_Core.Attributes;
 
 namespace Venus_Core

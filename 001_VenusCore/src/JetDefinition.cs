@@ -130,7 +130,13 @@ namespace Venus_Core
         End,
         Failed,
         Timeout,
-        Paused
+        Paused,
+        /// <summary>
+        /// Appended for the process step hooks: Done reports a finished step and Error a failed
+        /// one. RecipeStep.Run turns them into End and Failed.
+        /// </summary>
+        Done,
+        Error
     }
 
     public enum StateData

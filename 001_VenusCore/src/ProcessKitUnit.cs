@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using OpenSEMI.ClassLibrary;
-using OpenSEMI.Ctrlib;
 
 namespace Venus_Core
 {

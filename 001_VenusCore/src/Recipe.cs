@@ -66,10 +66,11 @@ namespace Venus_Core
    
 				for (int i = 0; i <step.LstUnit.Count; i++)
 				{
-					// Relies on the unit's indented text. Its second line must hold the name after
-					// a 15-character prefix and end with a quote and a comma. A unit written on
-					// one line, or with a shorter second line, throws here.
-					string tem = (step.LstUnit[i].ToString().Split(new string[] { "\r\n" }, StringSplitOptions.None)[1].Remove(0, 15));
+					// Relies on the unit's indented text, whose lines end as the platform writes
+					// them. Its second line must hold the name after a 15-character prefix and end
+					// with a quote and a comma. A unit written on one line, or with a shorter
+					// second line, throws here.
+					string tem = (step.LstUnit[i].ToString().Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None)[1].Remove(0, 15));
 					string temp = (tem.Remove(tem.Length-2,2));
 
 					// Only these chamber types get their own unit types. Every other type reads

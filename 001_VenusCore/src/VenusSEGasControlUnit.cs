@@ -1,0 +1,54 @@
+namespace Venus_Core
+{
+    /// <summary>
+    /// Flows in sccm of the twelve MFCs for one step.
+    /// </summary>
+    public class VenusSEGasControlUnit : ProcessUnitBase
+    {
+        /// <summary>
+        /// Declared first: Recipe.Load reads the unit's name from the first property of its JSON.
+        /// </summary>
+        public string UnitName { get; set; } = "SEGasControlUnit";
+        public float Gas1 { get; set; }
+        public int Gas1WarningRange { get; set; }
+        public int Gas1AlarmRange { get; set; }
+        public float Gas2 { get; set; }
+        public int Gas2WarningRange { get; set; }
+        public int Gas2AlarmRange { get; set; }
+        public float Gas3 { get; set; }
+        public int Gas3WarningRange { get; set; }
+        public int Gas3AlarmRange { get; set; }
+        public float Gas4 { get; set; }
+        public int Gas4WarningRange { get; set; }
+        public int Gas4AlarmRange { get; set; }
+        public float Gas5 { get; set; }
+        public int Gas5WarningRange { get; set; }
+        public int Gas5AlarmRange { get; set; }
+        public float Gas6 { get; set; }
+        public int Gas6WarningRange { get; set; }
+        public int Gas6AlarmRange { get; set; }
+        public float Gas7 { get; set; }
+        public int Gas7WarningRange { get; set; }
+        public int Gas7AlarmRange { get; set; }
+        public float Gas8 { get; set; }
+        public int Gas8WarningRange { get; set; }
+        public int Gas8AlarmRange { get; set; }
+        public float Gas9 { get; set; }
+        public int Gas9WarningRange { get; set; }
+        public int Gas9AlarmRange { get; set; }
+        public float Gas10 { get; set; }
+        public int Gas10WarningRange { get; set; }
+        public int Gas10AlarmRange { get; set; }
+        public float Gas11 { get; set; }
+        public int Gas11WarningRange { get; set; }
+        public int Gas11AlarmRange { get; set; }
+        public float Gas12 { get; set; }
+        public int Gas12WarningRange { get; set; }
+        public int Gas12AlarmRange { get; set; }
+        public ToleranceMode ToleranceMode { get; set; }
+        /// <summary>
+        /// Milliseconds before tolerance checking begins.
+        /// </summary>
+        public int ToleranceDelayTime { get; set; }
+    }
+}
