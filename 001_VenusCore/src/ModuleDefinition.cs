@@ -11,6 +11,9 @@ namespace Venus_Core {
         VenusSE = 4,
         VenusDE = 5,
         None = 6,
+        JetPM1 = 7,
+        JetPM2 = 8,
+        JetPM3 = 9,
     }
 
     /// <summary>
