@@ -10,6 +10,7 @@ namespace Venus_Core
 		WallChiller,//侧壁冷机
 		InnerChiller,
 		OuterChiller,
-		TopChiller
+		TopChiller,
+		Coolant = Chiller
 	}
 }

@@ -16,5 +16,7 @@ namespace Venus_Core
         Cooling,
         Paused,
         End,
+        // Appended for the load locks: a slot not waiting to cool.
+        NotWait,
     }
 }

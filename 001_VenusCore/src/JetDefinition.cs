@@ -33,7 +33,15 @@ namespace Venus_Core
         ReturnWafer,
         SETransfer,
         SEReturnWafer,
-        Aborting
+        Aborting,
+        // Appended for RouteManager's state machine.
+        Homing,
+        Alarm,
+        Running,
+        ManualTransferring,
+        ReturnAllWafer,
+        RunningScheduling,
+        SEJobRunning
     }
 
     /// <summary>
@@ -116,7 +124,45 @@ namespace Venus_Core
         ControlPressure,
         AbortControlPressure,
         Include,
-        Exclude
+        Exclude,
+        PM_Abort,
+        PM_ChamberExclude,
+        PM_ChamberInclude,
+        PM_CyclePurge,
+        PM_Error,
+        PM_ExecuteRecipe,
+        PM_GasFlowing,
+        PM_LLPick,
+        PM_LLPlace,
+        PM_LeakCheck,
+        PM_LineOff,
+        PM_LineOn,
+        PM_MFCVerification,
+        PM_PreLaunchPump,
+        PM_PumpDown,
+        PM_PumpLoadLock,
+        PM_PurgeLoadLock,
+        PM_RFOn,
+        PM_Reset,
+        PM_SoakLeakCheck,
+        PM_StartClean,
+        PM_VentAtm,
+        PM_VentLoadLock,
+        PM_WaitProceedPump,
+        // Appended for the TM and load-lock operations.
+        AbortControl,
+        Func_InstallModule,
+        Func_UninstallModule,
+        Home,
+        Leak,
+        Pick,
+        Place,
+        Purging,
+        StartControlPressure,
+        StopControlPressure,
+        Swap,
+        // Appended for RouteManager.
+        MachineParameterSet,
     }
 
     [Serializable]
@@ -136,7 +182,41 @@ namespace Venus_Core
         /// one. RecipeStep.Run turns them into End and Failed.
         /// </summary>
         Done,
-        Error
+        Error,
+        /// <summary>
+        /// Appended for the device drivers (EFEM, robots, aligners). The other spellings they use
+        /// name the same states as above, so a driver that sets Run or Idle is seen as Running or
+        /// End by the routines that watch it.
+        /// </summary>
+        Run = Running,
+        Idle = End,
+        Fault = Failed,
+        INIT = Init,
+        RUN = Running,
+        ERROR = Error,
+        RUNOUT = 100,
+        Offline,
+        ErrorPause,
+        /// <summary>
+        /// Appended for the TM and load-lock routines and entities: other spellings of End and
+        /// Failed.
+        /// </summary>
+        Finished = End,
+        Fail = Failed,
+        /// <summary>
+        /// Appended for the schedulers and the Kepler2200 dispatcher: a robot standing by, a move
+        /// that has arrived and a finished batch are End; a cycle stopped with no job selected is
+        /// Paused.
+        /// </summary>
+        Ready = End,
+        Standby = End,
+        ARRIVED = End,
+        Finish = End,
+        STOP = Paused,
+        /// <summary>
+        /// Appended for the wafer task: a move that has arrived is End, as the dispatcher's ARRIVED.
+        /// </summary>
+        Ended = End,
     }
 
     public enum StateData
@@ -198,7 +278,9 @@ namespace Venus_Core
     public enum PressureUnitMode
     {
         Pressure,
-        Valve
+        Valve,
+        ChamberPressure = Pressure,
+        PendulumPosition = Valve
     }
 
     public enum TargetMode
@@ -207,7 +289,8 @@ namespace Venus_Core
         /// Step is 0 and is the default.
         /// </summary>
         Step = 0,
-        Cycle
+        Cycle,
+        TargetPower
     }
 
     /// <summary>
@@ -217,14 +300,21 @@ namespace Venus_Core
     {
         None,
         Value,
-        Percent
+        Percent,
+        Null,
+        Alarm
     }
 
     public enum WaterFlowMode
     {
         Warning,
         StopCurrentProcess,
-        StopNextProcess
+        StopNextProcess,
+        EQP_Alarm_ProcessNoAction,
+        EQP_Alarm_ImmediatelyPause,
+        EQP_Alarm_ProcedePauseAfter,
+        Alarm,
+        Abort,
     }
 
     /// <summary>
@@ -245,7 +335,12 @@ namespace Venus_Core
     {
         Warning,
         StopTranferContinueProcess,
-        StopTransferStopProcess
+        StopTransferStopProcess,
+        Notify,
+        Alarm_Pause,
+        Alarm,
+        Warnning,
+        Abort,
     }
 
     public enum MovementPosition
@@ -255,7 +350,8 @@ namespace Venus_Core
         Left,
         Right,
         Middle,
-        Unknown
+        Unknown,
+        Retract
     }
 
     public enum RecipeType
@@ -263,6 +359,7 @@ namespace Venus_Core
         Chuck,
         DeChuck,
         Process,
-        Clean
+        Clean,
+        Dechuck = DeChuck
     }
 }

@@ -6,6 +6,11 @@ namespace Venus_Core
         /// mTorr is 0 and is the default.
         /// </summary>
         mTorr,
-        Pa
+        Pa,
+        Baratron,
+        MKS,
+        Torr,
+        // Appended: the leak check's spelling of Torr.
+        torr,
     }
 }

@@ -5,7 +5,6 @@ using System.IO.Ports;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Torrozo.Core.Common.DeviceData;
-using Torrozo.Core.RT.Alarm;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.IOCore;
@@ -13,14 +12,12 @@ using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Tolerance;
-using Torrozo.Core.RT.Trace;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.DataCenter;
-using MECF.Framework.Common.SysExceptions;
 using Venus_RT.Modules;
 using Torrozo.Core.RT.DataCenter;
 using Venus_Core;
@@ -193,7 +190,7 @@ namespace Venus_RT.Devices
         public AdTecGenerator(ModuleName mod, VenusDevice device)
             : base(mod.ToString(), device.ToString())
         {
-            string port = SC.GetStringValue(device == VenusDevice.TRRF ? $"{mod}.Rf.Port" : $"{mod}.BiasRf.Port");
+            string port = SC.GetStringValue(device == VenusDevice.Rf ? $"{mod}.Rf.Port" : $"{mod}.BiasRf.Port");
             Status = GeneratorStatus.Unknown;
             _device = device;
             // Replies are delimited by "\r\r". SerialPortDataReceived trims the remaining CRs.

@@ -12,11 +12,9 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.CommonData.DeviceData;
 using MECF.Framework.Common.Communications;
-using MECF.Framework.Common.DBCore.Interfaces;
 using MECF.Framework.Common.Equipment;
-using ModuleLibrary.Common.Device;
 using Venus_Core;
-using JetPMBase = Venus_RT.Devices.PM.JetPMBase;
+using JetPMBase = Venus_RT.Devices.JetPMBase;
 
 namespace Venus_RT.Devices
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO.Ports;
 using System.Linq;
-using ACHD300;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using MECF.Framework.Common.Communications;

@@ -1,5 +1,4 @@
 using System;
-using Venus_RT.Base;
 using Venus_Core;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Utilities;

@@ -8,7 +8,6 @@ using Venus_RT.Devices.IODevices;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.IOCore;
-using Torrozo.Core.Common.IOCore;
 using System.Xml;
 
 namespace Venus_RT.Devices

@@ -1,14 +1,10 @@
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.Device;
-using Venus_RT.Devices.IODevices.HY30pro;
-using Venus_RT.Devices.IODevices.VACOM;
-using Venus_RT.Devices.IODevices.SCG;
 using Torrozo.Core.RT.Device.Unit;
 using System;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Venus_RT.Devices.IODevices;
-using Torrozo.Core.Common.IOCore;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.Util;
 using System.Xml;

@@ -15,7 +15,6 @@ using MECF.Framework.Common.Equipment;
 using Venus_Core;
 using Venus_RT.Devices;
 using Venus_RT.Devices.IODevices;
-using Venus_RT.Modules.PM;
 
 namespace Venus_RT.Devices
 {
@@ -452,11 +451,11 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 1) //天巡泵
                 {
-                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{VenusDevice.MainPump}");
+                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{VenusDevice.Dry_Pump}");
                 }
                 else if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 2)
                 {
-                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{VenusDevice.MainPump}");
+                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{VenusDevice.PUMP}");
                 }
             }
 
@@ -464,38 +463,38 @@ namespace Venus_RT.Devices
             // on it are then skipped, but the status properties above would throw.
             if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 1)
             {
-                _TurboPump = DEVICE.GetDevice<AdixenTurboPump>($"{Module}.{VenusDevice.TurboPump}");
+                _TurboPump = DEVICE.GetDevice<AdixenTurboPump>($"{Module}.{VenusDevice.TMP}");
             }
             else if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 2)
             {
-                _TurboPump = DEVICE.GetDevice<ShimTurboPump>($"{Module}.{VenusDevice.TurboPump}");
+                _TurboPump = DEVICE.GetDevice<ShimTurboPump>($"{Module}.{VenusDevice.TURBOPUMP}");
             }
             else if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 3)
             {
-                _TurboPump = DEVICE.GetDevice<EdwardsTurboPump>($"{Module}.{VenusDevice.TurboPump}");
+                _TurboPump = DEVICE.GetDevice<EdwardsTurboPump>($"{Module}.{VenusDevice.TURBOPUMP}");
             }
 
 
-            _pendulumValve = DEVICE.GetDevice<PendulumValve>($"{Module}.{VenusDevice.PendulumValve}");
+            _pendulumValve = DEVICE.GetDevice<PendulumValve>($"{Module}.{VenusDevice.PENDULUM_VALVE}");
 
             // The generator is set only for I/O communication with maker code 1 or 5. Otherwise
             // _Generator stays null, and the RF methods return false or do nothing.
             if (SC.GetValue<int>($"{Module}.Rf.CommunicationType") == 1 && SC.GetValue<int>($"{Module}.Rf.MFG") == 1)//I/O
             {
-                _Generator = DEVICE.GetDevice<AdTecGenerator>($"{Module}.{VenusDevice.GENERATOR}");
+                _Generator = DEVICE.GetDevice<AdTecGenerator>($"{Module}.{VenusDevice.Rf}");
             }
             else if (SC.GetValue<int>($"{Module}.Rf.CommunicationType") == 1 && SC.GetValue<int>($"{Module}.Rf.MFG") == 5)
             {
-                _Generator = DEVICE.GetDevice<MegaRF>($"{Module}.{VenusDevice.GENERATOR}");
+                _Generator = DEVICE.GetDevice<MegaRF>($"{Module}.{VenusDevice.Rf}");
             }
 
             if (SC.GetValue<int>($"{Module}.Match.CommunicationType") == 1 && SC.GetValue<int>($"{Module}.Match.MFG") == 1)//I/O
             {
-                _Match = DEVICE.GetDevice<AdTecMatch>($"{Module}.{VenusDevice.MATCH}");
+                _Match = DEVICE.GetDevice<AdTecMatch>($"{Module}.{VenusDevice.Match}");
             }
             else if (SC.GetValue<int>($"{Module}.Match.MFG") == 3)
             {
-                _Match = DEVICE.GetDevice<RevtechMatch>($"{Module}.{VenusDevice.MATCH}");
+                _Match = DEVICE.GetDevice<RevtechMatch>($"{Module}.{VenusDevice.Match}");
             }
 
 

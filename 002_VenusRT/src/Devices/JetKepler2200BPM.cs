@@ -199,27 +199,27 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 1)
                 {
-                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.DryPump");
+                    _MainPump = DEVICE.GetDevice<SkyPump>($"{Module}.{VenusDevice.Dry_Pump}");
                 }
                 else if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 2)
                 {
-                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.DryPump");
+                    _MainPump = DEVICE.GetDevice<EdwardsPump>($"{Module}.{VenusDevice.PUMP}");
                 }
             }
 
             if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 1)
             {
-                _TurboPump = DEVICE.GetDevice<AdixenTurboPump>($"{Module}.TurboPump");
+                _TurboPump = DEVICE.GetDevice<AdixenTurboPump>($"{Module}.{VenusDevice.TMP}");
             }
             else if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 2)
             {
-                _TurboPump = DEVICE.GetDevice<ShimTurboPump>($"{Module}.TurboPump");
+                _TurboPump = DEVICE.GetDevice<ShimTurboPump>($"{Module}.{VenusDevice.TURBOPUMP}");
             }
             else if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 3)
             {
-                _TurboPump = DEVICE.GetDevice<EdwardsTurboPump>($"{Module}.TurboPump");
+                _TurboPump = DEVICE.GetDevice<EdwardsTurboPump>($"{Module}.{VenusDevice.TURBOPUMP}");
             }
-            _pendulumValve = DEVICE.GetDevice<PendulumValve>($"{Module}.PendulumValve");
+            _pendulumValve = DEVICE.GetDevice<PendulumValve>($"{Module}.{VenusDevice.PENDULUM_VALVE}");
 
             if (SC.GetValue<int>($"{Module}.Rf.CommunicationType") == 1 && SC.GetValue<int>($"{Module}.Rf.MFG") == 1)
             {

@@ -294,18 +294,18 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 1)
                 {
-                    _MainPump = DEVICE.GetDevice<SkyPump>(Module + "." + nameof(VenusDevice.PM_Pump));
+                    _MainPump = DEVICE.GetDevice<SkyPump>(Module + "." + VenusDevice.Dry_Pump);
                 }
                 if (SC.GetValue<int>($"{Module}.DryPump.MFG") == 2)
                 {
-                    _MainPump = DEVICE.GetDevice<EdwardsPump>(Module + "." + nameof(VenusDevice.PM_Pump));
+                    _MainPump = DEVICE.GetDevice<EdwardsPump>(Module + "." + VenusDevice.PUMP);
                 }
 
             }
 
-            _ESCHV = DEVICE.GetDevice<ESC5HighVoltage>(Module + "." + nameof(VenusDevice.PM_ESCHV));
-            _TurboPump = DEVICE.GetDevice<AdixenTurboPump>(Module + "." + nameof(VenusDevice.PM_TurboPump));
-            _pendulumValve = DEVICE.GetDevice<PendulumValve>(Module + "." + nameof(VenusDevice.PM_PressureValve));
+            _ESCHV = DEVICE.GetDevice<ESC5HighVoltage>(Module + "." + VenusDevice.ESC5_HV);
+            _TurboPump = DEVICE.GetDevice<AdixenTurboPump>(Module + "." + VenusDevice.TMP);
+            _pendulumValve = DEVICE.GetDevice<PendulumValve>(Module + "." + VenusDevice.PENDULUM_VALVE);
 
             // A chiller is created only when it is enabled, CommunicationType is 1 and MFG is 1 or
             // 2; in every other case the field stays null. This is why the chiller commands use
@@ -316,11 +316,11 @@ namespace Venus_RT.Devices
                     {
                         if (SC.GetValue<int>($"{Module}.InnerChiller.MFG") == 1)
                         {
-                            _InnerChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.PM_InnerChiller));
+                            _InnerChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.InnerChiller));
                         }
                         if (SC.GetValue<int>($"{Module}.InnerChiller.MFG") == 2)
                         {
-                            _InnerChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.PM_InnerChiller));
+                            _InnerChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.InnerChiller));
                         }
                     }
                 
@@ -333,11 +333,11 @@ namespace Venus_RT.Devices
                     {
                         if (SC.GetValue<int>($"{Module}.OuterChiller.MFG") == 1)
                         {
-                            _OuterChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.PM_OuterChiller));
+                            _OuterChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.OuterChiller));
                         }
                         if (SC.GetValue<int>($"{Module}.OuterChiller.MFG") == 2)
                         {
-                            _OuterChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.PM_OuterChiller));
+                            _OuterChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.OuterChiller));
                         }
                     }
                 
@@ -351,11 +351,11 @@ namespace Venus_RT.Devices
                 {
                     if (SC.GetValue<int>($"{Module}.TopChiller.MFG") == 1)
                     {
-                        _TopChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.PM_TopChiller));
+                        _TopChiller = DEVICE.GetDevice<SMCChiller>(Module + "." + nameof(VenusDevice.TopChiller));
                     }
                     if (SC.GetValue<int>($"{Module}.TopChiller.MFG") == 2)
                     {
-                        _TopChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.PM_TopChiller));
+                        _TopChiller = DEVICE.GetDevice<AIRSYSChiller>(Module + "." + nameof(VenusDevice.TopChiller));
                     }
                 }
 
@@ -368,7 +368,7 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.Rf.MFG") == 1)
                 {
-                    _Generator = DEVICE.GetDevice<AdTecGenerator>(Module + "." + nameof(VenusDevice.PM_Generator));
+                    _Generator = DEVICE.GetDevice<AdTecGenerator>(Module + "." + VenusDevice.Rf);
                 }
 
             }
@@ -381,10 +381,10 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.BiasRf.CommunicationType") == 2 && SC.GetValue<int>($"{Module}.BiasRf.MFG") == 2)
                 {
-                    _GeneratorBias = DEVICE.GetDevice<CometRF>(Module + "." + nameof(VenusDevice.PM_Generator_BIAS));
+                    _GeneratorBias = DEVICE.GetDevice<CometRF>(Module + "." + VenusDevice.RF);
                 }
                 else if (SC.GetValue<int>($"{Module}.BiasRf.MFG") == 1)
-                    _GeneratorBias = DEVICE.GetDevice<AdTecGenerator>(Module + "." + nameof(VenusDevice.PM_Generator_BIAS));
+                    _GeneratorBias = DEVICE.GetDevice<AdTecGenerator>(Module + "." + VenusDevice.BiasRf);
 
             }
 
@@ -394,7 +394,7 @@ namespace Venus_RT.Devices
             {
                 if (SC.GetValue<int>($"{Module}.Match.MFG") == 1)
                 {
-                    _Match = DEVICE.GetDevice<AdTecMatch>(Module + "." + nameof(VenusDevice.PM_RFMatch));
+                    _Match = DEVICE.GetDevice<AdTecMatch>(Module + "." + VenusDevice.Match);
                 }
 
             }
@@ -406,7 +406,7 @@ namespace Venus_RT.Devices
                 {
                     if (SC.GetValue<int>($"{Module}.BiasMatch.MFG") == 1)
                     {
-                        _BiasMatch = DEVICE.GetDevice<AdTecMatch>(Module + "." + nameof(VenusDevice.PM_RFMatch_BIAS));
+                        _BiasMatch = DEVICE.GetDevice<AdTecMatch>(Module + "." + VenusDevice.BiasMatch);
                     }
                 }
 

@@ -254,7 +254,7 @@ namespace Venus_RT.Devices
             DATA.Subscribe($"{Name}.EPDCfgList", () => EPDCfgList, SubscriptionAttribute.FLAG.IgnoreArchive);
             // args[0] true raises the pins and false lowers them. The handler returns SetLiftPin's
             // own result, which the base class always makes false.
-            OP.Subscribe($"{Module}.SetLiftPin", (cmd, args) => { return (bool)args[0] ? SetLiftPin(MovementPosition.UP, out _) : SetLiftPin(MovementPosition.DOWN, out _); });
+            OP.Subscribe($"{Module}.SetLiftPin", (cmd, args) => { return (bool)args[0] ? SetLiftPin(MovementPosition.Up, out _) : SetLiftPin(MovementPosition.Down, out _); });
             // args[1] switches the source generator and args[0] is the power. On "on", power is
             // enabled before the setpoint is sent; on "off", no setpoint is sent. The handler
             // returns true whatever the generator calls return.

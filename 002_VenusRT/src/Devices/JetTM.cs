@@ -4,23 +4,18 @@ using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
-using MECF.Framework.Common.Alarm;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Utilities;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.TMs;
 using System;
 using System.Collections.Generic;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Pumps;
 using MECF.Framework.Common.Device.Bases;
 using Venus_Core;
 using Venus_RT.Devices.IODevices;
 using Venus_RT.Modules;
 using Torrozo.Core.RT.DataCenter;
-using Torrozo.Core.RT.RecipeCenter;
-using Torrozo.Core.RT.SCCore.ParameterClass;
 using Torrozo.Sorter.Common;
 using Torrozo.Core.RT.Device;
-using static Venus_RT.Modules.TransferModule.ReasonOfError;
 
 namespace Venus_RT.Devices
 {
@@ -30,7 +25,7 @@ namespace Venus_RT.Devices
     /// doors, pumps and setpoints. It keeps no cycle state apart from the load-lock pump ownership
     /// in _llPumpingState.
     /// </summary>
-    class JetTM : TM
+    class JetTM : TM.TMBase
     {
         /// <summary>
         /// Tells which load lock currently owns the shared pumping path. Idle means neither of them
@@ -356,25 +351,25 @@ namespace Venus_RT.Devices
             if (SC.GetValue<int>("TM.DryPump.CommunicationType") == (int)DryPumpType.DigitalIo)
             {
                 if (SC.GetValue<int>("TM.DryPump.MFG") == (int)PumpMfgType.Sky)
-                    _TMPump = DEVICE.GetDevice<SkyPump>($"TM.{VenusDevice.DRYPUMP}");
+                    _TMPump = DEVICE.GetDevice<SkyPump>($"TM.{VenusDevice.Dry_Pump}");
                 else if (SC.GetValue<int>("TM.DryPump.MFG") == (int)PumpMfgType.Edwards)
-                    _TMPump = DEVICE.GetDevice<EdwardsPump>($"TM.{VenusDevice.DRYPUMP}");
+                    _TMPump = DEVICE.GetDevice<EdwardsPump>($"TM.{VenusDevice.PUMP}");
             }
 
             if (SC.GetValue<int>("LLA.DryPump.CommunicationType") == (int)DryPumpType.DigitalIo)
             {
                 if (SC.GetValue<int>("LLA.DryPump.MFG") == (int)PumpMfgType.Sky)
-                    _LLAPump = DEVICE.GetDevice<SkyPump>($"LLA.{VenusDevice.DRYPUMP}");
+                    _LLAPump = DEVICE.GetDevice<SkyPump>($"LLA.{VenusDevice.Dry_Pump}");
                 else if (SC.GetValue<int>("LLA.DryPump.MFG") == (int)PumpMfgType.Edwards)
-                    _LLAPump = DEVICE.GetDevice<EdwardsPump>($"LLA.{VenusDevice.DRYPUMP}");
+                    _LLAPump = DEVICE.GetDevice<EdwardsPump>($"LLA.{VenusDevice.PUMP}");
             }
 
             if (SC.GetValue<int>("LLB.DryPump.CommunicationType") == (int)DryPumpType.DigitalIo)
             {
                 if (SC.GetValue<int>("LLB.DryPump.MFG") == (int)PumpMfgType.Sky)
-                    _LLBPump = DEVICE.GetDevice<SkyPump>($"LLB.{VenusDevice.DRYPUMP}");
+                    _LLBPump = DEVICE.GetDevice<SkyPump>($"LLB.{VenusDevice.Dry_Pump}");
                 else if (SC.GetValue<int>("LLB.DryPump.MFG") == (int)PumpMfgType.Edwards)
-                    _LLBPump = DEVICE.GetDevice<EdwardsPump>($"LLB.{VenusDevice.DRYPUMP}");
+                    _LLBPump = DEVICE.GetDevice<EdwardsPump>($"LLB.{VenusDevice.PUMP}");
             }
 
             // Pre Rotate

@@ -9,11 +9,8 @@ using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.Util;
 
 using MECF.Framework.Common.Device.Bases;
-using MECF.Framework.Common.RecipeCenter;
 using MECF.Framework.Common.DataCenter;
-using MECF.Framework.RT.EquipmentLibrary.ParameterManager;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.NodeTree;
 using MECF.Framework.Common.Utilities;
 
 using Venus_Core;

@@ -6,7 +6,7 @@ namespace Venus_RT.Devices
     /// <summary>
     /// The trailing comma is legal. Hold is 0.
     /// </summary>
-    public enum MatchingAutoMode { Hold, Preset, }
+    public enum MatchingAutoMode { Hold, Preset, Adaptive }
 
 
     public enum Mode { Read, Write }

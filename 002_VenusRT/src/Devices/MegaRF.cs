@@ -1,10 +1,8 @@
 using Torrozo.Core.Common;
 using Torrozo.Core.Common.DeviceData;
-using Torrozo.Core.RT.Alarm;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Log;
-using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Tolerance;
 using Torrozo.Core.Util;
@@ -272,7 +270,7 @@ namespace Venus_RT.Devices
             : base(mod.ToString(), device.ToString())
         {
             Status = GeneratorStatus.Unknown;
-            string port = SC.GetStringValue(device == Venus_Core.VenusDevice.RFGenerator ? $"{mod}.Rf.Port" : $"{mod}.BiasRf.Port");
+            string port = SC.GetStringValue(device == Venus_Core.VenusDevice.Rf ? $"{mod}.Rf.Port" : $"{mod}.BiasRf.Port");
             // The port runs at 115200 8N1. Replies are delivered through OnBinaryDataChanged as
             // raw bytes.
             _serial = new AsyncSerialPort(port, 115200, 8, System.IO.Ports.Parity.None, System.IO.Ports.StopBits.One, "/r", false);

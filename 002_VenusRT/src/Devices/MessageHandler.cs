@@ -1,4 +1,3 @@
-using MECF.Framework.RT.Core.Communications;
 using System.Collections.Generic;
 using System;
 using System.Linq;

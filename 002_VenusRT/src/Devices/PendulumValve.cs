@@ -13,7 +13,6 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Event;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.DBCore;
 using Venus_RT.Modules;
 
 namespace Venus_RT.Devices

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Device.Unit;
-using Torrozo.Core.RT.Exception;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;

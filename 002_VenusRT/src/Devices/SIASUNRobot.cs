@@ -8,7 +8,6 @@ using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
-using MECF.Framework.RT.EquipmentLibrary.LiteHardware.RobotNozzle;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 namespace Venus_RT.Devices
 {
-    public enum ChillerMsgType { Get, Set }
+    public enum ChillerMsgType { Get, Set, Query = Get }
 
     /// <summary>
     /// Modbus ASCII framing: ':' starts a frame and CRLF ends it. The address field is 01. Function

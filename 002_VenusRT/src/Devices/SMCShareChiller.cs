@@ -1,9 +1,7 @@
 using Torrozo.Core.Common;
-using Torrozo.Core.Common.Configuration;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
-using Torrozo.Core.RT.Exceptions;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
@@ -327,7 +325,7 @@ namespace Venus_RT.Devices
             }
         }
 
-        public override float Temperature => ControlTcFeedback;
+        public override float Temperature => _controlTcFeedback;
 
         [Subscription("CoolantOutletTempFeedback")]
         public override float CoolantOutletTcFeedback

@@ -1,7 +1,5 @@
-using Venus_RT.Base;
 using Venus_RT.Devices;
 using Venus_Core;
-using MECF.Framework.RT.Core.Devices;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.Util;

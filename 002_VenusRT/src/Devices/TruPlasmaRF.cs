@@ -85,7 +85,7 @@ namespace Venus_RT.Devices
         {
 
             Status = GeneratorStatus.Unknown;
-            string port = SC.GetStringValue(device == VenusDevice.RFGENERATOR 
+            string port = SC.GetStringValue(device == VenusDevice.Rf 
                 ? $"{mod}.Rf.Port"
                 : $"{mod}.BiasRf.Port");
             _serial = new AsyncSerialPort(port, 9600, 8, Parity.None, StopBits.One, "/r");

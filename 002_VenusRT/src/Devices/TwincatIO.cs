@@ -1,7 +1,6 @@
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
-using Torrozo.Core.RT.Product;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 

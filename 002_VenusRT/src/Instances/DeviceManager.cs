@@ -8,9 +8,7 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.RT.Device.Custom;
 using MECF.Framework.Common;
 using MECF.Framework.Common.Equipment;
-using SecsGemServiceName;
 using Venus_Core;
-using Venus_Core.deviceInterface;
 using Venus_RT.Devices;
 using Venus_RT.Devices.AdLinkEthercat;
 
@@ -131,11 +129,12 @@ namespace Venus_RT.Instances
                 chamberType = (Venus_Core.JetChamber)SC.GetValue<int>($"PMD.ChamberType");
                 InitPM(ModuleName.PMD, chamberType);
             }
-            // An installed TM is only initialized in the TM2PM1 and TM4PM3 configurations. In any
-            // other configuration it gets no devices.
+            // An installed TM is only initialized in the Cohesion4200 and Kepler2200 configurations,
+            // the ones for which RouteManager creates the TM entity. In any other configuration it
+            // gets no devices.
             if (ModuleHelper.IsInstalled(ModuleName.TM))
             {
-                if (Modules.RtInstance.ConfigType == ConfigType.TM2PM1 || Modules.RtInstance.ConfigType == ConfigType.TM4PM3)
+                if (Modules.RtInstance.ConfigType == ConfigType.Cohesion4200 || Modules.RtInstance.ConfigType == ConfigType.Kepler2200)
                 {
                     InitTM(ModuleName.TM);
                 }
@@ -164,9 +163,9 @@ namespace Venus_RT.Instances
                     AddAdixenTurboPump(mod);
                     AddEPD(mod);
                     AddPendulumValve(mod, PressureType.Baratron);
-                    AddChiller(ChillerType.Reflect, mod);
-                    AddChiller(ChillerType.Source, mod);
-                    AddChiller(ChillerType.Chuck, mod);
+                    AddChiller(ChillerType.InnerChiller, mod);
+                    AddChiller(ChillerType.OuterChiller, mod);
+                    AddChiller(ChillerType.TopChiller, mod);
                     AddMatch(mod);
                     AddBiasMatch(mod);
                     AddRF(mod);

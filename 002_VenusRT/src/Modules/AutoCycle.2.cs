@@ -568,7 +568,7 @@ namespace Venus_RT.Modules
 
                             // More than one wafer is ready to leave this load lock, so a second
                             // one is planned for the other blade in the same cycle.
-                            if (status.outState > 1)
+                            if (status.Item2 > 1)
                             {
                                 foreach (var slot in _vacReadyOutSlots)
                                 {

@@ -13,6 +13,7 @@ using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
 using Venus_Core;
 using Venus_RT.Scheduler;
+using ModuleMovingStatus = Venus_RT.Modules.MovingStatus;
 
 #endregion using
 

@@ -194,7 +194,7 @@ namespace Venus_RT.Modules
                     case MovingStatus.WaitAlign:
                         if (_efemRobot.IsAvailable)
                         {
-                            if (!Singleton<WaferManager>.Instance.GetWafer(item.Key, 0).IsEmpty && _efemRobot.Align(0))
+                            if (!Singleton<WaferManager>.Instance.GetWafer(item.Key, 0).IsEmpty && _efemRobot.Align(0f))
                             {
                                 item.Value.MovingStatus = MovingStatus.StartAlign;
                                 // Returns after starting one alignment, so no two aligners start

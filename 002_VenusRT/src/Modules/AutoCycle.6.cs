@@ -10,34 +10,25 @@ using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.IRTAction;
 using Torrozo.Core.RT.Device.Unit;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.Util;
 using Venus_Core;
-using Venus_Unity;
 using Torrozo.Sorter.Common;
-using Venus.IRTAction;
 using Venus_RT;
 using Venus_RT.Modules;
 using Venus_RT.Modules.Schedulers;
 using Venus_RT.Scheduler;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.Common.DeviceData.ProcessData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.RV;
 using MECF.Framework.Common.Schedulers;
 
 using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.DBCore;
 using System.ServiceModel;
-using MECF.Framework.Common.GasLine;
-using MECF.Framework.Common.FMModule;
 
-using Torrozo.Core.Util.Modbus;
 using Newtonsoft.Json;
-using Venus_RT.Equipment;
 using MECF.Framework.Common.Routine;
 
 namespace Venus_RT.Modules

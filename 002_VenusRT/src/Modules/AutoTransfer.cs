@@ -2,37 +2,21 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.Symphony;
-using MECF.Framework.Common.Canbus;
 using MECF.Framework.Common.CommonData;
-using MECF.Framework.Common.CommonData.Transfer;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Interlock;
 using MECF.Framework.Common.IOCore;
 using MECF.Framework.Common.Jobs;
-using MECF.Framework.Common.ToolLayout;
 using Venus_Core;
 using MECF.Framework.RT.Core;
-using MECF.Framework.RT.Core.Equipment;
-using MECF.Framework.RT.Core.Foups;
-using MECF.Framework.RT.Core.Jobs;
-using MECF.Framework.RT.JobServices;
 using MECF.Framework.RT.ModuleLibrary;
-using MECF.Framework.RT.ModuleLibrary.CandidateCalculate;
-using MECF.Framework.RT.ModuleLibrary.ModuleRunner;
 using System.Threading;
 using Venus_RT.Devices;
 using Venus_RT.Modules.PMs;
-using Venus_RT.Devices.RoomDevice;
-using Venus_RT.Device;
 using System.Collections.Generic;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Schedulers;
-using MECF.Framework.Common.FileSystem;
 using Torrozo.Core.Common.DeviceData;
-using MECF.Framework.RT.JobBase;
-using MECF.Framework.RT.Core.SubstrateTracking;
 using MECF.Framework.Common.Utilities;
 
 namespace Venus_RT.Modules
@@ -167,7 +151,8 @@ namespace Venus_RT.Modules
         StartCooling,
         Cooling,
         CoolingDone,
-        Unknown
+        Unknown,
+        Error
     }
 
     public enum MovingStatus

@@ -6,27 +6,19 @@ using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Common;
 using Torrozo.Core.Util;
-using Torrozo.Core.Utilities;
 using MECF.Framework.Common;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using System;
 
 using Venus_RT.Devices.EFEM;
-using BrooksEFEM.Application.Constant;
 using Torrozo.Core.RT.Device;
 using Venus_RT.Modules.EFEM;
 using Venus_Core;
-using Venus_RT.Station;
 using Venus_RT.Modules.LPs;
-using Venus_RT.Modules.EFEM.EFEMHomeManager;
 using Torrozo.Sorter.Common;
-using MECF.Framework.RT.ModuleLibrary.Commons;
 using System.Diagnostics;
-using Venus_RT.Modules.LPs.Assistant;
-using Venus_RT.Modules.SubstrateTrackingModule;
 
-using Torrozo.Sorter.Common.Utilis;
 
 namespace Venus_RT.Modules
 {
@@ -85,7 +77,9 @@ namespace Venus_RT.Modules
             WriteCarrierID,
             ReadTagData,
             WriteTagData,
-            MaxMsgValue
+            MaxMsgValue,
+            // No message: the scheduler's token while no EFEM task runs (never posted).
+            Invalid,
         }
 
         public enum STATE
@@ -515,7 +509,7 @@ namespace Venus_RT.Modules
         {
             var ret = _homeRoutine.Monitor();
 
-            if (ret == RState.Error || ret == RState.Timeout)
+            if (ret == RState.Failed || ret == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 return false;
@@ -668,7 +662,7 @@ namespace Venus_RT.Modules
         {
             var ret = _pickRoutine.Monitor();
 
-            if (ret == RState.Error || ret == RState.Timeout)
+            if (ret == RState.Failed || ret == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 Singleton<RouteManager>.Instance.InvokeAbort(new object[] { ModuleName.EFEM });
@@ -701,7 +695,7 @@ namespace Venus_RT.Modules
         {
             var ret = _placeRoutine.Monitor();
 
-            if (ret == RState.Error || ret == RState.Timeout)
+            if (ret == RState.Failed || ret == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 Singleton<RouteManager>.Instance.InvokeAbort(new object[] { ModuleName.EFEM });
@@ -731,7 +725,7 @@ namespace Venus_RT.Modules
         {
             var ret = _swapRoutine.Monitor();
 
-            if (ret == RState.Error || ret == RState.Timeout)
+            if (ret == RState.Failed || ret == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 Singleton<RouteManager>.Instance.InvokeAbort(new object[] { ModuleName.EFEM });
@@ -829,7 +823,7 @@ namespace Venus_RT.Modules
         {
             RState ret = _alignRoutine.Monitor();
 
-            if (ret == RState.Error || ret == RState.Timeout)
+            if (ret == RState.Failed || ret == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 return false;

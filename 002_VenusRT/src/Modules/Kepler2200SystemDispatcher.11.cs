@@ -34,8 +34,8 @@ namespace Venus_RT.Modules
             List<ModuleName> lstVent = new List<ModuleName>();
             List<ModuleName> lstCool = new List<ModuleName>();
 
-            var llaSlots = GetLLReadyInOutSlots(ModuleName.LoadLockA);
-            var llbSlots = GetLLReadyInOutSlots(ModuleName.LoadLockB);
+            var llaSlots = GetLLReadyInOutSlots(ModuleName.LLA);
+            var llbSlots = GetLLReadyInOutSlots(ModuleName.LLB);
 
             //Step 1
             //Adjust LL's pressure and pre-preheat the waiting chamber for next move.(Higher priority)
@@ -46,7 +46,7 @@ namespace Venus_RT.Modules
                 // instead, because it only receives processed wafers.
                 foreach (var item in _efemSchdActions.Where(acs => ModuleHelper.IsLoadLock(acs.First().Module)).Select(item => item.First().Module).ToList())
                 {
-                    if (_LLInOutPath == SequenceLLInOutPath.LLA_IN_LLB_OUT && item == ModuleName.LoadLockB)
+                    if (_LLInOutPath == SequenceLLInOutPath.LLA_IN_LLB_OUT && item == ModuleName.LLB)
                     {
                         //LLB只出不进
                         if (!lstCool.Contains(item))
@@ -56,7 +56,7 @@ namespace Venus_RT.Modules
                         continue;
                     }
 
-                    if (_LLInOutPath == SequenceLLInOutPath.LLB_IN_LLA_OUT && item == ModuleName.LoadLockA)
+                    if (_LLInOutPath == SequenceLLInOutPath.LLB_IN_LLA_OUT && item == ModuleName.LLA)
                     {
                         //LLA只出不进
                         if (!lstCool.Contains(item))
@@ -93,7 +93,7 @@ namespace Venus_RT.Modules
                 // 15 units of processing time. If the one wafer on the EFEM robot or aligner is
                 // also headed to a PM, and no other wafer targets that PM, LLA is pre-vented early
                 // so the next wafer can go in.
-                var llaWaferTask = this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLockA);
+                var llaWaferTask = this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LLA);
 
                 if (llaWaferTask.Count() == 1)
                 {
@@ -109,9 +109,9 @@ namespace Venus_RT.Modules
                             var currentMod = efemOrTMTask.FirstOrDefault().destMod;
                             if (this._lstWaferTasks.Where(x => x.destMod == currentMod).Count() == 1)
                             {
-                                if (!lstVent.Contains(ModuleName.LoadLockA))
+                                if (!lstVent.Contains(ModuleName.LLA))
                                 {
-                                    lstVent.Add(ModuleName.LoadLockA);
+                                    lstVent.Add(ModuleName.LLA);
 
                                     // Only the vent list is acted on in this early branch.
                                     foreach (var ll in lstVent)
@@ -136,25 +136,25 @@ namespace Venus_RT.Modules
                 // LLA is vented or pumped.
                 if (llaSlots.Item3.Count == this._LLASlotNumber)
                 {
-                    if (!lstVent.Contains(ModuleName.LoadLockA))
+                    if (!lstVent.Contains(ModuleName.LLA))
                     {
-                        lstVent.Add(ModuleName.LoadLockA);
+                        lstVent.Add(ModuleName.LLA);
                     }
                 }
                 else if (llaSlots.Item1.Count == this._LLASlotNumber ||
                          (llaSlots.Item1.Count > 0 && llaSlots.Item1.Count < this._LLASlotNumber &&
                           this._lstWaferTasks.Count(wt => wt.currentMod.IsLoadPort() && wt.destMod.IsPm()) == 0))
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockA))
+                    if (!lstPump.Contains(ModuleName.LLA))
                     {
                         // LLA is pumped only if no EFEM action still targets it and it is not
                         // already queued to vent. Otherwise the pump would fight a pending
                         // atmosphere-side transfer.
-                        if (this._efemSchdActions.Count(acs => acs.First().Module == ModuleName.LoadLockA) == 0)
+                        if (this._efemSchdActions.Count(acs => acs.First().Module == ModuleName.LLA) == 0)
                         {
-                            if (!lstVent.Contains(ModuleName.LoadLockA))
+                            if (!lstVent.Contains(ModuleName.LLA))
                             {
-                                lstPump.Add(ModuleName.LoadLockA);
+                                lstPump.Add(ModuleName.LLA);
                             }
                         }
                     }
@@ -164,24 +164,24 @@ namespace Venus_RT.Modules
                 // from the TM.
                 if (llbSlots.Item3.Count == this._LLBSlotNumber)
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockB))
+                    if (!lstPump.Contains(ModuleName.LLB))
                     {
-                        lstPump.Add(ModuleName.LoadLockB);
+                        lstPump.Add(ModuleName.LLB);
                     }
                 }
                 else if (llbSlots.Item2.Count == this._LLBSlotNumber ||
                          (llbSlots.Item2.Count > 0 && llbSlots.Item2.Count < this._LLBSlotNumber &&
-                          !NeedPairingForNexWafer(ModuleName.LoadLockB)))
+                          !NeedPairingForNexWafer(ModuleName.LLB)))
                 {
                     // LLB is cooled when its Item2 slots are full. It is also cooled when they are
                     // partly filled and no further wafer needs to be paired into it.
-                    lstCool.Add(ModuleName.LoadLockB);
+                    lstCool.Add(ModuleName.LLB);
                 }
             }
             else if (this._LLInOutPath == SequenceLLInOutPath.LLB_IN_LLA_OUT)
             {
                 // This mirrors the LLA_IN_LLB_OUT branch with LLA and LLB swapped.
-                var llbWaferTask = this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLockB);
+                var llbWaferTask = this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LLB);
 
                 if (llbWaferTask.Count() == 1)
                 {
@@ -194,9 +194,9 @@ namespace Venus_RT.Modules
                             var currentMod = efemOrTMTask.FirstOrDefault().destMod;
                             if (this._lstWaferTasks.Where(x => x.destMod == currentMod).Count() == 1)
                             {
-                                if (!lstVent.Contains(ModuleName.LoadLockB))
+                                if (!lstVent.Contains(ModuleName.LLB))
                                 {
-                                    lstVent.Add(ModuleName.LoadLockB);
+                                    lstVent.Add(ModuleName.LLB);
 
                                     foreach (var ll in lstVent)
                                     {
@@ -215,33 +215,33 @@ namespace Venus_RT.Modules
 
                 if (llbSlots.Item3.Count == this._LLBSlotNumber)
                 {
-                    if (!lstVent.Contains(ModuleName.LoadLockB))
+                    if (!lstVent.Contains(ModuleName.LLB))
                     {
-                        lstVent.Add(ModuleName.LoadLockB);
+                        lstVent.Add(ModuleName.LLB);
                     }
                 }
                 else if (llbSlots.Item1.Count == this._LLBSlotNumber ||
                          (llbSlots.Item1.Count > 0 && llbSlots.Item1.Count < this._LLBSlotNumber &&
                           this._lstWaferTasks.Count(wt => wt.currentMod.IsLoadPort() && wt.destMod.IsPm()) == 0))
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockB))
+                    if (!lstPump.Contains(ModuleName.LLB))
                     {
-                        lstPump.Add(ModuleName.LoadLockB);
+                        lstPump.Add(ModuleName.LLB);
                     }
                 }
 
                 if (llaSlots.Item3.Count == this._LLASlotNumber)
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockA))
+                    if (!lstPump.Contains(ModuleName.LLA))
                     {
-                        lstPump.Add(ModuleName.LoadLockA);
+                        lstPump.Add(ModuleName.LLA);
                     }
                 }
                 else if (llaSlots.Item2.Count == this._LLASlotNumber ||
                          (llaSlots.Item2.Count > 0 && llaSlots.Item2.Count < this._LLASlotNumber &&
-                          !NeedPairingForNexWafer(ModuleName.LoadLockA)))
+                          !NeedPairingForNexWafer(ModuleName.LLA)))
                 {
-                    lstCool.Add(ModuleName.LoadLockA);
+                    lstCool.Add(ModuleName.LLA);
                 }
             }
             else
@@ -316,28 +316,28 @@ namespace Venus_RT.Modules
                 {
                     //等待指定的晶圆到达指定的模块后，同时目标是向PM传输存在等待的片，需要建立指定的真空压力，
                     //更改压力可节约抽真空时间
-                    if (llaSlots.Item3.Count == 2 && !lstPump.Contains(ModuleName.LoadLockA) && llSlotOutNums > 0)
+                    if (llaSlots.Item3.Count == 2 && !lstPump.Contains(ModuleName.LLA) && llSlotOutNums > 0)
                     {
                         if (this._lstWaferTasks.Count(x =>
                                 (x.llInOutPath == SequenceLLInOutPath.LLA_L2WAITPM_LLB_OUT || x.llInOutPath == SequenceLLInOutPath.LL_OUT_LL_IN) &&
                                 (x.currentMod.IsPm() || x.currentMod.IsTMRobot())) > 0)
                         {
-                            lstPump.Add(ModuleName.LoadLockA);
+                            lstPump.Add(ModuleName.LLA);
                         }
                     }
                 }
                 else
                 {
                     //目标是向PM传输等待的片，需要建立指定在真空压力，更该压力可节约抽真空时间
-                    if (this._lstWaferTasks.Count(x => x.currentMod == ModuleName.LoadLockA) == 0)
+                    if (this._lstWaferTasks.Count(x => x.currentMod == ModuleName.LLA) == 0)
                     {
                         if (this._lstWaferTasks.All(x => x.llInOutPath == SequenceLLInOutPath.LL_OUT_LL_IN) &&
                             this._lstWaferTasks.Count(x => x.destMod.IsPm() &&
                                                            (x.currentMod == ModuleName.PM2 ||
                                                             x.currentMod == ModuleName.PM3)) > 0
-                            || !NeedPairingForNexWafer(ModuleName.LoadLockA))
+                            || !NeedPairingForNexWafer(ModuleName.LLA))
                         {
-                            lstVent.Add(ModuleName.LoadLockA);
+                            lstVent.Add(ModuleName.LLA);
                         }
                     }
                 }
@@ -346,13 +346,13 @@ namespace Venus_RT.Modules
                 {
                     //等待指定的晶圆到达指定的模块后，同时目标是向PM传输存在等待的片，需要建立指定的真空压力，
                     //更该压力可节约抽真空时间
-                    if (llbSlots.Item3.Count == 2 && !lstPump.Contains(ModuleName.LoadLockB) && llSlotInNums > 0)
+                    if (llbSlots.Item3.Count == 2 && !lstPump.Contains(ModuleName.LLB) && llSlotInNums > 0)
                     {
                         if (this._lstWaferTasks.Count(x =>
                                 (x.llInOutPath == SequenceLLInOutPath.LLB_L2WAITPM_LLA_OUT || x.llInOutPath == SequenceLLInOutPath.LL_OUT_LL_IN) &&
                                 (x.currentMod.IsPm() || x.currentMod.IsTMRobot())) > 0)
                         {
-                            lstPump.Add(ModuleName.LoadLockB);
+                            lstPump.Add(ModuleName.LLB);
                         }
                     }
                 }
@@ -360,15 +360,15 @@ namespace Venus_RT.Modules
                 {
                     //目标是向PM传输等待的片，需要建立指定在真空压力，更改压力可节约抽真空时间
 
-                    if (this._lstWaferTasks.Count(x => x.currentMod == ModuleName.LoadLockB) == 0)
+                    if (this._lstWaferTasks.Count(x => x.currentMod == ModuleName.LLB) == 0)
                     {
                         if (this._lstWaferTasks.All(x => x.llInOutPath == SequenceLLInOutPath.LL_OUT_LL_IN) &&
                             this._lstWaferTasks.Count(x => x.destMod.IsPm() &&
                                                            (x.currentMod == ModuleName.PM2 ||
                                                             x.currentMod == ModuleName.PM3)) > 0 ||
-                            !NeedPairingForNexWafer(ModuleName.LoadLockB))
+                            !NeedPairingForNexWafer(ModuleName.LLB))
                         {
-                            lstVent.Add(ModuleName.LoadLockB);
+                            lstVent.Add(ModuleName.LLB);
                         }
                     }
                 }
@@ -377,9 +377,9 @@ namespace Venus_RT.Modules
                 if (llaSlots.Item1.Count == this._LLASlotNumber || (llaSlots.Item1.Count > 0 &&
                                                                     llaSlots.Item1.Count < this._LLASlotNumber))
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockA))
+                    if (!lstPump.Contains(ModuleName.LLA))
                     {
-                        lstPump.Add(ModuleName.LoadLockA);
+                        lstPump.Add(ModuleName.LLA);
                     }
                 }
                 else
@@ -388,16 +388,16 @@ namespace Venus_RT.Modules
                     // single wafer does and no pairing is needed. Cooling is skipped when LLA is
                     // already queued to vent.
                     if (this._lstWaferTasks.Count(x =>
-                            x.currentMod == ModuleName.LoadLockA && x.destMod.IsLoadPort()) == 2 ||
+                            x.currentMod == ModuleName.LLA && x.destMod.IsLoadPort()) == 2 ||
                         this._lstWaferTasks.Count(x =>
-                            x.currentMod == ModuleName.LoadLockA) == 1 &&
-                        this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLockA).All(y =>
+                            x.currentMod == ModuleName.LLA) == 1 &&
+                        this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LLA).All(y =>
                             y.destMod.IsLoadPort()) &&
-                        !this.NeedPairingForNexWafer(ModuleName.LoadLockA))
+                        !this.NeedPairingForNexWafer(ModuleName.LLA))
                     {
-                        if (!lstVent.Contains(ModuleName.LoadLockA))
+                        if (!lstVent.Contains(ModuleName.LLA))
                         {
-                            lstCool.Add(ModuleName.LoadLockA);
+                            lstCool.Add(ModuleName.LLA);
                         }
                     }
                 }
@@ -405,24 +405,24 @@ namespace Venus_RT.Modules
                 if (llbSlots.Item1.Count == this._LLBSlotNumber || (llbSlots.Item1.Count > 0 &&
                                                                     llbSlots.Item1.Count < this._LLBSlotNumber))
                 {
-                    if (!lstPump.Contains(ModuleName.LoadLockB))
+                    if (!lstPump.Contains(ModuleName.LLB))
                     {
-                        lstPump.Add(ModuleName.LoadLockB);
+                        lstPump.Add(ModuleName.LLB);
                     }
                 }
                 else
                 {
                     if (this._lstWaferTasks.Count(x =>
-                            x.currentMod == ModuleName.LoadLockB && x.destMod.IsLoadPort()) == 2 ||
+                            x.currentMod == ModuleName.LLB && x.destMod.IsLoadPort()) == 2 ||
                         this._lstWaferTasks.Count(x =>
-                            x.currentMod == ModuleName.LoadLockB) == 1 &&
-                        this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLockB).All(y =>
+                            x.currentMod == ModuleName.LLB) == 1 &&
+                        this._lstWaferTasks.Where(x => x.currentMod == ModuleName.LLB).All(y =>
                             y.destMod.IsLoadPort()) &&
-                        !this.NeedPairingForNexWafer(ModuleName.LoadLockB))
+                        !this.NeedPairingForNexWafer(ModuleName.LLB))
                     {
-                        if (!lstVent.Contains(ModuleName.LoadLockB))
+                        if (!lstVent.Contains(ModuleName.LLB))
                         {
-                            lstCool.Add(ModuleName.LoadLockB);
+                            lstCool.Add(ModuleName.LLB);
                         }
                     }
                 }

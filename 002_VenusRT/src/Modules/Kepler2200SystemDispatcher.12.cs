@@ -12,7 +12,6 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.Util;
 using Newtonsoft.Json;
 using Torrozo.Core.RT.SCCore;
-using MECF.Framework.Common.OperationHistoryData;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.RT.Routine;
@@ -189,7 +188,7 @@ namespace Venus_RT.Modules
             // actions, and no load-lock work is planned in the same pass.
             if (aligners.Count > 0 && WaferManager.Instance.CheckHasWafer(aligners.First(), 0) && Hands.Count > 0)
             {
-                Torrozo.Core.Common.WaferInfo waferInfo = WaferManager.Instance.GetWafer(aligners.First(), 0);
+                WaferInfo waferInfo = WaferManager.Instance.GetWafer(aligners.First(), 0);
                 _efemSchdActions.Enqueue(new List<MECF.Framework.Common.Schedulers.MoveItem> { new MECF.Framework.Common.Schedulers.MoveItem(aligners.First(), 0, ModuleName.EfemRobot, (int)Hands.First(), Hands.First()) });
                 _efemSchdActions.Enqueue(new List<MECF.Framework.Common.Schedulers.MoveItem> { new MECF.Framework.Common.Schedulers.MoveItem(ModuleName.EfemRobot, (int)Hands.First(), (ModuleName)waferInfo.OriginStation, waferInfo.OriginSlot, Hands.First()) });
 

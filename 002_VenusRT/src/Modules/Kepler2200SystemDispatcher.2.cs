@@ -8,7 +8,6 @@ using Torrozo.Sorter.Common;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Jobs;
-using MECF.Framework.Common.Recipe;
 using MECF.Framework.Common.SubstrateTrackings;
 using System;
 using System.Collections.Generic;

@@ -7,26 +7,18 @@ using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.SecsCore;
 using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.EquipmentData;
-using MECF.Framework.Common.EquipmentLibrary.LLModules;
 using MECF.Framework.Common.Jobs;
-using MECF.Framework.Common.Persistent.SecsGem;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.Core.SC.Common;
 using Venus_Core;
 using Venus_RT.Devices;
 using Venus_RT.Modules;
 using Venus_RT.Modules.Schedulers;
-using Venus_RT.SubSystems.Kepler2200.Devices;
-using Venus_RT.SubSystems.Kepler2200.Modules.PM;
-using Venus_RT.SubSystems.Kepler2200.Schedulers;
 
 namespace Venus_RT.Modules
 {

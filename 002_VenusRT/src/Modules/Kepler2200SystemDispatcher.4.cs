@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Agico.Communication;
 using Torrozo.Core.Common;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.Device;
@@ -11,21 +10,14 @@ using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.SECSConst;
 using Torrozo.Core.Util;
 using MECF.Framework.Common;
-using MECF.Framework.Common.Communications.Vacuubrand;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Headless;
 using MECF.Framework.Common.IOCore;
 using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.Core.CommandCenter;
-using MECF.Framework.RT.Core.EventCenter;
 using Venus_Core;
-using Venus_RT.Expression;
-using MECF.Framework.RT.EquipmentLibrary.CJob;
 
 namespace Venus_RT.Modules
 {

@@ -2,11 +2,11 @@ using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
-using MIDEVO.Framework.Common.DBCore;
-using MIDEVO.Framework.Common.Equipment;
-using MIDEVO.Framework.Common.Jobs;
-using MIDEVO.Framework.Common.Schedulers;
-using MIDEVO.Framework.Common.SubstrateTrackings;
+using MECF.Framework.Common.DBCore;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.Jobs;
+using MECF.Framework.Common.Schedulers;
+using MECF.Framework.Common.SubstrateTrackings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,7 +56,7 @@ namespace Venus_RT.Modules
                 // enough and the queue head is consumed at once.
                 _efemSchdActions.Enqueue(new List<MoveItem>
                     {
-                        new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EFEM, (int)freeHands[0], (Hand)freeHands[0])
+                        new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EfemRobot, (int)freeHands[0], (Hand)freeHands[0])
                     });
                 _qeWaitInWafers.Dequeue();
             }
@@ -67,13 +67,13 @@ namespace Venus_RT.Modules
                 // slot 0 starts.
                 _efemSchdActions.Enqueue(new List<MoveItem>
                 {
-                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EFEM, (int)freeHands[0], freeHands[0])
+                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EfemRobot, (int)freeHands[0], freeHands[0])
                 });
 
                 // 将Arm的Wafer放置到Aligner上
                 _efemSchdActions.Enqueue(new List<MoveItem>
                 {
-                    new MoveItem(ModuleName.EFEM, (int)freeHands[0], ModuleName.Aligner, 0, freeHands[0])
+                    new MoveItem(ModuleName.EfemRobot, (int)freeHands[0], ModuleName.Aligner, 0, freeHands[0])
                 });
 
                 // 所有Wafer都是AtmFromOut路径时，记录Aligner和Wafer的目标LL
@@ -92,11 +92,11 @@ namespace Venus_RT.Modules
                 // AtmFromBoth use LoadLock2, other paths keep ll.
                 if (wafer.llInOutPath == SequenceLLInOutPath.AtmToBoth || wafer.llInOutPath == SequenceLLInOutPath.AtmToBothSeq)
                 {
-                    ioToLL = ModuleName.LoadLock1;
+                    ioToLL = ModuleName.LLA;
                 }
                 else if (wafer.llInOutPath == SequenceLLInOutPath.AtmToOut || wafer.llInOutPath == SequenceLLInOutPath.AtmFromBoth)
                 {
-                    ioToLL = ModuleName.LoadLock2;
+                    ioToLL = ModuleName.LLB;
                 }
 
                 _qeWaitInWafers.Dequeue();
@@ -117,12 +117,12 @@ namespace Venus_RT.Modules
 
                 _efemSchdActions.Enqueue(new List<MoveItem>
                 {
-                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EFEM, (int)freeHands[1], freeHands[1])
+                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EfemRobot, (int)freeHands[1], freeHands[1])
                 });
 
                 _efemSchdActions.Enqueue(new List<MoveItem>
                 {
-                    new MoveItem(ModuleName.Aligner, 0, ModuleName.EFEM, (int)freeHands[0], freeHands[0])
+                    new MoveItem(ModuleName.Aligner, 0, ModuleName.EfemRobot, (int)freeHands[0], freeHands[0])
                 });
 
                 if (_lstWaferTasks.All(x => x.llInOutPath == SequenceLLInOutPath.AtmFromOut))
@@ -135,7 +135,7 @@ namespace Venus_RT.Modules
 
                 _efemSchdActions.Enqueue(new List<MoveItem>
                 {
-                    new MoveItem(ModuleName.EFEM, (int)freeHands[1], ModuleName.Aligner, 0, freeHands[1])
+                    new MoveItem(ModuleName.EfemRobot, (int)freeHands[1], ModuleName.Aligner, 0, freeHands[1])
                 });
 
                 _qeWaitInWafers.Dequeue();
@@ -143,11 +143,11 @@ namespace Venus_RT.Modules
                 ModuleName ioToLL = ll;
                 if (wafer.llInOutPath == SequenceLLInOutPath.AtmToBoth || wafer.llInOutPath == SequenceLLInOutPath.AtmToBothSeq)
                 {
-                    ioToLL = ModuleName.LoadLock1;
+                    ioToLL = ModuleName.LLA;
                 }
                 else if (wafer.llInOutPath == SequenceLLInOutPath.AtmToOut || wafer.llInOutPath == SequenceLLInOutPath.AtmFromBoth)
                 {
-                    ioToLL = ModuleName.LoadLock2;
+                    ioToLL = ModuleName.LLB;
                 }
 
                 int increasingAngle = SC.GetValue<int>($"EFEM.LoadLock.{ioToLL}IncreasingAngle");
@@ -222,11 +222,11 @@ namespace Venus_RT.Modules
                                 // 第一步，先把Aligner中的Wafer取到Arm上
                                 _efemSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EFEM, (int)freeHands[0], freeHands[0])
+                                    new MoveItem(wafer.currentMod, wafer.currentSlot, ModuleName.EfemRobot, (int)freeHands[0], freeHands[0])
                                 });
 
                                 // 第二步，将Arm上的Wafer放置到LL中
-                                aftPmActions.Add(new MoveItem(ModuleName.EFEM, (int)freeHands[0], ll, llSlots.Item3[i], freeHands[0]));
+                                aftPmActions.Add(new MoveItem(ModuleName.EfemRobot, (int)freeHands[0], ll, llSlots.Item3[i], freeHands[0]));
                                 // The place waits in aftPmActions so it is queued as one batch
                                 // with the other places and the picks out of the load lock.
                                 aftHands.Add(freeHands[0]);
@@ -266,12 +266,12 @@ namespace Venus_RT.Modules
                 }
             }
             // 加入可用且上面没有Wafer的Hand
-            if (!aftHands.Contains(Hand.A) && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEM, Hand.A) &&
+            if (!aftHands.Contains(Hand.A) && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EfemRobot, Hand.A) &&
                 _efemRobotSingleArmOption != 2)
             {
                 aftHands.Add(Hand.A);
             }
-            if (!aftHands.Contains(Hand.B) && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEM, Hand.B) &&
+            if (!aftHands.Contains(Hand.B) && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EfemRobot, Hand.B) &&
                 _efemRobotSingleArmOption != 1)
             {
                 aftHands.Add(Hand.B);
@@ -293,8 +293,8 @@ namespace Venus_RT.Modules
                         // The source slot is read from Item2 by the cursor, not from the loop's
                         // slot, so with a skipped slot the pick may not come from the slot where
                         // the wafer was found.
-                        aftPmActions.Add(new MoveItem(ll, llSlots.Item2[i], ModuleName.EFEM, (int)aftHands[i], aftHands[i]));
-                        aftMoveAction.Add(new MoveItem(ModuleName.EFEM, (int)aftHands[i], wafer.destMod, wafer.destSlot, aftHands[i]));
+                        aftPmActions.Add(new MoveItem(ll, llSlots.Item2[i], ModuleName.EfemRobot, (int)aftHands[i], aftHands[i]));
+                        aftMoveAction.Add(new MoveItem(ModuleName.EfemRobot, (int)aftHands[i], wafer.destMod, wafer.destSlot, aftHands[i]));
                         i++;
                     }
                 }
@@ -349,8 +349,8 @@ namespace Venus_RT.Modules
             if (LLInOutPath == SequenceLLInOutPath.AtmToBoth || LLInOutPath == SequenceLLInOutPath.AtmToOut)
             {
                 // AtmToBoth brings wafers into LoadLock1 first, AtmToOut into LoadLock2 first.
-                ModuleName earlierLL = LLInOutPath == SequenceLLInOutPath.AtmToBoth ? ModuleName.LoadLock1 : ModuleName.LoadLock2;
-                ModuleName laterLL = LLInOutPath == SequenceLLInOutPath.AtmToBoth ? ModuleName.LoadLock2 : ModuleName.LoadLock1;
+                ModuleName earlierLL = LLInOutPath == SequenceLLInOutPath.AtmToBoth ? ModuleName.LLA : ModuleName.LLB;
+                ModuleName laterLL = LLInOutPath == SequenceLLInOutPath.AtmToBoth ? ModuleName.LLB : ModuleName.LLA;
                 var llMovings1 = GetLLReadyInOutSlots(earlierLL);
                 var llMovings2 = GetLLReadyInOutSlots(laterLL);
                 LoadlockTask task1 = _dictModuleTask[earlierLL] as LoadlockTask;

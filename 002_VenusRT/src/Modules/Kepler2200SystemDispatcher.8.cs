@@ -2,38 +2,24 @@ using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
-using Torrozo.Core.RT.Recipe;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Equipment.Interlocks;
 using MECF.Framework.Common.RecipeCenter;
-using MECF.Framework.Common.SubSystems.HyperRecovery;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Venus_Core;
-using Wat.AppService.Define.Attributes;
-using Wat.AppService.Define.DataObjects;
-using Wat.AppService.Define.Enums;
-using Wat.AppService.Define.ToolHelper;
 using Torrozo.Core.RT.Fsm;
 using System.Runtime.CompilerServices;
-using MECF.Framework.Common.SubSystems.RecipeManager;
 using Venus_RT.Modules;
 using MECF.Framework.Common.DBCore;
 using Torrozo.Core.RT.OperationCenter;
-using MECF.Framework.Common.Constants;
 using Torrozo.Sorter.Common;
-using FluentScheduler;
 using System.Windows;
-using Venus_RT.Modules.RTLoadlockChainber.LoadLockWSW;
-using Venus_RT.Modules.RTBuffer;
 using MECF.Framework.Common.Schedulers;
-using MECF.Framework.Common.TransferModule;
-using Venus_RT.Modules.RTPM_A_Kepler2200.ElectrostaticChuck;
 
 namespace Venus_RT.Modules
 {
@@ -86,11 +72,11 @@ namespace Venus_RT.Modules
                             var slot = safeSlotLLWafer.First();
 
                             // 3. 解析。【PM --> TM】 【TM --> LL】
-                            var list1 = new List<MoveItem> { new MoveItem(waferTask.currentMod, 0, ModuleName.TM, (int)tmHands.First(), tmHands.First(), ModuleName.System) };
+                            var list1 = new List<MoveItem> { new MoveItem(waferTask.currentMod, 0, ModuleName.TMRobot, (int)tmHands.First(), tmHands.First(), ModuleName.System) };
 
                             // The same hand is used as both the TM slot index and the hand, so the
                             // second move places exactly the wafer the first move picked up.
-                            var list2 = new List<MoveItem> { new MoveItem(ModuleName.TM, (int)tmHands.First(), listLL.First().Key, slot, tmHands.First(), ModuleName.System) };
+                            var list2 = new List<MoveItem> { new MoveItem(ModuleName.TMRobot, (int)tmHands.First(), listLL.First().Key, slot, tmHands.First(), ModuleName.System) };
 
                             // Both moves are queued together in pick-then-place order, so the
                             // PM-to-TM move always runs before the TM-to-LL move.

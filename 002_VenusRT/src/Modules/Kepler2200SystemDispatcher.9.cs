@@ -11,8 +11,6 @@ using System.Data;
 using System.Linq;
 using MECF.Framework.Common.SubstrateTrackings;
 using Torrozo.Core.Common;
-using MECF.Framework.Common.Common;
-using MECF.Framework.Common.Schedulers.Manual;
 using MECF.Framework.Common.CommonData;
 using Torrozo.Core.RT.Log;
 using MECF.Framework.Common.DataCenter;
@@ -56,8 +54,8 @@ namespace Venus_RT.Modules
             if (LLInOutPath == SequenceLLInOutPath.LMM || LLInOutPath == SequenceLLInOutPath.EIL)
             {
                 //内外切换，LMM是冲内切外，EIL是冲外切内
-                ModuleName inLL = LLInOutPath == SequenceLLInOutPath.LMM ? ModuleName.LoadLock1 : ModuleName.LoadLock2;
-                ModuleName outLL = LLInOutPath == SequenceLLInOutPath.LMM ? ModuleName.LoadLock2 : ModuleName.LoadLock1;
+                ModuleName inLL = LLInOutPath == SequenceLLInOutPath.LMM ? ModuleName.LLA : ModuleName.LLB;
+                ModuleName outLL = LLInOutPath == SequenceLLInOutPath.LMM ? ModuleName.LLB : ModuleName.LLA;
 
                 // GetLLReadyInOutSlots returns three slot lists; the code reads Item1 as inIdle,
                 // Item2 as outIdle and Item3 as outLoc. In this branch Item1 is the in-side pick
@@ -94,7 +92,7 @@ namespace Venus_RT.Modules
                                 {
                                     if (!_dictModuleTask.Where(x => x.Key == inLLWafers[0].destMod).FirstOrDefault().Value.HasWafer)
                                     {
-                                        actionList.Add(new MoveItem(inLLWafers[0].currentMod, inLLWafers[0].currentSlot, ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                        actionList.Add(new MoveItem(inLLWafers[0].currentMod, inLLWafers[0].currentSlot, ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                         _tmSchdActions.Enqueue(actionList);
                                         return;
                                     }
@@ -103,20 +101,20 @@ namespace Venus_RT.Modules
                                 {
                                     if (!_dictModuleTask.Where(x => x.Key == inLLWafers[1].destMod).FirstOrDefault().Value.HasWafer)
                                     {
-                                        actionList.Add(new MoveItem(inLLWafers[1].currentMod, inLLWafers[1].currentSlot, ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                        actionList.Add(new MoveItem(inLLWafers[1].currentMod, inLLWafers[1].currentSlot, ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                         _tmSchdActions.Enqueue(actionList);
                                         return;
                                     }
                                 }
                                 if (_dictModuleTask.Where(x => x.Key == inLLWafers[0].destMod).FirstOrDefault().Value.Scheduler.IsAvailable)
                                 {
-                                    actionList.Add(new MoveItem(inLLWafers[0].currentMod, inLLWafers[0].currentSlot, ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                    actionList.Add(new MoveItem(inLLWafers[0].currentMod, inLLWafers[0].currentSlot, ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                     _tmSchdActions.Enqueue(actionList);
                                     return;
                                 }
                                 if (_dictModuleTask.Where(x => x.Key == inLLWafers[1].destMod).FirstOrDefault().Value.Scheduler.IsAvailable)
                                 {
-                                    actionList.Add(new MoveItem(inLLWafers[1].currentMod, inLLWafers[1].currentSlot, ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                    actionList.Add(new MoveItem(inLLWafers[1].currentMod, inLLWafers[1].currentSlot, ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                     _tmSchdActions.Enqueue(actionList);
                                     return;
                                 }
@@ -138,7 +136,7 @@ namespace Venus_RT.Modules
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],startWafer.DestinationPM),
+                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],startWafer.DestinationPM),
                                         });
                                     }
                                     else
@@ -146,7 +144,7 @@ namespace Venus_RT.Modules
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],ModuleName.System),
+                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],ModuleName.System),
                                         });
                                     }
                                     // An empty process recipe marks an RP clean or loopback wafer.
@@ -155,7 +153,7 @@ namespace Venus_RT.Modules
                                     // with only the pick queued.
                                     if (startWafer.processRecipe == "")//rp clean and loopback
                                     {
-                                        if (!_dictModuleTask[ModuleName.LoadLock2].HasWafer)
+                                        if (!_dictModuleTask[ModuleName.LLB].HasWafer)
                                         {
                                             startWafer.destMod = startWafer.sourceMod;
                                             startWafer.destSlot = startWafer.sourceSlot;
@@ -167,7 +165,7 @@ namespace Venus_RT.Modules
                                             // 将RP Wafer放回到LoadLock2
                                             _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
-                                            new MoveItem(ModuleName.Robot,(int)freeArms[0], ModuleName.LoadLock2,0, freeArms[0],ModuleName.System)
+                                            new MoveItem(ModuleName.TMRobot,(int)freeArms[0], ModuleName.LLB,0, freeArms[0],ModuleName.System)
                                         });
                                         }
                                         return;
@@ -177,7 +175,7 @@ namespace Venus_RT.Modules
                                     _tmSchdActions.Enqueue(new List<MoveItem>
                                     {
                                         //从LL到PM，使用准备好的arm，PostAction目标PM
-                                        new MoveItem(ModuleName.Robot,(int)freeArms[0], startWafer.destMod,0, freeArms[0],ModuleName.System),
+                                        new MoveItem(ModuleName.TMRobot,(int)freeArms[0], startWafer.destMod,0, freeArms[0],ModuleName.System),
                                     });
                                     return;
                                 }
@@ -188,14 +186,14 @@ namespace Venus_RT.Modules
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],startWafer.DestinationPM),
+                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],startWafer.DestinationPM),
                                         });
                                         return;
                                     }
                                     _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],ModuleName.System),
+                                            new MoveItem(startWafer.currentMod, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],ModuleName.System),
                                         });
                                     return;
                                 }
@@ -214,7 +212,7 @@ namespace Venus_RT.Modules
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(inLL, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],startWafer.destMod),
+                                            new MoveItem(inLL, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],startWafer.destMod),
                                         });
                                     }
                                     else
@@ -222,7 +220,7 @@ namespace Venus_RT.Modules
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
                                             //从LL到PM，使用准备好的arm，PostAction目标PM
-                                            new MoveItem(inLL, startWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0],ModuleName.System),
+                                            new MoveItem(inLL, startWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0],ModuleName.System),
                                         });
                                     }
                                     return;
@@ -270,7 +268,7 @@ namespace Venus_RT.Modules
                                 ModuleName pmName = _lstWaferTasks.Where(x => x.currentMod == pm.Key).FirstOrDefault().currentMod;
                                 _tmSchdActions.Enqueue(new List<MoveItem>()
                                 {
-                                    new MoveItem(pmName, 0 ,ModuleName.Robot,target ,(Hand)target, ModuleName.System),
+                                    new MoveItem(pmName, 0 ,ModuleName.TMRobot,target ,(Hand)target, ModuleName.System),
                                 });
                                 return;
                             }
@@ -303,22 +301,22 @@ namespace Venus_RT.Modules
                                     {
                                         _tmSchdActions.Enqueue(new List<MoveItem>()
                                         {
-                                            new MoveItem(inLL, llWafer.currentSlot ,ModuleName.Robot,(int)freeArms[0] ,freeArms[0],readyOutPMs.First().Key),
+                                            new MoveItem(inLL, llWafer.currentSlot ,ModuleName.TMRobot,(int)freeArms[0] ,freeArms[0],readyOutPMs.First().Key),
                                         });
                                     }
                                     else
                                     {
                                         _tmSchdActions.Enqueue(new List<MoveItem>()
                                         {
-                                            new MoveItem(inLL, llWafer.currentSlot ,ModuleName.Robot,(int)freeArms[0] ,freeArms[0], ModuleName.System),
+                                            new MoveItem(inLL, llWafer.currentSlot ,ModuleName.TMRobot,(int)freeArms[0] ,freeArms[0], ModuleName.System),
                                         });
                                     }
 
                                     //连续两步预动作
                                     List<MoveItem> tmEmptyHand = new List<MoveItem>()
                                     {
-                                        new MoveItem(llWafer.destMod,0 ,ModuleName.Robot,(int)freeArms[1] ,freeArms[1], ModuleName.System),//Hand2 回 llWafer.destMod L48切换到I41,I41切换到i40
-                                        new MoveItem(ModuleName.Robot,(int)freeArms[0],llWafer.destMod,0,freeArms[0], ModuleName.System)//Hand1 送切换到i40 
+                                        new MoveItem(llWafer.destMod,0 ,ModuleName.TMRobot,(int)freeArms[1] ,freeArms[1], ModuleName.System),//Hand2 回 llWafer.destMod L48切换到I41,I41切换到i40
+                                        new MoveItem(ModuleName.TMRobot,(int)freeArms[0],llWafer.destMod,0,freeArms[0], ModuleName.System)//Hand1 送切换到i40 
                                     };
                                     _tmSchdActions.Enqueue(tmEmptyHand);
                                     // If the out-loadlock will be ready within 25 units and has an
@@ -328,7 +326,7 @@ namespace Venus_RT.Modules
                                     {
                                         _tmSchdActions.Enqueue(new List<MoveItem>
                                         {
-                                            new MoveItem(ModuleName.Robot,(int)freeArms[1],outLL,llbInOutSlots.Item3[0],freeArms[1], ModuleName.System)
+                                            new MoveItem(ModuleName.TMRobot,(int)freeArms[1],outLL,llbInOutSlots.Item3[0],freeArms[1], ModuleName.System)
                                         });
                                     }
                                 }
@@ -347,7 +345,7 @@ namespace Venus_RT.Modules
                     // robot slot is used as the arm index, so slot 0 maps to arm 0.
                     if (robotWafers[0].processRecipe == "")//rp clean and loopback
                     {
-                        if (!_dictModuleTask[ModuleName.LoadLock2].HasWafer)
+                        if (!_dictModuleTask[ModuleName.LLB].HasWafer)
                         {
                             robotWafers[0].destMod = robotWafers[0].sourceMod;
                             robotWafers[0].destSlot = robotWafers[0].sourceSlot;
@@ -356,7 +354,7 @@ namespace Venus_RT.Modules
                             // 将RP Wafer放回到LoadLock2
                             _tmSchdActions.Enqueue(new List<MoveItem>
                                     {
-                                        new MoveItem(ModuleName.Robot,robotWafers[0].currentSlot, ModuleName.LoadLock2,0, (Hand)robotWafers[0].currentSlot,ModuleName.System)
+                                        new MoveItem(ModuleName.TMRobot,robotWafers[0].currentSlot, ModuleName.LLB,0, (Hand)robotWafers[0].currentSlot,ModuleName.System)
                                     });
                         }
                         return;
@@ -373,7 +371,7 @@ namespace Venus_RT.Modules
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.Robot,robotWafers[0].currentSlot,outLL, llbInOutSlots.Item3[0],(Hand)robotWafers[0].currentSlot, ModuleName.System)
+                                    new MoveItem(ModuleName.TMRobot,robotWafers[0].currentSlot,outLL, llbInOutSlots.Item3[0],(Hand)robotWafers[0].currentSlot, ModuleName.System)
                                 });
                             }
 
@@ -404,8 +402,8 @@ namespace Venus_RT.Modules
                                         continue;
                                     List<MoveItem> tmSchdActionsSIP = new List<MoveItem>()
                                     {
-                                        new MoveItem(robotWafer.destMod, 0, ModuleName.Robot, (int)freeArms[0],freeArms[0],ModuleName.System),
-                                        new MoveItem(ModuleName.Robot, robotWafer.currentSlot ,robotWafer.destMod,0 ,(Hand)robotWafer.currentSlot, ModuleName.System),
+                                        new MoveItem(robotWafer.destMod, 0, ModuleName.TMRobot, (int)freeArms[0],freeArms[0],ModuleName.System),
+                                        new MoveItem(ModuleName.TMRobot, robotWafer.currentSlot ,robotWafer.destMod,0 ,(Hand)robotWafer.currentSlot, ModuleName.System),
                                     };
                                     _tmSchdActions.Enqueue(tmSchdActionsSIP);
                                     return;
@@ -414,7 +412,7 @@ namespace Venus_RT.Modules
                                 {
                                     _tmSchdActions.Enqueue(new List<MoveItem>()
                                     {
-                                        new MoveItem(ModuleName.Robot,robotWafer.currentSlot, robotWafer.destMod,0,(Hand)robotWafer.currentSlot, ModuleName.System),
+                                        new MoveItem(ModuleName.TMRobot,robotWafer.currentSlot, robotWafer.destMod,0,(Hand)robotWafer.currentSlot, ModuleName.System),
                                     });
                                     return;
                                 }
@@ -431,12 +429,12 @@ namespace Venus_RT.Modules
                                             _tmSchdActions.Enqueue(new List<MoveItem>
                                             {
                                                 //先取片
-                                                new MoveItem(outPmSideWafer.currentMod, 0 ,ModuleName.Robot,(int)freeArms[0] ,freeArms[0], ModuleName.System),
+                                                new MoveItem(outPmSideWafer.currentMod, 0 ,ModuleName.TMRobot,(int)freeArms[0] ,freeArms[0], ModuleName.System),
                                             });
                                             _tmSchdActions.Enqueue(new List<MoveItem>
                                             {
                                                 // C -> B
-                                                new MoveItem(ModuleName.Robot,(int)freeArms[0], outLL,llbInOutSlots.Item3[0],freeArms[0], ModuleName.System),
+                                                new MoveItem(ModuleName.TMRobot,(int)freeArms[0], outLL,llbInOutSlots.Item3[0],freeArms[0], ModuleName.System),
                                             });
                                             return;
                                         }
@@ -454,7 +452,7 @@ namespace Venus_RT.Modules
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.Robot,robotWafer.currentSlot, outLL,llbInOutSlots.Item3[0],(Hand)robotWafer.currentSlot, ModuleName.System),
+                                    new MoveItem(ModuleName.TMRobot,robotWafer.currentSlot, outLL,llbInOutSlots.Item3[0],(Hand)robotWafer.currentSlot, ModuleName.System),
                                 });
                                 return;
                             }
@@ -490,13 +488,13 @@ namespace Venus_RT.Modules
                         }
                         _tmSchdActions.Enqueue(new List<MoveItem>()
                         {
-                            new MoveItem(readyPM.Key, 0 ,ModuleName.Robot,target ,(Hand)target, ModuleName.System),
+                            new MoveItem(readyPM.Key, 0 ,ModuleName.TMRobot,target ,(Hand)target, ModuleName.System),
                         });
                         return;
                     }
 
-                    var llaWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLock1 && ModuleHelper.IsPm(x.destMod));
-                    var llbWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLock2 && ModuleHelper.IsPm(x.destMod));
+                    var llaWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LLA && ModuleHelper.IsPm(x.destMod));
+                    var llbWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LLB && ModuleHelper.IsPm(x.destMod));
 
                     foreach (var llaWafer in llaWafers)
                     {
@@ -505,7 +503,7 @@ namespace Venus_RT.Modules
                         // A wafer is pre-picked from LoadLock1 before LoadLock2 when its PM is
                         // ready within _prePickFromLoadLock and the loadlock is at vacuum, or the
                         // system is in ATM mode. Here the PM may still hold a wafer.
-                        if (pmTask.Value.TimeToReady < _prePickFromLoadLock && (_dictModuleTask[ModuleName.LoadLock1].Scheduler.IsVac || RouteManager.IsATMMode))
+                        if (pmTask.Value.TimeToReady < _prePickFromLoadLock && (_dictModuleTask[ModuleName.LLA].Scheduler.IsVac || RouteManager.IsATMMode))
                         {
                             // A positive wait pre-positions the robot at the PM, and zero uses no
                             // post-action. Unlike other branches, this threshold is 0, not 5.
@@ -513,13 +511,13 @@ namespace Venus_RT.Modules
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.LoadLock1, llaWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], pmName),
+                                    new MoveItem(ModuleName.LLA, llaWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], pmName),
                                 });
                                 return;
                             }
                             _tmSchdActions.Enqueue(new List<MoveItem>
                             {
-                                new MoveItem(ModuleName.LoadLock1, llaWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], ModuleName.System),
+                                new MoveItem(ModuleName.LLA, llaWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], ModuleName.System),
                             });
                             return;
                         }
@@ -529,19 +527,19 @@ namespace Venus_RT.Modules
                     {
                         ModuleName pmName = llbWafer.destMod;
                         var pmTask = _dictModuleTask.Where(x => x.Key == pmName).FirstOrDefault();
-                        if (pmTask.Value.TimeToReady < _prePickFromLoadLock && (_dictModuleTask[ModuleName.LoadLock2].Scheduler.IsVac || RouteManager.IsATMMode))
+                        if (pmTask.Value.TimeToReady < _prePickFromLoadLock && (_dictModuleTask[ModuleName.LLB].Scheduler.IsVac || RouteManager.IsATMMode))
                         {
                             if (pmTask.Value.TimeToReady > 0)
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.LoadLock2, llbWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], pmName),
+                                    new MoveItem(ModuleName.LLB, llbWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], pmName),
                                 });
                                 return;
                             }
                             _tmSchdActions.Enqueue(new List<MoveItem>
                             {
-                                new MoveItem(ModuleName.LoadLock2, llbWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], ModuleName.System),
+                                new MoveItem(ModuleName.LLB, llbWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], ModuleName.System),
                             });
                             return;
                         }
@@ -549,26 +547,26 @@ namespace Venus_RT.Modules
                 }
                 else
                 {
-                    var llaWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLock1 && ModuleHelper.IsPm(x.destMod));
-                    var llbWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LoadLock2 && ModuleHelper.IsPm(x.destMod));
+                    var llaWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LLA && ModuleHelper.IsPm(x.destMod));
+                    var llbWafers = _lstWaferTasks.Where(x => x.currentMod == ModuleName.LLB && ModuleHelper.IsPm(x.destMod));
 
                     foreach (var llaWafer in llaWafers)
                     {
                         // Single-arm mode only pre-picks for empty PMs, and it requires vacuum
                         // even in ATM mode.
-                        if (!_dictModuleTask[llaWafer.destMod].HasWafer && _dictModuleTask[llaWafer.destMod].TimeToReady < _prePickFromLoadLock && _dictModuleTask[ModuleName.LoadLock1].Scheduler.IsVac)
+                        if (!_dictModuleTask[llaWafer.destMod].HasWafer && _dictModuleTask[llaWafer.destMod].TimeToReady < _prePickFromLoadLock && _dictModuleTask[ModuleName.LLA].Scheduler.IsVac)
                         {
                             if (_dictModuleTask[llaWafer.destMod].TimeToReady > 5)//使用门限来减少TM的等待次数
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.LoadLock1, llaWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], llaWafer.destMod),
+                                    new MoveItem(ModuleName.LLA, llaWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], llaWafer.destMod),
                                 });
                                 return;
                             }
                             _tmSchdActions.Enqueue(new List<MoveItem>
                             {
-                                new MoveItem(ModuleName.LoadLock1, llaWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], ModuleName.System),
+                                new MoveItem(ModuleName.LLA, llaWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], ModuleName.System),
                             });
                             return;
                         }
@@ -576,19 +574,19 @@ namespace Venus_RT.Modules
 
                     foreach (var llbWafer in llbWafers)
                     {
-                        if (!_dictModuleTask[llbWafer.destMod].HasWafer && _dictModuleTask[llbWafer.destMod].TimeToReady < _prePickFromLoadLock && _dictModuleTask[ModuleName.LoadLock2].Scheduler.IsVac)
+                        if (!_dictModuleTask[llbWafer.destMod].HasWafer && _dictModuleTask[llbWafer.destMod].TimeToReady < _prePickFromLoadLock && _dictModuleTask[ModuleName.LLB].Scheduler.IsVac)
                         {
                             if (_dictModuleTask[llbWafer.destMod].TimeToReady > 5)//使用门限来减少TM的等待次数
                             {
                                 _tmSchdActions.Enqueue(new List<MoveItem>
                                 {
-                                    new MoveItem(ModuleName.LoadLock2, llbWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], llbWafer.destMod),
+                                    new MoveItem(ModuleName.LLB, llbWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], llbWafer.destMod),
                                 });
                                 return;
                             }
                             _tmSchdActions.Enqueue(new List<MoveItem>
                             {
-                                new MoveItem(ModuleName.LoadLock2, llbWafer.currentSlot, ModuleName.Robot,(int)freeArms[0], freeArms[0], ModuleName.System),
+                                new MoveItem(ModuleName.LLB, llbWafer.currentSlot, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], ModuleName.System),
                             });
                             return;
                         }
@@ -620,7 +618,7 @@ namespace Venus_RT.Modules
                         }
                         _tmSchdActions.Enqueue(new List<MoveItem>
                         {
-                            new MoveItem(pickPM, 0, ModuleName.Robot,(int)freeArms[0], freeArms[0], ModuleName.System),
+                            new MoveItem(pickPM, 0, ModuleName.TMRobot,(int)freeArms[0], freeArms[0], ModuleName.System),
                         });
                         return;
                     }
@@ -645,13 +643,13 @@ namespace Venus_RT.Modules
                     int slot = 1 - robotWafers[0].currentSlot;
                     // The wafer is routed to the robot before the move runs, so a later call does
                     // not pick it again.
-                    outWafer.RouteTo(ModuleName.Robot, slot);
-                    actionList.Add(new MoveItem(outWafer.currentMod, 0, ModuleName.Robot, slot, (Hand)slot, ModuleName.System));
+                    outWafer.RouteTo(ModuleName.TMRobot, slot);
+                    actionList.Add(new MoveItem(outWafer.currentMod, 0, ModuleName.TMRobot, slot, (Hand)slot, ModuleName.System));
                     // The place is left out when the PM wafer or the PM needs cleaning. The PM
                     // stays empty for the clean, and the robot wafer waits.
                     if (string.IsNullOrWhiteSpace(outWafer.wtwCleanRecipe) && ((PMTask)_dictModuleTask[robotWafers[0].destMod]).HasPendingCleanTask == false)
                     {
-                        actionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, outWafer.currentMod, 0, (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                        actionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, outWafer.currentMod, 0, (Hand)robotWafers[0].currentSlot, ModuleName.System));
                     }
 
                     _tmSchdActions.Enqueue(actionList);
@@ -659,7 +657,7 @@ namespace Venus_RT.Modules
                 else if (!_lstWaferTasks.Exists(wafer => wafer.currentMod == robotWafers[0].destMod))
                 {
                     robotWafers[0].RouteTo(robotWafers[0].destMod, 0);
-                    actionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, robotWafers[0].destMod, 0, (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                    actionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, robotWafers[0].destMod, 0, (Hand)robotWafers[0].currentSlot, ModuleName.System));
                     _tmSchdActions.Enqueue(actionList);
                 }
 
@@ -670,24 +668,24 @@ namespace Venus_RT.Modules
                 // slot ready within 5 units. LoadLock1 is checked first.
                 if (robotWafers[0].llInOutPath == SequenceLLInOutPath.EOL)//单block EOL不需要解除block反而放不进去
                 {
-                    (List<int> inIdle, List<int> outIdle, List<int> outLoc) llaInOutSlots = GetLLReadyInOutSlots(ModuleName.LoadLock1);
-                    (List<int> inIdle, List<int> outIdle, List<int> outLoc) llbInOutSlots = GetLLReadyInOutSlots(ModuleName.LoadLock2);
-                    if ((llaInOutSlots.outIdle.Count == 1 && llaInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LoadLock1]).ReayForTMInTime(5)) ||
-                        (GetLLReadyInOutSlots(ModuleName.LoadLock2).Item2.Count == 1 && llbInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LoadLock2]).ReayForTMInTime(5)))
+                    (List<int> inIdle, List<int> outIdle, List<int> outLoc) llaInOutSlots = GetLLReadyInOutSlots(ModuleName.LLA);
+                    (List<int> inIdle, List<int> outIdle, List<int> outLoc) llbInOutSlots = GetLLReadyInOutSlots(ModuleName.LLB);
+                    if ((llaInOutSlots.outIdle.Count == 1 && llaInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LLA]).ReayForTMInTime(5)) ||
+                        (GetLLReadyInOutSlots(ModuleName.LLB).Item2.Count == 1 && llbInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LLB]).ReayForTMInTime(5)))
                     {
                         ModuleName llModule = ModuleName.System;
                         if (llaInOutSlots.outIdle.Count == 1 && llaInOutSlots.outLoc.Count == 1)
                         {
-                            llModule = ModuleName.LoadLock1;
+                            llModule = ModuleName.LLA;
                         }
                         else if (llbInOutSlots.outIdle.Count == 1 && llbInOutSlots.outLoc.Count == 1)
                         {
-                            llModule = ModuleName.LoadLock2;
+                            llModule = ModuleName.LLB;
                         }
                         if (ModuleHelper.IsLoadLock(llModule))
                         {
                             List<MoveItem> llaActionList = new List<MoveItem>();
-                            llaActionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModule, GetLLReadyInOutSlots(llModule).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                            llaActionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModule, GetLLReadyInOutSlots(llModule).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             _tmSchdActions.Enqueue(llaActionList);
                         }
                         return;
@@ -699,26 +697,26 @@ namespace Venus_RT.Modules
                     ModuleName llModule2 = ModuleName.System;//此时是内部LL到外侧的LP1/2
                     if (_tmRobotSingleArmOption == 0)
                     {
-                        if ((_dictModuleTask[ModuleName.LoadLock1].Scheduler.IsIdle && _dictModuleTask[ModuleName.LoadLock1].Scheduler.IsVac) || RouteManager.IsATMMode)
+                        if ((_dictModuleTask[ModuleName.LLA].Scheduler.IsIdle && _dictModuleTask[ModuleName.LLA].Scheduler.IsVac) || RouteManager.IsATMMode)
                         {
-                            llModule2 = ModuleName.LoadLock1;
+                            llModule2 = ModuleName.LLA;
                         }
-                        else if ((_dictModuleTask[ModuleName.LoadLock2].Scheduler.IsIdle && _dictModuleTask[ModuleName.LoadLock2].Scheduler.IsVac) || RouteManager.IsATMMode)
+                        else if ((_dictModuleTask[ModuleName.LLB].Scheduler.IsIdle && _dictModuleTask[ModuleName.LLB].Scheduler.IsVac) || RouteManager.IsATMMode)
                         {
-                            llModule2 = ModuleName.LoadLock2;
+                            llModule2 = ModuleName.LLB;
                         }
                     }
                     else
                     {
-                        if (_dictModuleTask[ModuleName.LoadLock1].Scheduler.IsIdle && _dictModuleTask[ModuleName.LoadLock1].Scheduler.IsVac
+                        if (_dictModuleTask[ModuleName.LLA].Scheduler.IsIdle && _dictModuleTask[ModuleName.LLA].Scheduler.IsVac
                             && llaInOutSlots.outLoc.Count > 0 || RouteManager.IsATMMode)
                         {
-                            llModule2 = ModuleName.LoadLock1;
+                            llModule2 = ModuleName.LLA;
                         }
-                        else if (_dictModuleTask[ModuleName.LoadLock2].Scheduler.IsIdle && _dictModuleTask[ModuleName.LoadLock2].Scheduler.IsVac
+                        else if (_dictModuleTask[ModuleName.LLB].Scheduler.IsIdle && _dictModuleTask[ModuleName.LLB].Scheduler.IsVac
                             && llbInOutSlots.outLoc.Count > 0 || RouteManager.IsATMMode)
                         {
-                            llModule2 = ModuleName.LoadLock2;
+                            llModule2 = ModuleName.LLB;
                         }
                     }
 
@@ -727,15 +725,15 @@ namespace Venus_RT.Modules
                     // above. The lookups assume a tracked wafer exists at each in-idle slot.
                     if (llaInOutSlots.inIdle.Count >= 1 && llbInOutSlots.inIdle.Count >= 1)
                     {
-                        WaferTask waferInLLa = _lstWaferTasks.FirstOrDefault(x => x.currentMod == ModuleName.LoadLock1 && x.currentSlot == llaInOutSlots.inIdle.First());
-                        WaferTask waferInLLb = _lstWaferTasks.FirstOrDefault(x => x.currentMod == ModuleName.LoadLock2 && x.currentSlot == llbInOutSlots.inIdle.First());
+                        WaferTask waferInLLa = _lstWaferTasks.FirstOrDefault(x => x.currentMod == ModuleName.LLA && x.currentSlot == llaInOutSlots.inIdle.First());
+                        WaferTask waferInLLb = _lstWaferTasks.FirstOrDefault(x => x.currentMod == ModuleName.LLB && x.currentSlot == llbInOutSlots.inIdle.First());
                         if (_dictModuleTask[waferInLLa.destMod].TimeToReady <= _dictModuleTask[waferInLLb.destMod].TimeToReady)
                         {
-                            llModule2 = ModuleName.LoadLock1;
+                            llModule2 = ModuleName.LLA;
                         }
                         else
                         {
-                            llModule2 = ModuleName.LoadLock2;
+                            llModule2 = ModuleName.LLB;
                         }
                     }
                     if (ModuleHelper.IsLoadLock(llModule2))
@@ -755,17 +753,17 @@ namespace Venus_RT.Modules
                                 WaferTask waferInLLb = _lstWaferTasks.FirstOrDefault(x => x.currentMod == llModule2 && x.currentSlot == GetLLReadyInOutSlots(llModule2).Item1.First());
                                 if (_dictModuleTask[waferInLLb.destMod].TimeToReady < _prePickFromLoadLock)
                                 {
-                                    llactionList.Add(new MoveItem(llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                    llactionList.Add(new MoveItem(llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                     bLL2ArmAConsumed = true;
                                 }
                             }
                             if (bLL2ArmAConsumed == true)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                             else if (GetLLReadyInOutSlots(llModule2).Item3.Count > 0)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                         }
                         else
@@ -776,13 +774,13 @@ namespace Venus_RT.Modules
                             bool bLL2ArmBConsumed = false;
                             if (GetLLReadyInOutSlots(llModule2).Item3.Count > 0)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModule2, GetLLReadyInOutSlots(llModule2).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                                 bLL2ArmBConsumed = true;
 
                             }
                             if (GetLLReadyInOutSlots(llModule2).Item1.Count > 0 && bLL2ArmBConsumed == true)
                             {
-                                llactionList.Add(new MoveItem(llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), ModuleName.Robot, robotWafers[0].currentSlot, (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(llModule2, GetLLReadyInOutSlots(llModule2).Item1.First(), ModuleName.TMRobot, robotWafers[0].currentSlot, (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                         }
                         //放入外LL
@@ -795,14 +793,14 @@ namespace Venus_RT.Modules
                 else
                 {
                     // OIL uses LoadLock1. Every other path, except EOL, uses LoadLock2.
-                    ModuleName llModuleName = robotWafers[0].llInOutPath == SequenceLLInOutPath.OIL ? ModuleName.LoadLock1 : ModuleName.LoadLock2;
+                    ModuleName llModuleName = robotWafers[0].llInOutPath == SequenceLLInOutPath.OIL ? ModuleName.LLA : ModuleName.LLB;
                     (List<int> inIdle, List<int> outIdle, List<int> outLoc) llInOutSlots = GetLLReadyInOutSlots(llModuleName);
                     // The && binds tighter than ||, so ATM mode alone takes this branch even when
                     // outLoc is empty. In that case First() throws.
                     if (llInOutSlots.outIdle.Count == 1 && llInOutSlots.outLoc.Count == 1 && _dictModuleTask[llModuleName].Scheduler.IsVac || RouteManager.IsATMMode)
                     {
                         List<MoveItem> llActionList = new List<MoveItem>();
-                        llActionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModuleName, GetLLReadyInOutSlots(llModuleName).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                        llActionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModuleName, GetLLReadyInOutSlots(llModuleName).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                         _tmSchdActions.Enqueue(llActionList);
                         return;
                     }
@@ -820,17 +818,17 @@ namespace Venus_RT.Modules
                                 // waiting wafer's PM, rather than _prePickFromLoadLock.
                                 if (ModuleHelper.IsPm(destPM) && _dictModuleTask[destPM].TimeToReady < 15)
                                 {
-                                    llactionList.Add(new MoveItem(llModuleName, llInOutSlots.inIdle.First(), ModuleName.Robot, (int)freeArms[0], freeArms[0], ModuleName.System));
+                                    llactionList.Add(new MoveItem(llModuleName, llInOutSlots.inIdle.First(), ModuleName.TMRobot, (int)freeArms[0], freeArms[0], ModuleName.System));
                                     bLLArmAConsumed = true;
                                 }
                             }
                             if (bLLArmAConsumed == true)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.inIdle.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.inIdle.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                             else if (GetLLReadyInOutSlots(llModuleName).Item3.Count > 0)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.outLoc.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.outLoc.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                         }
                         else
@@ -838,12 +836,12 @@ namespace Venus_RT.Modules
                             bool bLLArmBConsumed = false;
                             if (llInOutSlots.outLoc.Count > 0)
                             {
-                                llactionList.Add(new MoveItem(ModuleName.Robot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.outLoc.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModuleName, llInOutSlots.outLoc.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
                                 bLLArmBConsumed = true;
                             }
                             if (llInOutSlots.inIdle.Count > 0 && bLLArmBConsumed == true)
                             {
-                                llactionList.Add(new MoveItem(llModuleName, llInOutSlots.inIdle.First(), ModuleName.Robot, robotWafers[0].currentSlot, (Hand)robotWafers[0].currentSlot, ModuleName.System));
+                                llactionList.Add(new MoveItem(llModuleName, llInOutSlots.inIdle.First(), ModuleName.TMRobot, robotWafers[0].currentSlot, (Hand)robotWafers[0].currentSlot, ModuleName.System));
                             }
                         }
                         //放入外LL

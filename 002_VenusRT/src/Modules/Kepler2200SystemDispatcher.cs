@@ -1,31 +1,21 @@
 using Torrozo.Core.Common;
-using Torrozo.Core.RT.Alarm;
 using Torrozo.Core.RT.DataCenter;
-using Torrozo.Core.RT.DataCore;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.Signal;
 using Torrozo.Core.Util;
 using MECF.Framework.Common;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Event;
-using MECF.Framework.Common.Interlock;
 using MECF.Framework.Common.IOCore;
 using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.Schedulers;
-using MECF.Framework.Common.Service.ClientCore;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.Core.DataAdapter;
-using MECF.Framework.RT.Core.Equipment;
-using MECF.Framework.RT.EquipmentLibrary.LLModule;
-using MKS_Sensor.RT.Module;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -35,12 +25,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Media.Effects;
 using Venus_Core;
-using Venus_Module.Stage;
-using Venus_RT.Core;
 using Venus_RT.Devices;
-using Venus_RT.LLHandlers;
 using Venus_RT.Modules;
-using Venus_RT.Modules.AP;
 using Venus_RT.Scheduler;
 
 namespace Venus_RT.Modules
@@ -112,7 +98,7 @@ namespace Venus_RT.Modules
             if (modules.Contains(pmname))
             {
                 if (eEventid == eEvent.ERR_PM_SCRUBBER_ALARM || eEventid == eEvent.ERR_EFEM_SCRUBBER_ALARM) {
-                    Singleton<RouteManager>.Instance.InvokeAbort(ModuleName.System);
+                    Singleton<RouteManager>.Instance.InvokeAbort(new object[] { ModuleName.System });
                     Torrozo.Core.RT.Log.LOG.Write(Torrozo.Core.RT.Log.eEvent.ERR_MODUEL_SET_TRANSFER_STOP, ModuleName.System, string.Format("{0} Scrubber Alarm ,Tranfer Stop", pmname));
                 }
             }

@@ -68,7 +68,9 @@ namespace Venus_RT.Modules
             EFEM_Exchange_Ready = 13,
             Error = 14,
             Abort = 15,
-            AutoCooling = 16
+            AutoCooling = 16,
+            // The scheduler's name for a pump down to vacuum.
+            P_PumpVac = Pump,
         }
 
         private readonly JetTM _JetTM;
@@ -198,7 +200,7 @@ namespace Venus_RT.Modules
             OP.Subscribe(Module + "." + RtOperation.StopControlPressure, (string cmd, object[] args) => { return StopControlPressure(); });
 
             DATA.Subscribe(Module + ".FsmState", () => ((STATE)fsm.State).ToString(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
-            DATA.Subscribe(Module + ".FsmPrevState", () => ((PMState)fsm.PrevState).ToString(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
+            DATA.Subscribe(Module + ".FsmPrevState", () => ((STATE)fsm.PrevState).ToString(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe(Module + ".FsmLastMessage", () => ((MSG)fsm.LastMsg).ToString(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe(Module + ".IsOnline", () => IsOnline, SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe(Module + ".IsInclude", () => IsInclude, SubscriptionAttribute.FLAG.IgnoreSaveDB);
@@ -588,7 +590,7 @@ namespace Venus_RT.Modules
         {
             // If the LL pump is already busy, or in ATM mode, no pump starts. EFEM_Exchange_Ready
             // is posted instead, which returns the chamber from Ready_For_EFEM to Idle.
-            if (_JetTM.LLPumpStatus != OpEnumLLPump.Idle || RouteManager.IsATMMode)
+            if (_JetTM.LLPumpStatus != JetTM.LLPumpState.Idle || RouteManager.IsATMMode)
             {
                 PostMsg(MSG.EFEM_Exchange_Ready);
                 return false;

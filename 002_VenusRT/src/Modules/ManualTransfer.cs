@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Torrozo.Core.Common;
-using Torrozo.Core.RT.Alarm;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.Log;
@@ -241,11 +240,11 @@ namespace Venus_RT.Modules
                         {
                             if (IsVacTransfer(_current_item))
                             {
-                                _tmRobot.PostMoveItems(_current_item);
+                                _tmRobot.PostMoveItems(new[] { _current_item });
                             }
                             else
                             {
-                                _efemRobot.PostMoveItems(_current_item);
+                                _efemRobot.PostMoveItems(new[] { _current_item });
                             }
 
                             _moving_status = MovingStatus.Moving;

@@ -34,6 +34,9 @@ namespace Venus_RT.Modules
         /// </summary>
         private static int _isATMMode = -1;
 
+        /// <summary>The one RouteManager, the same object as Singleton&lt;RouteManager&gt;.Instance.</summary>
+        public static RouteManager Instance => Singleton<RouteManager>.Instance;
+
         #region Entities
         public PMEntity PMA { get; private set; }
 

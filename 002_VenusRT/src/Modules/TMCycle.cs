@@ -1,9 +1,7 @@
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
-using MECF.Framework.Common.ApcManager;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Beckhoff.Modules;
 using MECF.Framework.Common.SubstrateTrackings;
 using System.Collections.Generic;
 using Venus_RT.Modules.Schedulers;

@@ -7,7 +7,6 @@ using Torrozo.Core.RT.Fsm;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
-using Torrozo.Core.RT.Trigger;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
@@ -16,7 +15,6 @@ using Venus_Core;
 using MECF.Framework.RT.ModuleLibrary;
 using System.Diagnostics;
 using Venus_RT.Devices;
-using Venus_RT.Modules.PM;
 using Venus_RT.Modules.TM;
 
 namespace Venus_RT.Modules
@@ -102,8 +100,8 @@ namespace Venus_RT.Modules
         /// just changed.
         /// </summary>
         public RState RobotStatus => (_robot.Status == RState.Init) ? RState.Init : (_robotWatch.ElapsedMilliseconds < 100) ? RState.Init : _robot.Status;
-        public bool IsLLSlitDoorClosed(ModuleName ll) => ll == ModuleName.LoadLockA ? _tm.IsLLAESlitDoorClosed : _tm.IsLLBESlitDoorClosed;
-        public bool IsLLSlitDoorOpen(ModuleName ll) => ll == ModuleName.LoadLockA ? _tm.IsLLAESlitDoorOpen : _tm.IsLLBESlitDoorOpen;
+        public bool IsLLSlitDoorClosed(ModuleName ll) => ll == ModuleName.LLA ? _tm.IsLLAESlitDoorClosed : _tm.IsLLBESlitDoorClosed;
+        public bool IsLLSlitDoorOpen(ModuleName ll) => ll == ModuleName.LLA ? _tm.IsLLAESlitDoorOpen : _tm.IsLLBESlitDoorOpen;
         public bool IsOnline { get; internal set; }
 
         public bool IsTMVac => _tm.IsTMVac;
@@ -171,6 +169,7 @@ namespace Venus_RT.Modules
             // Registers Aligner1 with two wafer slots in the tracker. This matches the slot
             // indices 0 and 1 used by the swap items below.
             WaferManager.Instance.SubscribeLocation(ModuleName.Aligner1, 2);
+            WaferManager.Instance.SubscribeLocation(ModuleName.TM, 2);
 
             InitFsmMap();
 

@@ -4,10 +4,7 @@ using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.Device.Bases;
 using Venus_RT.Devices;
-using Venus_RT.Devices.PM;
-using Venus_RT.Devices.RFGenerator;
 using Venus_RT.Modules.Schedulers;
-using Venus_RT.Processes;
 using Venus_RT.Scheduler;
 using System.Runtime.CompilerServices;
 using Venus_RT;
@@ -34,8 +31,8 @@ namespace Venus_RT.Modules
         protected SchedulerLoadPort _lp2 = new SchedulerLoadPort(ModuleName.LoadPort2);
         protected SchedulerLoadPort _lp3 = new SchedulerLoadPort(ModuleName.LoadPort3);
 
-        protected SchedulerLoadLock _lla = new SchedulerLoadLock(ModuleName.LoadLockA);
-        protected SchedulerLoadLock _llb = new SchedulerLoadLock(ModuleName.LoadLockB);
+        protected SchedulerLoadLock _lla = new SchedulerLoadLock(ModuleName.LLA);
+        protected SchedulerLoadLock _llb = new SchedulerLoadLock(ModuleName.LLB);
 
         protected SchedulerAligner _aligner1 = new SchedulerAligner(ModuleName.Aligner1);
         protected SchedulerAligner _aligner2 = new SchedulerAligner(ModuleName.Aligner2);
@@ -50,6 +47,8 @@ namespace Venus_RT.Modules
         public TransferModule()
         {
         }
+
+        public static TransferModule Instance => Singleton<TransferModule>.Instance;
 
         public Venus_RT.Scheduler.SchedulerModule GetScheduler(ModuleName module)
         {
@@ -74,9 +73,9 @@ namespace Venus_RT.Modules
                     return _cooling2;
                 case ModuleName.AFEM:
                     return _efemRobot;
-                case ModuleName.LoadLockA:
+                case ModuleName.LLA:
                     return _lla;
-                case ModuleName.LoadLockB:
+                case ModuleName.LLB:
                     return _llb;
                 // Created only here, so a tool without CTC installed never constructs a transfer
                 // robot scheduler. The check and assignment are not locked, so concurrent first

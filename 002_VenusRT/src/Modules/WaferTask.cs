@@ -4,7 +4,6 @@ using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
-using MECF.Framework.Common.Diagnostics;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.Schedulers;

@@ -114,7 +114,7 @@ namespace Venus_RT.Scheduler
             LOG.Write(eEvent.EVENT_MODULE_STATUS, ModuleName.System, string.Format("Task start:{0}, {1}, {2}", _module, cmd, message));
         }
 
-        protected void LogTaskDone(TaskType cmd, string message)
+        protected void LogTaskDone(TaskType cmd, string message = "")
         {
             LOG.Write(eEvent.EVENT_MODULE_STATUS, ModuleName.System, string.Format("Task done:{0}, {1}, {2}", _module, cmd, message));
         }
@@ -199,7 +199,7 @@ namespace Venus_RT.Scheduler
             return true;
         }
 
-        public virtual bool Process(string recipeName, bool isCleanRecipe, RecipeType recipeType, Torrozo.Core.Common.WaferInfo wafer)
+        public virtual bool Process(string recipeName, bool isCleanRecipe, RecipeType recipeType, WaferInfo wafer)
         {
             return true;
         }

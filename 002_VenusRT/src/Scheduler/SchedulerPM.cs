@@ -13,7 +13,6 @@ using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
 using MECF.Framework.Common.DataCenter;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Interlock;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
 using Venus_Core;

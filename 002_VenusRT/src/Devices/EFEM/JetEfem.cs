@@ -6,8 +6,6 @@ using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.HardwareManager;
-using MECF.Framework.Common.HardwareManager.DIO;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.Robot;
 using System;
@@ -964,12 +962,12 @@ namespace Venus_RT.Devices.EFEM
 
                             // For each lamp a steady bit (0 to 4) takes priority over its flash
                             // bit (5 to 9); bit 10 drives the buzzer.
-                            _signalT.ChangeLightStatus(LightType.RED, aSensorStatue[0] ? LightStatus.On : (aSensorStatue[5] ? LightStatus.Flash : LightStatus.Off));
-                            _signalT.ChangeLightStatus(LightType.GREEN, aSensorStatue[1] ? LightStatus.On : (aSensorStatue[6] ? LightStatus.Flash : LightStatus.Off));
-                            _signalT.ChangeLightStatus(LightType.YELLOW, aSensorStatue[2] ? LightStatus.On : (aSensorStatue[7] ? LightStatus.Flash : LightStatus.Off));
-                            _signalT.ChangeLightStatus(LightType.BLUE, aSensorStatue[3] ? LightStatus.On : (aSensorStatue[8] ? LightStatus.Flash : LightStatus.Off));
-                            _signalT.ChangeLightStatus(LightType.WHITE, aSensorStatue[4] ? LightStatus.On : (aSensorStatue[9] ? LightStatus.Flash : LightStatus.Off));
-                            _signalT.ChangeLightStatus(LightType.BUZZER1, aSensorStatue[10] ? LightStatus.On : LightStatus.Off);
+                            _signalT.ChangeLightStatus(LightType.RED, aSensorStatue[0] ? LightStatus.ON : (aSensorStatue[5] ? LightStatus.BLINK : LightStatus.OFF));
+                            _signalT.ChangeLightStatus(LightType.GREEN, aSensorStatue[1] ? LightStatus.ON : (aSensorStatue[6] ? LightStatus.BLINK : LightStatus.OFF));
+                            _signalT.ChangeLightStatus(LightType.YELLOW, aSensorStatue[2] ? LightStatus.ON : (aSensorStatue[7] ? LightStatus.BLINK : LightStatus.OFF));
+                            _signalT.ChangeLightStatus(LightType.BLUE, aSensorStatue[3] ? LightStatus.ON : (aSensorStatue[8] ? LightStatus.BLINK : LightStatus.OFF));
+                            _signalT.ChangeLightStatus(LightType.WHITE, aSensorStatue[4] ? LightStatus.ON : (aSensorStatue[9] ? LightStatus.BLINK : LightStatus.OFF));
+                            _signalT.ChangeLightStatus(LightType.BUZZER1, aSensorStatue[10] ? LightStatus.ON : LightStatus.OFF);
                         }
                         else
                             this._LPMs[eArg.Module - ModuleName.LoadPort1].HandleEvent(eArg);
@@ -1020,6 +1018,7 @@ namespace Venus_RT.Devices.EFEM
                 case EfemOperation.MAPPING:
                 case EfemOperation.STWR:
                 case EfemOperation.SONSR:
+                case EfemOperation.THSET:
                 case EfemOperation.ClearError:
                 case EfemOperation.ABORT_ACTION:
                     {
@@ -1082,6 +1081,18 @@ namespace Venus_RT.Devices.EFEM
                 case EfemOperation.UNCLAMP:
                     {
                         _LPMs[message.Port - ModuleName.LoadPort1].OnUnclamped();
+                        this._status = RState.Idle;
+                        break;
+                    }
+                case EfemOperation.DOCK:
+                    {
+                        _LPMs[message.Port - ModuleName.LoadPort1].OnDocked();
+                        this._status = RState.Idle;
+                        break;
+                    }
+                case EfemOperation.UNDOCK:
+                    {
+                        _LPMs[message.Port - ModuleName.LoadPort1].OnUndocked();
                         this._status = RState.Idle;
                         break;
                     }

@@ -7,7 +7,6 @@ using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.LoadPorts;
 using SecsGem.Core.Application.E87;
 using System;
 using System.Diagnostics;
@@ -873,6 +872,7 @@ namespace Venus_RT.Devices.EFEM
             switch (eArg.CommandType)
             {
                 case Venus_Core.EfemOperation.MapCarrier:
+                case Venus_Core.EfemOperation.MOTNTYP:
 
                     // Each character of the map string is one slot, starting at slot 0. Any
                     // character that is not a digit makes int.Parse throw.
@@ -922,6 +922,7 @@ namespace Venus_RT.Devices.EFEM
                     this.IsMapped = true;
                     break;
                 case Venus_Core.EfemOperation.ReadLoadportStatus:
+                case Venus_Core.EfemOperation.SYSSTATUS:
                     {
                         ModuleName moduleName = eArg.DataList[0].ToModule();
                         

@@ -78,7 +78,7 @@ namespace Venus_RT.Devices.EPD
             _heartBeatTimer = new Stopwatch();
             _isHeartBeatReceived = true;
 
-            Name = VenusDevice.EPDClient.ToString();
+            Name = VenusDevice.EPD.ToString();
             Module = mod.ToString();
 
             // The config value is expected as "ip:port". Any other shape leaves _ip null and _port

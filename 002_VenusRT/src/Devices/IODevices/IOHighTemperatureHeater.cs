@@ -11,7 +11,6 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.CommonData.DeviceData;
 using Venus_Core;
-using Venus_Unity;
 using System.Threading.Tasks;
 
 namespace Venus_RT.Devices.IODevices

@@ -5,7 +5,6 @@ using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.CommonData.ErrorCode;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.Common.DeviceData;

@@ -111,7 +111,7 @@ namespace Venus_RT.Devices.IODevices
                 {
                     // The low word comes first and the high word second. Their bytes are joined
                     // little-endian into one float, matching the way the setter splits it.
-                    _buffer_1 = BitConverter.GetBytes(_aoFlow.Buffer[_aoFlow.Index]);
+                    BitConverter.GetBytes(_aoFlow.Buffer[_aoFlow.Index]).CopyTo(_buffer_1, 0);
                     _buffer_2 = BitConverter.GetBytes(_aoFlow.Buffer[_aoFlow.Index + 1]);
                     _buffer_1[2] = _buffer_2[0];
                     _buffer_1[3] = _buffer_2[1];
@@ -166,7 +166,7 @@ namespace Venus_RT.Devices.IODevices
             {
                 if (_aiFlow != null)
                 {
-                    _buffer_1 = BitConverter.GetBytes(_aiFlow.Buffer[_aiFlow.Index]);
+                    BitConverter.GetBytes(_aiFlow.Buffer[_aiFlow.Index]).CopyTo(_buffer_1, 0);
                     _buffer_2 = BitConverter.GetBytes(_aiFlow.Buffer[_aiFlow.Index + 1]);
                     _buffer_1[2] = _buffer_2[0];
                     _buffer_1[3] = _buffer_2[1];
@@ -370,6 +370,14 @@ namespace Venus_RT.Devices.IODevices
 
         public override void Monitor()
         {
+            // Applies a ramp started by Ramp: linear from rampInitValue to rampTarget over rampTime ms.
+            if (!rampTimer.IsIdle())
+            {
+                bool done = rampTimer.IsTimeout();
+                SetPoint = done ? rampTarget : rampInitValue + (rampTarget - rampInitValue) * rampTimer.GetElapseTime() / rampTime;
+                if (done) rampTimer.Stop();
+            }
+
             // A disabled MFC skips the tolerance check, the range write and offline detection
             // altogether.
             if (!Enable)

@@ -1,6 +1,5 @@
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.Device;
-using Torrozo.Core.UI.ControlDevice;
 using SecsGemSerial.Application;
 using SecsGemSerial.Core;
 using SecsGemSerial.Core.EnumData;

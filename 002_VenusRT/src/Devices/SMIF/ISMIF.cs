@@ -1,10 +1,7 @@
 using Torrozo.Core.WCF;
 using MECF.Framework.Common.Communications;
-using MECF.Framework.Common.Communications.SMIFCommunication;
-using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Device.Bases;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.RT.Core.Foups;
 
 namespace Venus_RT.Devices.SMIF
 {

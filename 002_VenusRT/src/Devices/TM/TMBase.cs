@@ -5,7 +5,6 @@ using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.RT.EquipmentLibrary.HardwareUnits.TMs;
-using MECF.Framework.Common.OperationCenter;
 using Venus_RT.Devices.EFEM;
 using Venus_RT.Modules;
 using Torrozo.Core.Util;

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Torrozo.Sorter.Common;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.ToolLayout;
 
 namespace Venus_RT.Devices.YASKAWA
 {
@@ -56,12 +55,12 @@ namespace Venus_RT.Devices.YASKAWA
             {ModuleName.LoadLockLA, "LLLA"},
             {ModuleName.LoadLockLB, "LLLB"},
 
-            {ModuleName.P1, "P1"},
-            {ModuleName.P2, "P2"},
-            {ModuleName.P3, "P3"},
+            {ModuleName.LoadPort1, "P1"},
+            {ModuleName.LoadPort2, "P2"},
+            {ModuleName.LoadPort3, "P3"},
 
-            {ModuleName.LoadLockA, "LLA"},
-            {ModuleName.LoadLockB, "LLB"},
+            {ModuleName.LLA, "LLA"},
+            {ModuleName.LLB, "LLB"},
 
             {ModuleName.Aligner1, "ALIGN3"},
             {ModuleName.Aligner2, "ALIGN4"},
@@ -81,12 +80,12 @@ namespace Venus_RT.Devices.YASKAWA
         {
             {ALL, ModuleName.System},
             {"System", ModuleName.System},
-            {"P1", ModuleName.P1},
-            {"P2", ModuleName.P2},
-            {"P3", ModuleName.P3},
+            {"P1", ModuleName.LoadPort1},
+            {"P2", ModuleName.LoadPort2},
+            {"P3", ModuleName.LoadPort3},
 
-            {"LLA", ModuleName.LoadLockA},
-            {"LLB", ModuleName.LoadLockB},
+            {"LLA", ModuleName.LLA},
+            {"LLB", ModuleName.LLB},
 
             {"ALIGN", ModuleName.Aligner3},
             {"ALIGN2", ModuleName.Aligner5},

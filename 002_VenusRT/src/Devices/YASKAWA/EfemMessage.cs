@@ -24,7 +24,7 @@ namespace Venus_RT.Devices.YASKAWA
 
         public MsgHead Head { get; set; }
 
-        public MsgDirection Direct { get; set; } = Venus_RT.Devices.YASKAWA.MsgDirection.To;
+        public MsgDirection Direct { get; set; } = MsgDirection.To;
 
         public ModuleName Port { get; set; }
 

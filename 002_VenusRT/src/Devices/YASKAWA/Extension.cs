@@ -99,6 +99,7 @@ namespace Venus_RT.Devices.YASKAWA
                                 break;
 
                             case EfemOperation.Rotate:
+                            case EfemOperation.SYSSTATUS:
                                 // Rotate replies carry three fields after the operation, so splits
                                 // must have at least five entries or this throws into the catch.
                                 message.Data.Add(splits[2]);
@@ -112,6 +113,9 @@ namespace Venus_RT.Devices.YASKAWA
 
                             case EfemOperation.AlignM:
                             case EfemOperation.Switch:
+                            case EfemOperation.WFCHK:
+                            case EfemOperation.CIDR:
+                            case EfemOperation.MOTNTYP:
                                  message.Data.Add(splits[3]);
 
                                 break;

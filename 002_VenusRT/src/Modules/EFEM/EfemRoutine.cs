@@ -35,7 +35,7 @@ namespace Venus_RT.Modules.EFEM
 
         private enum HomeModuleStep
         {
-            Home,
+            Home = 1,
             HomeAxes,
             End
         }
@@ -68,7 +68,7 @@ namespace Venus_RT.Modules.EFEM
         {
             // Only a full home clears errors and re-reads wafer presence. Homing one station runs
             // just its home and axis search.
-            if (_targetModule == ModuleName.EfemController)
+            if (_targetModule == ModuleName.EFEM)
             {
                 // Homing waits only until the EFEM is not Running, so it can start after a failed
                 // or timed-out action. Pick and place instead need End.
@@ -137,7 +137,7 @@ namespace Venus_RT.Modules.EFEM
 
         private bool HomeAllAxes()
         {
-            return _efem.OriginalSearch(ModuleName.EfemController);
+            return _efem.OriginalSearch(ModuleName.System);
         }
 
         private bool HomeModuleAxes()

@@ -106,6 +106,9 @@ namespace Venus_RT.Modules.PMs
 
         public JetChamber ChamberType => _chamber.ChamberType;
 
+        /// <summary>The chamber's recipe-side parameters set by the transfer routines.</summary>
+        public RecipeController RecipeCtrl { get; }
+
         /// <summary>
         /// These flags read the FSM state at call time. IsBusy covers every state other than Init,
         /// Error and Idle, including the pick/place ready states.
@@ -254,6 +257,7 @@ namespace Venus_RT.Modules.PMs
             _gasVerificationRoutine = new PMGasVerificationRoutine(_chamber, _pumpRoutine);
             _pmPartialPressureRoutine = new PMPartialPressureRoutine(_chamber);
             _pmVATPerformanceRoutine = new PMVATPerformanceRoutine(_chamber);
+            RecipeCtrl = new RecipeController(Module);
 
             // The machine starts in Init and needs a Home message before it reaches Idle.
             fsm = new StateMachine<PMEntity>(Module.ToString(), (int)PMState.Init, 50);

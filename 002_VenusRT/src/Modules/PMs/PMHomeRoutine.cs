@@ -10,7 +10,6 @@ using MECF.Framework.Common.DBCore;
 using Torrozo.Core.RT.OperationCenter;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Jobs;
-using MECF.Framework.Common.Dispatcher;
 
 namespace Venus_RT.Modules.PMs
 {

@@ -3,22 +3,18 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Routine;
 using MECF.Framework.Common.Routine;
-using MECF.Framework.RT.ModuleLibrary.Common.Pendulum;
 using System;
 using System.Diagnostics;
 using System.Threading;
 using Venus_Core;
 using Venus_RT.Devices;
 using Torrozo.Core.Util;
-using MECF.Framework.Common.Job;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using Torrozo.Core.Common;
-using MECF.Framework.Common.Equipment.PM.KepLer4300;
 using MECF.Framework.Common.Jobs;
 using Torrozo.Core.RT.OperationCenter;
-using MECF.Framework.Common.Dispatcher;
 
 namespace Venus_RT.Modules.PMs
 {

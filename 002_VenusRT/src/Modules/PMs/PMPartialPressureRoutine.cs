@@ -6,7 +6,7 @@ using MECF.Framework.Common.SubstrateTrackings;
 using Venus_Core;
 using Venus_RT.Devices;
 using Torrozo.Core.RT.SCCore;
-using Venus_Unity;
+using Torrozo.Core.Util;
 
 namespace Venus_RT.Modules.PMs
 {

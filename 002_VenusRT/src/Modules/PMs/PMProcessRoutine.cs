@@ -6,6 +6,7 @@ using Torrozo.Core.Common;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Log;
+using Log = Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.RT.Routine;
 using Torrozo.Core.RT.SCCore;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading;
 using Venus_Core;
-using Venus_Unity;
 
 namespace Venus_RT.Modules.PMs
 {

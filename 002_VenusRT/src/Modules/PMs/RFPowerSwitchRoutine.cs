@@ -7,7 +7,6 @@ using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.Device;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.Common.DeviceData;
-using MECF.Framework.Common.OperationCenter;
 using System.Diagnostics;
 
 namespace Venus_RT.Modules.PMs

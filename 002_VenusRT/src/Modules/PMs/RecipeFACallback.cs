@@ -6,9 +6,6 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.PostProcess;
-using MECF.Framework.Common.Recipe;
-using MECF.Framework.Common.TransferModules;
 using MECF.Framework.Common.Utilities;
 using MECF.Framework.Common.SubstrateTrackings;
 

@@ -1,12 +1,9 @@
 using Torrozo.Core.RT.Log;
-using Torrozo.Core.RT.Product;
 using Torrozo.Core.RT.SCCore;
 using MECF.Framework.Common.Equipment;
 using Venus_RT.Devices;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.SubstrateTrackings;
-using MECF.Framework.RT.Core.ProductControl;
-using RCS;
 using Venus_RT.Scheduler;
 using System;
 using Torrozo.Core.Common.DeviceData;

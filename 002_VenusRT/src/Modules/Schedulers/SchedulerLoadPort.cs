@@ -1,5 +1,6 @@
 using Torrozo.Core.Common;
 using Torrozo.Core.Util;
+using Torrozo.Sorter.Common;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;

@@ -6,7 +6,6 @@ using Torrozo.Sorter.Common;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.Util;
 using MECF.Framework.Common.SubstrateTrackings;
-using SC_head_const_Common_3DB;
 
 using Torrozo.Core.RT.SCCore;
 using Venus_RT;
@@ -70,7 +69,7 @@ namespace Venus_RT.Modules.TM
                 return RState.Failed;
             }
 
-            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.RT, (int)_hand))
+            if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.TM, (int)_hand))
             {
                 LOG.Write(eEvent.ERR_ROUTINE, Module, string.Format("Cannot pick as TM Robot Arm: {0} already has a wafer", _hand));
                 return RState.Failed;
@@ -81,7 +80,7 @@ namespace Venus_RT.Modules.TM
             if (Singleton<WaferManager>.Instance.CheckHasWafer(_targetModule, _targetSlot))
             {
                 // If robot arm has wafer, double arm pick error
-                if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.RT, (int)_hand))
+                if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.TM, (int)_hand))
                 {
                     LOG.Write(eEvent.ERR_ROUTINE, Module, string.Format("Both {0} and robot arm {1} have wafers", _targetModule, _hand));
                     return RState.Failed;

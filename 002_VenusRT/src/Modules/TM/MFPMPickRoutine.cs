@@ -209,8 +209,8 @@ namespace Venus_RT.Modules.TM
                     .Run(PickStep.ClosePMSlitDoor, ClosePMSlitDoor, ClosePMSlitDoorIsOK, 10 * 60 * 1000)
                     .End(PickStep.NotifyDone, NotifyPMDone, _delay_50ms);
                     break;
-                case JetChamber.JetICP:
-                case JetChamber.JetLite:
+                case JetChamber.JetPM2:
+                case JetChamber.JetPM3:
                     // In the heater sequence the PM is prepared and the pressures must match
                     // before the door opens. The robot then does the whole pick in one command.
                     Runner.Wait(PickStepWithHeater.WaitPMReady, () => _pmModule.IsIdle, _delay_60s)

@@ -201,7 +201,7 @@ namespace Venus_RT.Modules.TM
                           .Run(PlaceStep.ClosePMSlitDoor, ClosePMSlitDoor, ClosePMSlitDoorIsOK, 600*1000) //关闭TM MF与PM之间的门
                           .End(PlaceStep.NotifyDone, NotifyPMDone, _delay_50ms);
                     break;
-                case JetChamber.Heater_Lift:
+                case JetChamber.JetPM2: case JetChamber.JetPM3:
                     Runner.Wait(PlaceWithHeaterStep.WaitPMReady, () => { return _pmModule.IsIdle; }, _delay_60s)  //等待PM的状态可以传片
                           .RunIf(PlaceWithHeaterStep.PreRotation, _JetTM.PreRotateModules.ContainsKey(_targetModule), RotateArm, WaitRotateDone, 600*1000) //PM1 PM2前特殊位置预旋转
                           .Run(PlaceWithHeaterStep.PMPrepare, ModulePrepare, IsModulePrepareReady, _delay_60s)
@@ -415,7 +415,7 @@ namespace Venus_RT.Modules.TM
             // the target slot, not from the hand.
             string origin = "LP" + WaferManager.Instance.GetWafer(_targetModule, _targetSlot).OriginStation;       //需求更改：记录LP，不记录LP+CH
             int orginSlot = WaferManager.Instance.GetWafer(_targetModule, _targetSlot).OriginSlot;
-            OffsetDataRecorder.RecordOffsetData(Guid.NewGuid().ToString(), ModuleName.TM, 0, _targetModule, _targetSlot, origin, orginSlot, _hand, CommonData.RobotAction.Place, _robot.Offset_X, _robot.Offset_Y, _robot.Offset_D, _starttime, DateTime.Now);
+            OffsetDataRecorder.RecordOffsetData(Guid.NewGuid().ToString(), ModuleName.TM, 0, _targetModule, _targetSlot, origin, orginSlot, _hand, MECF.Framework.Common.CommonData.RobotAction.Place, _robot.Offset_X, _robot.Offset_Y, _robot.Offset_D, _starttime, DateTime.Now);
             return true;
         }
 

@@ -15,12 +15,8 @@ using Torrozo.Sorter.Common;
 using MECF.Framework.Common.CommonData;
 using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
-using MECF.Framework.Common.Interlock;
-using MECF.Framework.Common.Module_IF;
-using MECF.Framework.Common.Persistent;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
-using SecsGem.Core.Application.Common;
 using Venus_Core;
 using Venus_RT.Devices;
 using Venus_RT.Modules.PMs;
@@ -195,8 +191,8 @@ namespace Venus_RT.Modules.TM
                         .Run(SwapStep.CloseSlitDoor, ClosePMSlitDoor, ClosePMSlitDoorIsOK, _swapingTimeout)
                         .End(SwapStep.NotifyDone, NotifyPMDone, _delay_50ms);
                     break;
-                case JetChamber.JET_HEATER:
-                case JetChamber.JET_COOLER:
+                case JetChamber.JetPM2:
+                case JetChamber.JetPM3:
                     Runner.Wait(SwapWithHeaterStep.WaitPMReady, () => _pmModule.IsIdle, _delay_60s)
                         .RunIf(SwapWithHeaterStep.PreRotation, _JetTM.PreRotateModules.ContainsKey(_targetModule), RotateArm, WaitRotateDone, _swapingTimeout)
                         .Run(SwapWithHeaterStep.PickPrepare, PickPrepare, IsModuleReadyForPick, _swapingTimeout)

@@ -9,7 +9,6 @@ using MECF.Framework.Common.Schedulers;
 using Torrozo.Sorter.Common;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.Util;
-using SC_head_const_Common_3DB;
 using MECF.Framework.Common.Jobs;
 using Torrozo.Core.RT.SCCore;
 using MECF.Framework.Common.SubstrateTrackings;
@@ -93,7 +92,7 @@ namespace Venus_RT.Modules.TM
             }
 
             // The hand index doubles as the RT slot number when wafer positions are looked up.
-            if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.RT, (int)_hand))
+            if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.TM, (int)_hand))
             {
                 LOG.Write(eEvent.ERR_ROUTINE, Module, string.Format("Cannot place as TM Robot Arm: {0} has no wafer", _hand));
                 return RState.Failed;
@@ -206,11 +205,11 @@ namespace Venus_RT.Modules.TM
                 // Any module other than LoadLock1 or LoadLock2 leaves this at 0, so the check then
                 // compares the chamber pressure alone against the limit.
                 var llPressure = 0d;
-                if (_targetModule == ModuleName.LoadLock1)
+                if (_targetModule == ModuleName.LLA)
                 {
                     llPressure = _JetTM.LLAPressure;
                 }
-                else if (_targetModule == ModuleName.LoadLock2)
+                else if (_targetModule == ModuleName.LLB)
                 {
                     llPressure = _JetTM.LLBPressure;
                 }
@@ -233,7 +232,7 @@ namespace Venus_RT.Modules.TM
         /// </summary>
         private bool IsSlitDoorOpen()
         {
-            if (_targetModule == ModuleName.LoadLock1)
+            if (_targetModule == ModuleName.LLA)
             {
                 return _JetTM.IsLLASlitDoorOpen;
             }
@@ -245,7 +244,7 @@ namespace Venus_RT.Modules.TM
 
         private bool IsSlitDoorClosed()
         {
-            if (_targetModule == ModuleName.LoadLock1)
+            if (_targetModule == ModuleName.LLA)
             {
                 return _JetTM.IsLLASlitDoorClosed;
             }
@@ -271,7 +270,7 @@ namespace Venus_RT.Modules.TM
             {
                 // Wafer tracking moves from the hand to the slot only on a confirmed finish. A
                 // failed place leaves tracking on the hand.
-                Singleton<WaferManager>.Instance.WaferMoved(ModuleName.RT, (int)_hand, _targetModule, _targetSlot);
+                Singleton<WaferManager>.Instance.WaferMoved(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
                 return true;
             }
 
@@ -299,7 +298,7 @@ namespace Venus_RT.Modules.TM
                     // A timeout or failure during rotation marks the wafer as duplicated between
                     // the hand and the target slot, so its real position must be resolved before
                     // it moves again.
-                    Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.RT, (int)_hand, _targetModule, _targetSlot);
+                    Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
                     Runner.Stop(string.Format("TM Robot place wafer to {0}.{1} timeout, {2}ms", _targetModule, _targetSlot + 1, _placingTimeout));
                     return true;
                 }
@@ -307,7 +306,7 @@ namespace Venus_RT.Modules.TM
             }
             if (_robot.Status == RState.Finished) return true;
 
-            Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.RT, (int)_hand, _targetModule, _targetSlot);
+            Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
             Runner.Stop(string.Format("TM Robot Rotate Arm failed, {0}", _robot.Status));
             return true;
         }
@@ -326,7 +325,7 @@ namespace Venus_RT.Modules.TM
                 //record to database
                 var fromMdoule = String.Format("LP{0}", Singleton<WaferManager>.Instance.GetWafer(_targetModule, _targetSlot).OriginStation);
                 var fromSlot = Singleton<WaferManager>.Instance.GetWafer(_targetModule, _targetSlot).OriginSlot;
-                OffsetDataRecorder.RecordOffsetData(Guid.NewGuid().ToString(), ModuleName.RT, 0,
+                OffsetDataRecorder.RecordOffsetData(Guid.NewGuid().ToString(), ModuleName.TM, 0,
                     _targetModule, _targetSlot, fromMdoule, fromSlot, _hand, RobotAction.Place,
                     _robot.Offset_X, _robot.Offset_Y, _robot.Offset_D,
                     _starttime, DateTime.Now);

@@ -1,11 +1,8 @@
-using MECF.Framework.RT.Core.SC;
 using Venus_RT.Devices;
 using Torrozo.Core.RT.Routine;
 using MECF.Framework.Common.Routine;
-using Venus_RT.Devices.AbstractServo;
 using Torrozo.Core.RT.Log;
 using MECF.Framework.Common.Equipment;
-using static MECF.Framework.Common.Equipment.FoupBase;
 using Venus_Core;
 using Torrozo.Core.RT.SCCore;
 

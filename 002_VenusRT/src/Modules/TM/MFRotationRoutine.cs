@@ -1,12 +1,9 @@
 using System.Collections.Generic;
-using MECF.Framework.RT.Core.SC;
 using Venus_RT.Devices;
 using Torrozo.Core.RT.Routine;
 using MECF.Framework.Common.Routine;
-using Venus_RT.Devices.AbstractServo;
 using Torrozo.Core.RT.Log;
 using MECF.Framework.Common.Equipment;
-using static MECF.Framework.Common.Equipment.FoupBase;
 using Venus_Core;
 using MECF.Framework.Common.Schedulers;
 using Torrozo.Sorter.Common;

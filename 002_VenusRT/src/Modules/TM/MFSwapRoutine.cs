@@ -85,12 +85,12 @@ namespace Venus_RT.Modules.TM
         /// objs[0] must be a Queue&lt;MoveItem&gt;; every item in it should touch the same load
         /// lock as the first item, because only the first item picks the target module.
         /// </summary>
-        public Core.RState Start(params object[] objs)
+        public RState Start(params object[] objs)
         {
             if (!_robot.IsHomed)
             {
                 LOG.Write(eEvent.ERR_TM, Module, "TM Robot is not homed, please home it first");
-                return Core.RState.Failed;
+                return RState.Failed;
             }
 
             _actionList.Clear();
@@ -105,7 +105,7 @@ namespace Venus_RT.Modules.TM
             // be undone.
             if (!WaferManager.Instance.CheckDuplicatedWafersBeforeMove(_actionList))
             {
-                return Core.RState.Failed;
+                return RState.Failed;
             }
 
             // Peek on an empty queue throws, so callers must pass at least one move.
@@ -122,13 +122,13 @@ namespace Venus_RT.Modules.TM
             {
                 LOG.Write(eEvent.ERR_TM, Module,
                     $"Invalid move parameter: {item0.SourceModule},{item0.SourceSlot + 1} => {item0.DestinationModule},{item0.DestinationSlot + 1} ");
-                return Core.RState.Failed;
+                return RState.Failed;
             }
             _llModule = RouteManager.Instance.GetLL(_targetModule);
             if (_llModule == null)
             {
                 LOG.Write(eEvent.ERR_TM, Module, $"Invalid Loadlock: {_targetModule}, maybe not installed");
-                return Core.RState.Failed;
+                return RState.Failed;
             }
             
             // Reset runs only after every precondition has passed, so a rejected start leaves the
@@ -171,7 +171,7 @@ namespace Venus_RT.Modules.TM
             return Runner.Start(Module, $"Swap with {_targetModule}");
         }
 
-        public Core.RState Monitor()
+        public RState Monitor()
         {
             // The whole chain is evaluated on every Monitor call; the runner skips steps already
             // done and only advances the current one.
@@ -203,11 +203,11 @@ namespace Venus_RT.Modules.TM
             }
 
             double modulePressure = 0;
-            if (_targetModule == ModuleName.TMLoadLockA)
+            if (_targetModule == ModuleName.LLA)
             {
                 modulePressure = _JetTM.LLAPressure;
             }
-            else if (_targetModule == ModuleName.TMLoadLockB)
+            else if (_targetModule == ModuleName.LLB)
             {
                 modulePressure = _JetTM.LLBPressure;
             }
@@ -250,7 +250,7 @@ namespace Venus_RT.Modules.TM
 
         bool IsSlitDoorOpen()
         {
-            if (_targetModule == ModuleName.TMLoadLockA)
+            if (_targetModule == ModuleName.LLA)
             {
                 if (_JetTM.IsLLASlitDoorOpen)
                     return true;
@@ -266,7 +266,7 @@ namespace Venus_RT.Modules.TM
 
         bool IsSlitDoorClosed()
         {
-            if (_targetModule == ModuleName.TMLoadLockA)
+            if (_targetModule == ModuleName.LLA)
             {
                 if (_JetTM.IsLLASlitDoorClosed)
                     return true;
@@ -342,7 +342,7 @@ namespace Venus_RT.Modules.TM
 
         bool WaitWaferMoved()
         {
-            if (_robot.Status == Core.RState.Running)
+            if (_robot.Status == RState.Running)
             {
                 if (Runner.StepElapsedMS > _moveTimeout)
                 {
@@ -359,7 +359,7 @@ namespace Venus_RT.Modules.TM
                 }
             }
 
-            if (_robot.Status == Core.RState.End)
+            if (_robot.Status == RState.End)
             {
                 WaferManager.Instance.WaferMoved(_currentAction.SourceModule, _currentAction.SourceSlot, _currentAction.DestinationModule, _currentAction.DestinationSlot);
                 return true;
@@ -397,9 +397,9 @@ namespace Venus_RT.Modules.TM
 
         bool WaitRotateDone()
         {
-            if (_robot.Status == Core.RState.Running)
+            if (_robot.Status == RState.Running)
                 return false;
-            if (_robot.Status == Core.RState.End)
+            if (_robot.Status == RState.End)
                 return true;
 
             Runner.Stop($"TM Robot Rotate Arm failed, {_robot.Status}");
@@ -425,12 +425,12 @@ namespace Venus_RT.Modules.TM
         bool WaitQueryDoneAndRecord()
         {
 
-            if (_robot.Status == Core.RState.Running)
+            if (_robot.Status == RState.Running)
             {
                 return false;
             }
 
-            if (_robot.Status == Core.RState.End)
+            if (_robot.Status == RState.End)
             {
                 // By now WaitWaferMoved has moved the wafer record, so the wafer is read from the
                 // destination.

@@ -51,7 +51,7 @@ namespace Venus_RT.Modules.TM
             Name = "Vent ";
         }
 
-        public Core.RState Start(params object[] objs)
+        public RState Start(params object[] objs)
         {
             bool isLoadLock = ModuleHelper.IsLoadLock(Module);
             // The cooling flag is taken only for load locks; for other modules it keeps its value
@@ -88,11 +88,11 @@ namespace Venus_RT.Modules.TM
             }
             else
             {
-                return Core.RState.Failed;
+                return RState.Failed;
             }
         }
 
-        public Core.RState Monitor()
+        public RState Monitor()
         {
             // The skip path returns End directly without starting any runner steps.
             if (_skipRepeatVent)
@@ -100,7 +100,7 @@ namespace Venus_RT.Modules.TM
                 Notify($" pressure: {_JetTM.GetModulePressure(Module)} is ready, skip the the venting routine.");
                 CloseVentValve();
                 CloseExhaustValve();
-                return Core.RState.End;
+                return RState.End;
             }
 
             // Soft vent first by a purge flow until the soft-vent end pressure is exceeded, then
@@ -122,11 +122,11 @@ namespace Venus_RT.Modules.TM
             _JetTM.TurnPurgeValve(Module, true);
             switch (Module)
             {
-                case ModuleName.TMLoadLockA:
+                case ModuleName.LLA:
                     // Flow setpoints are fixed here: 2000 for the load locks and 100 for the TM.
                     _JetTM.SetLLAFlow(2000);
                     break;
-                case ModuleName.TMLoadLockB:
+                case ModuleName.LLB:
                     _JetTM.SetLLBFlow(2000);
                     break;
                 case ModuleName.TM:
@@ -151,10 +151,10 @@ namespace Venus_RT.Modules.TM
         {
             switch (Module)
             {
-                case ModuleName.TMLoadLockA:
+                case ModuleName.LLA:
                     _JetTM.SetLLAFlow(0);
                     break;
-                case ModuleName.TMLoadLockB:
+                case ModuleName.LLB:
                     _JetTM.SetLLBFlow(0);
                     break;
                 case ModuleName.TM:
@@ -186,11 +186,11 @@ namespace Venus_RT.Modules.TM
         {
             _JetTM.TurnPurgeValve(Module, true);
             _JetTM.TurnExhaustValve(Module, true);
-            if (Module == ModuleName.TMLoadLockA)
+            if (Module == ModuleName.LLA)
             {
                 _JetTM.SetLLAFlow(_coolingMFCFlow);
             }
-            else if (Module == ModuleName.TMLoadLockB)
+            else if (Module == ModuleName.LLB)
             {
                 _JetTM.SetLLBFlow(_coolingMFCFlow);
             }
@@ -209,11 +209,11 @@ namespace Venus_RT.Modules.TM
 
             if (_needCooling)
             {
-                if (Module == ModuleName.TMLoadLockA)
+                if (Module == ModuleName.LLA)
                 {
                     _JetTM.SetLLAFlow(0);
                 }
-                else if (Module == ModuleName.TMLoadLockB)
+                else if (Module == ModuleName.LLB)
                 {
                     _JetTM.SetLLBFlow(0);
                 }

@@ -60,7 +60,7 @@ namespace Torrozo.RT.Device.Custom
 
         public EPDDevice(ModuleName mod)
         {
-            Name = VenusDevice.JET_EPD.ToString();
+            Name = VenusDevice.EPD.ToString();
             Module = mod.ToString();
         }
 

@@ -1,0 +1,18 @@
+// Stand-in for the maker's framework: Torrozo.Core.Common.DeviceData.AITValveData, data a device publishes through DATA.
+using System.Runtime.Serialization;
+
+namespace Torrozo.Core.Common.DeviceData
+{
+    /// <summary>Snapshot of an I/O valve.</summary>
+    [DataContract]
+    public class AITValveData
+    {
+        [DataMember] public string Module { get; set; }
+        [DataMember] public string DeviceName { get; set; }
+        [DataMember] public string DeviceSchematicId { get; set; }
+        [DataMember] public string DisplayName { get; set; }
+        [DataMember] public bool SetPoint { get; set; }
+        [DataMember] public bool Feedback { get; set; }
+        [DataMember] public bool IsAlarm { get; set; }
+    }
+}
