@@ -17,7 +17,7 @@ namespace Venus.Tests
 {
     /// <summary>
     /// Brings the RT up once per test run as ToolLoader.Initialize does, from logging to
-    /// DeviceManager, with the shipped configuration (App.config, Config/).
+    /// DeviceManager, DeviceEntity and RouteManager, with the shipped configuration (App.config, Config/).
     /// </summary>
     public static class RtBoot
     {
@@ -41,6 +41,8 @@ namespace Venus.Tests
                 Singleton<IoProviderManager>.Instance.Initialize(PathManager.GetCfgDir() + string.Format("IoProviderConfig_{0}.xml", RtInstance.ConfigType), RtInstance.ConfigType);
                 Singleton<IoManager>.Instance.Initialize(RtInstance.ConfigType);
                 Singleton<DeviceManager>.Instance.Initialize();
+                Singleton<DeviceEntity>.Instance.Initialize();
+                Singleton<RouteManager>.Instance.Initialize();
                 _started = true;
             }
         }

@@ -11,17 +11,13 @@ namespace Torrozo.Core.RT.Fsm
     {
         protected IStateMachine fsm;
 
-        /// <summary>Whether the machine handles messages and ticks (false until a subclass sets it).</summary>
-        public bool Running
-        {
-            get => fsm != null && fsm.Running;
-            set
-            {
-                if (fsm == null)
-                    throw new InvalidOperationException($"{GetType().Name}: no state machine to run");
-                fsm.Running = value;
-            }
-        }
+        /// <summary>
+        /// The entity's own running flag, set and cleared by the subclasses as they work (PMEntity
+        /// clears it on entering Idle and Error, TMEntity sets it when it posts a message). It does
+        /// not gate the machine: once Initialize has started it, the machine handles its messages
+        /// and ticks until Terminate.
+        /// </summary>
+        public bool Running { get; set; }
 
         /// <summary>The state number of the machine (-1 before it exists).</summary>
         public int FsmState => fsm?.State ?? -1;
@@ -57,7 +53,11 @@ namespace Torrozo.Core.RT.Fsm
         {
             if (!Init())
                 return false;
-            fsm?.Start();
+            if (fsm != null)
+            {
+                fsm.Running = true;
+                fsm.Start();
+            }
             return true;
         }
 

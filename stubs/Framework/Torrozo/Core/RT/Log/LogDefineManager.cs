@@ -16,7 +16,7 @@ namespace Torrozo.Core.RT.Log
         /// <summary>
         /// Reads optional overrides from a JSON object { "ERR_XXX": "Warning", ... } (levels
         /// Information, Warning, Alarm, Fatal). Without the file (none ships) every event keeps the
-        /// level of its name: ERR_/EXCEP → Alarm, WARN → Warning, else Information.
+        /// level of its name: ERR_/EXCEP/ALARM_ → Alarm, WARN → Warning, else Information.
         /// </summary>
         public static void Initialize(string path)
         {
@@ -36,7 +36,7 @@ namespace Torrozo.Core.RT.Log
             if (_levels.TryGetValue(id, out var level))
                 return level;
             string name = id.ToString();
-            if (name.StartsWith("ERR") || name.StartsWith("EXCEP"))
+            if (name.StartsWith("ERR") || name.StartsWith("EXCEP") || name.StartsWith("ALARM"))
                 return EventLevel.Alarm;
             if (name.StartsWith("WARN"))
                 return EventLevel.Warning;
