@@ -6,6 +6,7 @@ using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
+using MECF.Framework.Common.Twincat;
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
@@ -75,9 +76,10 @@ namespace Venus.Tests
             Assert.True(OP.DoOperation("LP1.Map"));
             // Slot digits: 0 empty, 1 a wafer, 2..6 double, 7 and above unknown.
             Answer("MOV:MAPPING/P1;", "EVT:MOTNTYP/P1/1015900000000000000000001;");
+            Assert.Equal("Mapping", DATA.Poll("EFEM.FsmState"));
             Link.Reply("INF:MAPPING/P1;\r");
 
-            Until(() => (bool)DATA.Poll("LP1.IsMapped"), "LP1 mapped");
+            Until(() => (bool)DATA.Poll("LP1.IsMapped") && IsEfem("Idle"), "LP1 mapped and the EFEM idle");
             Assert.Equal("1012700000000000000000001", DATA.Poll("LP1.SlotMap"));
             ClearSlots(ModuleName.LP1, 0, 25);
         }
@@ -169,16 +171,74 @@ namespace Venus.Tests
         }
 
         [Fact]
-        public void AlignWritesTheOrientMoveWithItsAngleAndEndsOnItsReply()
+        public void AlignNeedsAWaferOnTheAlignerThenWritesTheOrientMoveWithItsAngleAndEndsOnItsReply()
         {
             Home("000");
-            var efem = Singleton<RouteManager>.Instance.EFEM.EfemDevice;
+            OP.DoOperation("DeleteWafer", "Aligner1", 0);
 
             Link.ClearWritten();
-            Assert.True(efem.Align(ModuleName.Aligner1, 90, 0, WaferSize.WAFER_SIZE_300));
-            Assert.Equal(RState.Running, efem.Status);
-            Answer("MOV:ORIENT/A090.00;", "INF:ORIENT/A090.00;");
-            Assert.Equal(RState.End, efem.Status);
+            Assert.True(OP.DoOperation("Aligner1.Align", 0, 90));
+            System.Threading.Thread.Sleep(300);
+            Assert.True(IsEfem("Idle"));
+            Assert.Empty(Link.WrittenMessages);
+
+            Assert.True(OP.DoOperation("CreateWafer", "Aligner1", 0));
+            Assert.True(OP.DoOperation("Aligner1.Align", 0, 90));
+            Until(() => Written("MOV:ORIENT/A090.00;") && IsEfem("Aligning"), "orient written");
+            Link.Reply("INF:ORIENT/A090.00;\r");
+            Until(() => IsEfem("Idle"), "EFEM idle after the align");
+            OP.DoOperation("DeleteWafer", "Aligner1", 0);
+        }
+
+        [Fact]
+        public void SwapOpensTheLoadLockDoorExchangesTheWafersAndClosesTheDoorOnceTheRobotIsOut()
+        {
+            string[] inputs = { "TM.DI_LLA_ATM_SENS", "TM.DI_LLALID_Closed", "TM.DI_LLAESLITDOOR_Opened", "TM.DI_LLAESLITDOOR_Closed", "TM.DI_EFEMROBOTNOTEXTENDLLA" };
+            var saved = inputs.ToDictionary(i => i, i => Plc.GetVariable(i));
+            try
+            {
+                Home("000");
+                ClearSlots(ModuleName.LLA, 0, 2);
+                ClearSlots(ModuleName.EfemRobot, 0, 2);
+                OP.DoOperation("CreateWafer", "LLA", 0);
+                OP.DoOperation("CreateWafer", "EfemRobot", 1);
+                Guid fromLoadLock = Wafers.GetWafer(ModuleName.LLA, 0).InnerId, fromRobot = Wafers.GetWafer(ModuleName.EfemRobot, 1).InnerId;
+                // LLA at atmosphere with its lid closed, its EFEM door closed, the robot not yet reported out.
+                Input("TM.DI_LLA_ATM_SENS", true);
+                Input("TM.DI_LLALID_Closed", true);
+                Door(false);
+                Input("TM.DI_EFEMROBOTNOTEXTENDLLA", false);
+                Assert.True(OP.DoOperation("LLA.Home"));
+                Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle");
+
+                Link.ClearWritten();
+                OP.DoOperation("Robot.Swap", new Queue<MoveItem>(new[]
+                {
+                    new MoveItem(ModuleName.LLA, 0, ModuleName.EfemRobot, 0, Hand.Blade1),
+                    new MoveItem(ModuleName.EfemRobot, 1, ModuleName.LLA, 0, Hand.Blade2),
+                }));
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLAESLITDOOR_Open"), true), "LLA EFEM door opened");
+                Assert.Equal("Ready_For_EFEM", DATA.Poll("LLA.FsmState"));
+                Assert.Empty(Link.WrittenMessages);
+                Door(true);
+                Answer("MOV:PICK/LLA01/ARM2;", "INF:PICK/LLA01/ARM2;");
+                Answer("MOV:PLACE/LLA01/ARM1;", "INF:PLACE/LLA01/ARM1;");
+                Until(() => Wafers.GetWafer(ModuleName.EfemRobot, 0).InnerId == fromLoadLock && Wafers.GetWafer(ModuleName.LLA, 0).InnerId == fromRobot, "wafers exchanged");
+
+                System.Threading.Thread.Sleep(300);
+                Assert.Equal(false, Plc.GetVariable("TM.DO_LLAESLITDOOR_Close"));
+                Input("TM.DI_EFEMROBOTNOTEXTENDLLA", true);
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLAESLITDOOR_Close"), true), "LLA EFEM door closed");
+                Door(false);
+                Until(() => IsEfem("Idle") && (string)DATA.Poll("LLA.FsmState") == "Idle", "EFEM and LLA idle");
+            }
+            finally
+            {
+                foreach (var input in saved)
+                    Plc.SetVariable(input.Key, input.Value);
+                ClearSlots(ModuleName.LLA, 0, 2);
+                ClearSlots(ModuleName.EfemRobot, 0, 2);
+            }
         }
 
         [Theory]
@@ -235,6 +295,17 @@ namespace Venus.Tests
             Assert.True(arg == null ? OP.DoOperation(operation) : OP.DoOperation(operation, arg));
             Answer(command, reply);
             Until(() => Equals(DATA.Poll(data), value), $"{data} {value} after {operation}");
+        }
+
+        private static TwincatAdoObjectManager Plc => Singleton<TwincatAdoObjectManager>.Instance;
+
+        private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
+
+        /// <summary>The LLA EFEM door's feedback, as its cylinder gives it.</summary>
+        private static void Door(bool open)
+        {
+            Input("TM.DI_LLAESLITDOOR_Opened", open);
+            Input("TM.DI_LLAESLITDOOR_Closed", !open);
         }
 
         private static void Answer(string command, string reply)

@@ -457,7 +457,7 @@ namespace Venus_RT.Modules
 
             #region Map
             Transition(STATE.Idle, MSG.Map, fnMap, STATE.Mapping);
-            Transition(STATE.Mapping, MSG.ActionDone, fnActionDone, STATE.Idle);
+            Transition(STATE.Mapping, FSM_MSG.TIMEOUT, fnActionDone, STATE.Idle);
             #endregion
 
             #region Grip 夹取
@@ -548,7 +548,7 @@ namespace Venus_RT.Modules
         }
         private bool fnActionDone(object[] param)
         {
-            return false;
+            return _efem.Status == RState.End;
         }
 
         /// <summary>

@@ -56,7 +56,7 @@ namespace Venus_RT.Modules.EFEM
                 }
             }
 
-            if (!Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.EFEM, 0))
+            if (!Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Aligner1, 0))
             {
                 LOG.Write(eEvent.ERR_EFEM_COMMON_FAILED, Module, "Efem PreAligner not have wafer, cannot do the align action");
                 return RState.Failed;
