@@ -171,6 +171,7 @@ namespace Venus_RT.Instances
                     AddRF(mod);
                     AddBiasRF(mod);
                     AddDryPump(mod);
+                    AddCustomModuleDevice(new ESC5HighVoltage(mod));
                     AddCustomDevice(new JetKepler2300PM(mod));
                     break;
                 case Venus_Core.JetChamber.JetPM2:
