@@ -1,66 +1,19 @@
 // Stand-in for the maker's framework: Torrozo.Core.WCF.DuplexChannelServiceClientWrapper<T>, the client side of a
-// WCF service that calls back into the client. No channel is opened: a call reaches the service object that was
-// told for the endpoint name (SetService); while none is told there is no endpoint and the call is skipped. The
-// instance context (the client's callback object) is kept for the channel that a real link would open.
-using System;
-using System.Collections.Generic;
+// WCF service that calls back into the client. No channel is opened: calls go as in ServiceClientWrapper<T> (to the
+// service object told for the endpoint name with SetService; skipped while none is told). The instance context
+// (the client's callback object) is kept for the channel that a real link would open.
 using System.ServiceModel;
-using Torrozo.Core.RT.Log;
 
 namespace Torrozo.Core.WCF
 {
-    public class DuplexChannelServiceClientWrapper<T> where T : class
+    public class DuplexChannelServiceClientWrapper<T> : ServiceClientWrapper<T> where T : class
     {
-        private static readonly Dictionary<string, T> _services = new Dictionary<string, T>();
-        private static readonly object _lock = new object();
-
-        private readonly string _configName;
-        private readonly string _endpointName;
-
         private readonly InstanceContext _callbackInstance;
 
         public DuplexChannelServiceClientWrapper(InstanceContext callbackInstance, string configName, string endpointName)
+            : base(configName, endpointName)
         {
             _callbackInstance = callbackInstance;
-            _configName = configName;
-            _endpointName = endpointName;
-        }
-
-        /// <summary>
-        /// Tells the stand-in which object serves the endpoint (null takes the endpoint away again).
-        /// </summary>
-        public static void SetService(string endpointName, T service)
-        {
-            lock (_lock)
-            {
-                if (service == null)
-                    _services.Remove(endpointName);
-                else
-                    _services[endpointName] = service;
-            }
-        }
-
-        /// <summary>
-        /// Runs the call against the endpoint's service; a missing endpoint skips it, a failed call is logged.
-        /// </summary>
-        protected void Invoke(Action<T> action)
-        {
-            T service;
-            lock (_lock)
-            {
-                _services.TryGetValue(_endpointName, out service);
-            }
-            if (service == null)
-                return;
-
-            try
-            {
-                action(service);
-            }
-            catch (Exception ex)
-            {
-                LOG.WriteExeption($"{_configName}: call to {_endpointName} failed", ex);
-            }
         }
     }
 }

@@ -36,8 +36,8 @@ namespace Torrozo.Core.WCF
         }
 
         /// <summary>
-        /// Runs the call against the endpoint's service; a missing endpoint or a failed call is logged and
-        /// leaves the caller's default in place.
+        /// Runs the call against the endpoint's service; a missing endpoint skips it, a failed call is logged;
+        /// either way the caller keeps its default.
         /// </summary>
         protected void Invoke(Action<T> action)
         {

@@ -34,6 +34,12 @@ namespace Torrozo.Core.RT.Device
             DeviceID = deviceId;
         }
 
+        /// <summary>Module as given; name, display and device id from the element's id, display and schematicId.</summary>
+        protected BaseDevice(string module, XmlElement node)
+            : this(module, node.GetAttribute("id"), node.GetAttribute("display"), node.GetAttribute("schematicId"))
+        {
+        }
+
         protected DIAccessor ParseDiNode(string name, XmlElement node, string ioModule = "")
         {
             string point = PointName(name, node, ioModule);

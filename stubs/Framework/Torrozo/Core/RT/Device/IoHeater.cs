@@ -28,11 +28,8 @@ namespace Torrozo.Core.RT.Device
         public string Unit { get; }
 
         public IoHeater(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
             Unit = node.GetAttribute("unit");
 
             _aoSetPoint = ParseAoNode("aoSetPoint", node, ioModule);

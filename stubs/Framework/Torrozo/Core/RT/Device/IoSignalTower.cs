@@ -26,12 +26,8 @@ namespace Torrozo.Core.RT.Device
         private long _lastToggle;
 
         public IoSignalTower(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-
             _doRed = ParseDoNode("doRed", node, ioModule);
             _doYellow = ParseDoNode("doYellow", node, ioModule);
             _doGreen = ParseDoNode("doGreen", node, ioModule);

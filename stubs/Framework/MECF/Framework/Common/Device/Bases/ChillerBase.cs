@@ -2,7 +2,6 @@
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Device;
-using Torrozo.Core.RT.Log;
 
 namespace MECF.Framework.Common.Device.Bases
 {
@@ -51,21 +50,9 @@ namespace MECF.Framework.Common.Device.Bases
             IsError = false;
         }
 
-        public virtual void Terminate()
-        {
-            StopCommandCycle();
-        }
-
         /// <summary>Sets the temperature: <paramref name="value"/> less <paramref name="offset"/> is what the chiller is sent.</summary>
         public abstract void SetChillerTemp(float value, float offset);
 
         public abstract void SetChillerOnOff(bool on);
-
-        /// <summary>A driver that can reopen its link overrides this; the base refuses.</summary>
-        public virtual bool ReConnect()
-        {
-            LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} can not reconnect its link");
-            return false;
-        }
     }
 }

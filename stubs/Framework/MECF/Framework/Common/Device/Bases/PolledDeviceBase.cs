@@ -62,6 +62,19 @@ namespace MECF.Framework.Common.Device.Bases
             baseStopwatch.Stop();
         }
 
+        /// <summary>Stops the command cycle.</summary>
+        public virtual void Terminate()
+        {
+            StopCommandCycle();
+        }
+
+        /// <summary>A driver that can reopen its link overrides this; the base refuses.</summary>
+        public virtual bool ReConnect()
+        {
+            LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} can not reconnect its link");
+            return false;
+        }
+
         /// <summary>
         /// Publishes every public property marked [Subscription] as DATA
         /// "&lt;Module&gt;.&lt;Name&gt;.&lt;key&gt;" (the key defaults to the property name).

@@ -62,19 +62,7 @@ namespace MECF.Framework.Common.Device.Bases
             IsError = false;
         }
 
-        public virtual void Terminate()
-        {
-            StopCommandCycle();
-        }
-
         public abstract void SetPumpOnOff(bool on);
-
-        /// <summary>A driver that can reopen its link overrides this; the base refuses.</summary>
-        public virtual bool ReConnect()
-        {
-            LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} can not reconnect its link");
-            return false;
-        }
 
         /// <summary>A driver that keeps on-time statistics reloads them here; the base keeps none.</summary>
         public virtual void ResetPumpStats()

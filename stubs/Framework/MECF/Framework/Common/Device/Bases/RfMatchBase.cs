@@ -51,11 +51,6 @@ namespace MECF.Framework.Common.Device.Bases
             }
         }
 
-        public virtual void Terminate()
-        {
-            StopCommandCycle();
-        }
-
         public virtual void SetMatchPosition(float c1, float c2, out string reason)
         {
             reason = CheckPosition("C1", c1) + CheckPosition("C2", c2);
@@ -75,13 +70,6 @@ namespace MECF.Framework.Common.Device.Bases
         }
 
         public abstract bool SetMatchMode(EnumRfMatchTuneMode enumRfMatchTuneMode, out string reason);
-
-        /// <summary>A driver that can reopen its link overrides this; the base refuses.</summary>
-        public virtual bool ReConnect()
-        {
-            LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} can not reconnect its link");
-            return false;
-        }
 
         private static string CheckPosition(string capacitor, float value)
         {

@@ -102,11 +102,6 @@ namespace MECF.Framework.Common.Device.Bases
             _warningTrigger.RST = true;
         }
 
-        public virtual void Terminate()
-        {
-            StopCommandCycle();
-        }
-
         public abstract bool SetPowerOnOff(bool on, out string str);
 
         public abstract void SetPower(float val);
@@ -150,13 +145,6 @@ namespace MECF.Framework.Common.Device.Bases
         public virtual void ResetRFStats()
         {
             LOG.Write(eEvent.EV_DEVICE_INFO, Module, $"{Module}.{Name} keeps no RF statistics");
-        }
-
-        /// <summary>A driver that can reopen its link overrides this; the base refuses.</summary>
-        public virtual bool ReConnect()
-        {
-            LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} can not reconnect its link");
-            return false;
         }
 
         /// <summary>

@@ -22,22 +22,16 @@ namespace Torrozo.Core.RT.Device.Unit
         public string Unit { get; }
 
         public IoPressureGauge(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
             Unit = node.GetAttribute("unit");
             _aiValue = ParseAiNode("aiValue", node, ioModule);
             _diGaugeFail = ParseDiNode("diGaugeFail", node, ioModule);
         }
 
         public IoPressureGauge(string module, string name, AIAccessor aiValue, DIAccessor diGaugeFail, string unit)
+            : base(module, name, name, "")
         {
-            Module = module;
-            Name = name;
-            Display = name;
-            DeviceID = "";
             Unit = unit;
             _aiValue = aiValue;
             _diGaugeFail = diGaugeFail;

@@ -24,12 +24,8 @@ namespace Torrozo.Core.RT.Device.Unit
         public Action WarningAction { get; set; }
 
         public IoSensor(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-
             _diSensor = ParseDiNode("diSensor", node, ioModule);
             if (bool.TryParse(node.GetAttribute("normalValue"), out bool normal))
                 _normalValue = normal;

@@ -22,12 +22,8 @@ namespace Torrozo.Core.RT.Device.Unit
         private CylinderState _lastState = CylinderState.Unknown;
 
         public IoSlitValve(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-
             _doOpen = ParseDoNode("doOpen", node, ioModule);
             _doClose = ParseDoNode("doClose", node, ioModule);
             _diOpen = ParseDiNode("diOpen", node, ioModule);

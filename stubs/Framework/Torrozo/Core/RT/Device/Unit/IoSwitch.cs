@@ -1,5 +1,4 @@
 // Stand-in for the maker's framework: Torrozo.Core.RT.Device.Unit.IoSwitch, an on/off switch on one digital output.
-using System.Diagnostics;
 using System.Xml;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.DataCenter;
@@ -19,21 +18,14 @@ namespace Torrozo.Core.RT.Device.Unit
     {
         private readonly DOAccessor _doSwitch;
         private readonly DIAccessor _diFeedback;
-        private readonly int _feedbackTimeout = 5000;
-        private readonly Stopwatch _mismatch = new Stopwatch();
-        private bool _alarm;
+        private readonly OutputFeedbackWatch _watch;
 
         public IoSwitch(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-
             _doSwitch = ParseDoNode("doSwitch", node, ioModule);
             _diFeedback = ParseDiNode("diFeedback", node, ioModule);
-            if (int.TryParse(node.GetAttribute("feedbackTimeout"), out int timeout))
-                _feedbackTimeout = timeout;
+            _watch = new OutputFeedbackWatch(node);
         }
 
         public bool SetPoint => _doSwitch != null && _doSwitch.Value;
@@ -76,7 +68,7 @@ namespace Torrozo.Core.RT.Device.Unit
                 LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"Can not turn {(on ? "on" : "off")} {Module}.{Name}: {reason}");
                 return false;
             }
-            _mismatch.Reset();
+            _watch.OutputSet();
             LOG.Write(eEvent.EV_DEVICE_INFO, Module, $"{Module}.{Name} turned {(on ? "on" : "off")}");
             return true;
         }
@@ -86,25 +78,13 @@ namespace Torrozo.Core.RT.Device.Unit
         {
             if (_diFeedback == null || _doSwitch == null)
                 return;
-            if (_diFeedback.Value == _doSwitch.Value)
-            {
-                _mismatch.Reset();
-                _alarm = false;
-                return;
-            }
-            if (!_mismatch.IsRunning)
-                _mismatch.Start();
-            if (!_alarm && _mismatch.ElapsedMilliseconds > _feedbackTimeout)
-            {
-                _alarm = true;
+            if (_watch.Check(_doSwitch.Value, _diFeedback.Value))
                 LOG.Write(eEvent.WARN_DEVICE_INFO, Module, $"{Module}.{Name} feedback does not follow its output ({_doSwitch.Value})");
-            }
         }
 
         public void Reset()
         {
-            _alarm = false;
-            _mismatch.Reset();
+            _watch.Reset();
         }
 
         /// <summary>Turns the switch off.</summary>

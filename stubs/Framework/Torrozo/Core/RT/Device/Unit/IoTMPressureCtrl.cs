@@ -1,5 +1,4 @@
 // Stand-in for the maker's framework: Torrozo.Core.RT.Device.Unit.IoTMPressureCtrl, TM and load-lock gauges and pressure setpoints.
-using System.Collections.Generic;
 using System.Xml;
 using Torrozo.Core.RT.IOCore;
 using Torrozo.Core.RT.Log;
@@ -13,9 +12,8 @@ namespace Torrozo.Core.RT.Device.Unit
     /// aiLLBForelineGauge, and the setpoint outputs aoTMPressureSetPoint, aoLLAPressureSetPoint,
     /// aoLLBPressureSetPoint (floats). The gauges publish "&lt;Module&gt;.&lt;gauge&gt;.Value".
     /// </summary>
-    public class IoTMPressureCtrl : BaseDevice, IDevice
+    public class IoTMPressureCtrl : IoPressureGaugeGroup
     {
-        private readonly List<IoPressureGauge> _gauges = new List<IoPressureGauge>();
         private readonly AOAccessor _aoTMPressure;
         private readonly AOAccessor _aoLLAPressure;
         private readonly AOAccessor _aoLLBPressure;
@@ -28,30 +26,18 @@ namespace Torrozo.Core.RT.Device.Unit
         public IoPressureGauge LLBForelineGauge { get; }
 
         public IoTMPressureCtrl(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-            string unit = node.GetAttribute("unit");
-
-            TMPressureGauge = Gauge("TMPressureGauge", node, ioModule, unit);
-            LLAPressureGauge = Gauge("LLAPressureGauge", node, ioModule, unit);
-            LLBPressureGauge = Gauge("LLBPressureGauge", node, ioModule, unit);
-            MFForelineGauge = Gauge("MFForelineGauge", node, ioModule, unit);
-            LLAForelineGauge = Gauge("LLAForelineGauge", node, ioModule, unit);
-            LLBForelineGauge = Gauge("LLBForelineGauge", node, ioModule, unit);
+            TMPressureGauge = AddGauge("TMPressureGauge", node, ioModule, false);
+            LLAPressureGauge = AddGauge("LLAPressureGauge", node, ioModule, false);
+            LLBPressureGauge = AddGauge("LLBPressureGauge", node, ioModule, false);
+            MFForelineGauge = AddGauge("MFForelineGauge", node, ioModule, false);
+            LLAForelineGauge = AddGauge("LLAForelineGauge", node, ioModule, false);
+            LLBForelineGauge = AddGauge("LLBForelineGauge", node, ioModule, false);
 
             _aoTMPressure = ParseAoNode("aoTMPressureSetPoint", node, ioModule);
             _aoLLAPressure = ParseAoNode("aoLLAPressureSetPoint", node, ioModule);
             _aoLLBPressure = ParseAoNode("aoLLBPressureSetPoint", node, ioModule);
-        }
-
-        private IoPressureGauge Gauge(string name, XmlElement node, string ioModule, string unit)
-        {
-            var gauge = new IoPressureGauge(Module, name, ParseAiNode("ai" + name, node, ioModule), null, unit);
-            _gauges.Add(gauge);
-            return gauge;
         }
 
         public bool SetTMPressure(int pressure) => SetPressure(_aoTMPressure, "TM", pressure);
@@ -68,32 +54,6 @@ namespace Torrozo.Core.RT.Device.Unit
             _SetRealFloat(ao, pressure);
             LOG.Write(eEvent.EV_DEVICE_INFO, Module, $"{chamber} pressure setpoint {pressure}");
             return true;
-        }
-
-        public bool Initialize()
-        {
-            bool ok = true;
-            foreach (var g in _gauges)
-                ok &= g.Initialize();
-            return ok;
-        }
-
-        public void Monitor()
-        {
-            foreach (var g in _gauges)
-                g.Monitor();
-        }
-
-        public void Reset()
-        {
-            foreach (var g in _gauges)
-                g.Reset();
-        }
-
-        public void Terminate()
-        {
-            foreach (var g in _gauges)
-                g.Terminate();
         }
     }
 }

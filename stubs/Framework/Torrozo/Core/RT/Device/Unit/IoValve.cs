@@ -1,6 +1,5 @@
 // Stand-in for the maker's framework: Torrozo.Core.RT.Device.Unit.IoValve, a valve on one digital output.
 using System;
-using System.Diagnostics;
 using System.Xml;
 using Torrozo.Core.Common.DeviceData;
 using Torrozo.Core.RT.DataCenter;
@@ -20,21 +19,14 @@ namespace Torrozo.Core.RT.Device.Unit
     {
         private readonly DOAccessor _doOpen;
         private readonly DIAccessor _diOpen;
-        private readonly int _feedbackTimeout = 5000;
-        private readonly Stopwatch _mismatch = new Stopwatch();
-        private bool _alarm;
+        private readonly OutputFeedbackWatch _watch;
 
         public IoValve(string module, XmlElement node, string ioModule = "")
+            : base(module, node)
         {
-            Module = module;
-            Name = node.GetAttribute("id");
-            Display = node.GetAttribute("display");
-            DeviceID = node.GetAttribute("schematicId");
-
             _doOpen = ParseDoNode("doOpen", node, ioModule);
             _diOpen = ParseDiNode("diOpenFeedback", node, ioModule);
-            if (int.TryParse(node.GetAttribute("feedbackTimeout"), out int timeout))
-                _feedbackTimeout = timeout;
+            _watch = new OutputFeedbackWatch(node);
         }
 
         /// <summary>Commanded state: the open output.</summary>
@@ -44,7 +36,7 @@ namespace Torrozo.Core.RT.Device.Unit
         public bool Status => _diOpen != null ? _diOpen.Value : SetPoint;
 
         /// <summary>Feedback has disagreed with the command for longer than the feedback timeout.</summary>
-        public bool IsAlarm => _alarm;
+        public bool IsAlarm => _watch.Alarm;
 
         private AITValveData DeviceData => new AITValveData
         {
@@ -54,7 +46,7 @@ namespace Torrozo.Core.RT.Device.Unit
             DisplayName = Display,
             SetPoint = SetPoint,
             Feedback = Status,
-            IsAlarm = _alarm,
+            IsAlarm = IsAlarm,
         };
 
         public bool Initialize()
@@ -90,7 +82,7 @@ namespace Torrozo.Core.RT.Device.Unit
                 LOG.Write(eEvent.WARN_IO_VALVE, Module, $"Can not {(isOn ? "open" : "close")} {Module}.{Name}: {reason}");
                 return false;
             }
-            _mismatch.Reset();
+            _watch.OutputSet();
             reason = $"{(isOn ? "Open" : "Close")} valve {Name}";
             LOG.Write(eEvent.INFO_IO_VALVE, Module, $"{Module}.{Name} {(isOn ? "open" : "close")}");
             return true;
@@ -101,26 +93,13 @@ namespace Torrozo.Core.RT.Device.Unit
         {
             if (_diOpen == null || _doOpen == null)
                 return;
-
-            if (_diOpen.Value == _doOpen.Value)
-            {
-                _mismatch.Reset();
-                _alarm = false;
-                return;
-            }
-            if (!_mismatch.IsRunning)
-                _mismatch.Start();
-            if (!_alarm && _mismatch.ElapsedMilliseconds > _feedbackTimeout)
-            {
-                _alarm = true;
-                LOG.Write(eEvent.ERR_IO_VALVE, Module, $"{Module}.{Name} feedback is {(_diOpen.Value ? "open" : "closed")} but it was set {(_doOpen.Value ? "open" : "closed")} {_feedbackTimeout} ms ago");
-            }
+            if (_watch.Check(_doOpen.Value, _diOpen.Value))
+                LOG.Write(eEvent.ERR_IO_VALVE, Module, $"{Module}.{Name} feedback is {(_diOpen.Value ? "open" : "closed")} but it was set {(_doOpen.Value ? "open" : "closed")} {_watch.Timeout} ms ago");
         }
 
         public void Reset()
         {
-            _alarm = false;
-            _mismatch.Reset();
+            _watch.Reset();
         }
 
         /// <summary>Closes the valve.</summary>
