@@ -29,15 +29,15 @@ namespace Venus_RT.Modules
         private const string PortJobWaferEnd = "PortJobWaferEnd";
         /// <summary>
         /// Maps a scheduler module to the port number reported to the host. Robot modules share "1"
-        /// with PortA and Loadlock2 shares "2" with PortB, so the host cannot tell them apart by
+        /// with LP1 and Loadlock2 shares "2" with LP2, so the host cannot tell them apart by
         /// PortID. A module missing from this map makes every report below throw
         /// KeyNotFoundException instead of sending.
         /// </summary>
         Dictionary<ModuleName, string> PortId = new Dictionary<ModuleName, string>()
         {
-            {ModuleName.PortA, "1" },
-            {ModuleName.PortB, "2" },
-            {ModuleName.PortC, "3" },
+            {ModuleName.LP1, "1" },
+            {ModuleName.LP2, "2" },
+            {ModuleName.LP3, "3" },
             {ModuleName.TMRobot, "1" },
             {ModuleName.VACRobot, "1" },
             {ModuleName.Loadlock2, "2" },
