@@ -21,8 +21,8 @@ namespace Torrozo.Core.RT.Event
 
         /// <summary>
         /// Loads the event definitions, if the file exists: &lt;root&gt;&lt;event name="..." description="..." level="Alarm" /&gt;&lt;/root&gt;
-        /// (level optional, Information by default). No file ships: a missing file leaves only the
-        /// events subscribed in code, which is what the callers rely on.
+        /// (level optional, Information by default). The shipped file lists none: the events the
+        /// callers raise are subscribed in code.
         /// </summary>
         public void Initialize(string eventDefineFile)
         {

@@ -15,8 +15,8 @@ namespace Torrozo.Core.RT.Log
 
         /// <summary>
         /// Reads optional overrides from a JSON object { "ERR_XXX": "Warning", ... } (levels
-        /// Information, Warning, Alarm, Fatal). Without the file (none ships) every event keeps the
-        /// level of its name: ERR_/EXCEP/ALARM_ → Alarm, WARN → Warning, else Information.
+        /// Information, Warning, Alarm, Fatal). Without an entry (the shipped file has none) an event
+        /// keeps the level of its name: ERR_/EXCEP/ALARM_ → Alarm, WARN → Warning, else Information.
         /// </summary>
         public static void Initialize(string path)
         {
