@@ -62,6 +62,7 @@ namespace Venus.Tests
             // tests/Venus.Tests/bin/<configuration>/net48 -> stubs/RtHost/bin/<configuration>/net48
             var testDir = new DirectoryInfo(PathManager.GetAppDir());
             string exe = Path.Combine(testDir.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "RtHost", "bin", testDir.Parent.Name, testDir.Name, "RtHost.exe");
+            Assert.True(File.Exists(exe), exe);
             var start = new ProcessStartInfo("mono", $"\"{exe}\"")
             {
                 WorkingDirectory = Path.GetDirectoryName(exe),
