@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Torrozo.Core.RT.SCCore;
 
 namespace MECF.Framework.Common.Equipment
@@ -96,6 +97,47 @@ namespace MECF.Framework.Common.Equipment
         private static readonly Dictionary<ModuleName, List<string>> NamesByValue =
             Enum.GetNames(typeof(ModuleName)).GroupBy(n => (ModuleName)Enum.Parse(typeof(ModuleName), n))
                 .ToDictionary(g => g.Key, g => g.ToList());
+
+        /// <summary>
+        /// The name of the module: the first of its names in ModuleName (declaration order). A value
+        /// with several names prints under Enum.ToString as any one of them, differently by runtime,
+        /// so log sources and keys go by this name.
+        /// </summary>
+        public static string Name(ModuleName module) =>
+            FirstNames.TryGetValue(module, out var name) ? name : module.ToString();
+
+        private static readonly Dictionary<ModuleName, string> FirstNames =
+            typeof(ModuleName).GetFields(BindingFlags.Public | BindingFlags.Static).OrderBy(f => f.MetadataToken)
+                .GroupBy(f => (ModuleName)f.GetValue(null)).ToDictionary(g => g.Key, g => g.First().Name);
+
+        private static readonly Dictionary<string, string> OtherNames =
+            Enum.GetNames(typeof(ModuleName)).Select(n => new { n, first = Name((ModuleName)Enum.Parse(typeof(ModuleName), n)) })
+                .Where(p => p.n != p.first).ToDictionary(p => p.n, p => p.first);
+
+        /// <summary>
+        /// The key with each dot-separated part that is another name of a module (TMRobot01, CTC,
+        /// LoadPort1, Robot...) replaced by the module's Name: "TMRobot01.HomeTimeout" is
+        /// "TMRobot.HomeTimeout".
+        /// </summary>
+        public static string KeyOf(string key)
+        {
+            if (key == null)
+                return null;
+            string[] parts = key.Split('.');
+            for (int i = 0; i < parts.Length; i++)
+                if (OtherNames.TryGetValue(parts[i], out var first))
+                    parts[i] = first;
+            return string.Join(".", parts);
+        }
+
+        /// <summary>Compares settings, data and operation names by KeyOf, so a key meets its module under any of its names.</summary>
+        public static readonly IEqualityComparer<string> KeyComparer = new ModuleKeyComparer();
+
+        private class ModuleKeyComparer : IEqualityComparer<string>
+        {
+            public bool Equals(string x, string y) => string.Equals(KeyOf(x), KeyOf(y), StringComparison.Ordinal);
+            public int GetHashCode(string key) => KeyOf(key)?.GetHashCode() ?? 0;
+        }
 
         /// <summary>The installed modules, in the order of ModuleName.</summary>
         public static List<ModuleName> InstalledModules =>

@@ -3,8 +3,12 @@ namespace MECF.Framework.Common.Equipment
 {
     /// <summary>
     /// Every module name the program uses. The load ports are LP1..LP3 with the values 1..3 (the
-    /// EFEM indexes its load ports by value - 1); LoadPort1..3 are other names of the same values
-    /// and print as LP1..LP3, as the jobs name their ports "LP1"...
+    /// EFEM indexes its load ports by value - 1); LoadPort1..3 are other names of the same values.
+    /// A module with several names has one value, so comparisons, switches and wafer places hold
+    /// under any of them. Enum.ToString of such a value gives any one of its names, differently by
+    /// runtime: the module's name is the first declared (ModuleHelper.Name: LP1, TMRobot, EFEMRobot),
+    /// log sources print it, and settings, data and operation names match a module under any of its
+    /// names (ModuleHelper.KeyComparer), so "TMRobot01.HomeTimeout" reads "TMRobot.HomeTimeout".
     /// </summary>
     public enum ModuleName
     {
@@ -30,7 +34,7 @@ namespace MECF.Framework.Common.Equipment
         LLA, LLB, LLC, LL1, LL2, LoadLock1, LoadLock2, Loadlock2, LoadLockA, LoadLockB, LoadLockLA, LoadLockLB,
 
         // EFEM and its robot, aligners, buffers
-        EFEM, EfemController, EfemRobot, Blade1,
+        EFEM, EfemController, EFEMRobot, Blade1,
         Aligner, Aligner1, Aligner2, Aligner3, Aligner5, FrogLeg1, FrogLeg2,
         Cooling1, Cooling2, OptCooling1, OptCooling2, CoolDownStage1, CoolDownStage2, Buffer, RB1Buffer,
 
@@ -41,14 +45,14 @@ namespace MECF.Framework.Common.Equipment
 
         // Other names of the same robots, declared last so that no value above follows them. The
         // program names each robot several ways: the TM robot TMRobot, CTC (TransferModule hands
-        // out its scheduler for CTC) and TMRobot01; the EFEM robot EfemRobot (its wafer slots),
-        // FrontRobot (the installed flag), Robot, EFEMRobot and AFEM. Which of the names ToString
-        // gives is not fixed, so each name has its own System.SetUp.<name>.IsInstalled setting.
+        // out its scheduler for CTC) and TMRobot01; the EFEM robot EFEMRobot (the alarm source the
+        // loader names), EfemRobot (its wafer slots), FrontRobot (the installed flag), Robot and
+        // AFEM. A module is installed when the System.SetUp.<name>.IsInstalled of any name is true.
         CTC = TMRobot,
         TMRobot01 = TMRobot,
-        FrontRobot = EfemRobot,
-        Robot = EfemRobot,
-        EFEMRobot = EfemRobot,
-        AFEM = EfemRobot,
+        EfemRobot = EFEMRobot,
+        FrontRobot = EFEMRobot,
+        Robot = EFEMRobot,
+        AFEM = EFEMRobot,
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Xml;
+using MECF.Framework.Common.Equipment;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.RT.SCCore;
 using Venus_Core;
@@ -16,7 +17,7 @@ namespace MECF.Framework.Common.SCCore
     public class SystemConfigManager
     {
         private readonly object _lock = new object();
-        private readonly Dictionary<string, SCConfigItem> _items = new Dictionary<string, SCConfigItem>();
+        private readonly Dictionary<string, SCConfigItem> _items = new Dictionary<string, SCConfigItem>(ModuleHelper.KeyComparer);
         private readonly List<string> _order = new List<string>();
         private string _path;
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using MECF.Framework.Common.Equipment;
 using Torrozo.Core.RT.Log;
 using Torrozo.Core.Util;
 
@@ -16,7 +17,7 @@ namespace Torrozo.Core.RT.DataCenter
             public SubscriptionAttribute.FLAG Flag;
         }
 
-        private readonly ConcurrentDictionary<string, Entry> _items = new ConcurrentDictionary<string, Entry>();
+        private readonly ConcurrentDictionary<string, Entry> _items = new ConcurrentDictionary<string, Entry>(ModuleHelper.KeyComparer);
 
         public bool IsInitialized { get; private set; }
 

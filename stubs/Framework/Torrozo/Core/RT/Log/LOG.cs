@@ -11,10 +11,10 @@ namespace Torrozo.Core.RT.Log
         /// <summary>Raised for each error-level event written for a module (module, event).</summary>
         public static event Action<ModuleName, eEvent> ModuleErrorInterrupt;
 
-        public static void Write(eEvent id, ModuleName module, string message, params object[] args) => Write(id, module.ToString(), message, args);
+        public static void Write(eEvent id, ModuleName module, string message, params object[] args) => Write(id, ModuleHelper.Name(module), message, args);
 
         /// <summary>Writes the parts as one line, joined by spaces.</summary>
-        public static void Write(eEvent id, ModuleName module, string[] messages) => Write(id, module.ToString(), string.Join(" ", messages ?? new string[0]));
+        public static void Write(eEvent id, ModuleName module, string[] messages) => Write(id, ModuleHelper.Name(module), string.Join(" ", messages ?? new string[0]));
 
         /// <summary>
         /// Appends the line and, for a warning or error event (by LogDefineManager), raises the
@@ -36,7 +36,7 @@ namespace Torrozo.Core.RT.Log
         }
 
         /// <summary>Appends the line only (no event).</summary>
-        public static void WriteSingeLine(eEvent id, ModuleName module, string message) => WriteSingeLine(id, module.ToString(), message);
+        public static void WriteSingeLine(eEvent id, ModuleName module, string message) => WriteSingeLine(id, ModuleHelper.Name(module), message);
 
         public static void WriteSingeLine(eEvent id, string module, string message)
         {

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using MECF.Framework.Common.Equipment;
 using Torrozo.Core.RT.Log;
 
 namespace Torrozo.Core.RT.OperationCenter
@@ -10,7 +11,7 @@ namespace Torrozo.Core.RT.OperationCenter
     public class OperationManager
     {
         private readonly ConcurrentDictionary<string, Func<string, object[], bool>> _operations =
-            new ConcurrentDictionary<string, Func<string, object[], bool>>();
+            new ConcurrentDictionary<string, Func<string, object[], bool>>(ModuleHelper.KeyComparer);
 
         public bool IsInitialized { get; private set; }
 
