@@ -67,7 +67,8 @@ namespace Venus_RT.Modules.PMs
             {
                 return _chamber.IsSlitDoorClosed && _chamber.LiftPinPosition == MovementPosition.Retract;
             }
-            else if (_chamber.ChamberType == JetChamber.PMC || _chamber.ChamberType == JetChamber.PMD)
+            else if (_chamber.ChamberType == JetChamber.PMC || _chamber.ChamberType == JetChamber.PMD
+                || _chamber.ChamberType == JetChamber.JetPM1 || _chamber.ChamberType == JetChamber.JetPM2 || _chamber.ChamberType == JetChamber.JetPM3)
             {
                 string error;
                 return _chamber.HomeIsOK(out error);

@@ -163,7 +163,7 @@ namespace Venus_RT.Modules.PMs
                 
                 //具体见Venus流程文档
             }
-            else if (jetChamber == JetChamber.Chamber1)
+            else if (jetChamber == JetChamber.JetPM1)
             {
                 // This sequence always starts from the soft pump, whatever the pressure; the VAT
                 // step waits until the valve is fully open, for at most 10 s.
@@ -179,7 +179,7 @@ namespace Venus_RT.Modules.PMs
 
                 //具体见Venus流程文档
             }
-            else if (jetChamber == JetChamber.Chamber2 || jetChamber == JetChamber.Chamber3)
+            else if (jetChamber == JetChamber.JetPM2 || jetChamber == JetChamber.JetPM3)
             {
                 // The step enums are reused, so a level that leaves out early steps just begins at
                 // a later step.
