@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
@@ -33,6 +34,13 @@ namespace Venus.Tests
         private static void Becomes(string pm, string state, int ms = 3000) =>
             Assert.True(Until(() => State(pm) == state, ms), $"{pm} is {State(pm)}, not {state}");
 
+        /// <summary>Invokes the operation as the UI does; it must be taken.</summary>
+        private static void Do(string operation, params object[] args)
+        {
+            string pm = operation.Substring(0, 3);
+            Assert.True(OP.DoOperation(operation, args), $"{operation} refused in {State(pm)}");
+        }
+
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
 
         /// <summary>Closes the chamber's slit door as its feedback inputs tell (JetPM1 has none).</summary>
@@ -51,9 +59,149 @@ namespace Venus.Tests
         [InlineData("PMC")]
         public void HomeEndsIdleOnceTheChamberIsReady(string pm)
         {
+            Do($"{pm}.PM_Error");
+            Becomes(pm, "Error");
+            Homed(pm);
+        }
+
+        /// <summary>Homes the chamber with its slit door closed and waits for Idle.</summary>
+        private static void Homed(string pm)
+        {
             DoorClosed(pm);
-            Assert.True(OP.DoOperation($"{pm}.Home"));
+            Do($"{pm}.Home");
+            // The message is handled on the entity's thread: from Idle, first see it leave Idle.
+            Until(() => State(pm) == "Homing", 1000);
             Becomes(pm, "Idle");
+        }
+
+        private static bool Flag(string name) => Equals(DATA.Poll(name), true);
+
+        [Fact]
+        public void AbortStopsHomeErrorIsLeftByHomeAndUntabledOperationsAreRefused()
+        {
+            Homed("PMA");
+            // With the slit door open the chamber never reads homed, so home keeps running until aborted.
+            Input("PMA.DI_SlitDoor_Closed", false);
+            Input("PMA.DI_SlitDoor_Opened", true);
+            Do("PMA.Home");
+            Becomes("PMA", "Homing");
+            Thread.Sleep(300);
+            Assert.Equal("Homing", State("PMA"));
+            Do("PMA.PM_Abort");
+            Becomes("PMA", "Idle");
+
+            Do("PMA.PM_Error");
+            Becomes("PMA", "Error");
+            Assert.True(Flag("PMA.IsAlarm"));
+            // The entity's table has no entry for these in Error (nor Reset in any state).
+            Assert.False(OP.DoOperation("PMA.PM_Reset"));
+            Assert.False(OP.DoOperation("PMA.PM_PumpDown"));
+            Assert.False(OP.DoOperation("PMA.PM_Abort"));
+            Assert.Equal("Error", State("PMA"));
+            Homed("PMA");
+            Assert.False(Flag("PMA.IsAlarm"));
+        }
+
+        [Fact]
+        public void OnlineNeedsTheChamberIncludedAndHomeReadyAndIncludeExcludeOnlyWhileOffline()
+        {
+            Homed("PMA");
+            Do("PMA.PM_LineOn");
+            Assert.True(Until(() => Flag("PMA.IsOnline")));
+            Assert.False(OP.DoOperation("PMA.PM_ChamberExclude"));
+            Assert.True(Flag("PMA.IsInclude"));
+            Do("PMA.PM_LineOff");
+            Assert.True(Until(() => !Flag("PMA.IsOnline")));
+
+            Do("PMA.PM_ChamberExclude");
+            Assert.False(Flag("PMA.IsInclude"));
+            Do("PMA.PM_LineOn");
+            Thread.Sleep(300);
+            Assert.False(Flag("PMA.IsOnline"));
+            Do("PMA.PM_ChamberInclude");
+            Assert.True(Flag("PMA.IsInclude"));
+
+            // An open slit door fails the chamber's home check, so it stays offline.
+            Input("PMA.DI_SlitDoor_Closed", false);
+            Input("PMA.DI_SlitDoor_Opened", true);
+            Do("PMA.PM_LineOn");
+            Thread.Sleep(300);
+            Assert.False(Flag("PMA.IsOnline"));
+            DoorClosed("PMA");
+            Do("PMA.PM_LineOn");
+            Assert.True(Until(() => Flag("PMA.IsOnline")));
+            Do("PMA.PM_LineOff");
+            Assert.True(Until(() => !Flag("PMA.IsOnline")));
+        }
+
+        private static bool Output(string point) => Equals(Plc.GetVariable(point), true);
+
+        private static void Opens(string point, bool open = true, int ms = 5000) =>
+            Assert.True(Until(() => Output(point) == open, ms), $"{point} is not {(open ? "on" : "off")}");
+
+        /// <summary>While it lives, the device sends the replies every 200 ms (a pump reporting its running state).</summary>
+        private sealed class Feeding : IDisposable
+        {
+            private readonly Timer _timer;
+
+            public Feeding(string port, params string[] replies)
+            {
+                void Send(object _)
+                {
+                    foreach (string reply in replies)
+                        DeviceLink.Get(port).Reply(reply);
+                }
+                Send(null);
+                _timer = new Timer(Send, null, 200, 200);
+            }
+
+            public void Dispose() => _timer.Dispose();
+        }
+
+        /// <summary>PMA's Sky dry pump running and its Shim turbo pump at speed.</summary>
+        private static IDisposable PmaPumpsRunning()
+        {
+            var dry = new Feeding("COM11", "@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
+            var turbo = new Feeding("COM12", "MJ01PA032700\r", "MJ01NN\r");
+            return new Both(dry, turbo);
+        }
+
+        private sealed class Both : IDisposable
+        {
+            private readonly IDisposable _a, _b;
+            public Both(IDisposable a, IDisposable b) => (_a, _b) = (a, b);
+            public void Dispose() { _a.Dispose(); _b.Dispose(); }
+        }
+
+        [Fact]
+        public void PumpDownRoughsSoftThenFastThenOpensIsoAndVatAndEndsAtBasePressure()
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Input("PMA.AI_Chamber_Pressure", 760000f);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.IsTurboPumpAtSpeed")));
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("A:0\r\n");
+
+            Do("PMA.PM_PumpDown");
+            Becomes("PMA", "Pumping");
+            Opens("PMA.DO_SOFT_PUMPING_VALVE");
+            Assert.False(Output("PMA.DO_FAST_PUMPING_VALVE"));
+            Input("PMA.AI_Chamber_Pressure", 50000f);
+            Opens("PMA.DO_FAST_PUMPING_VALVE");
+            Assert.False(Output("PMA.DO_SOFT_PUMPING_VALVE"));
+            valve.ClearWritten();
+            Input("PMA.AI_Chamber_Pressure", 100f);
+            Opens("PMA.DO_TMP_SRF_PUMPING_VALVE");
+            Assert.False(Output("PMA.DO_FAST_PUMPING_VALVE"));
+            Assert.True(Until(() => valve.WrittenText.Contains("O:")), valve.WrittenText);
+            valve.Reply("A:100000\r\n");
+            Thread.Sleep(300);
+            Assert.Equal("Pumping", State("PMA"));
+            Input("PMA.AI_Chamber_Pressure", 5f);
+            Becomes("PMA", "Idle");
         }
     }
 }

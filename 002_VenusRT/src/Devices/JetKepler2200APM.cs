@@ -749,13 +749,16 @@ namespace Venus_RT.Devices
                     _GasFinalValve.TurnValve(on, out _);
                     break;
 
+                case ValveType.PcV2:
                 case ValveType.SoftPump:
                     _SoftPumpValve.TurnValve(on, out _);
                     break;
 
+                case ValveType.PcV1:
                 case ValveType.FastPump:
                     _FastPumpValve.TurnValve(on, out _);
                     break;
+                case ValveType.PdV2:
                 case ValveType.TMPSRFPumping:
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;

@@ -630,6 +630,7 @@ namespace Venus_RT.Devices
                 case ValveType.PV42:
                     _PV42Valve.TurnValve(on, out _);
                     break;
+                case ValveType.N2:
                 case ValveType.N2Valve:
                     _N2Valve.TurnValve(on, out _);
                     break;
@@ -639,15 +640,22 @@ namespace Venus_RT.Devices
                 case ValveType.GasValve:
                     _GasFinalValve.TurnValve(on, out _);
                     break;
+                case ValveType.PcV2:
+                case ValveType.SoftPump:
                 case ValveType.SoftPumpingValve:
                     _SoftPumpValve.TurnValve(on, out _);
                     break;
+                case ValveType.PcV1:
+                case ValveType.FastPump:
                 case ValveType.HardPumpingValve:
                     _FastPumpValve.TurnValve(on, out _);
                     break;
+                case ValveType.PdV2:
+                case ValveType.TMPSRFPumping:
                 case ValveType.TurboPumpingValve:
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;
+                case ValveType.TMPSRFPurge:
                 case ValveType.TurboPurgeValve:
                     _TurboPumpPurgeValve.TurnValve(on, out _);
                     break;
