@@ -34,6 +34,13 @@ namespace Venus.Tests
         private static void Becomes(string pm, string state, int ms = 3000) =>
             Assert.True(Until(() => State(pm) == state, ms), $"{pm} is {State(pm)}, not {state}");
 
+        /// <summary>Invokes the operation as the UI does; it must be taken.</summary>
+        private static void Do(string operation, params object[] args)
+        {
+            string pm = operation.Substring(0, 3);
+            Assert.True(OP.DoOperation(operation, args), $"{operation} refused in {State(pm)}");
+        }
+
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
 
         /// <summary>Closes the chamber's slit door as its feedback inputs tell (JetPM1 has none).</summary>
@@ -52,16 +59,18 @@ namespace Venus.Tests
         [InlineData("PMC")]
         public void HomeEndsIdleOnceTheChamberIsReady(string pm)
         {
-            DoorClosed(pm);
-            Assert.True(OP.DoOperation($"{pm}.Home"));
-            Becomes(pm, "Idle");
+            Do($"{pm}.PM_Error");
+            Becomes(pm, "Error");
+            Homed(pm);
         }
 
         /// <summary>Homes the chamber with its slit door closed and waits for Idle.</summary>
         private static void Homed(string pm)
         {
             DoorClosed(pm);
-            Assert.True(OP.DoOperation($"{pm}.Home"));
+            Do($"{pm}.Home");
+            // The message is handled on the entity's thread: from Idle, first see it leave Idle.
+            Until(() => State(pm) == "Homing", 1000);
             Becomes(pm, "Idle");
         }
 
@@ -74,14 +83,14 @@ namespace Venus.Tests
             // With the slit door open the chamber never reads homed, so home keeps running until aborted.
             Input("PMA.DI_SlitDoor_Closed", false);
             Input("PMA.DI_SlitDoor_Opened", true);
-            Assert.True(OP.DoOperation("PMA.Home"));
+            Do("PMA.Home");
             Becomes("PMA", "Homing");
             Thread.Sleep(300);
             Assert.Equal("Homing", State("PMA"));
-            Assert.True(OP.DoOperation("PMA.PM_Abort"));
+            Do("PMA.PM_Abort");
             Becomes("PMA", "Idle");
 
-            Assert.True(OP.DoOperation("PMA.PM_Error"));
+            Do("PMA.PM_Error");
             Becomes("PMA", "Error");
             Assert.True(Flag("PMA.IsAlarm"));
             // The entity's table has no entry for these in Error (nor Reset in any state).
@@ -97,31 +106,31 @@ namespace Venus.Tests
         public void OnlineNeedsTheChamberIncludedAndHomeReadyAndIncludeExcludeOnlyWhileOffline()
         {
             Homed("PMA");
-            Assert.True(OP.DoOperation("PMA.PM_LineOn"));
+            Do("PMA.PM_LineOn");
             Assert.True(Until(() => Flag("PMA.IsOnline")));
             Assert.False(OP.DoOperation("PMA.PM_ChamberExclude"));
             Assert.True(Flag("PMA.IsInclude"));
-            Assert.True(OP.DoOperation("PMA.PM_LineOff"));
+            Do("PMA.PM_LineOff");
             Assert.True(Until(() => !Flag("PMA.IsOnline")));
 
-            Assert.True(OP.DoOperation("PMA.PM_ChamberExclude"));
+            Do("PMA.PM_ChamberExclude");
             Assert.False(Flag("PMA.IsInclude"));
-            Assert.True(OP.DoOperation("PMA.PM_LineOn"));
+            Do("PMA.PM_LineOn");
             Thread.Sleep(300);
             Assert.False(Flag("PMA.IsOnline"));
-            Assert.True(OP.DoOperation("PMA.PM_ChamberInclude"));
+            Do("PMA.PM_ChamberInclude");
             Assert.True(Flag("PMA.IsInclude"));
 
             // An open slit door fails the chamber's home check, so it stays offline.
             Input("PMA.DI_SlitDoor_Closed", false);
             Input("PMA.DI_SlitDoor_Opened", true);
-            Assert.True(OP.DoOperation("PMA.PM_LineOn"));
+            Do("PMA.PM_LineOn");
             Thread.Sleep(300);
             Assert.False(Flag("PMA.IsOnline"));
             DoorClosed("PMA");
-            Assert.True(OP.DoOperation("PMA.PM_LineOn"));
+            Do("PMA.PM_LineOn");
             Assert.True(Until(() => Flag("PMA.IsOnline")));
-            Assert.True(OP.DoOperation("PMA.PM_LineOff"));
+            Do("PMA.PM_LineOff");
             Assert.True(Until(() => !Flag("PMA.IsOnline")));
         }
 
@@ -176,7 +185,7 @@ namespace Venus.Tests
             var valve = DeviceLink.Get("COM13");
             valve.Reply("A:0\r\n");
 
-            Assert.True(OP.DoOperation("PMA.PM_PumpDown"));
+            Do("PMA.PM_PumpDown");
             Becomes("PMA", "Pumping");
             Opens("PMA.DO_SOFT_PUMPING_VALVE");
             Assert.False(Output("PMA.DO_FAST_PUMPING_VALVE"));
