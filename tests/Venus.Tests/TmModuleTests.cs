@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
@@ -11,6 +12,7 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
+using Torrozo.Sorter.Common;
 using Xunit;
 
 namespace Venus.Tests
@@ -45,9 +47,82 @@ namespace Venus.Tests
             Until(() => Tm("Idle"), "TM idle");
         }
 
+        [Fact]
+        public void PickAndPlaceAtALoadLockPrepareItOpenItsDoorAndMoveTheWafer()
+        {
+            Homed();
+            LoadLockAtVacuum("LLA", "COM52");
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 1);
+            Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
+
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.Pick", Moves(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PICK 1 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
+            Door("LLATSLITDOOR", false);
+            // No pre-rotation set: the arm turns to the station it picked from.
+            Answer("GOTO N 1 R RE Z DOWN SLOT 1 ARM B", "_RDY");
+            Until(() => Tm("Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.LLA, 0), "wafer picked");
+
+            Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 0, Hand.Blade1)));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PLACE 1 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
+            Door("LLATSLITDOOR", false);
+            Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 0), "wafer placed");
+            Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle after the exchange");
+            Clear(ModuleName.LLA, 0, 1);
+        }
+
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
         private static void Pump(string port, bool on) =>
             DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + (on ? "\x00\x00\x40\x00\x00" : "\x00\x00\x00\x00\x00") + "0\r\n");
+
+        private static void Homed()
+        {
+            if (Tm("Idle"))
+                return;
+            Doors();
+            Input("TM.DI_ALID_Closed", true);
+            Pump("COM51", true);
+            Assert.True(OP.DoOperation("TM.Home"));
+            Answer("HOME ALL", "_RDY");
+            Until(() => Tm("Idle"), "TM homed");
+        }
+
+        /// <summary>The load lock idle, its lid closed, its pump running and at the TM's vacuum.</summary>
+        private static void LoadLockAtVacuum(string ll, string pumpPort)
+        {
+            Input($"TM.DI_{ll}LID_Closed", true);
+            Input($"TM.AI_{ll}Pressure_Gauge", 50f);
+            Input($"TM.AI_{ll}Foreline_Gauge", 10f);
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input($"TM.DI_{ll}_VAC_SENS", true);
+            Input("TM.DI_TM_VAC_SENS", true);
+            Pump(pumpPort, true);
+            if ((string)DATA.Poll($"{ll}.FsmState") != "Idle")
+                Assert.True(OP.DoOperation($"{ll}.Home"));
+            Until(() => (string)DATA.Poll($"{ll}.FsmState") == "Idle", ll + " idle");
+        }
+
+        private static System.Collections.Generic.Queue<MoveItem> Moves(ModuleName from, int fromSlot, ModuleName to, int toSlot, Hand hand) =>
+            new System.Collections.Generic.Queue<MoveItem>(new[] { new MoveItem(from, fromSlot, to, toSlot, hand) });
+
+        private static void Clear(ModuleName module, int first, int count)
+        {
+            for (int slot = first; slot < first + count; slot++)
+                OP.DoOperation("DeleteWafer", ModuleHelper.Name(module), slot);
+        }
+
+        private static void Door(string door, bool open)
+        {
+            Input($"TM.DI_{door}_Opened", open);
+            Input($"TM.DI_{door}_Closed", !open);
+        }
 
         private static void Doors()
         {
