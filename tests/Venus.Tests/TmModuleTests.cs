@@ -36,6 +36,7 @@ namespace Venus.Tests
         [Fact]
         public void HomeHomesTheRobotClosesTheDoorsAndWaitsForTheTmPump()
         {
+            Pump("COM51", false);
             Doors();
             Input("TM.DI_ALID_Closed", true);
             Robot.ClearWritten();
@@ -76,6 +77,80 @@ namespace Venus.Tests
             Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 0), "wafer placed");
             Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle after the exchange");
             Clear(ModuleName.LLA, 0, 1);
+        }
+
+        [Fact]
+        public void RobotHomeHomesOnlyTheRobot()
+        {
+            Homed();
+            Pump("COM51", false);
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.RobotHome", "TMRobot"));
+            Answer("HOME ALL", "_RDY");
+            Until(() => Tm("Idle"), "TM idle without its pump");
+            Pump("COM51", true);
+        }
+
+        [Fact]
+        public void OperatorControlsDriveThePumpsPressureFlowAndDoors()
+        {
+            var tmPump = DeviceLink.Get("COM51");
+            tmPump.ClearWritten();
+            Assert.True(OP.DoOperation("TM.ControlPump", false));
+            Until(() => tmPump.WrittenText.Contains("@00CON_FDP_OFF\r"), "TM pump off");
+            var llbPump = DeviceLink.Get("COM53");
+            llbPump.ClearWritten();
+            Assert.True(OP.DoOperation("LLB.ControlPump", true));
+            Until(() => llbPump.WrittenText.Contains("@00CON_FDP_ON\r"), "LLB pump on");
+            Assert.True(OP.DoOperation("LLA.ControlPump", false));
+
+            Assert.True(OP.DoOperation("TM.SetChamberPressure", 85));
+            Until(() => Convert.ToDouble(Plc.GetVariable("TM.AO_TM_Pressure_SetPoint")) == 85, "TM pressure setpoint");
+            Assert.True(OP.DoOperation("TM.SetChamberFlow", 40));
+            Until(() => Math.Abs(Torrozo.Core.RT.Device.DEVICE.GetDevice<Venus_RT.Devices.IODevices.IoMfc>("TM.TM_MFC1").SetPoint - 40) < 0.1, "TM flow setpoint");
+
+            Input("TM.DI_LLB_VAC_SENS", true);
+            Input("TM.DI_TM_VAC_SENS", true);
+            Input("TM.AI_LLBPressure_Gauge", 50f);
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Assert.True(OP.DoOperation("TM.SetMFSlitDoor", "LLB", true));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBTSLITDOOR_Open"), true), "LLB TM door opened");
+            Assert.True(OP.DoOperation("TM.SetMFSlitDoor", "LLB", false));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBTSLITDOOR_Close"), true), "LLB TM door closed");
+            Input("TM.DI_LLB_VAC_SENS", false);
+            Input("TM.DI_LLB_ATM_SENS", true);
+            Assert.True(OP.DoOperation("TM.SetEFEMSlitDoor", "LLB", true));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBESLITDOOR_Open"), true), "LLB EFEM door opened");
+            Assert.True(OP.DoOperation("TM.SetEFEMSlitDoor", "LLB", false));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBESLITDOOR_Close"), true), "LLB EFEM door closed");
+            Input("TM.DI_LLB_ATM_SENS", false);
+        }
+
+        [Fact]
+        public void TmVentsToAtmosphereAndPumpsBackToBase()
+        {
+            Homed();
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input("TM.DI_TM_ATM_SENS", false);
+            Assert.True(OP.DoOperation("TM.Vent"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMN2PURGE"), true), "soft vent");
+            Input("TM.AI_TMPressure_Gauge", 20000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMN2VENT"), true) && Equals(Plc.GetVariable("TM.DO_TMVENTEXHAUST"), true), "fast vent");
+            Input("TM.AI_TMPressure_Gauge", 760000f);
+            Input("TM.DI_TM_ATM_SENS", true);
+            Until(() => Tm("Idle"), "TM vented", 5000);
+            Until(() => Off("TM.DO_TMN2VENT") && Off("TM.DO_TMVENTEXHAUST"), "vent and exhaust closed");
+
+            Pump("COM51", true);
+            Input("TM.AI_MFForeline_Gauge", 10f);
+            Assert.True(OP.DoOperation("TM.Pump"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMSOFTPUMP"), true), "soft pump");
+            Input("TM.AI_TMPressure_Gauge", 1000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMFASTPUMP"), true), "fast pump");
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input("TM.DI_TM_ATM_SENS", false);
+            Until(() => Tm("Idle"), "TM pumped");
+            Until(() => Off("TM.DO_TMFASTPUMP"), "fast pump closed");
         }
 
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
@@ -134,6 +209,8 @@ namespace Venus.Tests
         }
 
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
+
+        private static bool Off(string output) => Equals(Plc.GetVariable(output), false);
 
         private static bool Tm(string state) => (string)DATA.Poll("TM.FsmState") == state;
 

@@ -45,8 +45,8 @@ namespace Venus_RT.Modules.TM
 
         public RState Start(params object[] objs)
         {
-            // Passing "TMRobot" as the first argument skips the pump check; the flag is never
-            // cleared here, so it stays set on later starts.
+            // Passing "TMRobot" as the first argument skips the pump check of this start.
+            _TMHomeRBFlag = false;
             if (objs.Length > 0)
             {
                 if (objs[0].ToString() == "TMRobot")
