@@ -13,6 +13,8 @@ using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
+using Venus_RT.Modules;
+using Venus_RT.Modules.Schedulers;
 using Xunit;
 
 namespace Venus.Tests
@@ -153,6 +155,75 @@ namespace Venus.Tests
             Until(() => Off("TM.DO_TMFASTPUMP"), "fast pump closed");
         }
 
+        [Fact]
+        public void LoadLockVentsCoolsAndPumpsBack()
+        {
+            LoadLockAtVacuum("LLB", "COM53");
+            Input("TM.DI_LLB_VAC_SENS", false);
+            Input("TM.DI_LLB_ATM_SENS", false);
+            Assert.True(OP.DoOperation("LLB.Vent"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true), "LLB soft vent");
+            Input("TM.AI_LLBPressure_Gauge", 20000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2VENT"), true) && Equals(Plc.GetVariable("TM.DO_LLBVENTEXHAUST"), true), "LLB fast vent");
+            Input("TM.AI_LLBPressure_Gauge", 760000f);
+            Input("TM.DI_LLB_ATM_SENS", true);
+            Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBN2VENT") && Off("TM.DO_LLBVENTEXHAUST"), "LLB vented", 5000);
+
+            // Cooling, as the load lock's scheduler starts it: a vent that then flows N2 through
+            // purge and exhaust for the cooling time.
+            using (new Setting("LLB.Cooling.CoolingTime", 3))
+            {
+                var scheduler = (SchedulerLoadLock)TransferModule.Instance.GetScheduler(ModuleName.LLB);
+                scheduler.Cooling();
+                Until(() => Ll("LLB", "Cooling"), "LLB cooling");
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true) && Equals(Plc.GetVariable("TM.DO_LLBVENTEXHAUST"), true), "cooling flow", 5000);
+                Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBN2PURGE") && Off("TM.DO_LLBVENTEXHAUST"), "LLB cooled", 5000);
+            }
+
+            Input("TM.AI_LLBForeline_Gauge", 10f);
+            Assert.True(OP.DoOperation("LLB.Pump"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBSOFTPUMP"), true), "LLB soft pump");
+            Input("TM.DI_LLB_ATM_SENS", false);
+            Input("TM.AI_LLBPressure_Gauge", 1000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBFASTPUMP"), true), "LLB fast pump");
+            Input("TM.AI_LLBPressure_Gauge", 50f);
+            Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBFASTPUMP"), "LLB pumped");
+        }
+
+        [Fact]
+        public void PurgeCyclesN2AndLeakCheckFailsOnAPressureRise()
+        {
+            LoadLockAtVacuum("LLA", "COM52");
+            using (new Setting("LLA.PurgeCycleCount", 1))
+            {
+                // Below the purge pressure: N2 flows in until the load lock reaches it.
+                Input("TM.AI_LLAPressure_Gauge", 5f);
+                Assert.True(OP.DoOperation("LLA.Purging"));
+                Until(() => Ll("LLA", "Purging"), "LLA purging");
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLAN2PURGE"), true), "purge N2 in", 5000);
+                Input("TM.AI_LLAPressure_Gauge", 50f);
+                Until(() => Ll("LLA", "Idle") && Off("TM.DO_LLAN2PURGE") && Off("TM.DO_LLAFASTPUMP"), "LLA purged", 5000);
+            }
+
+            Homed();
+            Pump("COM51", true);
+            using (new Setting("TM.LeakCheckPumpTime", 0))
+            using (new Setting("TM.LeakCheckWaitTime", 1))
+            using (var alarms = new Alarms())
+            {
+                Input("TM.AI_TMPressure_Gauge", 1000f);
+                Assert.True(OP.DoOperation("TM.Leak"));
+                Until(() => Equals(Plc.GetVariable("TM.DO_TMFASTPUMP"), true), "TM pumped to base", 5000);
+                Input("TM.AI_TMPressure_Gauge", 50f);
+                Until(() => Off("TM.DO_TMFASTPUMP"), "TM isolated for the leak check", 5000);
+                // 1 mTorr more after the 1 s wait is 60 mTorr a minute, above the 30 allowed.
+                Input("TM.AI_TMPressure_Gauge", 51f);
+                Until(() => Tm("Error"), "TM in error", 5000);
+                alarms.Expect("TM", "Leakcheck");
+            }
+            Input("TM.AI_TMPressure_Gauge", 50f);
+        }
+
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
         private static void Pump(string port, bool on) =>
             DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + (on ? "\x00\x00\x40\x00\x00" : "\x00\x00\x00\x00\x00") + "0\r\n");
@@ -164,8 +235,11 @@ namespace Venus.Tests
             Doors();
             Input("TM.DI_ALID_Closed", true);
             Pump("COM51", true);
+            Robot.ClearWritten();
             Assert.True(OP.DoOperation("TM.Home"));
             Answer("HOME ALL", "_RDY");
+            Until(() => Tm("Idle") || Equals(DATA.Poll("TM.Home.StepNo"), 3), "TM pump check");
+            Pump("COM51", true);
             Until(() => Tm("Idle"), "TM homed");
         }
 
@@ -209,6 +283,37 @@ namespace Venus.Tests
         }
 
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
+
+        /// <summary>A setting changed for a test, restored on dispose.</summary>
+        private sealed class Setting : IDisposable
+        {
+            private readonly string _name;
+            private readonly object _old;
+
+            public Setting(string name, object value)
+            {
+                _name = name;
+                _old = SC.GetConfigItem(name).Value;
+                SC.SetItemValue(name, value);
+            }
+
+            public void Dispose() => SC.SetItemValue(_name, _old);
+        }
+
+        private sealed class Alarms : IDisposable
+        {
+            private readonly ConcurrentQueue<EventItem> _seen = new ConcurrentQueue<EventItem>();
+
+            public Alarms() => Singleton<EventManager>.Instance.FireEvent += _seen.Enqueue;
+
+            public void Dispose() => Singleton<EventManager>.Instance.FireEvent -= _seen.Enqueue;
+
+            public void Expect(string source, string text) =>
+                Until(() => _seen.Any(e => e.Level >= EventLevel.Alarm && e.Source == source && e.Description.Contains(text)),
+                    $"an alarm of {source} with '{text}' (seen: " + string.Join(" | ", _seen.Select(e => $"{e.Source} {e.Description}")) + ")");
+        }
+
+        private static bool Ll(string ll, string state) => (string)DATA.Poll($"{ll}.FsmState") == state;
 
         private static bool Off(string output) => Equals(Plc.GetVariable(output), false);
 
