@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.Schedulers;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
@@ -11,6 +12,9 @@ using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
+using Torrozo.Sorter.Common;
+using Venus_RT.Modules;
+using Venus_RT.Modules.Schedulers;
 using Xunit;
 
 namespace Venus.Tests
@@ -34,6 +38,7 @@ namespace Venus.Tests
         [Fact]
         public void HomeHomesTheRobotClosesTheDoorsAndWaitsForTheTmPump()
         {
+            Pump("COM51", false);
             Doors();
             Input("TM.DI_ALID_Closed", true);
             Robot.ClearWritten();
@@ -45,9 +50,228 @@ namespace Venus.Tests
             Until(() => Tm("Idle"), "TM idle");
         }
 
+        [Fact]
+        public void PickAndPlaceAtALoadLockPrepareItOpenItsDoorAndMoveTheWafer()
+        {
+            Homed();
+            LoadLockAtVacuum("LLA", "COM52");
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 1);
+            Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
+
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.Pick", Moves(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PICK 1 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
+            Door("LLATSLITDOOR", false);
+            // No pre-rotation set: the arm turns to the station it picked from.
+            Answer("GOTO N 1 R RE Z DOWN SLOT 1 ARM B", "_RDY");
+            Until(() => Tm("Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.LLA, 0), "wafer picked");
+
+            Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 0, Hand.Blade1)));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PLACE 1 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
+            Door("LLATSLITDOOR", false);
+            Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 0), "wafer placed");
+            Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle after the exchange");
+            Clear(ModuleName.LLA, 0, 1);
+        }
+
+        [Fact]
+        public void RobotHomeHomesOnlyTheRobot()
+        {
+            Homed();
+            Pump("COM51", false);
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.RobotHome", "TMRobot"));
+            Answer("HOME ALL", "_RDY");
+            Until(() => Tm("Idle"), "TM idle without its pump");
+            Pump("COM51", true);
+        }
+
+        [Fact]
+        public void OperatorControlsDriveThePumpsPressureFlowAndDoors()
+        {
+            var tmPump = DeviceLink.Get("COM51");
+            tmPump.ClearWritten();
+            Assert.True(OP.DoOperation("TM.ControlPump", false));
+            Until(() => tmPump.WrittenText.Contains("@00CON_FDP_OFF\r"), "TM pump off");
+            var llbPump = DeviceLink.Get("COM53");
+            llbPump.ClearWritten();
+            Assert.True(OP.DoOperation("LLB.ControlPump", true));
+            Until(() => llbPump.WrittenText.Contains("@00CON_FDP_ON\r"), "LLB pump on");
+            Assert.True(OP.DoOperation("LLA.ControlPump", false));
+
+            Assert.True(OP.DoOperation("TM.SetChamberPressure", 85));
+            Until(() => Convert.ToDouble(Plc.GetVariable("TM.AO_TM_Pressure_SetPoint")) == 85, "TM pressure setpoint");
+            Assert.True(OP.DoOperation("TM.SetChamberFlow", 40));
+            Until(() => Math.Abs(Torrozo.Core.RT.Device.DEVICE.GetDevice<Venus_RT.Devices.IODevices.IoMfc>("TM.TM_MFC1").SetPoint - 40) < 0.1, "TM flow setpoint");
+
+            Input("TM.DI_LLB_VAC_SENS", true);
+            Input("TM.DI_TM_VAC_SENS", true);
+            Input("TM.AI_LLBPressure_Gauge", 50f);
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Assert.True(OP.DoOperation("TM.SetMFSlitDoor", "LLB", true));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBTSLITDOOR_Open"), true), "LLB TM door opened");
+            Assert.True(OP.DoOperation("TM.SetMFSlitDoor", "LLB", false));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBTSLITDOOR_Close"), true), "LLB TM door closed");
+            Input("TM.DI_LLB_VAC_SENS", false);
+            Input("TM.DI_LLB_ATM_SENS", true);
+            Assert.True(OP.DoOperation("TM.SetEFEMSlitDoor", "LLB", true));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBESLITDOOR_Open"), true), "LLB EFEM door opened");
+            Assert.True(OP.DoOperation("TM.SetEFEMSlitDoor", "LLB", false));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBESLITDOOR_Close"), true), "LLB EFEM door closed");
+            Input("TM.DI_LLB_ATM_SENS", false);
+        }
+
+        [Fact]
+        public void TmVentsToAtmosphereAndPumpsBackToBase()
+        {
+            Homed();
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input("TM.DI_TM_ATM_SENS", false);
+            Assert.True(OP.DoOperation("TM.Vent"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMN2PURGE"), true), "soft vent");
+            Input("TM.AI_TMPressure_Gauge", 20000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMN2VENT"), true) && Equals(Plc.GetVariable("TM.DO_TMVENTEXHAUST"), true), "fast vent");
+            Input("TM.AI_TMPressure_Gauge", 760000f);
+            Input("TM.DI_TM_ATM_SENS", true);
+            Until(() => Tm("Idle"), "TM vented", 5000);
+            Until(() => Off("TM.DO_TMN2VENT") && Off("TM.DO_TMVENTEXHAUST"), "vent and exhaust closed");
+
+            Pump("COM51", true);
+            Input("TM.AI_MFForeline_Gauge", 10f);
+            Assert.True(OP.DoOperation("TM.Pump"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMSOFTPUMP"), true), "soft pump");
+            Input("TM.AI_TMPressure_Gauge", 1000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_TMFASTPUMP"), true), "fast pump");
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input("TM.DI_TM_ATM_SENS", false);
+            Until(() => Tm("Idle"), "TM pumped");
+            Until(() => Off("TM.DO_TMFASTPUMP"), "fast pump closed");
+        }
+
+        [Fact]
+        public void LoadLockVentsCoolsAndPumpsBack()
+        {
+            LoadLockAtVacuum("LLB", "COM53");
+            Input("TM.DI_LLB_VAC_SENS", false);
+            Input("TM.DI_LLB_ATM_SENS", false);
+            Assert.True(OP.DoOperation("LLB.Vent"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true), "LLB soft vent");
+            Input("TM.AI_LLBPressure_Gauge", 20000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2VENT"), true) && Equals(Plc.GetVariable("TM.DO_LLBVENTEXHAUST"), true), "LLB fast vent");
+            Input("TM.AI_LLBPressure_Gauge", 760000f);
+            Input("TM.DI_LLB_ATM_SENS", true);
+            Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBN2VENT") && Off("TM.DO_LLBVENTEXHAUST"), "LLB vented", 5000);
+
+            // Cooling, as the load lock's scheduler starts it: a vent that then flows N2 through
+            // purge and exhaust for the cooling time.
+            using (new Setting("LLB.Cooling.CoolingTime", 3))
+            {
+                var scheduler = (SchedulerLoadLock)TransferModule.Instance.GetScheduler(ModuleName.LLB);
+                scheduler.Cooling();
+                Until(() => Ll("LLB", "Cooling"), "LLB cooling");
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true) && Equals(Plc.GetVariable("TM.DO_LLBVENTEXHAUST"), true), "cooling flow", 5000);
+                Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBN2PURGE") && Off("TM.DO_LLBVENTEXHAUST"), "LLB cooled", 5000);
+            }
+
+            Input("TM.AI_LLBForeline_Gauge", 10f);
+            Assert.True(OP.DoOperation("LLB.Pump"));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBSOFTPUMP"), true), "LLB soft pump");
+            Input("TM.DI_LLB_ATM_SENS", false);
+            Input("TM.AI_LLBPressure_Gauge", 1000f);
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLBFASTPUMP"), true), "LLB fast pump");
+            Input("TM.AI_LLBPressure_Gauge", 50f);
+            Until(() => Ll("LLB", "Idle") && Off("TM.DO_LLBFASTPUMP"), "LLB pumped");
+        }
+
+        [Fact]
+        public void PurgeCyclesN2AndLeakCheckFailsOnAPressureRise()
+        {
+            LoadLockAtVacuum("LLA", "COM52");
+            using (new Setting("LLA.PurgeCycleCount", 1))
+            {
+                // Below the purge pressure: N2 flows in until the load lock reaches it.
+                Input("TM.AI_LLAPressure_Gauge", 5f);
+                Assert.True(OP.DoOperation("LLA.Purging"));
+                Until(() => Ll("LLA", "Purging"), "LLA purging");
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLAN2PURGE"), true), "purge N2 in", 5000);
+                Input("TM.AI_LLAPressure_Gauge", 50f);
+                Until(() => Ll("LLA", "Idle") && Off("TM.DO_LLAN2PURGE") && Off("TM.DO_LLAFASTPUMP"), "LLA purged", 5000);
+            }
+
+            Homed();
+            Pump("COM51", true);
+            using (new Setting("TM.LeakCheckPumpTime", 0))
+            using (new Setting("TM.LeakCheckWaitTime", 1))
+            using (var alarms = new Alarms())
+            {
+                Input("TM.AI_TMPressure_Gauge", 1000f);
+                Assert.True(OP.DoOperation("TM.Leak"));
+                Until(() => Equals(Plc.GetVariable("TM.DO_TMFASTPUMP"), true), "TM pumped to base", 5000);
+                Input("TM.AI_TMPressure_Gauge", 50f);
+                Until(() => Off("TM.DO_TMFASTPUMP"), "TM isolated for the leak check", 5000);
+                // 1 mTorr more after the 1 s wait is 60 mTorr a minute, above the 30 allowed.
+                Input("TM.AI_TMPressure_Gauge", 51f);
+                Until(() => Tm("Error"), "TM in error", 5000);
+                alarms.Expect("TM", "Leakcheck");
+            }
+            Input("TM.AI_TMPressure_Gauge", 50f);
+        }
+
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
         private static void Pump(string port, bool on) =>
             DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + (on ? "\x00\x00\x40\x00\x00" : "\x00\x00\x00\x00\x00") + "0\r\n");
+
+        private static void Homed()
+        {
+            if (Tm("Idle"))
+                return;
+            Doors();
+            Input("TM.DI_ALID_Closed", true);
+            Pump("COM51", true);
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.Home"));
+            Answer("HOME ALL", "_RDY");
+            Until(() => Tm("Idle") || Equals(DATA.Poll("TM.Home.StepNo"), 3), "TM pump check");
+            Pump("COM51", true);
+            Until(() => Tm("Idle"), "TM homed");
+        }
+
+        /// <summary>The load lock idle, its lid closed, its pump running and at the TM's vacuum.</summary>
+        private static void LoadLockAtVacuum(string ll, string pumpPort)
+        {
+            Input($"TM.DI_{ll}LID_Closed", true);
+            Input($"TM.AI_{ll}Pressure_Gauge", 50f);
+            Input($"TM.AI_{ll}Foreline_Gauge", 10f);
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input($"TM.DI_{ll}_VAC_SENS", true);
+            Input("TM.DI_TM_VAC_SENS", true);
+            Pump(pumpPort, true);
+            if ((string)DATA.Poll($"{ll}.FsmState") != "Idle")
+                Assert.True(OP.DoOperation($"{ll}.Home"));
+            Until(() => (string)DATA.Poll($"{ll}.FsmState") == "Idle", ll + " idle");
+        }
+
+        private static System.Collections.Generic.Queue<MoveItem> Moves(ModuleName from, int fromSlot, ModuleName to, int toSlot, Hand hand) =>
+            new System.Collections.Generic.Queue<MoveItem>(new[] { new MoveItem(from, fromSlot, to, toSlot, hand) });
+
+        private static void Clear(ModuleName module, int first, int count)
+        {
+            for (int slot = first; slot < first + count; slot++)
+                OP.DoOperation("DeleteWafer", ModuleHelper.Name(module), slot);
+        }
+
+        private static void Door(string door, bool open)
+        {
+            Input($"TM.DI_{door}_Opened", open);
+            Input($"TM.DI_{door}_Closed", !open);
+        }
 
         private static void Doors()
         {
@@ -59,6 +283,39 @@ namespace Venus.Tests
         }
 
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
+
+        /// <summary>A setting changed for a test, restored on dispose.</summary>
+        private sealed class Setting : IDisposable
+        {
+            private readonly string _name;
+            private readonly object _old;
+
+            public Setting(string name, object value)
+            {
+                _name = name;
+                _old = SC.GetConfigItem(name).Value;
+                SC.SetItemValue(name, value);
+            }
+
+            public void Dispose() => SC.SetItemValue(_name, _old);
+        }
+
+        private sealed class Alarms : IDisposable
+        {
+            private readonly ConcurrentQueue<EventItem> _seen = new ConcurrentQueue<EventItem>();
+
+            public Alarms() => Singleton<EventManager>.Instance.FireEvent += _seen.Enqueue;
+
+            public void Dispose() => Singleton<EventManager>.Instance.FireEvent -= _seen.Enqueue;
+
+            public void Expect(string source, string text) =>
+                Until(() => _seen.Any(e => e.Level >= EventLevel.Alarm && e.Source == source && e.Description.Contains(text)),
+                    $"an alarm of {source} with '{text}' (seen: " + string.Join(" | ", _seen.Select(e => $"{e.Source} {e.Description}")) + ")");
+        }
+
+        private static bool Ll(string ll, string state) => (string)DATA.Poll($"{ll}.FsmState") == state;
+
+        private static bool Off(string output) => Equals(Plc.GetVariable(output), false);
 
         private static bool Tm(string state) => (string)DATA.Poll("TM.FsmState") == state;
 
