@@ -452,7 +452,7 @@ namespace Venus_RT.Modules
 
             #region Goto
             Transition(STATE.Idle, MSG.Goto, fnGoto, STATE.Gotoing);
-            Transition(STATE.Gotoing, MSG.ActionDone, fnActionDone, STATE.Idle);
+            Transition(STATE.Gotoing, FSM_MSG.TIMEOUT, fnActionDone, STATE.Idle);
             #endregion
 
             #region Map
@@ -462,12 +462,12 @@ namespace Venus_RT.Modules
 
             #region Grip 夹取
             Transition(STATE.Idle, MSG.Grip, fnGrip, STATE.Gripping);
-            Transition(STATE.Gripping, MSG.ActionDone, fnActionDone, STATE.Idle);
+            Transition(STATE.Gripping, FSM_MSG.TIMEOUT, fnActionDone, STATE.Idle);
             #endregion
 
             #region UnGrip 松开
             Transition(STATE.Idle, MSG.Ungrip, fnUngrip, STATE.Ungripping);
-            Transition(STATE.Ungripping, MSG.ActionDone, fnActionDone, STATE.Idle);
+            Transition(STATE.Ungripping, FSM_MSG.TIMEOUT, fnActionDone, STATE.Idle);
             #endregion
 
             #region Lift

@@ -133,7 +133,7 @@ namespace Venus_RT.Modules.LPs
 
             OP.Subscribe(Module + ".Online", (cmd, args) =>
             {
-                PostMsg(MSG.Online);
+                PostMsg(MSG.Online, args[0]);
                 return true;
             });
 
