@@ -179,17 +179,23 @@ namespace Venus.Tests
         }
 
         [Fact]
-        public void AfterItsHomeALoadPortRecoversByResetFromTheErrorOfACommandTheEfemRefuses()
+        public void ALoadPortCommandLeftUnansweredOrRefusedEndsInItsErrorWithAnAlarmAndHomeOrResetRecoverIt()
         {
             int timeout = SC.GetValue<int>("EFEM.LoadPort.MotionTimeout");
             try
             {
                 Home("000");
+                SC.SetItemValue("EFEM.LoadPort.MotionTimeout", 1);
+                int alarms = Alarms.Count;
+                LoadPort($"{Port}.Home", "Homing", "MOV:HOMING/P1;", null);
+                Until(() => IsPort("Init"), "LP1 in Init after the home timeout");
+                Assert.Contains(Alarms.Skip(alarms), a => a.Source == ModuleName.LP1.ToString() && a.EventEnum == nameof(eEvent.ERR_ROUTINE_FAILED));
+                Link.Reply("INF:HOMING/P1;\r");
+
                 LoadPort($"{Port}.Home", "Homing", "MOV:HOMING/P1;", "INF:HOMING/P1;");
                 Until(() => IsPort("Idle"), "LP1 homed");
 
-                SC.SetItemValue("EFEM.LoadPort.MotionTimeout", 1);
-                int alarms = Alarms.Count;
+                alarms = Alarms.Count;
                 LoadPort($"{Port}.Clamp", "Clamping", "MOV:CLAMP/P1;", "CAN:CLAMP/P1|BUSY;");
                 Until(() => IsPort("Error") && IsEfem("Error"), "LP1 and the EFEM in error");
                 Assert.Contains(Alarms.Skip(alarms), a => a.Source == ModuleName.LP1.ToString() && a.EventEnum == nameof(eEvent.ERR_ROUTINE_FAILED));

@@ -363,12 +363,12 @@ namespace Venus_RT.Modules.LPs
 
         /// <summary>
         /// The port stays in Homing until the routine reports End. Only End marks the port as
-        /// initialised, and only Failed posts Error.
+        /// initialised, and Failed or Timeout posts Error.
         /// </summary>
         private bool FsmMonitorHomeTask(object[] param)
         {
             RState routeState = MonitorRoutine();
-            if (routeState == RState.Failed)
+            if (routeState == RState.Failed || routeState == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 return false;
