@@ -133,7 +133,7 @@ namespace Venus_RT.Modules.LPs
 
             OP.Subscribe(Module + ".Online", (cmd, args) =>
             {
-                PostMsg(MSG.Online);
+                PostMsg(MSG.Online, args[0]);
                 return true;
             });
 
@@ -363,12 +363,12 @@ namespace Venus_RT.Modules.LPs
 
         /// <summary>
         /// The port stays in Homing until the routine reports End. Only End marks the port as
-        /// initialised, and only Failed posts Error.
+        /// initialised, and Failed or Timeout posts Error.
         /// </summary>
         private bool FsmMonitorHomeTask(object[] param)
         {
             RState routeState = MonitorRoutine();
-            if (routeState == RState.Failed)
+            if (routeState == RState.Failed || routeState == RState.Timeout)
             {
                 PostMsg(MSG.Error);
                 return false;
