@@ -2,16 +2,21 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using System.IO;
 using MECF.Framework.Common.Communications;
+using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
+using MECF.Framework.Common.Twincat;
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.OperationCenter;
+using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Torrozo.Sorter.Common;
+using Venus_Core;
 using Venus_RT.Modules;
 using Xunit;
 
@@ -26,6 +31,7 @@ namespace Venus.Tests
         private static RouteManager Route => Singleton<RouteManager>.Instance;
         private static WaferManager Wafers => Singleton<WaferManager>.Instance;
         private static DeviceLink Efem => DeviceLink.Get(SC.GetStringValue("EFEM.IPAddress"));
+        private static DeviceLink Robot => DeviceLink.Get(SC.GetStringValue("TM.IPAddress"));
 
         public SystemTests()
         {
@@ -35,22 +41,20 @@ namespace Venus.Tests
         [Fact]
         public void ACommandWithNoEntryInTheCurrentStateIsRefusedWithRouteManagersReason()
         {
-            Assert.Equal("Init", DATA.Poll("Rt.Status"));
+            string state = (string)DATA.Poll("Rt.Status");
+            Assert.Contains(state, new[] { "Init", "Idle" });
             using (var events = new Events())
             {
-                Assert.False(OP.DoOperation("System.SetAutoMode"));
+                Assert.False(OP.DoOperation("System.SetManualMode"));
                 Assert.False(OP.DoOperation("System.CassetteLeave"));
                 Assert.False(OP.DoOperation("System.ResetIdleCleanTime", "PMA"));
-                Assert.False(OP.DoOperation("System.MoveWafer", "LP1", 0, "PMA", 0, false, 0, false, 0, "Blade1"));
+                Assert.False(OP.DoOperation("TMCycle.Abort"));
                 Assert.False(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out _));
 
-                events.Saw("System is in Init state，can not do SetAutoMode");
-                events.Saw("System is in Init state，can not do CassetteLeave");
-                events.Saw("System is in Init state，can not do ResetIdleCleanTime");
-                events.Saw("System is in Init state，can not do MoveWafer");
-                events.Saw("System is in Init state，can not do StartEAPJob");
+                foreach (string msg in new[] { "SetManualMode", "CassetteLeave", "ResetIdleCleanTime", "StopCycle", "StartEAPJob" })
+                    events.Saw($"System is in {state} state，can not do {msg}");
             }
-            Assert.Equal("Init", DATA.Poll("Rt.Status"));
+            Assert.Equal(state, DATA.Poll("Rt.Status"));
         }
 
         [Fact]
@@ -133,23 +137,174 @@ namespace Venus.Tests
         }
 
         [Fact]
-        public void HomeStartsTheModulesHomesAndAbortReturnsTheSystemToInit()
+        public void HomeWaitsForEveryModuleAndAbortLeavesItForInit()
+        {
+            EfemToInit();
+            Assert.True(OP.DoOperation("System.Home"));
+            Until(() => Sys("Homing"), "system homing");
+            Assert.False(OP.DoOperation("System.Home"));
+            Assert.True(OP.DoOperation("System.Abort"));
+            Until(() => Sys("Init"), "system back in Init");
+            Assert.True((bool)DATA.Poll("System.IsIdle"));
+            Assert.False((bool)DATA.Poll("System.IsBusy"));
+            // The modules' own homes go on; answering them leaves them idle.
+            AnswerHomes();
+
+            Idle();
+            Assert.Equal(1, DATA.Poll("EquipmentStatus"));
+            Assert.Equal("Idle", DATA.Poll("TM.FsmState").ToString());
+            Assert.Equal("Idle", DATA.Poll("PMA.FsmState").ToString());
+            Assert.Equal("Idle", DATA.Poll("LLB.FsmState").ToString());
+        }
+
+        [Fact]
+        public void AutoModeIsEnteredFromIdleAndLeftWhenNoJobRuns()
+        {
+            Idle();
+            Assert.Equal(1, DATA.Poll("EquipmentMode"));
+            Assert.True(OP.DoOperation("System.SetAutoMode"));
+            Until(() => Sys("AutoIdle"), "auto idle");
+            Assert.True((bool)DATA.Poll("System.IsAutoMode"));
+            Assert.Equal(0, DATA.Poll("EquipmentMode"));
+            Assert.False(OP.DoOperation("System.Home"));
+            Assert.True(OP.DoOperation("System.SetManualMode"));
+            Until(() => Sys("Idle"), "manual idle");
+            Assert.False((bool)DATA.Poll("System.IsAutoMode"));
+        }
+
+        [Fact]
+        public void TheHostSelectsStartsPausesResumesAndAbortsAJobAndIsToldOfEach()
+        {
+            JobReady();
+            string lot = "LOT" + DateTime.Now.Ticks;
+            try
+            {
+                using (var events = new Events())
+                {
+                    Refused("PP-SELECT", "slot sequence parameter not valid, length is 1, should be 25", "1", "CJ9", "LOT9", new object[] { Sequence });
+                    events.Host("PortPPSelectFailed", "JobID=CJ9", "PortID=1");
+
+                    Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", lot, Slots(0), new object[] { "W01" } }, out string reason), reason);
+                    events.Host("PortPPSelected", "LotID=" + lot, "JobID=CJ1", "PortID=1", "SequenceID=" + Sequence);
+                    var wafer = Wafers.GetWafer(ModuleName.LP1, 0);
+                    Assert.Equal(Sequence, wafer.SequenceName);
+                    Assert.Equal(lot, wafer.LotId);
+                    Refused("PP-SELECT", "The same jobid CJ1 already exists, please re-enter the jobid", "1", "CJ1", "LOT1", Slots(0));
+
+                    Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Host("PortJobStarted", "JobID=CJ1", "PortID=1", "SequenceID=" + Sequence);
+                    Until(() => Sys("AutoRunning"), "auto running");
+                    Assert.True(Route.ExcuteCommand("PAUSEJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Host("PortJobPaused", "JobID=CJ1");
+                    Assert.True(Route.ExcuteCommand("RESUMEJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Host("PortJobResumed", "JobID=CJ1");
+                    Assert.True(Route.ExcuteCommand("ABORTJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Host("PortJobAborted", "LotID=" + lot, "JobID=CJ1", "PortID=1");
+                    Until(() => Sys("AutoIdle"), "auto idle once the job is gone");
+                    Assert.Equal(1L, Convert.ToInt64(DataQuery.Query($"SELECT COUNT(*) FROM lot_data WHERE lot_id = '{lot}'").Rows[0][0]));
+                }
+            }
+            finally
+            {
+                JobDone();
+            }
+        }
+
+        private const string Sequence = "SysTestSeq";
+
+        /// <summary>The host's slot list: the sequence in the given slots, blank elsewhere.</summary>
+        private static object[] Slots(params int[] slots) =>
+            Enumerable.Range(0, SC.GetValue<int>("EFEM.LoadPort.SlotNumber")).Select(i => (object)(slots.Contains(i) ? Sequence : "")).ToArray();
+
+        /// <summary>
+        /// Idle, then a carrier loaded and mapped on LP1 with a wafer in slot 1, the sequence (LLA,
+        /// PMA with its recipe, LLB) and recipe files, PMA online, and auto mode.
+        /// </summary>
+        private static void JobReady()
+        {
+            Idle();
+            Efem.Reply("EVT:SYSSTATUS/P1/2C1/0;\r");
+            Efem.ClearWritten();
+            Assert.True(OP.DoOperation("LP1.Load"));
+            Until(() => Efem.WrittenMessages.Contains("MOV:LOAD/P1;\r"), "load written");
+            Efem.Reply("INF:LOAD/P1;\r");
+            Until(() => (bool)DATA.Poll("LP1.IsLoaded") && (string)DATA.Poll("LP1.Status") == "Idle" && IsEfem("Idle"), "LP1 loaded");
+            Assert.True(OP.DoOperation("LP1.Map"));
+            Until(() => Efem.WrittenMessages.Contains("MOV:MAPPING/P1;\r"), "map written");
+            Efem.Reply("EVT:MOTNTYP/P1/1000000000000000000000000;\r");
+            Efem.Reply("INF:MAPPING/P1;\r");
+            Until(() => (bool)DATA.Poll("LP1.IsMapped") && IsEfem("Idle"), "LP1 mapped");
+
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", RecipeUnity.CreateRecipe(JetChamber.Kepler2200A, RecipeType.Process, "SysTestEtch", "admin"), false, false));
+            Directory.CreateDirectory(Path.Combine("Recipes", "Sequence"));
+            File.WriteAllText(Path.Combine("Recipes", "Sequence", Sequence + ".seq"),
+                "<Sequence LLInOutPath=\"AInBOut\"><Step Module=\"LLA\" /><Step Module=\"PMA\" PMARecipe=\"SysTestEtch\" /><Step Module=\"LLB\" /></Sequence>");
+            Assert.True(OP.DoOperation("PMA.PM_LineOn"));
+            Until(() => (bool)DATA.Poll("PMA.IsOnline"), "PMA online");
+            Assert.True(OP.DoOperation("System.SetAutoMode"));
+            Until(() => Sys("AutoIdle"), "auto idle");
+        }
+
+        /// <summary>Back to manual mode with PMA offline and LP1 unloaded and empty.</summary>
+        private static void JobDone()
+        {
+            Route.ExcuteCommand("ABORTJOB", new object[] { "CJ1" }, out _);
+            OP.DoOperation("System.SetManualMode");
+            Until(() => Sys("Idle"), "manual idle");
+            OP.DoOperation("PMA.PM_LineOff");
+            Efem.ClearWritten();
+            Until(() => (string)DATA.Poll("LP1.Status") == "Idle", "LP1 idle");
+            Assert.True(OP.DoOperation("LP1.Unload"));
+            Until(() => Efem.WrittenMessages.Contains("MOV:UNLD/P1;\r"), "unload written");
+            Efem.Reply("INF:UNLD/P1;\r");
+            Until(() => !(bool)DATA.Poll("LP1.IsLoaded") && (string)DATA.Poll("LP1.Status") == "Idle" && IsEfem("Idle"), "LP1 unloaded");
+            Efem.Reply("EVT:SYSSTATUS/P1/2C0/0;\r");
+            for (int slot = 0; slot < 25; slot++)
+                OP.DoOperation("DeleteWafer", "LP1", slot);
+        }
+
+        /// <summary>Brings the system to Idle with System.Home, answering every module's home.</summary>
+        private static void Idle()
+        {
+            if (Sys("Idle"))
+                return;
+            EfemToInit();
+            Assert.True(OP.DoOperation("System.Home"));
+            AnswerHomes();
+            Until(() => Sys("Idle"), "system idle", 10000);
+        }
+
+        private static void EfemToInit()
         {
             Efem.Reply("INF:INI;\r");
             Until(() => IsEfem("Init"), "EFEM Init");
             Efem.ClearWritten();
-
-            Assert.True(OP.DoOperation("System.Home"));
-            Until(() => (string)DATA.Poll("Rt.Status") == "Homing", "system homing");
-            AnswerEfemHome();
-            Until(() => IsEfem("Idle"), "EFEM homed by the system home");
-            Assert.False(OP.DoOperation("System.Home"));
-
-            Assert.True(OP.DoOperation("System.Abort"));
-            Until(() => (string)DATA.Poll("Rt.Status") == "Init", "system back in Init");
-            Assert.True((bool)DATA.Poll("System.IsIdle"));
-            Assert.False((bool)DATA.Poll("System.IsBusy"));
+            Robot.ClearWritten();
         }
+
+        /// <summary>
+        /// The inputs and replies the modules' homes wait for: doors and lids closed, the TM and its
+        /// pump, the EFEM's home sequence, the TM robot's home.
+        /// </summary>
+        private static void AnswerHomes()
+        {
+            foreach (var door in new[] { "TM.DI_LLATSLITDOOR", "TM.DI_LLBTSLITDOOR", "TM.DI_LLAESLITDOOR", "TM.DI_LLBESLITDOOR", "TM.DI_PMASlitDoor", "TM.DI_PMBSlitDoor", "TM.DI_PMCSlitDoor", "TM.DI_PMDSlitDoor", "PMA.DI_SlitDoor", "PMB.DI_ATMDoorCylinder" })
+            {
+                Input(door + "_Opened", false);
+                Input(door + "_Closed", true);
+            }
+            foreach (var lid in new[] { "TM.DI_ALID_Closed", "TM.DI_LLALID_Closed", "TM.DI_LLBLID_Closed" })
+                Input(lid, true);
+            DeviceLink.Get("COM51").Reply("@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
+            AnswerEfemHome();
+            Until(() => Robot.WrittenMessages.Contains("HOME ALL\r\n"), "TM robot home");
+            Robot.Reply("_RDY\r\n");
+            Until(() => IsEfem("Idle") && (string)DATA.Poll("TM.FsmState") == "Idle", "EFEM and TM homed", 8000);
+        }
+
+        private static bool Sys(string state) => (string)DATA.Poll("Rt.Status") == state;
+
+        private static void Input(string point, object value) => Assert.True(Singleton<TwincatAdoObjectManager>.Instance.SetVariable(point, value), point);
 
         [Fact]
         public void HostLoadPortCommandsDriveTheLoadPortTheyNumber()
@@ -225,6 +380,16 @@ namespace Venus.Tests
             public Events() => Singleton<EventManager>.Instance.FireEvent += _seen.Enqueue;
 
             public void Dispose() => Singleton<EventManager>.Instance.FireEvent -= _seen.Enqueue;
+
+            /// <summary>An event to the host of the name, with the data values given as "key=value".</summary>
+            public void Host(string name, params string[] data)
+            {
+                bool Seen() => _seen.Any(e => e.EventEnum == name && data.All(d => e.DVID != null && e.DVID.Any(kv => kv.Key + "=" + kv.Value == d)));
+                var watch = Stopwatch.StartNew();
+                while (!Seen() && watch.ElapsedMilliseconds < 3000)
+                    System.Threading.Thread.Sleep(20);
+                Assert.True(Seen(), name + " " + string.Join(",", data) + " not seen in: " + string.Join(" | ", _seen.Select(e => e.EventEnum + " " + string.Join(",", e.DVID?.Select(kv => kv.Key + "=" + kv.Value) ?? new string[0]))));
+            }
 
             public void Saw(string description) =>
                 Assert.True(_seen.Any(e => e.Description == description), description + " not seen in: " + string.Join(" | ", _seen.Select(e => e.Description)));
