@@ -210,17 +210,80 @@ namespace Venus.Tests
             }
         }
 
+        [Fact]
+        public void MoveWaferReturnWaferAndReturnAllWaferCarryTheWaferByTheEfemRobotAndBack()
+        {
+            CarrierReady();
+            try
+            {
+                using (new Answering())
+                {
+                    Guid wafer = Wafers.GetWafer(ModuleName.LP1, 0).InnerId;
+                    bool At(ModuleName module) => Wafers.GetWafer(module, 0).InnerId == wafer && Sys("Idle");
+
+                    Assert.True(OP.DoOperation("System.MoveWafer", "LP1", 0, "EfemRobot", 0, false, 0, false, 0, "Blade1"));
+                    Until(() => At(ModuleName.EfemRobot), "wafer moved to the EFEM robot");
+                    Assert.True(Wafers.CheckNoWafer(ModuleName.LP1, 0));
+
+                    Assert.True(OP.DoOperation("ReturnWafer", "EfemRobot", 0));
+                    Until(() => At(ModuleName.LP1), "wafer returned to its slot");
+
+                    Assert.True(OP.DoOperation("System.MoveWafer", "LP1", 0, "EfemRobot", 0, false, 0, false, 0, "Blade1"));
+                    Until(() => At(ModuleName.EfemRobot), "wafer moved to the EFEM robot again");
+                    Assert.True(OP.DoOperation("System.ReturnAllWafer", "", 0, "", 0));
+                    Until(() => Sys("ReturnAllWafer") || At(ModuleName.LP1), "returning all");
+                    Until(() => At(ModuleName.LP1), "all wafers returned and the system idle");
+                }
+            }
+            finally
+            {
+                CarrierDone();
+            }
+        }
+
+        /// <summary>While it lives, the EFEM controller completes each move and setting it is sent and the TM robot each command.</summary>
+        private sealed class Answering : IDisposable
+        {
+            private readonly System.Threading.Thread _thread;
+            private volatile bool _stop;
+
+            public Answering()
+            {
+                int efem = Efem.WrittenMessages.Count, robot = Robot.WrittenMessages.Count;
+                _thread = new System.Threading.Thread(() =>
+                {
+                    while (!_stop)
+                    {
+                        var written = Efem.WrittenMessages;
+                        for (; efem < written.Count; efem++)
+                        {
+                            string message = written[efem].TrimEnd('\r');
+                            if (message.StartsWith("MOV:") || message.StartsWith("SET:"))
+                                Efem.Reply("INF:" + message.Substring(4) + "\r");
+                        }
+                        for (; robot < Robot.WrittenMessages.Count; robot++)
+                            Robot.Reply("_RDY\r\n");
+                        System.Threading.Thread.Sleep(20);
+                    }
+                }) { IsBackground = true };
+                _thread.Start();
+            }
+
+            public void Dispose()
+            {
+                _stop = true;
+                _thread.Join();
+            }
+        }
+
         private const string Sequence = "SysTestSeq";
 
         /// <summary>The host's slot list: the sequence in the given slots, blank elsewhere.</summary>
         private static object[] Slots(params int[] slots) =>
             Enumerable.Range(0, SC.GetValue<int>("EFEM.LoadPort.SlotNumber")).Select(i => (object)(slots.Contains(i) ? Sequence : "")).ToArray();
 
-        /// <summary>
-        /// Idle, then a carrier loaded and mapped on LP1 with a wafer in slot 1, the sequence (LLA,
-        /// PMA with its recipe, LLB) and recipe files, PMA online, and auto mode.
-        /// </summary>
-        private static void JobReady()
+        /// <summary>Idle, with a carrier loaded and mapped on LP1 and a wafer in its slot 1.</summary>
+        private static void CarrierReady()
         {
             Idle();
             Efem.Reply("EVT:SYSSTATUS/P1/2C1/0;\r");
@@ -235,6 +298,15 @@ namespace Venus.Tests
             Efem.Reply("INF:MAPPING/P1;\r");
             Until(() => (bool)DATA.Poll("LP1.IsMapped") && IsEfem("Idle"), "LP1 mapped");
 
+        }
+
+        /// <summary>
+        /// Idle, then a carrier loaded and mapped on LP1 with a wafer in slot 1, the sequence (LLA,
+        /// PMA with its recipe, LLB) and recipe files, PMA online, and auto mode.
+        /// </summary>
+        private static void JobReady()
+        {
+            CarrierReady();
             Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", RecipeUnity.CreateRecipe(JetChamber.Kepler2200A, RecipeType.Process, "SysTestEtch", "admin"), false, false));
             Directory.CreateDirectory(Path.Combine("Recipes", "Sequence"));
             File.WriteAllText(Path.Combine("Recipes", "Sequence", Sequence + ".seq"),
@@ -252,6 +324,12 @@ namespace Venus.Tests
             OP.DoOperation("System.SetManualMode");
             Until(() => Sys("Idle"), "manual idle");
             OP.DoOperation("PMA.PM_LineOff");
+            CarrierDone();
+        }
+
+        /// <summary>LP1 unloaded, its carrier gone and its slots empty.</summary>
+        private static void CarrierDone()
+        {
             Efem.ClearWritten();
             Until(() => (string)DATA.Poll("LP1.Status") == "Idle", "LP1 idle");
             Assert.True(OP.DoOperation("LP1.Unload"));
