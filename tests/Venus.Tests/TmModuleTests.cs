@@ -224,6 +224,74 @@ namespace Venus.Tests
             Input("TM.AI_TMPressure_Gauge", 50f);
         }
 
+        [Fact]
+        public void GotoTurnsTheArmToTheStationAndExtendRetractAtAnOpenPm()
+        {
+            Homed();
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.Goto", Moves(ModuleName.TMRobot, 0, ModuleName.PMB, 0, Hand.Both)));
+            Answer("GOTO N 4 R RE Z DOWN SLOT 1 ARM A", "_RDY");
+            Until(() => Tm("Idle"), "TM idle after the turn");
+
+            Clear(ModuleName.PMA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Input("PMA.DI_SlitDoor_Opened", true);
+            Input("PMA.DI_SlitDoor_Closed", false);
+            Assert.True(OP.DoOperation("TM.Extend", ModuleName.PMA, 0, Hand.Blade2));
+            Answer("PICK 3 SLOT 1 ARM A ENRT NR", "_RDY");
+            Until(() => Tm("Idle"), "TM idle after the extend");
+            // An empty PM slot: the arm leaves as from a place.
+            Assert.True(OP.DoOperation("TM.Retract", ModuleName.PMA, 0, Hand.Blade2));
+            Answer("PLACE 3 SLOT 1 ARM A STRT NR", "_RDY");
+            Until(() => Tm("Idle"), "TM idle after the retract");
+        }
+
+        [Fact]
+        public void RetractWithNoRobotReplyFailsWithItsAlarmWithinTheExtendTimeout()
+        {
+            Homed();
+            Input("PMA.DI_SlitDoor_Opened", true);
+            Input("PMA.DI_SlitDoor_Closed", false);
+            using (new Setting("TM.ExtendTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                var watch = Stopwatch.StartNew();
+                Assert.True(OP.DoOperation("TM.Retract", ModuleName.PMA, 0, Hand.Blade1));
+                Until(() => Tm("Error"), "TM in error");
+                Assert.True(watch.ElapsedMilliseconds < 2500, $"error after {watch.ElapsedMilliseconds} ms");
+                alarms.Expect("TM", "Retract");
+            }
+            // The robot answers late; home clears the error.
+            Robot.Reply("_RDY\r\n");
+        }
+
+        [Fact]
+        public void MovesFromAnEmptySlotOrIntoAnOccupiedOneAreRefused()
+        {
+            Homed();
+            LoadLockAtVacuum("LLA", "COM52");
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Robot.ClearWritten();
+            using (var alarms = new Alarms())
+            {
+                OP.DoOperation("TM.Pick", Moves(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1));
+                alarms.Expect("TM", "has no wafer");
+                Until(() => Tm("Idle"), "TM still idle");
+
+                Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
+                Assert.True(OP.DoOperation("CreateWafer", "TM", 0));
+                OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 0, Hand.Blade1));
+                // The place routine reports under the RT module.
+                alarms.Expect("RT", "already has a wafer");
+                Until(() => Tm("Idle"), "TM still idle");
+            }
+            Assert.Empty(Robot.WrittenMessages);
+            Assert.True(Wafers.CheckHasWafer(ModuleName.LLA, 0) && Wafers.CheckHasWafer(ModuleName.TM, 0));
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 1);
+        }
+
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
         private static void Pump(string port, bool on) =>
             DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + (on ? "\x00\x00\x40\x00\x00" : "\x00\x00\x00\x00\x00") + "0\r\n");
