@@ -19,7 +19,19 @@ namespace MECF.Framework.Common.SubstrateTrackings
         public static WaferManager Instance => Singleton<WaferManager>.Instance;
 
         private readonly object _locker = new object();
-        private readonly Dictionary<ModuleName, WaferInfo[]> _locations = new Dictionary<ModuleName, WaferInfo[]>();
+        private readonly Dictionary<ModuleName, WaferInfo[]> _locations = new Dictionary<ModuleName, WaferInfo[]>(new PlaceComparer());
+
+        /// <summary>
+        /// The TM robot's blades are the TM's wafer slots (slot = hand): the TM entity subscribes TM
+        /// with one slot per blade and its pick/place routines track there, while the swap routine,
+        /// the TM robot's scheduler and the dispatcher track the same blades as TMRobot.
+        /// </summary>
+        private sealed class PlaceComparer : IEqualityComparer<ModuleName>
+        {
+            private static ModuleName Place(ModuleName module) => module.IsTMRobot() ? ModuleName.TM : module;
+            public bool Equals(ModuleName x, ModuleName y) => Place(x) == Place(y);
+            public int GetHashCode(ModuleName module) => (int)Place(module);
+        }
 
         /// <summary>
         /// Publishes the tracking as the data item System.Wafers: the occupied slots, one
