@@ -225,6 +225,37 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void SwapAtALoadLockPicksItsWaferAndPlacesTheOtherBlades()
+        {
+            Homed();
+            LoadLockAtVacuum("LLA", "COM52");
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
+            Assert.True(OP.DoOperation("CreateWafer", "TM", 1));
+            string fromLoadLock = Wafers.GetWafer(ModuleName.LLA, 0).InnerId.ToString();
+            string fromRobot = Wafers.GetWafer(ModuleName.TM, 1).InnerId.ToString();
+
+            Robot.ClearWritten();
+            var moves = new System.Collections.Generic.Queue<MoveItem>(new[]
+            {
+                new MoveItem(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1),
+                new MoveItem(ModuleName.TMRobot, 1, ModuleName.LLA, 0, Hand.Blade2),
+            });
+            Assert.True(OP.DoOperation("TM.Swap", moves));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PICK 1 SLOT 1 ARM B", "_RDY");
+            Answer("PLACE 1 SLOT 1 ARM A", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
+            Door("LLATSLITDOOR", false);
+            Until(() => Tm("Idle") && Wafers.GetWafer(ModuleName.TM, 0).InnerId.ToString() == fromLoadLock
+                && Wafers.GetWafer(ModuleName.LLA, 0).InnerId.ToString() == fromRobot, "wafers exchanged");
+            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+        }
+
+        [Fact]
         public void GotoTurnsTheArmToTheStationAndExtendRetractAtAnOpenPm()
         {
             Homed();
