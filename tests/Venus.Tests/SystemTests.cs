@@ -241,7 +241,91 @@ namespace Venus.Tests
             }
         }
 
-        /// <summary>While it lives, the EFEM controller completes each move and setting it is sent and the TM robot each command.</summary>
+        [Fact]
+        public void MoveWaferCarriesAWaferFromTheLoadPortThroughALoadLockToTheTmRobotAndBack()
+        {
+            CarrierReady();
+            try
+            {
+                using (new Answering())
+                using (new Plant())
+                {
+                    Guid wafer = Wafers.GetWafer(ModuleName.LP1, 0).InnerId;
+                    bool At(ModuleName module) => Wafers.GetWafer(module, 0).InnerId == wafer && Sys("Idle");
+
+                    Assert.True(OP.DoOperation("System.MoveWafer", "LP1", 0, "TMRobot", 0, false, 0, false, 0, "Blade1"));
+                    Until(() => At(ModuleName.TMRobot), "wafer moved to the TM robot", 20000, Diag);
+                    Assert.True(OP.DoOperation("ReturnWafer", "TMRobot", 0));
+                    Until(() => At(ModuleName.LP1), "wafer returned to its slot", 20000, Diag);
+                }
+            }
+            finally
+            {
+                CarrierDone();
+            }
+        }
+
+        private static string Diag() => string.Join(", ", new[] { "Rt.Status", "LLA.FsmState", "EFEM.FsmState", "LP1.Status", "TM.FsmState", "System.Wafers" }.Select(n => n + "=" + DATA.Poll(n)));
+
+        /// <summary>
+        /// While it lives, the chamber hardware follows the outputs: a door's feedback follows its
+        /// open/close outputs, a load lock vents to atmosphere while its vent or purge valve is open
+        /// and reaches vacuum while a pumping valve is open; the load-lock pumps run.
+        /// </summary>
+        private sealed class Plant : IDisposable
+        {
+            private readonly System.Threading.Timer _timer;
+            private static TwincatAdoObjectManager Plc => Singleton<TwincatAdoObjectManager>.Instance;
+
+            public Plant()
+            {
+                foreach (var point in new[] { "TM.DI_EFEMROBOTNOTEXTENDLLA", "TM.DI_EFEMROBOTNOTEXTENDLLB", "TM.DI_TMROBOTNOTEXTENDLLA", "TM.DI_TMROBOTNOTEXTENDLLB", "TM.DI_TM_VAC_SENS" })
+                    Plc.SetVariable(point, true);
+                Plc.SetVariable("TM.AI_TMPressure_Gauge", 50f);
+                _timer = new System.Threading.Timer(_ => Follow(), null, 0, 50);
+            }
+
+            private static bool On(string point) => Equals(Plc.GetVariable(point), true);
+
+            private static void Follow()
+            {
+                foreach (var door in new[] { "LLATSLITDOOR", "LLBTSLITDOOR", "LLAESLITDOOR", "LLBESLITDOOR" })
+                {
+                    if (On($"TM.DO_{door}_Open") || On($"TM.DO_{door}_Close"))
+                    {
+                        bool open = On($"TM.DO_{door}_Open");
+                        Plc.SetVariable($"TM.DI_{door}_Opened", open);
+                        Plc.SetVariable($"TM.DI_{door}_Closed", !open);
+                    }
+                }
+                foreach (var (ll, port) in new[] { ("LLA", "COM52"), ("LLB", "COM53") })
+                {
+                    Plc.SetVariable($"TM.AI_{ll}Foreline_Gauge", 10f);
+                    DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
+                    bool vent = On($"TM.DO_{ll}N2VENT") || On($"TM.DO_{ll}N2PURGE"), pump = On($"TM.DO_{ll}SOFTPUMP") || On($"TM.DO_{ll}FASTPUMP");
+                    if (vent || pump)
+                    {
+                        Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 50f);
+                        Plc.SetVariable($"TM.DI_{ll}_ATM_SENS", vent);
+                        Plc.SetVariable($"TM.DI_{ll}_VAC_SENS", !vent);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                using (var done = new System.Threading.ManualResetEvent(false))
+                {
+                    _timer.Dispose(done);
+                    done.WaitOne();
+                }
+            }
+        }
+
+        /// <summary>
+        /// While it lives, the EFEM controller completes each move and setting it is sent, and the
+        /// TM robot each command, a move taking 400 ms.
+        /// </summary>
         private sealed class Answering : IDisposable
         {
             private readonly System.Threading.Thread _thread;
@@ -258,11 +342,17 @@ namespace Venus.Tests
                         for (; efem < written.Count; efem++)
                         {
                             string message = written[efem].TrimEnd('\r');
+                            // A move takes longer than the system's 200 ms tick, as the robot's do.
+                            if (message.StartsWith("MOV:"))
+                                System.Threading.Thread.Sleep(400);
                             if (message.StartsWith("MOV:") || message.StartsWith("SET:"))
                                 Efem.Reply("INF:" + message.Substring(4) + "\r");
                         }
                         for (; robot < Robot.WrittenMessages.Count; robot++)
+                        {
+                            System.Threading.Thread.Sleep(400);
                             Robot.Reply("_RDY\r\n");
+                        }
                         System.Threading.Thread.Sleep(20);
                     }
                 }) { IsBackground = true };
@@ -433,13 +523,13 @@ namespace Venus.Tests
 
         private static bool IsEfem(string state) => (string)DATA.Poll("EFEM.FsmState") == state;
 
-        private static void Until(Func<bool> condition, string what, int timeoutMs = 5000)
+        private static void Until(Func<bool> condition, string what, int timeoutMs = 5000, Func<string> state = null)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
                 if (watch.ElapsedMilliseconds > timeoutMs)
-                    Assert.Fail("Timed out waiting for " + what + "; written: " + string.Join(" | ", Efem.WrittenMessages));
+                    Assert.Fail("Timed out waiting for " + what + "; " + (state?.Invoke() ?? "") + "; written: " + string.Join(" | ", Efem.WrittenMessages));
                 System.Threading.Thread.Sleep(20);
             }
         }
