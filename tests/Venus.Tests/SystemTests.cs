@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
@@ -366,6 +367,39 @@ namespace Venus.Tests
             }
         }
 
+        [Fact]
+        public void TheTmCycleRunsUntilAbortedAndTheSeOperationsGoWhereTheKeplerTableSends()
+        {
+            Idle();
+            using (var events = new Events())
+            {
+                Assert.True(OP.DoOperation("TMCycle.Start", new[] { "LLA", "PMA", "LLB" }, 1));
+                Until(() => Sys("Running"), "TM cycle running");
+                Until(() => Equals(DATA.Poll("TMCycle.CycleIndex"), 1), "first round");
+                Assert.False(OP.DoOperation("System.SetAutoMode"));
+                Assert.True(OP.DoOperation("TMCycle.Abort"));
+                Until(() => Sys("Idle"), "TM cycle aborted");
+                Assert.Null(DATA.Poll("TMCycle.CycleIndex"));
+
+                // The SE names post the Kepler system's own messages: job creation and start are
+                // not taken in Idle, the SE abort is the system abort, the SE cycle runs the
+                // dispatcher, which has no job and ends.
+                Assert.False(OP.DoOperation("System.CreateSEJob", new Dictionary<string, object>()));
+                Assert.False(OP.DoOperation("System.StartSEJob", "SE1"));
+                Assert.False(OP.DoOperation("System.SEAbort"));
+                Assert.False(OP.DoOperation("System.StopSECycle"));
+                foreach (string msg in new[] { "CreateJob", "StartJob", "ABORT", "StopSECycle" })
+                    events.Saw("System is in Idle state，can not do " + msg);
+                Assert.True(OP.DoOperation("SE.AbortJob", "SE1"));
+                events.Saw("abort job rejected, not found job with id SE1");
+                Assert.True(OP.DoOperation("System.ReturnAllSEWafer"), Diag());
+                // Taken once the return, which has nothing to return, has ended on its tick.
+                Until(() => OP.DoOperation("System.SETMCycle"), "SE cycle taken", 5000, Diag);
+                System.Threading.Thread.Sleep(500);
+                Until(() => Sys("Idle"), "SE cycle ended", 5000, Diag);
+            }
+        }
+
         private const string Sequence = "SysTestSeq";
 
         /// <summary>The host's slot list: the sequence in the given slots, blank elsewhere.</summary>
@@ -411,6 +445,7 @@ namespace Venus.Tests
         private static void JobDone()
         {
             Route.ExcuteCommand("ABORTJOB", new object[] { "CJ1" }, out _);
+            Until(() => !Sys("AutoRunning"), "the job gone");
             OP.DoOperation("System.SetManualMode");
             Until(() => Sys("Idle"), "manual idle");
             OP.DoOperation("PMA.PM_LineOff");
@@ -559,8 +594,13 @@ namespace Venus.Tests
                 Assert.True(Seen(), name + " " + string.Join(",", data) + " not seen in: " + string.Join(" | ", _seen.Select(e => e.EventEnum + " " + string.Join(",", e.DVID?.Select(kv => kv.Key + "=" + kv.Value) ?? new string[0]))));
             }
 
-            public void Saw(string description) =>
+            public void Saw(string description)
+            {
+                var watch = Stopwatch.StartNew();
+                while (!_seen.Any(e => e.Description == description) && watch.ElapsedMilliseconds < 3000)
+                    System.Threading.Thread.Sleep(20);
                 Assert.True(_seen.Any(e => e.Description == description), description + " not seen in: " + string.Join(" | ", _seen.Select(e => e.Description)));
+            }
         }
     }
 }
