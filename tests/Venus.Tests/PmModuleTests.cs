@@ -5,6 +5,7 @@ using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
+using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.Util;
 using Xunit;
 
@@ -202,6 +203,70 @@ namespace Venus.Tests
             Assert.Equal("Pumping", State("PMA"));
             Input("PMA.AI_Chamber_Pressure", 5f);
             Becomes("PMA", "Idle");
+        }
+
+        /// <summary>Sets the setting for the test's time and restores it after.</summary>
+        private sealed class Setting : IDisposable
+        {
+            private readonly string _name;
+            private readonly int _was;
+
+            public Setting(string name, int value)
+            {
+                (_name, _was) = (name, SC.GetValue<int>(name));
+                SC.SetItemValue(name, value);
+            }
+
+            public void Dispose() => SC.SetItemValue(_name, _was);
+        }
+
+        /// <summary>Lid and slit door closed, CDA pressure fine, not at atmosphere.</summary>
+        private static void ReadyToVent(string pm, string lid)
+        {
+            Homed(pm);
+            Input($"{pm}.{lid}", true);
+            Input($"{pm}.DI_SensorCDAPressureOk", true);
+            Input($"{pm}.DI_SensorATMSwitch", false);
+        }
+
+        [Theory]
+        [InlineData("PMA", "DI_TopLid_Closed", "COM13", "DO_N2_VALVE")]
+        [InlineData("PMB", "DI_LowerCoverSwitch_Closed", "COM23", "DO_VentValve")]
+        public void VentClosesThePendulumValveThenHoldsN2OpenUntilAtmAndTheOverVentTime(string pm, string lid, string port, string n2)
+        {
+            ReadyToVent(pm, lid);
+            using var overVent = new Setting($"{pm}.OverVentTime", 300);
+            var valve = DeviceLink.Get(port);
+            valve.ClearWritten();
+
+            Do($"{pm}.PM_VentAtm");
+            Becomes(pm, "Venting");
+            Assert.True(Until(() => valve.WrittenText.Contains("C:")), valve.WrittenText);
+            valve.Reply("C:\r\n");
+            Opens($"{pm}.{n2}");
+            Opens($"{pm}.DO_PVN22{(pm == "PMA" ? "_VALVE" : "Valve")}");
+            Thread.Sleep(300);
+            Assert.Equal("Venting", State(pm));
+            Input($"{pm}.DI_SensorATMSwitch", true);
+            Thread.Sleep(150);
+            Assert.True(Output($"{pm}.{n2}"), "N2 closed before the over-vent time");
+            Opens($"{pm}.{n2}", false);
+            Becomes(pm, "Idle");
+            Input($"{pm}.DI_SensorATMSwitch", false);
+        }
+
+        [Fact]
+        public void VentThatNeverReachesAtmFailsIntoErrorAndHomeRecovers()
+        {
+            ReadyToVent("PMA", "DI_TopLid_Closed");
+            using var timeout = new Setting("PMA.CheckATMTimeout", 1);
+            Do("PMA.PM_VentAtm");
+            Becomes("PMA", "Venting");
+            DeviceLink.Get("COM13").Reply("C:\r\n");
+            Opens("PMA.DO_N2_VALVE");
+            Becomes("PMA", "Error", 4000);
+            Assert.True(Flag("PMA.IsAlarm"));
+            Homed("PMA");
         }
     }
 }
