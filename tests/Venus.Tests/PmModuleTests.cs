@@ -268,5 +268,85 @@ namespace Venus.Tests
             Assert.True(Flag("PMA.IsAlarm"));
             Homed("PMA");
         }
+
+        [Fact]
+        public void DryPumpStartEndsOnceTheForelineIsDownAndTheTurboStartEndsOnceItRuns()
+        {
+            Homed("PMA");
+            const string skyFrame = "@00RUN_PARA123405607809010000123";
+            var dry = DeviceLink.Get("COM11");
+            dry.Reply(skyFrame + "\x00\x00\x00\x00\x00" + "0\r\n");
+            DeviceLink.Get("COM12").Reply("MJ01NS\r");
+            Assert.True(Until(() => !Flag("PMA.PumpIsRunning") && !Flag("PMA.TurboPumpIsRunning")));
+            Input("PMA.AI_Foreline_Pressure", 5000f);
+            dry.ClearWritten();
+
+            Do("PMA.PM_PreLaunchPump");
+            Becomes("PMA", "LaunchingPump");
+            Assert.True(Until(() => dry.WrittenText.Contains("@00CON_FDP_ON\r")), dry.WrittenText);
+            Thread.Sleep(300);
+            Assert.Equal("LaunchingPump", State("PMA"));
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Becomes("PMA", "Idle");
+
+            // The turbo needs the dry pump running; it is on once the pump reports normal operation.
+            var turbo = DeviceLink.Get("COM12");
+            turbo.ClearWritten();
+            using (new Feeding("COM11", skyFrame + "\x00\x00\x40\x00\x00" + "0\r\n"))
+            {
+                Assert.True(Until(() => Flag("PMA.PumpIsRunning")));
+                Do("PMA.PM_WaitProceedPump");
+                Becomes("PMA", "LaunchingTurboPump");
+                Assert.True(Until(() => turbo.WrittenText.Contains("MJ01RT9E\r")), turbo.WrittenText);
+                turbo.Reply("MJ01NN\r");
+                Becomes("PMA", "Idle");
+            }
+            turbo.Reply("MJ01NS\r");
+        }
+
+        [Fact]
+        public void GasFlowOpensTheSticksWithASetpointAndSetsTheirMfcsUntilToggledOff()
+        {
+            Homed("PMA");
+            Input("PMA.AI_MfcGas1_Flow", 5f);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.TurboPumpIsRunning")));
+            DeviceLink.Get("COM13").Reply("A:5000\r\n");
+
+            Do("PMA.PM_GasFlowing", 50.0, 0.0);
+            Becomes("PMA", "GasFlowing");
+            Opens("PMA.DO_MFC1_VALVE");
+            Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 5f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+            Assert.False(Output("PMA.DO_MFC2_VALVE"));
+
+            Do("PMA.PM_GasFlowing");
+            Becomes("PMA", "Idle");
+            Opens("PMA.DO_MFC1_VALVE", false);
+            Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)));
+            DeviceLink.Get("COM13").Reply("A:0\r\n");
+        }
+
+        [Fact]
+        public void RfOnTakesItsSetpointsFromTheOperationAndSwitchesTheGeneratorOffAfterItsTime()
+        {
+            Homed("PMA");
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.DI_TOPShieldCoverClosedAlarm", true);
+            Do("PMA.ControlValve", "FastPump", true);
+            Opens("PMA.DO_FAST_PUMPING_VALVE");
+            var rf = DeviceLink.Get("COM15");
+            rf.ClearWritten();
+
+            // Source 300 W, no bias, for 1 s, match held.
+            Do("PMA.PM_RFOn", 300.0, 0.0, 1, 0, 0.0, 0.0);
+            Becomes("PMA", "RfPowering");
+            Assert.True(Until(() => rf.WrittenText.Contains("G\r") && rf.WrittenText.Contains("0300 W\r")), rf.WrittenText);
+            Assert.DoesNotContain("S\r", rf.WrittenText);
+            Becomes("PMA", "Idle", 4000);
+            Assert.Contains("S\r", rf.WrittenText);
+            Do("PMA.ControlValve", "FastPump", false);
+            Input("PMA.DI_GeneratorInterlock", false);
+            Input("PMA.DI_TOPShieldCoverClosedAlarm", false);
+        }
     }
 }

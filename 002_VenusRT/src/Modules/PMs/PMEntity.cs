@@ -459,7 +459,7 @@ namespace Venus_RT.Modules.PMs
             DATA.Subscribe($"{Module}.IsInclude", () => IsInclude, SubscriptionAttribute.FLAG.IgnoreSaveDB);
 
             OP.Subscribe($"{Module}.{RtOperation.PM_GasFlowing}", (cmd, args) => CheckToPostMessage(MSG.GasFlow, args));
-            OP.Subscribe($"{Module}.{RtOperation.PM_RFOn}", (cmd, args) => CheckToPostMessage(MSG.RfPower));
+            OP.Subscribe($"{Module}.{RtOperation.PM_RFOn}", (cmd, args) => CheckToPostMessage(MSG.RfPower, args));
             OP.Subscribe($"{Module}.Home", (cmd, args) => CheckToPostMessage(MSG.Home));
             OP.Subscribe($"{Module}.{RtOperation.PM_PumpDown}", (cmd, args) => CheckToPostMessage(MSG.Pump));
             OP.Subscribe($"{Module}.{RtOperation.PM_VentAtm}", (cmd, args) => CheckToPostMessage(MSG.Vent));
