@@ -76,7 +76,7 @@ namespace Venus_Core
 					// Only these chamber types get their own unit types. Every other type reads
 					// both pressure names as Kepler2200PressureByPressureModeUnit and TCPUnit as
 					// RFUnit, and knows just five names.
-					if (recipe.Header.ChamberType == JetChamber.VenusSE || recipe.Header.ChamberType == JetChamber.VenusDE || recipe.Header.ChamberType == JetChamber.Kepler2300)
+					if (recipe.Header.ChamberType == JetChamber.VenusSE || recipe.Header.ChamberType == JetChamber.VenusDE || recipe.Header.ChamberType == JetChamber.Kepler2300 || recipe.Header.ChamberType == JetChamber.JetPM1)
 					{
 						{
 							switch (temp)

@@ -93,6 +93,7 @@ namespace Venus_Core
             ObservableCollection<object> units = new ObservableCollection<object>();
             switch (jetChamber)
 			{
+				case JetChamber.JetPM1:
 				case JetChamber.Kepler2300:
                     // On Kepler2300 only Clean recipes get a different unit set. Every other
                     // recipe type uses the Kepler2300Uints list.
@@ -118,6 +119,7 @@ namespace Venus_Core
                     }
                     
 				break;
+				case JetChamber.JetPM2:
 				case JetChamber.Kepler2200A:
 					var kunitsa = Enum.GetValues(typeof(Venus_Core.Kepler2200AUnits));
 					foreach (var x in kunitsa)
@@ -126,6 +128,7 @@ namespace Venus_Core
 						units.Add(obj as ProcessUnitBase);
 					}
 				break;
+				case JetChamber.JetPM3:
 				case JetChamber.Kepler2200B:
 					var kunitsb = Enum.GetValues(typeof(Venus_Core.Kepler2200BUnits));
 					foreach (var x in kunitsb)

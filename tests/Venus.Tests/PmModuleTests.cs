@@ -1,12 +1,20 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
+using MECF.Framework.Common.DBCore;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.SubstrateTrackings;
+using Newtonsoft.Json.Linq;
+using Torrozo.Core.Common;
+using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.Util;
+using Venus_Core;
 using Xunit;
 
 namespace Venus.Tests
@@ -347,6 +355,88 @@ namespace Venus.Tests
             Do("PMA.ControlValve", "FastPump", false);
             Input("PMA.DI_GeneratorInterlock", false);
             Input("PMA.DI_TOPShieldCoverClosedAlarm", false);
+        }
+
+        /// <summary>
+        /// A JetPM2 process recipe as the recipe editor creates it, its steps timed: the first 600 s
+        /// with a chamber pressure setpoint and gas 1 flowing, the second 1 s with the gas off.
+        /// </summary>
+        private static string TwoStepRecipe(string name)
+        {
+            var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, name, "admin"));
+            var first = (JObject)recipe["Steps"][0];
+            var units = (JArray)first["LstUnit"];
+            foreach (var unit in units)
+            {
+                switch ((string)unit["UnitName"])
+                {
+                    case "ControlPressureUnit":
+                        unit["PressureUnitMode"] = (int)PressureUnitMode.ChamberPressure;
+                        unit["StartValue"] = 50;
+                        break;
+                    case "GasUnit":
+                        unit["Gas1"] = 40;
+                        break;
+                }
+            }
+            // No heater lift in this test: the unit list is the recipe's own choice.
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            first["StepNo"] = 1;
+            first["Time"] = 600;
+            var second = (JObject)first.DeepClone();
+            second["StepNo"] = 2;
+            second["Time"] = 1;
+            ((JArray)second["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 0);
+            ((JArray)recipe["Steps"]).Add(second);
+            return recipe.ToString();
+        }
+
+        [Fact]
+        public void ARecipeRunsItsTimedStepsInOrderEndsAStepByHandAndRecordsTheProcess()
+        {
+            Homed("PMA");
+            string name = "pm" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, TwoStepRecipe(name), false, false));
+            Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.DI_TopLid_Closed", true);
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Input("PMA.AI_Chamber_Pressure", 5f);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.IsTurboPumpAtSpeed")));
+            var valve = DeviceLink.Get("COM13");
+            valve.ClearWritten();
+            try
+            {
+                Do("PMA.PM_ExecuteRecipe", name, "w1", "Process");
+                Becomes("PMA", "Process");
+                // The chamber is pumped to base pressure first: ISO and pendulum valve open.
+                Opens("PMA.DO_TMP_SRF_PUMPING_VALVE");
+                Assert.True(Until(() => valve.WrittenText.Contains("O:")), valve.WrittenText);
+                valve.Reply("A:100000\r\n");
+
+                // Step 1: pressure setpoint 50 of full range 1000 and gas 1 at 40 sccm (4 % of scale).
+                Assert.True(Until(() => valve.WrittenText.Contains("S:00050000")), valve.WrittenText);
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 4f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Opens("PMA.DO_MFC1_VALVE");
+                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off and ends after its second.
+                Thread.Sleep(300);
+                Assert.Equal("Process", State("PMA"));
+                Assert.Equal(4f, Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"));
+                Do("PMA.ManualEndStep");
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Thread.Sleep(300);
+                Assert.Equal("Process", State("PMA"));
+                Becomes("PMA", "Idle", 4000);
+                var record = DataQuery.Query($"SELECT process_status FROM process_data WHERE recipe_name = '{name}'");
+                Assert.Equal("Success", record.Rows.Cast<System.Data.DataRow>().Single()[0]);
+            }
+            finally
+            {
+                Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.PMA, 0);
+                Input("PMA.DI_GeneratorInterlock", false);
+                valve.Reply("A:0\r\n");
+            }
         }
     }
 }

@@ -1599,6 +1599,7 @@ namespace Venus_RT.Modules.PMs
         {
             switch (step.Type)
             {
+                case StepType.Time:
                 case StepType.Sync:
                     {
                         // Sync steps run for exactly Time seconds, measured in milliseconds by the
@@ -1609,6 +1610,7 @@ namespace Venus_RT.Modules.PMs
                         return State.Done;
                     }
 
+                case StepType.OverEtch:
                 case StepType.EPDOvertime:
                     {
                         // The over-etch time is a percentage of how long the last EPD step ran.
@@ -1622,6 +1624,7 @@ namespace Venus_RT.Modules.PMs
                         return State.Running;
                     }
 
+                case StepType.EndPoint:
                 case StepType.EPD:
                     {
                         // Both endpoint limits are nullable. Null means no upper bound, so the
@@ -1653,6 +1656,7 @@ namespace Venus_RT.Modules.PMs
                         return State.Running;
                     }
 
+                case StepType.Stable:
                 case StepType.Async:
                     {
                         //--------Step times out while waiting for stable. Error
