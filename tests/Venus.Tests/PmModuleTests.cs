@@ -438,5 +438,36 @@ namespace Venus.Tests
                 valve.Reply("A:0\r\n");
             }
         }
+
+        [Fact]
+        public void LeakCheckPumpsHoldsAndWritesItsRateToTheLeakCheckRecord()
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.TurboPumpIsRunning")));
+            // The process pressure is the pendulum valve's reading: "P:" in millionths of its full range 1000.
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("P:50000\r\n");
+            string count = "SELECT count(*) FROM leak_check_data WHERE module_name = 'PMA'";
+            long before = Convert.ToInt64(DataQuery.Query(count).Rows[0][0]);
+
+            // Pump 1 s, hold 1 s, limit 10 per minute.
+            Do("PMA.PM_LeakCheck", 1, 1, 10.0);
+            Becomes("PMA", "LeakChecking");
+            Thread.Sleep(300);
+            Assert.Equal("Pump To BasePressure", DATA.Poll("PMA.LeakCheck.Step"));
+            valve.Reply("P:500\r\n");
+            Assert.True(Until(() => Equals(DATA.Poll("PMA.LeakCheck.Step"), "Leak Check"), 4000), $"{DATA.Poll("PMA.LeakCheck.Step")}");
+            valve.Reply("P:600\r\n");
+            Becomes("PMA", "Idle", 4000);
+
+            Assert.Equal(before + 1, Convert.ToInt64(DataQuery.Query(count).Rows[0][0]));
+            var row = DataQuery.Query("SELECT result, start_pressure, stop_pressure, leak_rate FROM leak_check_data WHERE module_name = 'PMA' ORDER BY operate_time DESC LIMIT 1").Rows[0];
+            Assert.Equal("Success", row[0]);
+            Assert.Equal(0.5, Convert.ToDouble(row[1]), 5);
+            Assert.Equal(0.6, Convert.ToDouble(row[2]), 5);
+            Assert.Equal(6.0, Convert.ToDouble(row[3]), 3);
+        }
     }
 }
