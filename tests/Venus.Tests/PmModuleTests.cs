@@ -109,6 +109,11 @@ namespace Venus.Tests
             Assert.Equal("Error", State("PMA"));
             Homed("PMA");
             Assert.False(Flag("PMA.IsAlarm"));
+            // The load-lock operations PMEntity subscribes have no entry in any state.
+            Assert.False(OP.DoOperation("PMA.PM_PumpLoadLock"));
+            Assert.False(OP.DoOperation("PMA.PM_VentLoadLock"));
+            Assert.False(OP.DoOperation("PMA.PM_PurgeLoadLock"));
+            Assert.Equal("Idle", State("PMA"));
         }
 
         [Fact]
