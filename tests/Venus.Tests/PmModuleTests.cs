@@ -7,7 +7,7 @@ using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.SCCore;
-using MECF.Framework.Common.DBCore;
+using Torrozo.Core.RT.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using Newtonsoft.Json.Linq;
@@ -29,6 +29,7 @@ namespace Venus.Tests
         public PmModuleTests() => RtBoot.Start();
 
         private static TwincatAdoObjectManager Plc => Singleton<TwincatAdoObjectManager>.Instance;
+        private static DatabaseManager Db => Singleton<DatabaseManager>.Instance;
 
         private static bool Until(Func<bool> ok, int ms = 3000)
         {
@@ -364,9 +365,10 @@ namespace Venus.Tests
 
         /// <summary>
         /// A JetPM2 process recipe as the recipe editor creates it, its steps timed: the first 600 s
-        /// with a chamber pressure setpoint and gas 1 flowing, the second 1 s with the gas off.
+        /// with a chamber pressure setpoint and gas 1 flowing, the second 1 s with the gas off, the
+        /// third 600 s with gas 1 at 20 sccm.
         /// </summary>
-        private static string TwoStepRecipe(string name)
+        private static string ThreeStepRecipe(string name)
         {
             var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, name, "admin"));
             var first = (JObject)recipe["Steps"][0];
@@ -393,15 +395,19 @@ namespace Venus.Tests
             second["Time"] = 1;
             ((JArray)second["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 0);
             ((JArray)recipe["Steps"]).Add(second);
+            var third = (JObject)first.DeepClone();
+            third["StepNo"] = 3;
+            ((JArray)third["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 20);
+            ((JArray)recipe["Steps"]).Add(third);
             return recipe.ToString();
         }
 
         [Fact]
-        public void ARecipeRunsItsTimedStepsInOrderEndsAStepByHandAndRecordsTheProcess()
+        public void ARecipeRunsItsTimedStepsInOrderEndsStepsByHandAndRecordsTheProcess()
         {
             Homed("PMA");
             string name = "pm" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, TwoStepRecipe(name), false, false));
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, ThreeStepRecipe(name), false, false));
             Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
             Input("PMA.DI_GeneratorInterlock", true);
             Input("PMA.DI_TopLid_Closed", true);
@@ -424,16 +430,19 @@ namespace Venus.Tests
                 Assert.True(Until(() => valve.WrittenText.Contains("S:00050000")), valve.WrittenText);
                 Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 4f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
                 Opens("PMA.DO_MFC1_VALVE");
-                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off and ends after its second.
+                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off and ends after its
+                // second; the last step (600 s, gas 1 at 2 % of scale) ended by hand ends the recipe.
                 Thread.Sleep(300);
                 Assert.Equal("Process", State("PMA"));
                 Assert.Equal(4f, Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"));
                 Do("PMA.ManualEndStep");
                 Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 2f), 4000), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
                 Thread.Sleep(300);
                 Assert.Equal("Process", State("PMA"));
+                Do("PMA.ManualEndStep");
                 Becomes("PMA", "Idle", 4000);
-                var record = DataQuery.Query($"SELECT process_status FROM process_data WHERE recipe_name = '{name}'");
+                var record = Db.Query("SELECT process_status FROM process_data WHERE recipe_name = @p0", name);
                 Assert.Equal("Success", record.Rows.Cast<System.Data.DataRow>().Single()[0]);
             }
             finally
@@ -454,8 +463,8 @@ namespace Venus.Tests
             // The process pressure is the pendulum valve's reading: "P:" in millionths of its full range 1000.
             var valve = DeviceLink.Get("COM13");
             valve.Reply("P:50000\r\n");
-            string count = "SELECT count(*) FROM leak_check_data WHERE module_name = 'PMA'";
-            long before = Convert.ToInt64(DataQuery.Query(count).Rows[0][0]);
+            string count = "SELECT count(*) FROM leak_check_data WHERE module_name = @p0";
+            long before = Convert.ToInt64(Db.Query(count, "PMA").Rows[0][0]);
 
             // Pump 1 s, hold 1 s, limit 10 per minute.
             Do("PMA.PM_LeakCheck", 1, 1, 10.0);
@@ -467,8 +476,8 @@ namespace Venus.Tests
             valve.Reply("P:600\r\n");
             Becomes("PMA", "Idle", 4000);
 
-            Assert.Equal(before + 1, Convert.ToInt64(DataQuery.Query(count).Rows[0][0]));
-            var row = DataQuery.Query("SELECT result, start_pressure, stop_pressure, leak_rate FROM leak_check_data WHERE module_name = 'PMA' ORDER BY operate_time DESC LIMIT 1").Rows[0];
+            Assert.Equal(before + 1, Convert.ToInt64(Db.Query(count, "PMA").Rows[0][0]));
+            var row = Db.Query("SELECT result, start_pressure, stop_pressure, leak_rate FROM leak_check_data WHERE module_name = @p0 ORDER BY operate_time DESC LIMIT 1", "PMA").Rows[0];
             Assert.Equal("Success", row[0]);
             Assert.Equal(0.5, Convert.ToDouble(row[1]), 5);
             Assert.Equal(0.6, Convert.ToDouble(row[2]), 5);

@@ -639,8 +639,8 @@ namespace Venus_RT.Modules.PMs
                 return true;
             }
 
-            // isMaualEndStep forces the step to advance even while it is still running. It is
-            // cleared once the move to the next step is made.
+            // isMaualEndStep forces the step to end even while it is still running. It is
+            // cleared once the step has ended.
             if (result == RState.End || isMaualEndStep)
             {
                 // Only steps that have a next step are ended here. The last step is ended in
@@ -670,11 +670,11 @@ namespace Venus_RT.Modules.PMs
                     }
                 }
                 // After _currentStep++ the log and callback use the new index, which equals the
-                // finished step's 1-based number.
-                if (_currentStep < _currentRecipe.Steps.Count - 1 || isMaualEndStep)
+                // finished step's 1-based number. A last step ended by hand ends the recipe.
+                isMaualEndStep = false;
+                if (_currentStep < _currentRecipe.Steps.Count - 1)
                 {
                     result = RState.End;
-                isMaualEndStep = false;
                 _currentStep++;
                     LOG.Write(Log.eEvent.INFORM_FCS_RUNNING_SUB_RECIPE_CHANGED, Module, $"Recipe:{CurrentRunningRecipe} Step{_currentStep} End");
                     _faCallback.RecipeStepEnd(Module.ToString(), CurrentRunningRecipe, _currentStep);
