@@ -82,6 +82,26 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void HomeWithNoRobotReplyFailsWithinTheTmRobotHomeTimeout()
+        {
+            Doors();
+            Input("TM.DI_ALID_Closed", true);
+            // The setting as shipped and as the routine reads it, under the TM robot's name.
+            using (new Setting("TMRobot.HomeTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                Robot.ClearWritten();
+                var watch = Stopwatch.StartNew();
+                Assert.True(OP.DoOperation("TM.Home"));
+                Until(() => Robot.WrittenMessages.Contains("HOME ALL\r\n"), "HOME ALL written");
+                Until(() => Tm("Error"), "TM in error");
+                Assert.True(watch.ElapsedMilliseconds < 3000, $"error after {watch.ElapsedMilliseconds} ms");
+                alarms.Expect("TMRobot", "kRobot");
+            }
+            Robot.Reply("_RDY\r\n");
+        }
+
+        [Fact]
         public void RobotHomeHomesOnlyTheRobot()
         {
             Homed();
