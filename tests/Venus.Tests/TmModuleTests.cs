@@ -154,6 +154,8 @@ namespace Venus.Tests
             Homed();
             Input("TM.AI_TMPressure_Gauge", 50f);
             Input("TM.DI_TM_ATM_SENS", false);
+            using var overVent = new Setting("TM.OverVentTime", 100);
+            using var exhaustDelay = new Setting("TM.ExhaustValveOffDelayTime", 100);
             Assert.True(OP.DoOperation("TM.Vent"));
             Until(() => Equals(Plc.GetVariable("TM.DO_TMN2PURGE"), true), "soft vent");
             Input("TM.AI_TMPressure_Gauge", 20000f);
@@ -181,6 +183,8 @@ namespace Venus.Tests
             LoadLockAtVacuum("LLB", "COM53");
             Input("TM.DI_LLB_VAC_SENS", false);
             Input("TM.DI_LLB_ATM_SENS", false);
+            using var overVent = new Setting("LLB.OverVentTime", 100);
+            using var exhaustDelay = new Setting("LLB.ExhaustValveOffDelayTime", 100);
             Assert.True(OP.DoOperation("LLB.Vent"));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true), "LLB soft vent");
             Input("TM.AI_LLBPressure_Gauge", 20000f);
@@ -191,7 +195,7 @@ namespace Venus.Tests
 
             // Cooling, as the load lock's scheduler starts it: a vent that then flows N2 through
             // purge and exhaust for the cooling time.
-            using (new Setting("LLB.Cooling.CoolingTime", 3))
+            using (new Setting("LLB.Cooling.CoolingTime", 1))
             {
                 var scheduler = (SchedulerLoadLock)TransferModule.Instance.GetScheduler(ModuleName.LLB);
                 scheduler.Cooling();
