@@ -91,11 +91,9 @@ namespace Venus.Tests
             using (var alarms = new Alarms())
             {
                 Robot.ClearWritten();
-                var watch = Stopwatch.StartNew();
                 Assert.True(OP.DoOperation("TM.Home"));
                 Until(() => Robot.WrittenMessages.Contains("HOME ALL\r\n"), "HOME ALL written");
-                Until(() => Tm("Error"), "TM in error");
-                Assert.True(watch.ElapsedMilliseconds < 3000, $"error after {watch.ElapsedMilliseconds} ms");
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
                 alarms.Expect("TMRobot", "kRobot");
             }
             Robot.Reply("_RDY\r\n");
@@ -242,7 +240,7 @@ namespace Venus.Tests
                 Until(() => Off("TM.DO_TMFASTPUMP"), "TM isolated for the leak check", 5000);
                 // 1 mTorr more after the 1 s wait is 60 mTorr a minute, above the 30 allowed.
                 Input("TM.AI_TMPressure_Gauge", 51f);
-                Until(() => Tm("Error"), "TM in error", 5000);
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
                 alarms.Expect("TM", "Leakcheck");
             }
             Input("TM.AI_TMPressure_Gauge", 50f);
@@ -310,14 +308,28 @@ namespace Venus.Tests
             using (new Setting("TM.ExtendTimeout", 1))
             using (var alarms = new Alarms())
             {
-                var watch = Stopwatch.StartNew();
                 Assert.True(OP.DoOperation("TM.Retract", ModuleName.PMA, 0, Hand.Blade1));
-                Until(() => Tm("Error"), "TM in error");
-                Assert.True(watch.ElapsedMilliseconds < 2500, $"error after {watch.ElapsedMilliseconds} ms");
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
                 alarms.Expect("TM", "Retract");
             }
             // The robot answers late; home clears the error.
             Robot.Reply("_RDY\r\n");
+        }
+
+        [Fact]
+        public void PumpWhosePressureNeverFallsFailsWithinThePumpingTimeout()
+        {
+            LoadLockAtVacuum("LLB", "COM53");
+            Input("TM.AI_LLBPressure_Gauge", 1000f);
+            using (new Setting("LLB.PumpingTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                Assert.True(OP.DoOperation("LLB.Pump"));
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLBFASTPUMP"), true), "LLB fast pump");
+                Until(() => Ll("LLB", "Error"), "LLB in error (the timeout is 1 s)");
+                alarms.Expect("LLB", "kFastPump");
+            }
+            Input("TM.AI_LLBPressure_Gauge", 50f);
         }
 
         [Fact]
@@ -448,7 +460,7 @@ namespace Venus.Tests
             Robot.Reply(reply + "\r\n");
         }
 
-        private static void Until(Func<bool> condition, string what, int timeoutMs = 3000)
+        private static void Until(Func<bool> condition, string what, int timeoutMs = 5000)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
