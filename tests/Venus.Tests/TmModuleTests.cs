@@ -84,8 +84,7 @@ namespace Venus.Tests
         [Fact]
         public void HomeWithNoRobotReplyFailsWithinTheTmRobotHomeTimeout()
         {
-            Doors();
-            Input("TM.DI_ALID_Closed", true);
+            Homed();
             // The setting as shipped and as the routine reads it, under the TM robot's name.
             using (new Setting("TMRobot.HomeTimeout", 1))
             using (var alarms = new Alarms())
