@@ -1,11 +1,20 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
+using Torrozo.Core.RT.SCCore;
+using Torrozo.Core.RT.DBCore;
+using MECF.Framework.Common.Equipment;
+using MECF.Framework.Common.SubstrateTrackings;
+using Newtonsoft.Json.Linq;
+using Torrozo.Core.Common;
+using Torrozo.Core.RT.RecipeCenter;
 using Torrozo.Core.Util;
+using Venus_Core;
 using Xunit;
 
 namespace Venus.Tests
@@ -20,6 +29,7 @@ namespace Venus.Tests
         public PmModuleTests() => RtBoot.Start();
 
         private static TwincatAdoObjectManager Plc => Singleton<TwincatAdoObjectManager>.Instance;
+        private static DatabaseManager Db => Singleton<DatabaseManager>.Instance;
 
         private static bool Until(Func<bool> ok, int ms = 3000)
         {
@@ -100,6 +110,11 @@ namespace Venus.Tests
             Assert.Equal("Error", State("PMA"));
             Homed("PMA");
             Assert.False(Flag("PMA.IsAlarm"));
+            // The load-lock operations PMEntity subscribes have no entry in any state.
+            Assert.False(OP.DoOperation("PMA.PM_PumpLoadLock"));
+            Assert.False(OP.DoOperation("PMA.PM_VentLoadLock"));
+            Assert.False(OP.DoOperation("PMA.PM_PurgeLoadLock"));
+            Assert.Equal("Idle", State("PMA"));
         }
 
         [Fact]
@@ -202,6 +217,271 @@ namespace Venus.Tests
             Assert.Equal("Pumping", State("PMA"));
             Input("PMA.AI_Chamber_Pressure", 5f);
             Becomes("PMA", "Idle");
+        }
+
+        /// <summary>Sets the setting for the test's time and restores it after.</summary>
+        private sealed class Setting : IDisposable
+        {
+            private readonly string _name;
+            private readonly int _was;
+
+            public Setting(string name, int value)
+            {
+                (_name, _was) = (name, SC.GetValue<int>(name));
+                SC.SetItemValue(name, value);
+            }
+
+            public void Dispose() => SC.SetItemValue(_name, _was);
+        }
+
+        /// <summary>Lid and slit door closed, CDA pressure fine, not at atmosphere.</summary>
+        private static void ReadyToVent(string pm, string lid)
+        {
+            Homed(pm);
+            Input($"{pm}.{lid}", true);
+            Input($"{pm}.DI_SensorCDAPressureOk", true);
+            Input($"{pm}.DI_SensorATMSwitch", false);
+        }
+
+        [Theory]
+        [InlineData("PMA", "DI_TopLid_Closed", "COM13", "DO_N2_VALVE")]
+        [InlineData("PMB", "DI_LowerCoverSwitch_Closed", "COM23", "DO_VentValve")]
+        public void VentClosesThePendulumValveThenHoldsN2OpenUntilAtmAndTheOverVentTime(string pm, string lid, string port, string n2)
+        {
+            ReadyToVent(pm, lid);
+            using var overVent = new Setting($"{pm}.OverVentTime", 300);
+            var valve = DeviceLink.Get(port);
+            valve.ClearWritten();
+
+            Do($"{pm}.PM_VentAtm");
+            Becomes(pm, "Venting");
+            Assert.True(Until(() => valve.WrittenText.Contains("C:")), valve.WrittenText);
+            valve.Reply("C:\r\n");
+            Opens($"{pm}.{n2}");
+            Opens($"{pm}.DO_PVN22{(pm == "PMA" ? "_VALVE" : "Valve")}");
+            Thread.Sleep(300);
+            Assert.Equal("Venting", State(pm));
+            Input($"{pm}.DI_SensorATMSwitch", true);
+            Thread.Sleep(150);
+            Assert.True(Output($"{pm}.{n2}"), "N2 closed before the over-vent time");
+            Opens($"{pm}.{n2}", false);
+            Becomes(pm, "Idle");
+            Input($"{pm}.DI_SensorATMSwitch", false);
+        }
+
+        [Fact]
+        public void VentThatNeverReachesAtmFailsIntoErrorAndHomeRecovers()
+        {
+            ReadyToVent("PMA", "DI_TopLid_Closed");
+            using var timeout = new Setting("PMA.CheckATMTimeout", 1);
+            Do("PMA.PM_VentAtm");
+            Becomes("PMA", "Venting");
+            DeviceLink.Get("COM13").Reply("C:\r\n");
+            Opens("PMA.DO_N2_VALVE");
+            Becomes("PMA", "Error", 4000);
+            Assert.True(Flag("PMA.IsAlarm"));
+            Homed("PMA");
+        }
+
+        [Fact]
+        public void DryPumpStartEndsOnceTheForelineIsDownAndTheTurboStartEndsOnceItRuns()
+        {
+            Homed("PMA");
+            const string skyFrame = "@00RUN_PARA123405607809010000123";
+            var dry = DeviceLink.Get("COM11");
+            dry.Reply(skyFrame + "\x00\x00\x00\x00\x00" + "0\r\n");
+            DeviceLink.Get("COM12").Reply("MJ01NS\r");
+            Assert.True(Until(() => !Flag("PMA.PumpIsRunning") && !Flag("PMA.TurboPumpIsRunning")));
+            Input("PMA.AI_Foreline_Pressure", 5000f);
+            dry.ClearWritten();
+
+            Do("PMA.PM_PreLaunchPump");
+            Becomes("PMA", "LaunchingPump");
+            Assert.True(Until(() => dry.WrittenText.Contains("@00CON_FDP_ON\r")), dry.WrittenText);
+            Thread.Sleep(300);
+            Assert.Equal("LaunchingPump", State("PMA"));
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Becomes("PMA", "Idle");
+
+            // The turbo needs the dry pump running; it is on once the pump reports normal operation.
+            var turbo = DeviceLink.Get("COM12");
+            turbo.ClearWritten();
+            using (new Feeding("COM11", skyFrame + "\x00\x00\x40\x00\x00" + "0\r\n"))
+            {
+                Assert.True(Until(() => Flag("PMA.PumpIsRunning")));
+                Do("PMA.PM_WaitProceedPump");
+                Becomes("PMA", "LaunchingTurboPump");
+                Assert.True(Until(() => turbo.WrittenText.Contains("MJ01RT9E\r")), turbo.WrittenText);
+                turbo.Reply("MJ01NN\r");
+                Becomes("PMA", "Idle");
+            }
+            turbo.Reply("MJ01NS\r");
+        }
+
+        [Fact]
+        public void GasFlowOpensTheSticksWithASetpointAndSetsTheirMfcsUntilToggledOff()
+        {
+            Homed("PMA");
+            Input("PMA.AI_MfcGas1_Flow", 5f);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.TurboPumpIsRunning")));
+            DeviceLink.Get("COM13").Reply("A:5000\r\n");
+
+            Do("PMA.PM_GasFlowing", 50.0, 0.0);
+            Becomes("PMA", "GasFlowing");
+            Opens("PMA.DO_MFC1_VALVE");
+            Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 5f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+            Assert.False(Output("PMA.DO_MFC2_VALVE"));
+
+            Do("PMA.PM_GasFlowing");
+            Becomes("PMA", "Idle");
+            Opens("PMA.DO_MFC1_VALVE", false);
+            Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)));
+            DeviceLink.Get("COM13").Reply("A:0\r\n");
+        }
+
+        [Fact]
+        public void RfOnTakesItsSetpointsFromTheOperationAndSwitchesTheGeneratorOffAfterItsTime()
+        {
+            Homed("PMA");
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.DI_TOPShieldCoverClosedAlarm", true);
+            Do("PMA.ControlValve", "FastPump", true);
+            Opens("PMA.DO_FAST_PUMPING_VALVE");
+            var rf = DeviceLink.Get("COM15");
+            rf.ClearWritten();
+
+            // Source 300 W, no bias, for 1 s, match held.
+            Do("PMA.PM_RFOn", 300.0, 0.0, 1, 0, 0.0, 0.0);
+            Becomes("PMA", "RfPowering");
+            Assert.True(Until(() => rf.WrittenText.Contains("G\r") && rf.WrittenText.Contains("0300 W\r")), rf.WrittenText);
+            Assert.DoesNotContain("S\r", rf.WrittenText);
+            Becomes("PMA", "Idle", 4000);
+            Assert.Contains("S\r", rf.WrittenText);
+            Do("PMA.ControlValve", "FastPump", false);
+            Input("PMA.DI_GeneratorInterlock", false);
+            Input("PMA.DI_TOPShieldCoverClosedAlarm", false);
+        }
+
+        /// <summary>
+        /// A JetPM2 process recipe as the recipe editor creates it, its steps timed: the first 600 s
+        /// with a chamber pressure setpoint and gas 1 flowing, the second 1 s with the gas off, the
+        /// third 600 s with gas 1 at 20 sccm.
+        /// </summary>
+        private static string ThreeStepRecipe(string name)
+        {
+            var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, name, "admin"));
+            var first = (JObject)recipe["Steps"][0];
+            var units = (JArray)first["LstUnit"];
+            foreach (var unit in units)
+            {
+                switch ((string)unit["UnitName"])
+                {
+                    case "ControlPressureUnit":
+                        unit["PressureUnitMode"] = (int)PressureUnitMode.ChamberPressure;
+                        unit["StartValue"] = 50;
+                        break;
+                    case "GasUnit":
+                        unit["Gas1"] = 40;
+                        break;
+                }
+            }
+            // No heater lift in this test: the unit list is the recipe's own choice.
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            first["StepNo"] = 1;
+            first["Time"] = 600;
+            var second = (JObject)first.DeepClone();
+            second["StepNo"] = 2;
+            second["Time"] = 1;
+            ((JArray)second["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 0);
+            ((JArray)recipe["Steps"]).Add(second);
+            var third = (JObject)first.DeepClone();
+            third["StepNo"] = 3;
+            ((JArray)third["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 20);
+            ((JArray)recipe["Steps"]).Add(third);
+            return recipe.ToString();
+        }
+
+        [Fact]
+        public void ARecipeRunsItsTimedStepsInOrderEndsStepsByHandAndRecordsTheProcess()
+        {
+            Homed("PMA");
+            string name = "pm" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, ThreeStepRecipe(name), false, false));
+            Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.DI_TopLid_Closed", true);
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Input("PMA.AI_Chamber_Pressure", 5f);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.IsTurboPumpAtSpeed")));
+            var valve = DeviceLink.Get("COM13");
+            valve.ClearWritten();
+            try
+            {
+                Do("PMA.PM_ExecuteRecipe", name, "w1", "Process");
+                Becomes("PMA", "Process");
+                // The chamber is pumped to base pressure first: ISO and pendulum valve open.
+                Opens("PMA.DO_TMP_SRF_PUMPING_VALVE");
+                Assert.True(Until(() => valve.WrittenText.Contains("O:")), valve.WrittenText);
+                valve.Reply("A:100000\r\n");
+
+                // Step 1: pressure setpoint 50 of full range 1000 and gas 1 at 40 sccm (4 % of scale).
+                Assert.True(Until(() => valve.WrittenText.Contains("S:00050000")), valve.WrittenText);
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 4f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Opens("PMA.DO_MFC1_VALVE");
+                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off and ends after its
+                // second; the last step (600 s, gas 1 at 2 % of scale) ended by hand ends the recipe.
+                Thread.Sleep(300);
+                Assert.Equal("Process", State("PMA"));
+                Assert.Equal(4f, Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"));
+                Do("PMA.ManualEndStep");
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 2f), 4000), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                Thread.Sleep(300);
+                Assert.Equal("Process", State("PMA"));
+                Do("PMA.ManualEndStep");
+                Becomes("PMA", "Idle", 4000);
+                var record = Db.Query("SELECT process_status FROM process_data WHERE recipe_name = @p0", name);
+                Assert.Equal("Success", record.Rows.Cast<System.Data.DataRow>().Single()[0]);
+            }
+            finally
+            {
+                Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.PMA, 0);
+                Input("PMA.DI_GeneratorInterlock", false);
+                valve.Reply("A:0\r\n");
+            }
+        }
+
+        [Fact]
+        public void LeakCheckPumpsHoldsAndWritesItsRateToTheLeakCheckRecord()
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.TurboPumpIsRunning")));
+            // The process pressure is the pendulum valve's reading: "P:" in millionths of its full range 1000.
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("P:50000\r\n");
+            string count = "SELECT count(*) FROM leak_check_data WHERE module_name = @p0";
+            long before = Convert.ToInt64(Db.Query(count, "PMA").Rows[0][0]);
+
+            // Pump 1 s, hold 1 s, limit 10 per minute.
+            Do("PMA.PM_LeakCheck", 1, 1, 10.0);
+            Becomes("PMA", "LeakChecking");
+            Thread.Sleep(300);
+            Assert.Equal("Pump To BasePressure", DATA.Poll("PMA.LeakCheck.Step"));
+            valve.Reply("P:500\r\n");
+            Assert.True(Until(() => Equals(DATA.Poll("PMA.LeakCheck.Step"), "Leak Check"), 4000), $"{DATA.Poll("PMA.LeakCheck.Step")}");
+            valve.Reply("P:600\r\n");
+            Becomes("PMA", "Idle", 4000);
+
+            Assert.Equal(before + 1, Convert.ToInt64(Db.Query(count, "PMA").Rows[0][0]));
+            var row = Db.Query("SELECT result, start_pressure, stop_pressure, leak_rate FROM leak_check_data WHERE module_name = @p0 ORDER BY operate_time DESC LIMIT 1", "PMA").Rows[0];
+            Assert.Equal("Success", row[0]);
+            Assert.Equal(0.5, Convert.ToDouble(row[1]), 5);
+            Assert.Equal(0.6, Convert.ToDouble(row[2]), 5);
+            Assert.Equal(6.0, Convert.ToDouble(row[3]), 3);
         }
     }
 }

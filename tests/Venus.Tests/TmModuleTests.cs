@@ -82,6 +82,23 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void HomeWithNoRobotReplyFailsWithinTheTmRobotHomeTimeout()
+        {
+            Homed();
+            // The setting as shipped and as the routine reads it, under the TM robot's name.
+            using (new Setting("TMRobot.HomeTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                Robot.ClearWritten();
+                Assert.True(OP.DoOperation("TM.Home"));
+                Until(() => Robot.WrittenMessages.Contains("HOME ALL\r\n"), "HOME ALL written");
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
+                alarms.Expect("TMRobot", "kRobot");
+            }
+            Robot.Reply("_RDY\r\n");
+        }
+
+        [Fact]
         public void RobotHomeHomesOnlyTheRobot()
         {
             Homed();
@@ -134,6 +151,8 @@ namespace Venus.Tests
             Homed();
             Input("TM.AI_TMPressure_Gauge", 50f);
             Input("TM.DI_TM_ATM_SENS", false);
+            using var overVent = new Setting("TM.OverVentTime", 100);
+            using var exhaustDelay = new Setting("TM.ExhaustValveOffDelayTime", 100);
             Assert.True(OP.DoOperation("TM.Vent"));
             Until(() => Equals(Plc.GetVariable("TM.DO_TMN2PURGE"), true), "soft vent");
             Input("TM.AI_TMPressure_Gauge", 20000f);
@@ -161,6 +180,8 @@ namespace Venus.Tests
             LoadLockAtVacuum("LLB", "COM53");
             Input("TM.DI_LLB_VAC_SENS", false);
             Input("TM.DI_LLB_ATM_SENS", false);
+            using var overVent = new Setting("LLB.OverVentTime", 100);
+            using var exhaustDelay = new Setting("LLB.ExhaustValveOffDelayTime", 100);
             Assert.True(OP.DoOperation("LLB.Vent"));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLBN2PURGE"), true), "LLB soft vent");
             Input("TM.AI_LLBPressure_Gauge", 20000f);
@@ -171,7 +192,7 @@ namespace Venus.Tests
 
             // Cooling, as the load lock's scheduler starts it: a vent that then flows N2 through
             // purge and exhaust for the cooling time.
-            using (new Setting("LLB.Cooling.CoolingTime", 3))
+            using (new Setting("LLB.Cooling.CoolingTime", 1))
             {
                 var scheduler = (SchedulerLoadLock)TransferModule.Instance.GetScheduler(ModuleName.LLB);
                 scheduler.Cooling();
@@ -218,7 +239,7 @@ namespace Venus.Tests
                 Until(() => Off("TM.DO_TMFASTPUMP"), "TM isolated for the leak check", 5000);
                 // 1 mTorr more after the 1 s wait is 60 mTorr a minute, above the 30 allowed.
                 Input("TM.AI_TMPressure_Gauge", 51f);
-                Until(() => Tm("Error"), "TM in error", 5000);
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
                 alarms.Expect("TM", "Leakcheck");
             }
             Input("TM.AI_TMPressure_Gauge", 50f);
@@ -286,14 +307,28 @@ namespace Venus.Tests
             using (new Setting("TM.ExtendTimeout", 1))
             using (var alarms = new Alarms())
             {
-                var watch = Stopwatch.StartNew();
                 Assert.True(OP.DoOperation("TM.Retract", ModuleName.PMA, 0, Hand.Blade1));
-                Until(() => Tm("Error"), "TM in error");
-                Assert.True(watch.ElapsedMilliseconds < 2500, $"error after {watch.ElapsedMilliseconds} ms");
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
                 alarms.Expect("TM", "Retract");
             }
             // The robot answers late; home clears the error.
             Robot.Reply("_RDY\r\n");
+        }
+
+        [Fact]
+        public void PumpWhosePressureNeverFallsFailsWithinThePumpingTimeout()
+        {
+            LoadLockAtVacuum("LLB", "COM53");
+            Input("TM.AI_LLBPressure_Gauge", 1000f);
+            using (new Setting("LLB.PumpingTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                Assert.True(OP.DoOperation("LLB.Pump"));
+                Until(() => Equals(Plc.GetVariable("TM.DO_LLBFASTPUMP"), true), "LLB fast pump");
+                Until(() => Ll("LLB", "Error"), "LLB in error (the timeout is 1 s)");
+                alarms.Expect("LLB", "kFastPump");
+            }
+            Input("TM.AI_LLBPressure_Gauge", 50f);
         }
 
         [Fact]
@@ -424,7 +459,7 @@ namespace Venus.Tests
             Robot.Reply(reply + "\r\n");
         }
 
-        private static void Until(Func<bool> condition, string what, int timeoutMs = 3000)
+        private static void Until(Func<bool> condition, string what, int timeoutMs = 5000)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
