@@ -270,8 +270,9 @@ namespace Venus.Tests
 
         /// <summary>
         /// While it lives, the chamber hardware follows the outputs: a door's feedback follows its
-        /// open/close outputs, a load lock vents to atmosphere while its vent or purge valve is open
-        /// and reaches vacuum while a pumping valve is open; the load-lock pumps run.
+        /// open/close outputs, a load lock vents to atmosphere while its vent valve (or its purge
+        /// valve alone) is open and is at the TM's vacuum while a pumping valve is open; the
+        /// load-lock pumps run.
         /// </summary>
         private sealed class Plant : IDisposable
         {
@@ -303,7 +304,8 @@ namespace Venus.Tests
                 {
                     Plc.SetVariable($"TM.AI_{ll}Foreline_Gauge", 10f);
                     DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
-                    bool vent = On($"TM.DO_{ll}N2VENT") || On($"TM.DO_{ll}N2PURGE"), pump = On($"TM.DO_{ll}SOFTPUMP") || On($"TM.DO_{ll}FASTPUMP");
+                    // Purging while a pumping valve is open holds the pressure at the pumped level.
+                    bool pump = On($"TM.DO_{ll}SOFTPUMP") || On($"TM.DO_{ll}FASTPUMP"), vent = On($"TM.DO_{ll}N2VENT") || On($"TM.DO_{ll}N2PURGE") && !pump;
                     if (vent || pump)
                     {
                         Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 50f);
