@@ -453,6 +453,264 @@ namespace Venus.Tests
             }
         }
 
+        /// <summary>On leaving the test, aborts what the chamber still runs (after a failed check).</summary>
+        private sealed class Settles : IDisposable
+        {
+            private readonly string _pm;
+            public Settles(string pm) => _pm = pm;
+
+            public void Dispose()
+            {
+                if (State(_pm) != "Idle" && OP.DoOperation($"{_pm}.PM_Abort"))
+                    Until(() => State(_pm) == "Idle");
+            }
+        }
+
+        /// <summary>PMA pumped down: lid closed, foreline and chamber low, pumps at speed, ISO valve open.</summary>
+        private static IDisposable PmaPumpedDown(float chamber = 5f)
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            Input("PMA.AI_Foreline_Pressure", 100f);
+            Input("PMA.AI_Chamber_Pressure", chamber);
+            var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.IsTurboPumpAtSpeed")));
+            Do("PMA.ControlValve", "TMPSRFPumping", true);
+            Opens("PMA.DO_TMP_SRF_PUMPING_VALVE");
+            return pumps;
+        }
+
+        private static float Ao(string point) => Convert.ToSingle(Plc.GetVariable(point));
+
+        [Fact]
+        public void MfcVerificationSealsTheChamberWithTheGasFlowingAndTakesTheFlowFromThePressureRise()
+        {
+            using var pumps = PmaPumpedDown();
+            using var pumping = new Setting("PMA.MFCVerification.PumpingTime", 1);
+            using var flowing = new Setting("PMA.MFCVerification.GasFlowTime", 1);
+            using var holding = new Setting("PMA.MFCVerification.HoldTime", 1);
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("P:5000\r\n");
+            valve.Reply("A:100000\r\n");
+            valve.ClearWritten();
+
+            using var settle = new Settles("PMA");
+            Do("PMA.PM_MFCVerification", "MFC1", 50.0, 1);
+            Becomes("PMA", "GasVerifying");
+            // Pumped through the fully open pendulum valve, then gas 1 at 50 sccm (5 % of its scale).
+            Assert.True(Until(() => valve.WrittenText.Contains("R:100000")), valve.WrittenText);
+            Opens("PMA.DO_PV11_VALVE");
+            Opens("PMA.DO_MFC1_VALVE");
+            Assert.Equal(5f, Ao("PMA.AO_MfcGas1_SetPoint"));
+            // After the flow time the pendulum valve closes; the chamber is sealed once it reads closed.
+            Assert.True(Until(() => valve.WrittenText.Contains("C:")), valve.WrittenText);
+            valve.Reply("A:0\r\n");
+            Thread.Sleep(2300);
+            Input("PMA.AI_Chamber_Pressure", 20f);
+            // Gas off, and the chamber pumped down again through the ISO and pendulum valves.
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 0f, 4000));
+            Opens("PMA.DO_PV11_VALVE", false);
+            valve.Reply("A:100000\r\n");
+            Input("PMA.AI_Chamber_Pressure", 5f);
+            Becomes("PMA", "Idle", 6000);
+
+            var result = ((System.Collections.IEnumerable)DATA.Poll("PMA.MFCCalibrationDatas")).Cast<MFCCalibrationData>().Single();
+            Assert.Equal(50f, result.Setpoint);
+            Assert.True(result.CalculateValue > 0, $"{result.CalculateValue}");
+        }
+
+        [Fact]
+        public void GasLinePurgePumpsThenPurgesTheChosenLineForEachCycleAndLeavesItClosed()
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.PumpIsRunning")));
+            using var cycles = new Setting("PMA.Purge.GasPurgeCycleCount", 1);
+            using var pumpTime = new Setting("PMA.Purge.GasPurgePumpTime", 1);
+            using var flowTime = new Setting("PMA.Purge.GasPurgeFlowTime", 1);
+
+            using var settle = new Settles("PMA");
+            Do("PMA.GasLinePurge", "1");
+            Becomes("PMA", "GaslinePurging");
+            // Line 1 pumped: its PV12 and the N2 purge valve open, its MFC fully open.
+            Opens("PMA.DO_PV12_VALVE");
+            Opens("PMA.DO_N2_PURGE2_VALVE");
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 100f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+            Assert.False(Output("PMA.DO_PVN21_VALVE"));
+            // Then purged through PVN21, which closes when the purge time is over.
+            Opens("PMA.DO_PVN21_VALVE", true, 4000);
+            Opens("PMA.DO_PVN21_VALVE", false, 4000);
+            Becomes("PMA", "Idle", 4000);
+            Assert.Equal(0f, Ao("PMA.AO_MfcGas1_SetPoint"));
+            // The routine leaves the line's pump valves as they are.
+            Do("PMA.ControlValve", "PV12", false);
+            Do("PMA.ControlValve", "N2Purge2", false);
+        }
+
+        [Fact]
+        public void GasBoxLeakCheckFillsTheChosenLinesHoldsAndWritesItsRateToTheLeakCheckRecord()
+        {
+            Homed("PMA");
+            Input("PMA.DI_TopLid_Closed", true);
+            using var pumps = PmaPumpsRunning();
+            Assert.True(Until(() => Flag("PMA.TurboPumpIsRunning")));
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("P:50000\r\n");
+            string count = "SELECT count(*) FROM leak_check_data WHERE module_name = @p0 AND gas_lines = @p1";
+            long before = Convert.ToInt64(Db.Query(count, "PMA", "Gas2,").Rows[0][0]);
+
+            // Pump 1 s, hold 1 s, limit 10 per minute, gas line 2, no vent line.
+            using var settle = new Settles("PMA");
+            Do("PMA.PM_SoakLeakCheck", 1, 1, 10.0, "2", false, "GasBox");
+            Becomes("PMA", "GasLeakChecking");
+            Thread.Sleep(300);
+            Assert.Equal("Pump To BasePressure", DATA.Poll("PMA.GasLeakCheck.Step"));
+            valve.Reply("P:500\r\n");
+            // Line 2 flows its full N2 scale (1000 of 1000 sccm).
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas2_SetPoint") == 100f), $"{Ao("PMA.AO_MfcGas2_SetPoint")}");
+            Opens("PMA.DO_MFC2_VALVE");
+            Assert.True(Until(() => Equals(DATA.Poll("PMA.GasLeakCheck.Step"), "Leak Check"), 4000), $"{DATA.Poll("PMA.GasLeakCheck.Step")}");
+            valve.Reply("P:600\r\n");
+            Becomes("PMA", "Idle", 4000);
+            Assert.Equal(0f, Ao("PMA.AO_MfcGas2_SetPoint"));
+
+            Assert.Equal(before + 1, Convert.ToInt64(Db.Query(count, "PMA", "Gas2,").Rows[0][0]));
+            var row = Db.Query("SELECT result, leak_rate, mode FROM leak_check_data WHERE module_name = @p0 AND gas_lines = @p1 ORDER BY operate_time DESC LIMIT 1", "PMA", "Gas2,").Rows[0];
+            Assert.Equal("Success", row[0]);
+            Assert.Equal(6.0, Convert.ToDouble(row[1]), 3);
+            Assert.Equal("GasBox", row[2]);
+        }
+
+        [Fact]
+        public void CyclePurgeVentsPumpsSoftThenFastAndPurgesThroughTheIsoAndPendulumValves()
+        {
+            using var pumps = PmaPumpedDown(800f);
+            using var cycles = new Setting("PMA.Purge.PurgeCycleCount", 1);
+            using var pumpTime = new Setting("PMA.Purge.PurgePumpTime", 5);
+            // Vented to 100 Torr, so that the soft pump (down to 75 Torr) has work to do.
+            using var vent = new Setting("PMA.Purge.PurgeVentPressure", 100000);
+            var valve = DeviceLink.Get("COM13");
+            valve.ClearWritten();
+            using var settle = new Settles("PMA");
+
+            Do("PMA.PM_CyclePurge");
+            Becomes("PMA", "Purging");
+            // The cycle begins with the pump paths and the pendulum valve shut.
+            Assert.True(Until(() => valve.WrittenText.Contains("C:"), 2000), valve.WrittenText);
+            Assert.False(Output("PMA.DO_SOFT_PUMPING_VALVE"));
+            // Vented to the purge vent pressure, the ISO valve closes and the soft pump opens.
+            Input("PMA.AI_Chamber_Pressure", 100000f);
+            Opens("PMA.DO_TMP_SRF_PUMPING_VALVE", false, 9000);
+            Opens("PMA.DO_SOFT_PUMPING_VALVE", true, 4000);
+            Assert.False(Output("PMA.DO_FAST_PUMPING_VALVE"));
+            Input("PMA.AI_Chamber_Pressure", 50000f);
+            Opens("PMA.DO_FAST_PUMPING_VALVE");
+            Assert.False(Output("PMA.DO_SOFT_PUMPING_VALVE"));
+            Input("PMA.AI_Chamber_Pressure", 100f);
+            Opens("PMA.DO_FAST_PUMPING_VALVE", false);
+            // Then the ISO valve and the pendulum valve open, and close again at the cycle's end.
+            Opens("PMA.DO_TMP_SRF_PUMPING_VALVE", true, 4000);
+            valve.ClearWritten();
+            Assert.True(Until(() => valve.WrittenText.Contains("O:"), 4000), valve.WrittenText);
+            Assert.True(Until(() => valve.WrittenText.Contains("C:"), 8000), valve.WrittenText);
+            Becomes("PMA", "Idle", 4000);
+        }
+
+        [Fact]
+        public void StartCleanRunsACleanRecipeOnTheEmptyChamberAndRecordsIt()
+        {
+            string name = "cl" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Clean, name, "admin"));
+            var step = (JObject)recipe["Steps"][0];
+            var units = (JArray)step["LstUnit"];
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            units.Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 40);
+            step["StepNo"] = 1;
+            step["Time"] = 1;
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Clean", name, recipe.ToString(), false, false));
+            using var pumps = PmaPumpedDown();
+            Input("PMA.DI_GeneratorInterlock", true);
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("A:100000\r\n");
+            using var settle = new Settles("PMA");
+            try
+            {
+                Do("PMA.PM_StartClean", name, "", "Clean");
+                Becomes("PMA", "Clean");
+                // Its one step: gas 1 at 40 sccm (4 % of scale) for a second.
+                Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 4f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+                Becomes("PMA", "Idle", 5000);
+                var record = Db.Query("SELECT process_status, recipe_type FROM process_data WHERE recipe_name = @p0", name);
+                var row = record.Rows.Cast<System.Data.DataRow>().Single();
+                Assert.Equal("Success", row[0]);
+                Assert.Equal("Clean", row[1]);
+            }
+            finally
+            {
+                Input("PMA.DI_GeneratorInterlock", false);
+            }
+        }
+
+        [Fact]
+        public void PartialPressureTestStepsTheGasUpTenTimesAndRecordsThePressureOfEach()
+        {
+            using var pumps = PmaPumpedDown();
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("A:100000\r\n");
+            valve.Reply("P:2000\r\n");
+            valve.ClearWritten();
+            using var settle = new Settles("PMA");
+
+            // Gas 1, each flow held 100 ms before its pressure is read.
+            Do("PMA.PartialPressureTest", 1, 100);
+            Becomes("PMA", "PartialPressureChecking");
+            Assert.True(Until(() => valve.WrittenText.Contains("R:100000")), valve.WrittenText);
+            // 10 %, 20 %, … of the N2 scale.
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 10f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 20f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+            Becomes("PMA", "Idle", 15000);
+            Assert.Equal(string.Concat(Enumerable.Repeat("2,", 10)), DATA.Poll("PMA.PartialPressureResult"));
+            Assert.Equal(0f, Ao("PMA.AO_MfcGas1_SetPoint"));
+        }
+
+        [Fact]
+        public void VatPerformanceTestStepsThePendulumValveOpenWithTheGasFlowingAndRecordsEachStep()
+        {
+            using var pumps = PmaPumpedDown();
+            var valve = DeviceLink.Get("COM13");
+            valve.Reply("A:100000\r\n");
+            valve.Reply("P:25000\r\n");
+            valve.ClearWritten();
+            using var settle = new Settles("PMA");
+
+            // Gas 1 at 50 sccm, each position held 100 ms before the pressure is read.
+            Do("PMA.VATPerformanceTest", 1, 100, 50);
+            Becomes("PMA", "VATPerformanceFinishing");
+            Assert.True(Until(() => valve.WrittenText.Contains("R:005000")), valve.WrittenText);
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 5f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+            Assert.True(Until(() => valve.WrittenText.Contains("R:010000"), 4000), valve.WrittenText);
+            // Its 20 positions take 2 s each: stopped after the second, with set point / pressure recorded.
+            Assert.True(Until(() => Equals(DATA.Poll("PMA.VATPerformanceResult"), "2,2,"), 4000), $"{DATA.Poll("PMA.VATPerformanceResult")}");
+            Do("PMA.PM_Abort");
+            Becomes("PMA", "Idle");
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 0f));
+        }
+
+        [Fact]
+        public void BacksideHeliumOfJetPM1IsSetByPressureOrByFlow()
+        {
+            Assert.True(OP.DoOperation("PMC.SetBacksideHePressure", 500));
+            Assert.True(Until(() => Ao("PMC.AO_BacksideHe_Pressure_SetPoint") == 500f));
+            Opens("PMC.DO_HeDownValve");
+            Assert.Equal(1f, Ao("PMC.AO_BacksideHe_Control_Mode"));
+
+            Assert.True(OP.DoOperation("PMC.SetBacksideHeFlow", 0.0));
+            Opens("PMC.DO_HeDownValve", false);
+            Assert.Equal(0f, Ao("PMC.AO_BacksideHe_Control_Mode"));
+            Assert.Equal(0f, Ao("PMC.AO_MfcHe_SetPoint"));
+        }
+
         [Fact]
         public void LeakCheckPumpsHoldsAndWritesItsRateToTheLeakCheckRecord()
         {

@@ -751,15 +751,18 @@ namespace Venus_RT.Devices
 
                 case ValveType.PcV2:
                 case ValveType.SoftPump:
+                case ValveType.SoftPumpVlv_1:
                     _SoftPumpValve.TurnValve(on, out _);
                     break;
 
                 case ValveType.PcV1:
                 case ValveType.FastPump:
+                case ValveType.FastPumpVlv_1:
                     _FastPumpValve.TurnValve(on, out _);
                     break;
                 case ValveType.PdV2:
                 case ValveType.TMPSRFPumping:
+                case ValveType.LlVlv1to3:
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;
 

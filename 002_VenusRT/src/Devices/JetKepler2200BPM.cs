@@ -643,16 +643,19 @@ namespace Venus_RT.Devices
                 case ValveType.PcV2:
                 case ValveType.SoftPump:
                 case ValveType.SoftPumpingValve:
+                case ValveType.SoftPumpVlv_1:
                     _SoftPumpValve.TurnValve(on, out _);
                     break;
                 case ValveType.PcV1:
                 case ValveType.FastPump:
                 case ValveType.HardPumpingValve:
+                case ValveType.FastPumpVlv_1:
                     _FastPumpValve.TurnValve(on, out _);
                     break;
                 case ValveType.PdV2:
                 case ValveType.TMPSRFPumping:
                 case ValveType.TurboPumpingValve:
+                case ValveType.LlVlv1to3:
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;
                 case ValveType.TMPSRFPurge:

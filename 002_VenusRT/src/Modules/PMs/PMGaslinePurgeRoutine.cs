@@ -497,10 +497,10 @@ namespace Venus_RT.Modules.PMs
         /// </summary>
         private bool StopAllGas()
         {
+            _chamber.StopGas(0);
             _chamber.StopGas(1);
             _chamber.StopGas(2);
             _chamber.StopGas(3);
-            _chamber.StopGas(4);
 
             PurgeCounter++;
 
