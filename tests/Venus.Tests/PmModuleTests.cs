@@ -712,6 +712,52 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void TheHeaterUnitMovesTheHeaterLiftEachStepAndFailsAStepWhoseLiftIsNotThereByItsEnd()
+        {
+            // Two 1 s steps: the heater lift to position 2, then to position 3, its position checked at each step's end.
+            string name = "ht" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, name, "admin"));
+            var first = (JObject)recipe["Steps"][0];
+            first["StepNo"] = 1;
+            first["Time"] = 1;
+            var heater = (JObject)((JArray)first["LstUnit"]).Single(u => (string)u["UnitName"] == "HeaterUnit");
+            heater["SuspectPosition"] = (int)Suspect.Position2;
+            heater["ToleranceMode"] = (int)ToleranceMode.Null;
+            var second = (JObject)first.DeepClone();
+            second["StepNo"] = 2;
+            ((JArray)second["LstUnit"]).Single(u => (string)u["UnitName"] == "HeaterUnit")["SuspectPosition"] = (int)Suspect.Position3;
+            ((JArray)recipe["Steps"]).Add(second);
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, recipe.ToString(), false, false));
+            using var pumps = PmaPumpedDown();
+            Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.DI_HT_Lift_Origin", true);
+            DeviceLink.Get("COM13").Reply("A:100000\r\n");
+            try
+            {
+                Do("PMA.PM_ExecuteRecipe", name, "w1", "Process");
+                Becomes("PMA", "Process");
+                Opens("PMA.DO_HT_Lift_Go_Position2");
+                Input("PMA.DI_HT_Lift_Origin", false);
+                Input("PMA.DI_HT_Lift_Position2", true);
+                Opens("PMA.DO_HT_Lift_Go_Position3", true, 3000);
+                Assert.False(Output("PMA.DO_HT_Lift_Go_Position2"));
+                Assert.Equal("Process", State("PMA"));
+                // The lift never reports position 3.
+                Becomes("PMA", "Error", 3000);
+                var record = Db.Query("SELECT process_status FROM process_data WHERE recipe_name = @p0", name);
+                Assert.Equal("Fail", record.Rows.Cast<System.Data.DataRow>().Single()[0]);
+            }
+            finally
+            {
+                Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.PMA, 0);
+                Input("PMA.DI_GeneratorInterlock", false);
+                Input("PMA.DI_HT_Lift_Position2", false);
+                Homed("PMA");
+            }
+        }
+
+        [Fact]
         public void LeakCheckPumpsHoldsAndWritesItsRateToTheLeakCheckRecord()
         {
             Homed("PMA");

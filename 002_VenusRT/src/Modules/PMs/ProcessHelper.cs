@@ -1535,7 +1535,7 @@ namespace Venus_RT.Modules.PMs
             {
                 return _HighTemperatureToleranceChecker.Monitor(Chamber.ChamberTemperature);
             }
-            else if (step.ElapsedTime() >= step.Time * 1000 - 500 && step.Type == StepType.Sync)
+            else if (step.ElapsedTime() >= step.Time * 1000 - 500 && (step.Type == StepType.Sync || step.Type == StepType.Time))
             {
                 if (heaterUnit.SuspectPosition.ToString() != Chamber.HighTemperatureHeaterPosition.ToString())
                 {
