@@ -758,6 +758,53 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void AStableStepWaitsForItsGasToComeIntoToleranceInsteadOfFailingOnIt()
+        {
+            // One stable step (timeout 10 s): gas 1 at 40 sccm, warning band 5, alarm band 10.
+            string name = "st" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var recipe = JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, name, "admin"));
+            var step = (JObject)recipe["Steps"][0];
+            step["StepNo"] = 1;
+            step["Type"] = (int)StepType.Stable;
+            step["Time"] = 10;
+            var units = (JArray)step["LstUnit"];
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            var gas = (JObject)units.Single(u => (string)u["UnitName"] == "GasUnit");
+            gas["Gas1"] = 40;
+            gas["Gas1WarningRange"] = 5;
+            gas["Gas1AlarmRange"] = 10;
+            gas["ToleranceMode"] = (int)ToleranceMode.Value;
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", name, recipe.ToString(), false, false));
+            using var pumps = PmaPumpedDown();
+            Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
+            Input("PMA.DI_GeneratorInterlock", true);
+            Input("PMA.AI_MfcGas1_Flow", 0f);
+            DeviceLink.Get("COM13").Reply("A:100000\r\n");
+            try
+            {
+                Do("PMA.PM_ExecuteRecipe", name, "w1", "Process");
+                Becomes("PMA", "Process");
+                Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 4f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
+                // No flow yet, far outside the alarm band: the step waits.
+                Thread.Sleep(2500);
+                Assert.Equal("Process", State("PMA"));
+                // 40 sccm (4 % of scale) flows: stable, the step and the recipe end.
+                Input("PMA.AI_MfcGas1_Flow", 4f);
+                Becomes("PMA", "Idle", 4000);
+                var record = Db.Query("SELECT process_status FROM process_data WHERE recipe_name = @p0", name);
+                Assert.Equal("Success", record.Rows.Cast<System.Data.DataRow>().Single()[0]);
+            }
+            finally
+            {
+                Singleton<WaferManager>.Instance.DeleteWafer(ModuleName.PMA, 0);
+                Input("PMA.DI_GeneratorInterlock", false);
+                Input("PMA.AI_MfcGas1_Flow", 0f);
+                if (State("PMA") == "Error")
+                    Homed("PMA");
+            }
+        }
+
+        [Fact]
         public void LeakCheckPumpsHoldsAndWritesItsRateToTheLeakCheckRecord()
         {
             Homed("PMA");

@@ -186,7 +186,7 @@ namespace Venus_RT.Modules.PMs
             {
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Pressure", pressureUnit.StartValue, pressureUnit.StartValueWarningRange,
                                 pressureUnit.StartValueAlarmRange, pressureUnit.ToleranceDelayTime, pressureUnit.ToleranceMode, 1));
-                _PressureToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _PressureToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             // Only chamber-pressure and pendulum-position modes are handled. Any other mode, or a
@@ -266,7 +266,7 @@ namespace Venus_RT.Modules.PMs
             if (tcpUnit.ToleranceMode != ToleranceMode.Null)
             {
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("RF", tcpUnit.RFPower, tcpUnit.RFPowerWarningRange, tcpUnit.RFPowerAlarmRange, tcpUnit.ToleranceDelayTime, tcpUnit.ToleranceMode, 1));
-                _RFToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _RFToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             // A recipe value above 0 wins. Otherwise the position learned from the end of an
@@ -453,7 +453,7 @@ namespace Venus_RT.Modules.PMs
             if (biasUnit.ToleranceMode != ToleranceMode.Null)
             {
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("BiasRF", biasUnit.BiasRFPower, biasUnit.RFPowerWarningRange, biasUnit.RFPowerAlarmRange, biasUnit.ToleranceDelayTime, biasUnit.ToleranceMode, 1));
-                _BiasRFToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _BiasRFToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             _scBiasRFPowerAlarmTime = SC.GetValue<double>($"{Chamber.Name}.BiasRf.ReflectPowerAlarmTime");
@@ -649,7 +649,7 @@ namespace Venus_RT.Modules.PMs
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas6", gasUnit.Gas6, gasUnit.Gas6WarningRange, gasUnit.Gas6AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas7", gasUnit.Gas7, gasUnit.Gas7WarningRange, gasUnit.Gas7AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas8", gasUnit.Gas8, gasUnit.Gas8WarningRange, gasUnit.Gas8AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
-                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
             return State.Running;
         }
@@ -776,7 +776,7 @@ namespace Venus_RT.Modules.PMs
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas10", gasUnit.Gas10, gasUnit.Gas10WarningRange, gasUnit.Gas10AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas11", gasUnit.Gas11, gasUnit.Gas11WarningRange, gasUnit.Gas11AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas12", gasUnit.Gas12, gasUnit.Gas12WarningRange, gasUnit.Gas12AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
-                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
             return State.Running;
         }
@@ -914,7 +914,7 @@ namespace Venus_RT.Modules.PMs
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas10", gasUnit.Gas10, gasUnit.Gas10WarningRange, gasUnit.Gas10AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas11", gasUnit.Gas11, gasUnit.Gas11WarningRange, gasUnit.Gas11AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas12", gasUnit.Gas12, gasUnit.Gas12WarningRange, gasUnit.Gas12AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 1));
-                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             return State.Running;
@@ -1194,7 +1194,7 @@ namespace Venus_RT.Modules.PMs
             {
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Pressure", pressureUnit.StartValue, pressureUnit.StartValueWarningRange,
                                 pressureUnit.StartValueAlarmRange, pressureUnit.ToleranceDelayTime, pressureUnit.ToleranceMode, 10));
-                _PressureToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _PressureToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             // Any mode other than these two, or a rejected setpoint, fails the start.
@@ -1250,7 +1250,7 @@ namespace Venus_RT.Modules.PMs
                 // Reflected power is always watched against a target of 0 in Alarm mode, whatever
                 // the unit's own tolerance mode.
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("RFReflectedPower", 0, rfUnit.RFReflectedPowerWarningRange, rfUnit.RFReflectedPowerAlarmRange, rfUnit.ToleranceDelayTime, ToleranceMode.Alarm, 10));
-                _RFToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _RFToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
 
             float c1 = rfUnit.C1 > 0 ? rfUnit.C1 : rfUnit.AutoC1;
@@ -1441,7 +1441,7 @@ namespace Venus_RT.Modules.PMs
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas6", gasUnit.Gas6, gasUnit.Gas6WarningRange, gasUnit.Gas6AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 10));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas7", gasUnit.Gas7, gasUnit.Gas7WarningRange, gasUnit.Gas7AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 10));
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("Gas8", gasUnit.Gas8, gasUnit.Gas8WarningRange, gasUnit.Gas8AlarmRange, gasUnit.ToleranceDelayTime, gasUnit.ToleranceMode, 10));
-                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _GasFlowToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
             return State.Running;
         }
@@ -1523,7 +1523,7 @@ namespace Venus_RT.Modules.PMs
             {
                 List<Torrozo.Core.RT.Tolerance.ToleranceObject> tolerances = new List<Torrozo.Core.RT.Tolerance.ToleranceObject>();
                 tolerances.Add(new Torrozo.Core.RT.Tolerance.ToleranceObject("HighTemperatureHeater Temperature", heaterUnit.HeaterTemp, heaterUnit.HeaterTempWarningRange, heaterUnit.HeaterTempAlarmRange, heaterUnit.ToleranceDelayTime, heaterUnit.ToleranceMode, 10));
-                _HighTemperatureToleranceChecker.Start(tolerances, step.Type == StepType.Async);
+                _HighTemperatureToleranceChecker.Start(tolerances, step.Type == StepType.Async || step.Type == StepType.Stable);
             }
             return State.Running;
         }
