@@ -641,6 +641,9 @@ namespace Venus.Tests
                 // Its one step: gas 1 at 40 sccm (4 % of scale) for a second.
                 Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 4f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
                 Becomes("PMA", "Idle", 5000);
+                // At its end the valves close and the turbo's purge valve opens again.
+                Opens("PMA.DO_MFC1_VALVE", false);
+                Opens("PMA.DO_TMP_SRF_PURGE_VALVE");
                 var record = Db.Query("SELECT process_status, recipe_type FROM process_data WHERE recipe_name = @p0", name);
                 var row = record.Rows.Cast<System.Data.DataRow>().Single();
                 Assert.Equal("Success", row[0]);

@@ -766,6 +766,7 @@ namespace Venus_RT.Devices
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;
 
+                case ValveType.TurboPumpPurge:
                 case ValveType.TMPSRFPurge:
                     _TurboPumpPurgeValve.TurnValve(on, out _);
                     break;

@@ -659,6 +659,7 @@ namespace Venus_RT.Devices
                     _TurboPumpPumpingValve.TurnValve(on, out _);
                     break;
                 case ValveType.TMPSRFPurge:
+                case ValveType.TurboPumpPurge:
                 case ValveType.TurboPurgeValve:
                     _TurboPumpPurgeValve.TurnValve(on, out _);
                     break;
