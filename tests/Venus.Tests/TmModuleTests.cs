@@ -358,6 +358,127 @@ namespace Venus.Tests
             Clear(ModuleName.TM, 0, 1);
         }
 
+        [Fact]
+        public void PmPickPreparesThePmOpensItsDoorAndTakesTheWaferOntoTheArm()
+        {
+            Homed();
+            PmAtVacuum("PMA");
+            Clear(ModuleName.PMA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Assert.True(OP.DoOperation("CreateWafer", "PMA", 0));
+
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.PMPick", Moves(ModuleName.PMA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
+            // The PM prepares: its heater lift goes to the transfer position.
+            Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position2"), true), "PMA lift to position 2");
+            Lift("PMA", 2);
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Open"), true), "PMA door opened");
+            PmDoor("PMA", true);
+            Answer("PICK 3 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Close"), true), "PMA door closed");
+            PmDoor("PMA", false);
+            Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.PMA, 0), "wafer picked from PMA");
+            Clear(ModuleName.TM, 0, 1);
+            Lift("PMA", 0);
+        }
+
+        [Fact]
+        public void PmPlacePreparesThePmPutsTheWaferInAndLiftsTheHeaterBack()
+        {
+            Homed();
+            PmAtVacuum("PMB");
+            Clear(ModuleName.PMB, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Assert.True(OP.DoOperation("CreateWafer", "TM", 1));
+
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.PMPlace", Moves(ModuleName.TMRobot, 1, ModuleName.PMB, 0, Hand.Blade2)));
+            Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position2"), true), "PMB lift to position 2");
+            Lift("PMB", 2);
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMBSlitDoor_Open"), true), "PMB door opened");
+            PmDoor("PMB", true);
+            Answer("PLACE 4 SLOT 1 ARM A", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMBSlitDoor_Close"), true), "PMB door closed");
+            PmDoor("PMB", false);
+            // The place done, the PM takes its heater to the process position.
+            Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position3"), true), "PMB lift to position 3");
+            Lift("PMB", 3);
+            Until(() => Tm("Idle") && Pm("PMB", "Idle") && Wafers.CheckNoWafer(ModuleName.TM, 1) && Wafers.CheckHasWafer(ModuleName.PMB, 0), "wafer placed in PMB");
+            Clear(ModuleName.PMB, 0, 1);
+            Lift("PMB", 0);
+        }
+
+        [Fact]
+        public void PmSwapTakesThePmWaferOnTheUpperBladeAndPutsTheLowerOnesIn()
+        {
+            Homed();
+            PmAtVacuum("PMA");
+            Clear(ModuleName.PMA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Assert.True(OP.DoOperation("CreateWafer", "PMA", 0));
+            Assert.True(OP.DoOperation("CreateWafer", "TM", 0));
+            string fromPm = Wafers.GetWafer(ModuleName.PMA, 0).InnerId.ToString();
+            string fromRobot = Wafers.GetWafer(ModuleName.TM, 0).InnerId.ToString();
+
+            // As the TM robot's scheduler hands a PM exchange to the TM (it has no operation).
+            Robot.ClearWritten();
+            var moves = new System.Collections.Generic.Queue<MoveItem>(new[]
+            {
+                new MoveItem(ModuleName.PMA, 0, ModuleName.TMRobot, 1, Hand.FingerUpper),
+                new MoveItem(ModuleName.TMRobot, 0, ModuleName.PMA, 0, Hand.FingerLower),
+            });
+            Assert.True(Singleton<RouteManager>.Instance.TM.CheckToPostMessage((int)TMEntity.MSG.PMSwap, moves));
+            Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position2"), true), "PMA lift to position 2");
+            Lift("PMA", 2);
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Open"), true), "PMA door opened");
+            PmDoor("PMA", true);
+            Answer("PICK 3 SLOT 1 ARM A", "_RDY");
+            Answer("PLACE 3 SLOT 1 ARM B", "_RDY");
+            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Close"), true), "PMA door closed");
+            PmDoor("PMA", false);
+            Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position3"), true), "PMA lift to position 3");
+            Lift("PMA", 3);
+            Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.GetWafer(ModuleName.TM, 1).InnerId.ToString() == fromPm
+                && Wafers.GetWafer(ModuleName.PMA, 0).InnerId.ToString() == fromRobot && Wafers.CheckNoWafer(ModuleName.TM, 0), "wafers exchanged");
+            Clear(ModuleName.PMA, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Lift("PMA", 0);
+        }
+
+        [Fact]
+        public void PmSwapWhoseDoorNeverOpensFailsWithinTheSwapTimeout()
+        {
+            Homed();
+            PmAtVacuum("PMB");
+            Clear(ModuleName.PMB, 0, 1);
+            Clear(ModuleName.TM, 0, 2);
+            Assert.True(OP.DoOperation("CreateWafer", "PMB", 0));
+            Assert.True(OP.DoOperation("CreateWafer", "TM", 0));
+            var moves = new System.Collections.Generic.Queue<MoveItem>(new[]
+            {
+                new MoveItem(ModuleName.PMB, 0, ModuleName.TMRobot, 1, Hand.FingerUpper),
+                new MoveItem(ModuleName.TMRobot, 0, ModuleName.PMB, 0, Hand.FingerLower),
+            });
+            using (new Setting("TM.SwapTimeout", 1))
+            using (var alarms = new Alarms())
+            {
+                Assert.True(Singleton<RouteManager>.Instance.TM.CheckToPostMessage((int)TMEntity.MSG.PMSwap, moves));
+                Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position2"), true), "PMB lift to position 2");
+                Lift("PMB", 2);
+                Until(() => Equals(Plc.GetVariable("TM.DO_PMBSlitDoor_Open"), true), "PMB door opened");
+                // The door's opened sensor never comes on.
+                Until(() => Tm("Error"), "TM in error (the timeout is 1 s)");
+                alarms.Expect("TM", "Swap with PMB timed out");
+            }
+            Assert.True(Wafers.CheckHasWafer(ModuleName.PMB, 0) && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.TM, 1));
+            // The PM still stands ready for the pick; abort sends it back to idle.
+            Assert.True(OP.DoOperation("PMB.PM_Abort"));
+            Until(() => Pm("PMB", "Idle"), "PMB idle");
+            Clear(ModuleName.PMB, 0, 1);
+            Clear(ModuleName.TM, 0, 1);
+            Lift("PMB", 0);
+        }
+
         /// <summary>The Sky dry pump's status reply: bit 6 of the run status byte is the pump on.</summary>
         private static void Pump(string port, bool on) =>
             DeviceLink.Get(port).Reply("@00RUN_PARA123405607809010000123" + (on ? "\x00\x00\x40\x00\x00" : "\x00\x00\x00\x00\x00") + "0\r\n");
@@ -415,6 +536,41 @@ namespace Venus.Tests
                 Input($"TM.DI_{door}_Closed", true);
             }
         }
+
+        /// <summary>The PM homed and idle at the TM's vacuum, its slit door closed and the arm out of it.</summary>
+        private static void PmAtVacuum(string pm)
+        {
+            PmDoor(pm, false);
+            Input($"{pm}.DI_SensorVacSwitch", true);
+            Input($"{pm}.AI_Chamber_Pressure", 50f);
+            Input("TM.AI_TMPressure_Gauge", 50f);
+            Input($"TM.DI_TMROBOTNOTEXTEND{pm}", true);
+            if (!Pm(pm, "Idle"))
+            {
+                Assert.True(OP.DoOperation($"{pm}.Home"));
+                Until(() => Pm(pm, "Idle"), pm + " idle", 10000);
+            }
+        }
+
+        /// <summary>The PM's slit door as the TM's and the PM's sensors read it (PMB's is its ATM door cylinder).</summary>
+        private static void PmDoor(string pm, bool open)
+        {
+            Door($"{pm}SlitDoor", open);
+            string own = pm == "PMA" ? "SlitDoor" : "ATMDoorCylinder";
+            Input($"{pm}.DI_{own}_Opened", open);
+            Input($"{pm}.DI_{own}_Closed", !open);
+        }
+
+        /// <summary>The PM's heater lift at one position (0: none, as the start leaves it); at position 2 the wafer-transfer switch is on.</summary>
+        private static void Lift(string pm, int position)
+        {
+            Input($"{pm}.DI_HT_Lift_Origin", false);
+            for (int i = 1; i <= 5; i++)
+                Input($"{pm}.DI_HT_Lift_Position{i}", i == position);
+            Input($"{pm}.DI_WaferTransferPosi", position == 2);
+        }
+
+        private static bool Pm(string pm, string state) => DATA.Poll($"{pm}.FsmState")?.ToString() == state;
 
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
 

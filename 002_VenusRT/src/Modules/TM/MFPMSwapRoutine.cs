@@ -35,7 +35,7 @@ namespace Venus_RT.Modules.TM
         private readonly ITransferRobot _robot;
         private int _placeDelayTime;
         private int _pickDelayTime;
-        private int _robotPickDelayTime = 500;
+        private int _robotPickDelayTime = 1; //s
 
         private ModuleName _targetModule;
         private PMEntity _pmModule;
@@ -155,7 +155,7 @@ namespace Venus_RT.Modules.TM
             _robotTransferAWCOffset = SC.GetValue<int>("TM.EnterPMAWCAlarmLimit");
 
             // The robot pick delay is read from configuration only on CPM configurations.
-            // Otherwise it stays at 500. It is multiplied by 1000 in the final heater/cooler step.
+            // Otherwise it stays at 1. It is in seconds, multiplied by 1000 in the final heater/cooler step.
             if (RtInstance.ConfigType == ConfigType.CPM)
             {
                 _robotPickDelayTime = SC.GetValue<int>("TM.RobotPickDelayTime");
