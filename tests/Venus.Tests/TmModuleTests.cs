@@ -55,7 +55,7 @@ namespace Venus.Tests
         {
             Homed();
             LoadLockAtVacuum("LLA", "COM52");
-            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.LLA, 0, 2);
             Clear(ModuleName.TM, 0, 1);
             Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
 
@@ -70,15 +70,16 @@ namespace Venus.Tests
             Answer("GOTO N 1 R RE Z DOWN SLOT 1 ARM B", "_RDY");
             Until(() => Tm("Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.LLA, 0), "wafer picked");
 
-            Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 0, Hand.Blade1)));
+            // Into the load lock's second slot (LLA.SlotNumber is 2).
+            Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 1, Hand.Blade1)));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
             Door("LLATSLITDOOR", true);
-            Answer("PLACE 1 SLOT 1 ARM B", "_RDY");
+            Answer("PLACE 1 SLOT 2 ARM B", "_RDY");
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
             Door("LLATSLITDOOR", false);
-            Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 0), "wafer placed");
+            Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 1), "wafer placed");
             Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle after the exchange");
-            Clear(ModuleName.LLA, 0, 1);
+            Clear(ModuleName.LLA, 0, 2);
         }
 
         [Fact]

@@ -57,16 +57,17 @@ namespace MECF.Framework.Common.SubstrateTrackings
             }, SubscriptionAttribute.FLAG.IgnoreSaveDB);
         }
 
-        /// <summary>Makes slotCount empty slots for the module; subscribing again keeps the wafers of the slots that remain.</summary>
+        /// <summary>
+        /// Makes slotCount empty slots for the module; a module already subscribed keeps its slots
+        /// (each load lock's entity subscribes its SlotNumber slots before the EFEM subscribes the
+        /// installed load locks with one).
+        /// </summary>
         public void SubscribeLocation(ModuleName module, int slotCount)
         {
             lock (_locker)
             {
-                _locations.TryGetValue(module, out WaferInfo[] old);
-                var slots = new WaferInfo[slotCount < 0 ? 0 : slotCount];
-                for (int i = 0; i < slots.Length; i++)
-                    slots[i] = old != null && i < old.Length ? old[i] : new WaferInfo();
-                _locations[module] = slots;
+                if (!_locations.ContainsKey(module))
+                    _locations[module] = Enumerable.Range(0, slotCount < 0 ? 0 : slotCount).Select(_ => new WaferInfo()).ToArray();
             }
         }
 
