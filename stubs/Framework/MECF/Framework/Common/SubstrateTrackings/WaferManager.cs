@@ -49,7 +49,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
                         for (int i = 0; i < location.Value.Length; i++)
                         {
                             if (!location.Value[i].IsEmpty)
-                                entries.Add($"{location.Key}.{i + 1} {location.Value[i].WaferOrigin} {location.Value[i].Status}");
+                                entries.Add($"{ModuleHelper.Name(location.Key)}.{i + 1} {location.Value[i].WaferOrigin} {location.Value[i].Status}");
                         }
                     }
                     return string.Join("; ", entries);
@@ -121,7 +121,7 @@ namespace MECF.Framework.Common.SubstrateTrackings
                 wafer.InnerId = System.Guid.NewGuid();
                 wafer.Station = wafer.OriginStation = (int)module;
                 wafer.Slot = wafer.OriginSlot = slot;
-                wafer.WaferOrigin = $"{module}.{slot + 1:D2}";
+                wafer.WaferOrigin = $"{ModuleHelper.Name(module)}.{slot + 1:D2}";
                 return wafer;
             }
         }
