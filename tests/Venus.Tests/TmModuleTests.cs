@@ -339,11 +339,15 @@ namespace Venus.Tests
             LoadLockAtVacuum("LLA", "COM52");
             Clear(ModuleName.LLA, 0, 1);
             Clear(ModuleName.TM, 0, 2);
+            Clear(ModuleName.PMA, 0, 1);
             Robot.ClearWritten();
             using (var alarms = new Alarms())
             {
                 OP.DoOperation("TM.Pick", Moves(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1));
                 alarms.Expect("TM", "has no wafer");
+                Until(() => Tm("Idle"), "TM still idle");
+                OP.DoOperation("TM.PMPick", Moves(ModuleName.PMA, 0, ModuleName.TMRobot, 0, Hand.Blade1));
+                alarms.Expect("TM", "PMA Slot 1 has no wafer");
                 Until(() => Tm("Idle"), "TM still idle");
 
                 Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
@@ -352,11 +356,16 @@ namespace Venus.Tests
                 // The place routine reports under the RT module.
                 alarms.Expect("RT", "already has a wafer");
                 Until(() => Tm("Idle"), "TM still idle");
+                Assert.True(OP.DoOperation("CreateWafer", "PMA", 0));
+                OP.DoOperation("TM.PMPlace", Moves(ModuleName.TMRobot, 0, ModuleName.PMA, 0, Hand.Blade1));
+                alarms.Expect("TM", "PMA Slot 1 already has a wafer");
+                Until(() => Tm("Idle"), "TM still idle");
             }
             Assert.Empty(Robot.WrittenMessages);
-            Assert.True(Wafers.CheckHasWafer(ModuleName.LLA, 0) && Wafers.CheckHasWafer(ModuleName.TM, 0));
+            Assert.True(Wafers.CheckHasWafer(ModuleName.LLA, 0) && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.PMA, 0));
             Clear(ModuleName.LLA, 0, 1);
             Clear(ModuleName.TM, 0, 1);
+            Clear(ModuleName.PMA, 0, 1);
         }
 
         [Fact]
