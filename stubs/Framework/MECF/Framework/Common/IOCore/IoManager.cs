@@ -169,19 +169,31 @@ namespace MECF.Framework.Common.IOCore
                         di.Buffer[di.Index] = Convert.ToBoolean(value);
                         break;
                     case DOAccessor dout:
-                        dout.Buffer[dout.Index] = Convert.ToBoolean(value);
-                        _outputState[provider][dout.Name] = dout.Buffer[dout.Index];
+                        // An output the program changed since the last scan is still to be sent:
+                        // the device's report of an earlier value must not undo it.
+                        if (!PendingOutput(provider, dout.Name, dout.Buffer[dout.Index]))
+                        {
+                            dout.Buffer[dout.Index] = Convert.ToBoolean(value);
+                            _outputState[provider][dout.Name] = dout.Buffer[dout.Index];
+                        }
                         break;
                     case AIAccessor ai:
                         WriteFloat(ai.Buffer, ai.Index, Convert.ToSingle(value));
                         break;
                     case AOAccessor ao:
-                        WriteFloat(ao.Buffer, ao.Index, Convert.ToSingle(value));
-                        _outputState[provider][ao.Name] = ReadFloat(ao.Buffer, ao.Index);
+                        if (!PendingOutput(provider, ao.Name, ReadFloat(ao.Buffer, ao.Index)))
+                        {
+                            WriteFloat(ao.Buffer, ao.Index, Convert.ToSingle(value));
+                            _outputState[provider][ao.Name] = ReadFloat(ao.Buffer, ao.Index);
+                        }
                         break;
                 }
             }
         }
+
+        /// <summary>Whether the output's value in the buffer differs from the one last sent to or reported by the device.</summary>
+        private bool PendingOutput(string provider, string name, object bufferValue)
+            => _outputState[provider].TryGetValue(name, out var last) && !last.Equals(bufferValue);
 
         public List<KeyValuePair<string, object>> GetChangedOutputs(string provider)
         {
