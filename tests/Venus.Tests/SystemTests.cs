@@ -6,11 +6,13 @@ using System.Linq;
 using System.IO;
 using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.DBCore;
+using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.DataCenter;
+using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.RecipeCenter;
@@ -33,6 +35,7 @@ namespace Venus.Tests
         private static WaferManager Wafers => Singleton<WaferManager>.Instance;
         private static DeviceLink Efem => DeviceLink.Get(SC.GetStringValue("EFEM.IPAddress"));
         private static DeviceLink Robot => DeviceLink.Get(SC.GetStringValue("TM.IPAddress"));
+        private static DatabaseManager Db => Singleton<DatabaseManager>.Instance;
 
         public SystemTests()
         {
@@ -202,11 +205,63 @@ namespace Venus.Tests
                     Assert.True(Route.ExcuteCommand("ABORTJOB", new object[] { "CJ1" }, out reason), reason);
                     events.Host("PortJobAborted", "LotID=" + lot, "JobID=CJ1", "PortID=1");
                     Until(() => Sys("AutoIdle"), "auto idle once the job is gone");
-                    Assert.Equal(1L, Convert.ToInt64(DataQuery.Query($"SELECT COUNT(*) FROM lot_data WHERE lot_id = '{lot}'").Rows[0][0]));
+                    Assert.Equal(1L, Convert.ToInt64(Db.Query("SELECT COUNT(*) FROM lot_data WHERE lot_id = @p0", lot).Rows[0][0]));
                 }
             }
             finally
             {
+                JobDone();
+            }
+        }
+
+        [Fact]
+        public void AJobCarriesItsWaferThroughTheLoadLockAndTmToThePmAndBackAndEndsComplete()
+        {
+            JobReady();
+            string lot = "LOT" + DateTime.Now.Ticks;
+            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
+            try
+            {
+                using (new Answering())
+                using (new Plant())
+                using (var events = new Events())
+                {
+                    ModulesOnline();
+                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
+                    Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", lot, Slots(0), new object[] { "W01" } }, out string reason), reason);
+                    var wafer = Wafers.GetWafer(ModuleName.LP1, 0);
+                    Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
+
+                    // LP1 → EFEM robot → LLA → TM robot → PMA, the recipe, → LLB → LP1.
+                    Until(() => Wafers.GetWafer(ModuleName.LLA, 0).InnerId == wafer.InnerId, "wafer in LLA", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.PMA, 0).InnerId == wafer.InnerId, "wafer in PMA", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.LLB, 0).InnerId == wafer.InnerId, "wafer in LLB", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.LP1, 0).InnerId == wafer.InnerId && Sys("AutoIdle"), "wafer back in its slot and the job done", 20000, Diag);
+                    Assert.Equal(EnumWaferProcessStatus.Processed, Wafers.GetWafer(ModuleName.LP1, 0).ProcessState);
+
+                    events.Host("PortJobWaferStart", "JobID=CJ1", "SlotID=1");
+                    events.Host("PMARecipeStart", "RecipeID=SysTestEtch", "LotID=" + lot);
+                    events.Host("PMARecipeComplete", "StationName=PMA", "LotID=" + lot);
+                    events.Host("PortJobWaferEnd", "JobID=CJ1", "SlotID=1", "WaferProcessResult=1");
+                    events.Host("PortJobFinished", "LotID=" + lot, "JobID=CJ1", "PortID=1");
+
+                    string id = wafer.InnerId.ToString();
+                    var lotRow = Db.Query("SELECT end_time, completed_count FROM lot_data WHERE lot_id = @p0", lot).Rows[0];
+                    Assert.False(lotRow.IsNull(0));
+                    Assert.Equal(1, Convert.ToInt32(lotRow[1]));
+                    var waferRow = Db.Query("SELECT lot_id, pj_data_guid FROM wafer_data WHERE guid = @p0", id).Rows[0];
+                    Assert.Equal(lot, waferRow[0]);
+                    Assert.False(Db.Query("SELECT process_end_time FROM pj_data WHERE guid = @p0", waferRow[1]).Rows[0].IsNull(0));
+                    // The process row names the wafer by the id the host gave it.
+                    var process = Db.Query("SELECT recipe_name, process_status, wafer_data_guid FROM process_data WHERE lot_id = @p0", lot).Rows[0];
+                    Assert.Equal("SysTestEtch", process[0]);
+                    Assert.Equal("Success", process[1]);
+                    Assert.Equal("W01", process[2]);
+                }
+            }
+            finally
+            {
+                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
                 JobDone();
             }
         }
@@ -283,7 +338,7 @@ namespace Venus.Tests
             {
                 foreach (var point in new[] { "TM.DI_EFEMROBOTNOTEXTENDLLA", "TM.DI_EFEMROBOTNOTEXTENDLLB", "TM.DI_TMROBOTNOTEXTENDLLA", "TM.DI_TMROBOTNOTEXTENDLLB", "TM.DI_TM_VAC_SENS" })
                     Plc.SetVariable(point, true);
-                Plc.SetVariable("TM.AI_TMPressure_Gauge", 50f);
+                Plc.SetVariable("TM.AI_TMPressure_Gauge", 5f);
                 _timer = new System.Threading.Timer(_ => Follow(), null, 0, 50);
             }
 
@@ -300,6 +355,31 @@ namespace Venus.Tests
                         Plc.SetVariable($"TM.DI_{door}_Closed", !open);
                     }
                 }
+                // PMA: its slit door as the TM's and its own sensors read it, its heater lift at
+                // the position last asked for (the wafer-transfer switch at position 2), its dry
+                // and turbo pumps running, its pendulum valve at the position it is sent.
+                if (On("TM.DO_PMASlitDoor_Open") || On("TM.DO_PMASlitDoor_Close"))
+                {
+                    bool open = On("TM.DO_PMASlitDoor_Open");
+                    foreach (var door in new[] { "TM.DI_PMASlitDoor", "PMA.DI_SlitDoor" })
+                    {
+                        Plc.SetVariable(door + "_Opened", open);
+                        Plc.SetVariable(door + "_Closed", !open);
+                    }
+                }
+                int lift = Enumerable.Range(1, 5).FirstOrDefault(i => On($"PMA.DO_HT_Lift_Go_Position{i}"));
+                if (lift > 0)
+                {
+                    for (int i = 1; i <= 5; i++)
+                        Plc.SetVariable($"PMA.DI_HT_Lift_Position{i}", i == lift);
+                    Plc.SetVariable("PMA.DI_WaferTransferPosi", lift == 2);
+                }
+                string valve = DeviceLink.Get("COM13").WrittenMessages.LastOrDefault(m => m.StartsWith("O:") || m.StartsWith("C:") || m.StartsWith("R:"));
+                if (valve != null)
+                    DeviceLink.Get("COM13").Reply("A:" + (valve.StartsWith("O:") ? "100000" : valve.StartsWith("C:") ? "0" : valve.Substring(2).Trim()) + "\r\n");
+                DeviceLink.Get("COM11").Reply("@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
+                DeviceLink.Get("COM12").Reply("MJ01PA032700\r");
+                DeviceLink.Get("COM12").Reply("MJ01NN\r");
                 foreach (var (ll, port) in new[] { ("LLA", "COM52"), ("LLB", "COM53") })
                 {
                     Plc.SetVariable($"TM.AI_{ll}Foreline_Gauge", 10f);
@@ -308,7 +388,7 @@ namespace Venus.Tests
                     bool pump = On($"TM.DO_{ll}SOFTPUMP") || On($"TM.DO_{ll}FASTPUMP"), vent = On($"TM.DO_{ll}N2VENT") || On($"TM.DO_{ll}N2PURGE") && !pump;
                     if (vent || pump)
                     {
-                        Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 50f);
+                        Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 5f);
                         Plc.SetVariable($"TM.DI_{ll}_ATM_SENS", vent);
                         Plc.SetVariable($"TM.DI_{ll}_VAC_SENS", !vent);
                     }
@@ -433,7 +513,7 @@ namespace Venus.Tests
         private static void JobReady()
         {
             CarrierReady();
-            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", RecipeUnity.CreateRecipe(JetChamber.Kepler2200A, RecipeType.Process, "SysTestEtch", "admin"), false, false));
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", OneSecondRecipe(), false, false));
             Directory.CreateDirectory(Path.Combine("Recipes", "Sequence"));
             File.WriteAllText(Path.Combine("Recipes", "Sequence", Sequence + ".seq"),
                 "<Sequence LLInOutPath=\"AInBOut\"><Step Module=\"LLA\" /><Step Module=\"PMA\" PMARecipe=\"SysTestEtch\" /><Step Module=\"LLB\" /></Sequence>");
@@ -441,6 +521,37 @@ namespace Venus.Tests
             Until(() => (bool)DATA.Poll("PMA.IsOnline"), "PMA online");
             Assert.True(OP.DoOperation("System.SetAutoMode"));
             Until(() => Sys("AutoIdle"), "auto idle");
+        }
+
+        /// <summary>
+        /// PMA and LLB at the TM's vacuum, PMA's door closed, its pump-down and recipe interlocks
+        /// made and the TM robot out of it; TM, the load locks and the EFEM online.
+        /// </summary>
+        private static void ModulesOnline()
+        {
+            foreach (var (point, value) in new (string, object)[] { ("PMA.DI_SensorVacSwitch", true), ("PMA.AI_Chamber_Pressure", 5f), ("TM.DI_TMROBOTNOTEXTENDPMA", true),
+                ("PMA.DI_GeneratorInterlock", true), ("PMA.DI_TopLid_Closed", true), ("PMA.AI_Foreline_Pressure", 100f), ("TM.AI_LLBPressure_Gauge", 5f), ("TM.DI_LLB_VAC_SENS", true) })
+                Input(point, value);
+            foreach (var module in new[] { "TM", "LLA", "LLB" })
+                Assert.True(OP.DoOperation(module + ".Online"), module);
+            Assert.True(OP.DoOperation("EFEM.Online", true));
+        }
+
+        /// <summary>PMA's recipe: one step of one second holding the chamber at 50 with no gas.</summary>
+        private static string OneSecondRecipe()
+        {
+            var recipe = Newtonsoft.Json.Linq.JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, "SysTestEtch", "admin"));
+            var step = (Newtonsoft.Json.Linq.JObject)recipe["Steps"][0];
+            var units = (Newtonsoft.Json.Linq.JArray)step["LstUnit"];
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            foreach (var unit in units.Where(u => (string)u["UnitName"] == "ControlPressureUnit"))
+            {
+                unit["PressureUnitMode"] = (int)PressureUnitMode.ChamberPressure;
+                unit["StartValue"] = 50;
+            }
+            step["StepNo"] = 1;
+            step["Time"] = 1;
+            return recipe.ToString();
         }
 
         /// <summary>Back to manual mode with PMA offline and LP1 unloaded and empty.</summary>
@@ -451,6 +562,9 @@ namespace Venus.Tests
             OP.DoOperation("System.SetManualMode");
             Until(() => Sys("Idle"), "manual idle");
             OP.DoOperation("PMA.PM_LineOff");
+            foreach (var module in new[] { "TM", "LLA", "LLB" })
+                OP.DoOperation(module + ".Offline");
+            OP.DoOperation("EFEM.Online", false);
             CarrierDone();
         }
 

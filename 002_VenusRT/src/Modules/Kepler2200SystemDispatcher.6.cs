@@ -100,14 +100,15 @@ namespace Venus_RT.Modules
                     ForwardATMWafers(nMod);
                 }
 
-                // Only when nothing is queued for the EFEM robot are outbound wafers collected.
+                // Only when nothing is queued for the EFEM robot are outbound wafers collected, from
+                // the outbound side (on a one-way path the other load lock than the inbound one).
                 // Load locks holding the most ready wafers come first.
                 if (_efemSchdActions.Count == 0)
                 {
 
                     var efemInllList = _dictModuleTask.Where(mod => ModuleHelper.IsLoadLock(mod.Key)
-                                                                && ((mod.Key == ModuleName.LLA && LLInOutPath != SequenceLLInOutPath.LLB_IN_LLA_OUT)
-                                                                        || (mod.Key == ModuleName.LLB && LLInOutPath != SequenceLLInOutPath.LLA_IN_LLB_OUT))
+                                                                && ((mod.Key == ModuleName.LLA && LLInOutPath != SequenceLLInOutPath.LLA_IN_LLB_OUT)
+                                                                        || (mod.Key == ModuleName.LLB && LLInOutPath != SequenceLLInOutPath.LLB_IN_LLA_OUT))
                                                                 && mod.Value.TimeToReady <= 5
                                                                 && !IsLLReservedByTM(mod.Key)
                                                                 && GetLLReadyInOutSlots(mod.Key).Item2.Count >= 1)

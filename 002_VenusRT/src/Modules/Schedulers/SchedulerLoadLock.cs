@@ -85,7 +85,9 @@ namespace Venus_RT.Modules.Schedulers
 
         public bool PrePump()
         {
-            return _entity.Invoke(LLEntity.MSG.Pump.ToString()) == (int)LLEntity.STATE.Pumping;
+            // nameof: Pump has a second name (P_PumpVac), which ToString may print, and Invoke
+            // takes only "Pump".
+            return _entity.Invoke(nameof(LLEntity.MSG.Pump)) == (int)LLEntity.STATE.Pumping;
         }
         public bool Cooling()
         {
