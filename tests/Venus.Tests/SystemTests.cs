@@ -267,6 +267,43 @@ namespace Venus.Tests
         }
 
         [Fact]
+        public void StopJobLetsTheWaferUnderwayFinishAndTakesNoMoreFromTheCarrier()
+        {
+            JobReady("1100000000000000000000000");
+            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
+            try
+            {
+                using (new Answering())
+                using (new Plant())
+                using (var events = new Events())
+                {
+                    ModulesOnline();
+                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
+                    Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", "LOT" + DateTime.Now.Ticks, Slots(0, 1), new object[] { "W01", "W02" } }, out string reason), reason);
+                    Guid first = Wafers.GetWafer(ModuleName.LP1, 0).InnerId, second = Wafers.GetWafer(ModuleName.LP1, 1).InnerId;
+                    Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
+                    Until(() => Wafers.GetWafer(ModuleName.LLA, 0).InnerId == first, "first wafer in LLA", 20000, Diag);
+
+                    Assert.True(Route.ExcuteCommand("STOPJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Saw("LP1 CJ1 job stop, 剩余wafer不再抓取");
+                    Until(() => Wafers.GetWafer(ModuleName.LP1, 0).InnerId == first && Wafers.GetWafer(ModuleName.LP1, 0).ProcessState == EnumWaferProcessStatus.Processed
+                        && (string)DATA.Poll("EFEM.FsmState") == "Idle", "first wafer processed and back", 30000, Diag);
+                    // The second wafer is not taken, and the job, whose second wafer is never
+                    // processed, stays until it is aborted.
+                    System.Threading.Thread.Sleep(1000);
+                    Assert.Equal(second, Wafers.GetWafer(ModuleName.LP1, 1).InnerId);
+                    Assert.NotEqual(EnumWaferProcessStatus.Processed, Wafers.GetWafer(ModuleName.LP1, 1).ProcessState);
+                    Assert.True(Sys("AutoRunning"));
+                }
+            }
+            finally
+            {
+                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
+                JobDone();
+            }
+        }
+
+        [Fact]
         public void MoveWaferReturnWaferAndReturnAllWaferCarryTheWaferByTheEfemRobotAndBack()
         {
             CarrierReady();
@@ -488,8 +525,8 @@ namespace Venus.Tests
         private static object[] Slots(params int[] slots) =>
             Enumerable.Range(0, SC.GetValue<int>("EFEM.LoadPort.SlotNumber")).Select(i => (object)(slots.Contains(i) ? Sequence : "")).ToArray();
 
-        /// <summary>Idle, with a carrier loaded and mapped on LP1 and a wafer in its slot 1.</summary>
-        private static void CarrierReady()
+        /// <summary>Idle, with a carrier loaded and mapped on LP1 (by default a wafer in its slot 1 only).</summary>
+        private static void CarrierReady(string map = "1000000000000000000000000")
         {
             Idle();
             Efem.Reply("EVT:SYSSTATUS/P1/2C1/0;\r");
@@ -500,19 +537,19 @@ namespace Venus.Tests
             Until(() => (bool)DATA.Poll("LP1.IsLoaded") && (string)DATA.Poll("LP1.Status") == "Idle" && IsEfem("Idle"), "LP1 loaded");
             Assert.True(OP.DoOperation("LP1.Map"));
             Until(() => Efem.WrittenMessages.Contains("MOV:MAPPING/P1;\r"), "map written");
-            Efem.Reply("EVT:MOTNTYP/P1/1000000000000000000000000;\r");
+            Efem.Reply("EVT:MOTNTYP/P1/" + map + ";\r");
             Efem.Reply("INF:MAPPING/P1;\r");
             Until(() => (bool)DATA.Poll("LP1.IsMapped") && IsEfem("Idle"), "LP1 mapped");
 
         }
 
         /// <summary>
-        /// Idle, then a carrier loaded and mapped on LP1 with a wafer in slot 1, the sequence (LLA,
+        /// Idle, then a carrier loaded on LP1 with the given slot map, the sequence (LLA,
         /// PMA with its recipe, LLB) and recipe files, PMA online, and auto mode.
         /// </summary>
-        private static void JobReady()
+        private static void JobReady(string map = "1000000000000000000000000")
         {
-            CarrierReady();
+            CarrierReady(map);
             Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", OneSecondRecipe(), false, false));
             Directory.CreateDirectory(Path.Combine("Recipes", "Sequence"));
             File.WriteAllText(Path.Combine("Recipes", "Sequence", Sequence + ".seq"),
