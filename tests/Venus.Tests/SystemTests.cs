@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using MECF.Framework.Common.Communications;
-using MECF.Framework.Common.DBCore;
-using MECF.Framework.Common.Jobs;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Twincat;
@@ -364,7 +362,7 @@ namespace Venus.Tests
         /// While it lives, the chamber hardware follows the outputs: a door's feedback follows its
         /// open/close outputs, a load lock vents to atmosphere while its vent valve (or its purge
         /// valve alone) is open and is at the TM's vacuum while a pumping valve is open; the
-        /// load-lock pumps run.
+        /// load-lock pumps run; PMA's door, heater lift, pumps and pendulum valve follow too.
         /// </summary>
         private sealed class Plant : IDisposable
         {
