@@ -5,12 +5,12 @@ using System.Diagnostics;
 using System.Linq;
 using System.IO;
 using MECF.Framework.Common.Communications;
-using MECF.Framework.Common.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.Common;
 using Torrozo.Core.RT.DataCenter;
+using Torrozo.Core.RT.DBCore;
 using Torrozo.Core.RT.Event;
 using Torrozo.Core.RT.OperationCenter;
 using Torrozo.Core.RT.RecipeCenter;
@@ -33,6 +33,7 @@ namespace Venus.Tests
         private static WaferManager Wafers => Singleton<WaferManager>.Instance;
         private static DeviceLink Efem => DeviceLink.Get(SC.GetStringValue("EFEM.IPAddress"));
         private static DeviceLink Robot => DeviceLink.Get(SC.GetStringValue("TM.IPAddress"));
+        private static DatabaseManager Db => Singleton<DatabaseManager>.Instance;
 
         public SystemTests()
         {
@@ -202,11 +203,100 @@ namespace Venus.Tests
                     Assert.True(Route.ExcuteCommand("ABORTJOB", new object[] { "CJ1" }, out reason), reason);
                     events.Host("PortJobAborted", "LotID=" + lot, "JobID=CJ1", "PortID=1");
                     Until(() => Sys("AutoIdle"), "auto idle once the job is gone");
-                    Assert.Equal(1L, Convert.ToInt64(DataQuery.Query($"SELECT COUNT(*) FROM lot_data WHERE lot_id = '{lot}'").Rows[0][0]));
+                    Assert.Equal(1L, Convert.ToInt64(Db.Query("SELECT COUNT(*) FROM lot_data WHERE lot_id = @p0", lot).Rows[0][0]));
                 }
             }
             finally
             {
+                JobDone();
+            }
+        }
+
+        [Fact]
+        public void AJobCarriesItsWaferThroughTheLoadLockAndTmToThePmAndBackAndEndsComplete()
+        {
+            JobReady();
+            string lot = "LOT" + DateTime.Now.Ticks;
+            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
+            try
+            {
+                using (new Answering())
+                using (new Plant())
+                using (var events = new Events())
+                {
+                    ModulesOnline();
+                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
+                    Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", lot, Slots(0), new object[] { "W01" } }, out string reason), reason);
+                    var wafer = Wafers.GetWafer(ModuleName.LP1, 0);
+                    Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
+
+                    // LP1 → EFEM robot → LLA → TM robot → PMA, the recipe, → LLB → LP1.
+                    Until(() => Wafers.GetWafer(ModuleName.LLA, 0).InnerId == wafer.InnerId, "wafer in LLA", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.PMA, 0).InnerId == wafer.InnerId, "wafer in PMA", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.LLB, 0).InnerId == wafer.InnerId, "wafer in LLB", 20000, Diag);
+                    Until(() => Wafers.GetWafer(ModuleName.LP1, 0).InnerId == wafer.InnerId && Sys("AutoIdle"), "wafer back in its slot and the job done", 20000, Diag);
+                    Assert.Equal(EnumWaferProcessStatus.Processed, Wafers.GetWafer(ModuleName.LP1, 0).ProcessState);
+
+                    events.Host("PortJobWaferStart", "JobID=CJ1", "SlotID=1");
+                    events.Host("PMARecipeStart", "RecipeID=SysTestEtch", "LotID=" + lot);
+                    events.Host("PMARecipeComplete", "StationName=PMA", "LotID=" + lot);
+                    events.Host("PortJobWaferEnd", "JobID=CJ1", "SlotID=1", "WaferProcessResult=1");
+                    events.Host("PortJobFinished", "LotID=" + lot, "JobID=CJ1", "PortID=1");
+
+                    string id = wafer.InnerId.ToString();
+                    var lotRow = Db.Query("SELECT end_time, completed_count FROM lot_data WHERE lot_id = @p0", lot).Rows[0];
+                    Assert.False(lotRow.IsNull(0));
+                    Assert.Equal(1, Convert.ToInt32(lotRow[1]));
+                    var waferRow = Db.Query("SELECT lot_id, pj_data_guid FROM wafer_data WHERE guid = @p0", id).Rows[0];
+                    Assert.Equal(lot, waferRow[0]);
+                    Assert.False(Db.Query("SELECT process_end_time FROM pj_data WHERE guid = @p0", waferRow[1]).Rows[0].IsNull(0));
+                    // The process row names the wafer by the id the host gave it.
+                    var process = Db.Query("SELECT recipe_name, process_status, wafer_data_guid FROM process_data WHERE lot_id = @p0", lot).Rows[0];
+                    Assert.Equal("SysTestEtch", process[0]);
+                    Assert.Equal("Success", process[1]);
+                    Assert.Equal("W01", process[2]);
+                }
+            }
+            finally
+            {
+                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
+                JobDone();
+            }
+        }
+
+        [Fact]
+        public void StopJobLetsTheWaferUnderwayFinishAndTakesNoMoreFromTheCarrier()
+        {
+            JobReady("1100000000000000000000000");
+            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
+            try
+            {
+                using (new Answering())
+                using (new Plant())
+                using (var events = new Events())
+                {
+                    ModulesOnline();
+                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
+                    Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", "LOT" + DateTime.Now.Ticks, Slots(0, 1), new object[] { "W01", "W02" } }, out string reason), reason);
+                    Guid first = Wafers.GetWafer(ModuleName.LP1, 0).InnerId, second = Wafers.GetWafer(ModuleName.LP1, 1).InnerId;
+                    Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
+                    Until(() => Wafers.GetWafer(ModuleName.LLA, 0).InnerId == first, "first wafer in LLA", 20000, Diag);
+
+                    Assert.True(Route.ExcuteCommand("STOPJOB", new object[] { "CJ1" }, out reason), reason);
+                    events.Saw("LP1 CJ1 job stop, 剩余wafer不再抓取");
+                    Until(() => Wafers.GetWafer(ModuleName.LP1, 0).InnerId == first && Wafers.GetWafer(ModuleName.LP1, 0).ProcessState == EnumWaferProcessStatus.Processed
+                        && (string)DATA.Poll("EFEM.FsmState") == "Idle", "first wafer processed and back", 30000, Diag);
+                    // The second wafer is not taken, and the job, whose second wafer is never
+                    // processed, stays until it is aborted.
+                    System.Threading.Thread.Sleep(1000);
+                    Assert.Equal(second, Wafers.GetWafer(ModuleName.LP1, 1).InnerId);
+                    Assert.NotEqual(EnumWaferProcessStatus.Processed, Wafers.GetWafer(ModuleName.LP1, 1).ProcessState);
+                    Assert.True(Sys("AutoRunning"));
+                }
+            }
+            finally
+            {
+                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
                 JobDone();
             }
         }
@@ -272,7 +362,7 @@ namespace Venus.Tests
         /// While it lives, the chamber hardware follows the outputs: a door's feedback follows its
         /// open/close outputs, a load lock vents to atmosphere while its vent valve (or its purge
         /// valve alone) is open and is at the TM's vacuum while a pumping valve is open; the
-        /// load-lock pumps run.
+        /// load-lock pumps run; PMA's door, heater lift, pumps and pendulum valve follow too.
         /// </summary>
         private sealed class Plant : IDisposable
         {
@@ -283,7 +373,7 @@ namespace Venus.Tests
             {
                 foreach (var point in new[] { "TM.DI_EFEMROBOTNOTEXTENDLLA", "TM.DI_EFEMROBOTNOTEXTENDLLB", "TM.DI_TMROBOTNOTEXTENDLLA", "TM.DI_TMROBOTNOTEXTENDLLB", "TM.DI_TM_VAC_SENS" })
                     Plc.SetVariable(point, true);
-                Plc.SetVariable("TM.AI_TMPressure_Gauge", 50f);
+                Plc.SetVariable("TM.AI_TMPressure_Gauge", 5f);
                 _timer = new System.Threading.Timer(_ => Follow(), null, 0, 50);
             }
 
@@ -300,6 +390,31 @@ namespace Venus.Tests
                         Plc.SetVariable($"TM.DI_{door}_Closed", !open);
                     }
                 }
+                // PMA: its slit door as the TM's and its own sensors read it, its heater lift at
+                // the position last asked for (the wafer-transfer switch at position 2), its dry
+                // and turbo pumps running, its pendulum valve at the position it is sent.
+                if (On("TM.DO_PMASlitDoor_Open") || On("TM.DO_PMASlitDoor_Close"))
+                {
+                    bool open = On("TM.DO_PMASlitDoor_Open");
+                    foreach (var door in new[] { "TM.DI_PMASlitDoor", "PMA.DI_SlitDoor" })
+                    {
+                        Plc.SetVariable(door + "_Opened", open);
+                        Plc.SetVariable(door + "_Closed", !open);
+                    }
+                }
+                int lift = Enumerable.Range(1, 5).FirstOrDefault(i => On($"PMA.DO_HT_Lift_Go_Position{i}"));
+                if (lift > 0)
+                {
+                    for (int i = 1; i <= 5; i++)
+                        Plc.SetVariable($"PMA.DI_HT_Lift_Position{i}", i == lift);
+                    Plc.SetVariable("PMA.DI_WaferTransferPosi", lift == 2);
+                }
+                string valve = DeviceLink.Get("COM13").WrittenMessages.LastOrDefault(m => m.StartsWith("O:") || m.StartsWith("C:") || m.StartsWith("R:"));
+                if (valve != null)
+                    DeviceLink.Get("COM13").Reply("A:" + (valve.StartsWith("O:") ? "100000" : valve.StartsWith("C:") ? "0" : valve.Substring(2).Trim()) + "\r\n");
+                DeviceLink.Get("COM11").Reply("@00RUN_PARA123405607809010000123" + "\x00\x00\x40\x00\x00" + "0\r\n");
+                DeviceLink.Get("COM12").Reply("MJ01PA032700\r");
+                DeviceLink.Get("COM12").Reply("MJ01NN\r");
                 foreach (var (ll, port) in new[] { ("LLA", "COM52"), ("LLB", "COM53") })
                 {
                     Plc.SetVariable($"TM.AI_{ll}Foreline_Gauge", 10f);
@@ -308,7 +423,7 @@ namespace Venus.Tests
                     bool pump = On($"TM.DO_{ll}SOFTPUMP") || On($"TM.DO_{ll}FASTPUMP"), vent = On($"TM.DO_{ll}N2VENT") || On($"TM.DO_{ll}N2PURGE") && !pump;
                     if (vent || pump)
                     {
-                        Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 50f);
+                        Plc.SetVariable($"TM.AI_{ll}Pressure_Gauge", vent ? 760000f : 5f);
                         Plc.SetVariable($"TM.DI_{ll}_ATM_SENS", vent);
                         Plc.SetVariable($"TM.DI_{ll}_VAC_SENS", !vent);
                     }
@@ -408,8 +523,8 @@ namespace Venus.Tests
         private static object[] Slots(params int[] slots) =>
             Enumerable.Range(0, SC.GetValue<int>("EFEM.LoadPort.SlotNumber")).Select(i => (object)(slots.Contains(i) ? Sequence : "")).ToArray();
 
-        /// <summary>Idle, with a carrier loaded and mapped on LP1 and a wafer in its slot 1.</summary>
-        private static void CarrierReady()
+        /// <summary>Idle, with a carrier loaded and mapped on LP1 (by default a wafer in its slot 1 only).</summary>
+        private static void CarrierReady(string map = "1000000000000000000000000")
         {
             Idle();
             Efem.Reply("EVT:SYSSTATUS/P1/2C1/0;\r");
@@ -420,20 +535,20 @@ namespace Venus.Tests
             Until(() => (bool)DATA.Poll("LP1.IsLoaded") && (string)DATA.Poll("LP1.Status") == "Idle" && IsEfem("Idle"), "LP1 loaded");
             Assert.True(OP.DoOperation("LP1.Map"));
             Until(() => Efem.WrittenMessages.Contains("MOV:MAPPING/P1;\r"), "map written");
-            Efem.Reply("EVT:MOTNTYP/P1/1000000000000000000000000;\r");
+            Efem.Reply("EVT:MOTNTYP/P1/" + map + ";\r");
             Efem.Reply("INF:MAPPING/P1;\r");
             Until(() => (bool)DATA.Poll("LP1.IsMapped") && IsEfem("Idle"), "LP1 mapped");
 
         }
 
         /// <summary>
-        /// Idle, then a carrier loaded and mapped on LP1 with a wafer in slot 1, the sequence (LLA,
+        /// Idle, then a carrier loaded on LP1 with the given slot map, the sequence (LLA,
         /// PMA with its recipe, LLB) and recipe files, PMA online, and auto mode.
         /// </summary>
-        private static void JobReady()
+        private static void JobReady(string map = "1000000000000000000000000")
         {
-            CarrierReady();
-            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", RecipeUnity.CreateRecipe(JetChamber.Kepler2200A, RecipeType.Process, "SysTestEtch", "admin"), false, false));
+            CarrierReady(map);
+            Assert.True(Singleton<RecipeFileManager>.Instance.SaveRecipe("PMA", "Process", "SysTestEtch", OneSecondRecipe(), false, false));
             Directory.CreateDirectory(Path.Combine("Recipes", "Sequence"));
             File.WriteAllText(Path.Combine("Recipes", "Sequence", Sequence + ".seq"),
                 "<Sequence LLInOutPath=\"AInBOut\"><Step Module=\"LLA\" /><Step Module=\"PMA\" PMARecipe=\"SysTestEtch\" /><Step Module=\"LLB\" /></Sequence>");
@@ -441,6 +556,37 @@ namespace Venus.Tests
             Until(() => (bool)DATA.Poll("PMA.IsOnline"), "PMA online");
             Assert.True(OP.DoOperation("System.SetAutoMode"));
             Until(() => Sys("AutoIdle"), "auto idle");
+        }
+
+        /// <summary>
+        /// PMA and LLB at the TM's vacuum, PMA's door closed, its pump-down and recipe interlocks
+        /// made and the TM robot out of it; TM, the load locks and the EFEM online.
+        /// </summary>
+        private static void ModulesOnline()
+        {
+            foreach (var (point, value) in new (string, object)[] { ("PMA.DI_SensorVacSwitch", true), ("PMA.AI_Chamber_Pressure", 5f), ("TM.DI_TMROBOTNOTEXTENDPMA", true),
+                ("PMA.DI_GeneratorInterlock", true), ("PMA.DI_TopLid_Closed", true), ("PMA.AI_Foreline_Pressure", 100f), ("TM.AI_LLBPressure_Gauge", 5f), ("TM.DI_LLB_VAC_SENS", true) })
+                Input(point, value);
+            foreach (var module in new[] { "TM", "LLA", "LLB" })
+                Assert.True(OP.DoOperation(module + ".Online"), module);
+            Assert.True(OP.DoOperation("EFEM.Online", true));
+        }
+
+        /// <summary>PMA's recipe: one step of one second holding the chamber at 50 with no gas.</summary>
+        private static string OneSecondRecipe()
+        {
+            var recipe = Newtonsoft.Json.Linq.JObject.Parse(RecipeUnity.CreateRecipe(JetChamber.JetPM2, RecipeType.Process, "SysTestEtch", "admin"));
+            var step = (Newtonsoft.Json.Linq.JObject)recipe["Steps"][0];
+            var units = (Newtonsoft.Json.Linq.JArray)step["LstUnit"];
+            units.Where(u => (string)u["UnitName"] == "HeaterUnit").ToList().ForEach(u => u.Remove());
+            foreach (var unit in units.Where(u => (string)u["UnitName"] == "ControlPressureUnit"))
+            {
+                unit["PressureUnitMode"] = (int)PressureUnitMode.ChamberPressure;
+                unit["StartValue"] = 50;
+            }
+            step["StepNo"] = 1;
+            step["Time"] = 1;
+            return recipe.ToString();
         }
 
         /// <summary>Back to manual mode with PMA offline and LP1 unloaded and empty.</summary>
@@ -451,6 +597,9 @@ namespace Venus.Tests
             OP.DoOperation("System.SetManualMode");
             Until(() => Sys("Idle"), "manual idle");
             OP.DoOperation("PMA.PM_LineOff");
+            foreach (var module in new[] { "TM", "LLA", "LLB" })
+                OP.DoOperation(module + ".Offline");
+            OP.DoOperation("EFEM.Online", false);
             CarrierDone();
         }
 
