@@ -248,6 +248,8 @@ namespace Venus.Tests
         {
             try
             {
+                // The lift starts away from position 2 (another test may have left it there).
+                Input("PMA.DI_HT_Lift_Position2", false);
                 Assert.True(OP.DoOperation("PMA.HighTemperatureHeater.GotoPosition", "Position2"));
                 PlcHas("PMA.DO_HT_Lift_Go_Position2", true);
 
