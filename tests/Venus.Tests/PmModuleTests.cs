@@ -734,7 +734,10 @@ namespace Venus.Tests
             using var pumps = PmaPumpedDown();
             Singleton<WaferManager>.Instance.CreateWafer(ModuleName.PMA, 0, WaferStatus.Normal);
             Input("PMA.DI_GeneratorInterlock", true);
+            // The lift at its origin, whatever position an earlier test left it at.
             Input("PMA.DI_HT_Lift_Origin", true);
+            for (int i = 1; i <= 5; i++)
+                Input($"PMA.DI_HT_Lift_Position{i}", false);
             DeviceLink.Get("COM13").Reply("A:100000\r\n");
             try
             {
