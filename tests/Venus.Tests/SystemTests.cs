@@ -485,18 +485,25 @@ namespace Venus.Tests
         }
 
         [Fact]
-        public void TheTmCycleRunsUntilAbortedAndTheSeOperationsGoWhereTheKeplerTableSends()
+        public void TheTmCycleCarriesAWaferFromTheFirstLoadLockThroughThePmToTheLastAndTheSeOperationsGoWhereTheKeplerTableSends()
         {
             Idle();
+            using (new Answering())
+            using (new Plant())
             using (var events = new Events())
             {
+                foreach (var (point, value) in new (string, object)[] { ("PMA.DI_SensorVacSwitch", true), ("PMA.AI_Chamber_Pressure", 5f), ("TM.DI_TMROBOTNOTEXTENDPMA", true),
+                    ("TM.AI_LLAPressure_Gauge", 5f), ("TM.DI_LLA_VAC_SENS", true), ("TM.AI_LLBPressure_Gauge", 5f), ("TM.DI_LLB_VAC_SENS", true) })
+                    Input(point, value);
+                Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
+                Guid wafer = Wafers.GetWafer(ModuleName.LLA, 0).InnerId;
                 Assert.True(OP.DoOperation("TMCycle.Start", new[] { "LLA", "PMA", "LLB" }, 1));
                 Until(() => Sys("Running"), "TM cycle running");
-                Until(() => Equals(DATA.Poll("TMCycle.CycleIndex"), 1), "first round");
                 Assert.False(OP.DoOperation("System.SetAutoMode"));
-                Assert.True(OP.DoOperation("TMCycle.Abort"));
-                Until(() => Sys("Idle"), "TM cycle aborted");
-                Assert.Null(DATA.Poll("TMCycle.CycleIndex"));
+                Until(() => Wafers.GetWafer(ModuleName.PMA, 0).InnerId == wafer, "wafer in PMA", 20000, Diag);
+                Until(() => Wafers.GetWafer(ModuleName.LLB, 0).InnerId == wafer && Sys("Idle"), "wafer in LLB and the cycle ended", 20000, Diag);
+                Assert.Equal(1, DATA.Poll("TMCycle.CycleIndex"));
+                Assert.True(OP.DoOperation("DeleteWafer", "LLB", 0));
 
                 // The SE names post the Kepler system's own messages: job creation and start are
                 // not taken in Idle, the SE abort is the system abort, the SE cycle runs the

@@ -1127,7 +1127,7 @@ namespace Venus_RT.Modules
                 para["PreCleanRecipeName"] = paras[4].ToString();
 
             if (paras.Length >= 6)
-                para["PostCleabRecipeName"] = paras[5].ToString();
+                para["PostCleanRecipeName"] = paras[5].ToString();
 
             return _AutoCycle.CreateJob(para, out reason);
         }

@@ -71,6 +71,12 @@ namespace Venus_RT.Modules
             _initModule(ModuleName.PM2, new SchedulerPM(ModuleName.PM2));
             _initModule(ModuleName.PM3, new SchedulerPM(ModuleName.PM3));
             _initModule(ModuleName.PM4, new SchedulerPM(ModuleName.PM4));
+            _initModule(ModuleName.LLA, new SchedulerLoadLock(ModuleName.LLA));
+            _initModule(ModuleName.LLB, new SchedulerLoadLock(ModuleName.LLB));
+            _initModule(ModuleName.PMA, new SchedulerPM(ModuleName.PMA));
+            _initModule(ModuleName.PMB, new SchedulerPM(ModuleName.PMB));
+            _initModule(ModuleName.PMC, new SchedulerPM(ModuleName.PMC));
+            _initModule(ModuleName.PMD, new SchedulerPM(ModuleName.PMD));
             
 
             void _initModule(ModuleName name, SchedulerModule sche)
