@@ -495,6 +495,7 @@ namespace Venus.Tests
                 foreach (var (point, value) in new (string, object)[] { ("PMA.DI_SensorVacSwitch", true), ("PMA.AI_Chamber_Pressure", 5f), ("TM.DI_TMROBOTNOTEXTENDPMA", true),
                     ("TM.AI_LLAPressure_Gauge", 5f), ("TM.DI_LLA_VAC_SENS", true), ("TM.AI_LLBPressure_Gauge", 5f), ("TM.DI_LLB_VAC_SENS", true) })
                     Input(point, value);
+                Until(() => Equals(DATA.Poll("LLA.PumpIsRunning"), true) && Equals(DATA.Poll("LLB.PumpIsRunning"), true), "load-lock pumps running");
                 Assert.True(OP.DoOperation("CreateWafer", "LLA", 0));
                 Guid wafer = Wafers.GetWafer(ModuleName.LLA, 0).InnerId;
                 Assert.True(OP.DoOperation("TMCycle.Start", new[] { "LLA", "PMA", "LLB" }, 1));

@@ -71,12 +71,9 @@ namespace Venus_RT.Modules
             _initModule(ModuleName.PM2, new SchedulerPM(ModuleName.PM2));
             _initModule(ModuleName.PM3, new SchedulerPM(ModuleName.PM3));
             _initModule(ModuleName.PM4, new SchedulerPM(ModuleName.PM4));
-            _initModule(ModuleName.LLA, new SchedulerLoadLock(ModuleName.LLA));
-            _initModule(ModuleName.LLB, new SchedulerLoadLock(ModuleName.LLB));
-            _initModule(ModuleName.PMA, new SchedulerPM(ModuleName.PMA));
-            _initModule(ModuleName.PMB, new SchedulerPM(ModuleName.PMB));
-            _initModule(ModuleName.PMC, new SchedulerPM(ModuleName.PMC));
-            _initModule(ModuleName.PMD, new SchedulerPM(ModuleName.PMD));
+            // The load locks and PMs of the tools that name them LLA/LLB and PMA..PMD, which Start's list may name.
+            foreach (var ll in new[] { ModuleName.LLA, ModuleName.LLB }) _initModule(ll, new SchedulerLoadLock(ll));
+            foreach (var pm in new[] { ModuleName.PMA, ModuleName.PMB, ModuleName.PMC, ModuleName.PMD }) _initModule(pm, new SchedulerPM(pm));
             
 
             void _initModule(ModuleName name, SchedulerModule sche)
