@@ -501,7 +501,7 @@ namespace Venus.Tests
             Assert.True(Until(() => valve.WrittenText.Contains("R:100000")), valve.WrittenText);
             Opens("PMA.DO_PV11_VALVE");
             Opens("PMA.DO_MFC1_VALVE");
-            Assert.Equal(5f, Ao("PMA.AO_MfcGas1_SetPoint"));
+            Assert.True(Until(() => Ao("PMA.AO_MfcGas1_SetPoint") == 5f), $"{Ao("PMA.AO_MfcGas1_SetPoint")}");
             // After the flow time the pendulum valve closes; the chamber is sealed once it reads closed.
             Assert.True(Until(() => valve.WrittenText.Contains("C:")), valve.WrittenText);
             valve.Reply("A:0\r\n");
