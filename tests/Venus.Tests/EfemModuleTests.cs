@@ -153,13 +153,12 @@ namespace Venus.Tests
         [Fact]
         public void AMoveTheEfemDoesNotAnswerInTimeFaultsItWithAnAlarmAndRecoverClearsIt()
         {
-            int timeout = SC.GetValue<int>("EFEM.MotionTimeout");
             ClearSlots(ModuleName.LP1, ModuleName.EfemRobot);
             try
             {
                 Home("000");
                 OP.DoOperation("CreateWafer", "LP1", 0);
-                SC.SetItemValue("EFEM.MotionTimeout", 1);
+                using var timeout = new Setting("EFEM.MotionTimeout", 1);
                 int alarms = Alarms.Count;
 
                 OP.DoOperation($"{Robot}.Pick", Moves(new MoveItem(ModuleName.LP1, 0, ModuleName.EfemRobot, 0, Hand.Blade1)));
@@ -173,7 +172,6 @@ namespace Venus.Tests
             }
             finally
             {
-                SC.SetItemValue("EFEM.MotionTimeout", timeout);
                 ClearSlots(ModuleName.LP1, ModuleName.EfemRobot);
             }
         }
@@ -181,11 +179,9 @@ namespace Venus.Tests
         [Fact]
         public void ALoadPortCommandLeftUnansweredOrRefusedEndsInItsErrorWithAnAlarmAndHomeOrResetRecoverIt()
         {
-            int timeout = SC.GetValue<int>("EFEM.LoadPort.MotionTimeout");
-            try
+            Home("000");
+            using (new Setting("EFEM.LoadPort.MotionTimeout", 1))
             {
-                Home("000");
-                SC.SetItemValue("EFEM.LoadPort.MotionTimeout", 1);
                 int alarms = Alarms.Count;
                 LoadPort($"{Port}.Home", "Homing", "MOV:HOMING/P1;", null);
                 Until(() => IsPort("Init"), "LP1 in Init after the home timeout");
@@ -202,10 +198,6 @@ namespace Venus.Tests
 
                 Assert.True(OP.DoOperation($"{Port}.ReSet"));
                 Until(() => IsPort("Idle"), "LP1 reset");
-            }
-            finally
-            {
-                SC.SetItemValue("EFEM.LoadPort.MotionTimeout", timeout);
             }
         }
 

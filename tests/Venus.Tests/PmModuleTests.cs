@@ -6,7 +6,6 @@ using MECF.Framework.Common.Communications;
 using MECF.Framework.Common.Twincat;
 using Torrozo.Core.RT.DataCenter;
 using Torrozo.Core.RT.OperationCenter;
-using Torrozo.Core.RT.SCCore;
 using Torrozo.Core.RT.DBCore;
 using MECF.Framework.Common.Equipment;
 using MECF.Framework.Common.SubstrateTrackings;
@@ -217,21 +216,6 @@ namespace Venus.Tests
             Assert.Equal("Pumping", State("PMA"));
             Input("PMA.AI_Chamber_Pressure", 5f);
             Becomes("PMA", "Idle");
-        }
-
-        /// <summary>Sets the setting for the test's time and restores it after.</summary>
-        private sealed class Setting : IDisposable
-        {
-            private readonly string _name;
-            private readonly int _was;
-
-            public Setting(string name, int value)
-            {
-                (_name, _was) = (name, SC.GetValue<int>(name));
-                SC.SetItemValue(name, value);
-            }
-
-            public void Dispose() => SC.SetItemValue(_name, _was);
         }
 
         /// <summary>Lid and slit door closed, CDA pressure fine, not at atmosphere.</summary>

@@ -217,15 +217,14 @@ namespace Venus.Tests
         {
             JobReady();
             string lot = "LOT" + DateTime.Now.Ticks;
-            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
             try
             {
                 using (new Answering())
                 using (new Plant())
                 using (var events = new Events())
+                using (new Setting("LLB.Cooling.CoolingTime", 1))
                 {
                     ModulesOnline();
-                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
                     Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", lot, Slots(0), new object[] { "W01" } }, out string reason), reason);
                     var wafer = Wafers.GetWafer(ModuleName.LP1, 0);
                     Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
@@ -259,7 +258,6 @@ namespace Venus.Tests
             }
             finally
             {
-                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
                 JobDone();
             }
         }
@@ -268,15 +266,14 @@ namespace Venus.Tests
         public void StopJobLetsTheWaferUnderwayFinishAndTakesNoMoreFromTheCarrier()
         {
             JobReady("1100000000000000000000000");
-            int cooling = SC.GetValue<int>("LLB.Cooling.CoolingTime");
             try
             {
                 using (new Answering())
                 using (new Plant())
                 using (var events = new Events())
+                using (new Setting("LLB.Cooling.CoolingTime", 1))
                 {
                     ModulesOnline();
-                    SC.SetItemValue("LLB.Cooling.CoolingTime", 1);
                     Assert.True(Route.ExcuteCommand("PP-SELECT", new object[] { "1", "CJ1", "LOT" + DateTime.Now.Ticks, Slots(0, 1), new object[] { "W01", "W02" } }, out string reason), reason);
                     Guid first = Wafers.GetWafer(ModuleName.LP1, 0).InnerId, second = Wafers.GetWafer(ModuleName.LP1, 1).InnerId;
                     Assert.True(Route.ExcuteCommand("STARTJOB", new object[] { "CJ1" }, out reason), reason);
@@ -296,7 +293,6 @@ namespace Venus.Tests
             }
             finally
             {
-                SC.SetItemValue("LLB.Cooling.CoolingTime", cooling);
                 JobDone();
             }
         }

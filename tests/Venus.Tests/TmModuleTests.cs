@@ -379,14 +379,7 @@ namespace Venus.Tests
 
             Robot.ClearWritten();
             Assert.True(OP.DoOperation("TM.PMPick", Moves(ModuleName.PMA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
-            // The PM prepares: its heater lift goes to the transfer position.
-            Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position2"), true), "PMA lift to position 2");
-            Lift("PMA", 2);
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Open"), true), "PMA door opened");
-            PmDoor("PMA", true);
-            Answer("PICK 3 SLOT 1 ARM B", "_RDY");
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Close"), true), "PMA door closed");
-            PmDoor("PMA", false);
+            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM B");
             Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.PMA, 0), "wafer picked from PMA");
             Clear(ModuleName.TM, 0, 1);
             Lift("PMA", 0);
@@ -403,13 +396,7 @@ namespace Venus.Tests
 
             Robot.ClearWritten();
             Assert.True(OP.DoOperation("TM.PMPlace", Moves(ModuleName.TMRobot, 1, ModuleName.PMB, 0, Hand.Blade2)));
-            Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position2"), true), "PMB lift to position 2");
-            Lift("PMB", 2);
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMBSlitDoor_Open"), true), "PMB door opened");
-            PmDoor("PMB", true);
-            Answer("PLACE 4 SLOT 1 ARM A", "_RDY");
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMBSlitDoor_Close"), true), "PMB door closed");
-            PmDoor("PMB", false);
+            ThroughPmDoor("PMB", "PLACE 4 SLOT 1 ARM A");
             // The place done, the PM takes its heater to the process position.
             Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position3"), true), "PMB lift to position 3");
             Lift("PMB", 3);
@@ -438,14 +425,7 @@ namespace Venus.Tests
                 new MoveItem(ModuleName.TMRobot, 0, ModuleName.PMA, 0, Hand.FingerLower),
             });
             Assert.True(Singleton<RouteManager>.Instance.TM.CheckToPostMessage((int)TMEntity.MSG.PMSwap, moves));
-            Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position2"), true), "PMA lift to position 2");
-            Lift("PMA", 2);
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Open"), true), "PMA door opened");
-            PmDoor("PMA", true);
-            Answer("PICK 3 SLOT 1 ARM A", "_RDY");
-            Answer("PLACE 3 SLOT 1 ARM B", "_RDY");
-            Until(() => Equals(Plc.GetVariable("TM.DO_PMASlitDoor_Close"), true), "PMA door closed");
-            PmDoor("PMA", false);
+            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM A", "PLACE 3 SLOT 1 ARM B");
             Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position3"), true), "PMA lift to position 3");
             Lift("PMA", 3);
             Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.GetWafer(ModuleName.TM, 1).InnerId.ToString() == fromPm
@@ -571,6 +551,22 @@ namespace Venus.Tests
             Input($"{pm}.DI_{own}_Closed", !open);
         }
 
+        /// <summary>
+        /// The PM prepares: its heater lift goes to the transfer position and the TM opens its door.
+        /// The robot's commands are answered in turn, and the door closes again.
+        /// </summary>
+        private static void ThroughPmDoor(string pm, params string[] commands)
+        {
+            Until(() => Equals(Plc.GetVariable($"{pm}.DO_HT_Lift_Go_Position2"), true), $"{pm} lift to position 2");
+            Lift(pm, 2);
+            Until(() => Equals(Plc.GetVariable($"TM.DO_{pm}SlitDoor_Open"), true), $"{pm} door opened");
+            PmDoor(pm, true);
+            foreach (string command in commands)
+                Answer(command, "_RDY");
+            Until(() => Equals(Plc.GetVariable($"TM.DO_{pm}SlitDoor_Close"), true), $"{pm} door closed");
+            PmDoor(pm, false);
+        }
+
         /// <summary>The PM's heater lift at one position (0: none, as the start leaves it); at position 2 the wafer-transfer switch is on.</summary>
         private static void Lift(string pm, int position)
         {
@@ -584,21 +580,6 @@ namespace Venus.Tests
 
         private static void Input(string point, object value) => Assert.True(Plc.SetVariable(point, value), point);
 
-        /// <summary>A setting changed for a test, restored on dispose.</summary>
-        private sealed class Setting : IDisposable
-        {
-            private readonly string _name;
-            private readonly object _old;
-
-            public Setting(string name, object value)
-            {
-                _name = name;
-                _old = SC.GetConfigItem(name).Value;
-                SC.SetItemValue(name, value);
-            }
-
-            public void Dispose() => SC.SetItemValue(_name, _old);
-        }
 
         private sealed class Alarms : IDisposable
         {
