@@ -11,9 +11,9 @@ namespace Venus_Core
         public const string System_SetManualMode = "System.SetManualMode";
 
         /// <summary>
-        /// This has the same value as System_StartJob, so the controller cannot tell the two apart.
+        /// This creates a job without starting it; System_StartJob starts it.
         /// </summary>
-        public const string System_CreateJob = "System.StartJob";
+        public const string System_CreateJob = "System.CreateJob";
         public const string System_StartJob = "System.StartJob";
         public const string System_StopJob = "System.StopJob";
         public const string System_PauseJob = "System.PauseJob";
