@@ -135,7 +135,7 @@ namespace Venus_RT.Devices
                     ScaleMax = this.SetPointLimitMax,
                     ScaleMin = this.SetPointLimitMin,
                     SetPoint = this.ControlTcSetPoint,
-                    FeedBack = this.CoolantOutletTcFeedback,
+                    FeedBack = _controlTcFeedback,
                     CoolantInletFeedBack = this.CoolantInletTcFeedback,
                     CoolantOutletFeedBack = this.CoolantOutletTcFeedback,
                     Unit = "℃",
@@ -216,7 +216,7 @@ namespace Venus_RT.Devices
         {
             // The unit receives (value − offset) in tenths. For 25.0 with an offset of 0.5, 245 is
             // sent as "AAB000F5". Convert.ToInt16 throws if the result is outside the short range.
-            int temp = Convert.ToInt16((value - offset) * 10);
+            int temp = (ushort)Convert.ToInt16((value - offset) * 10);
             _sendCommand(Operation.SetTemperature, temp);
             // The stored set point is the value before the offset, and the tolerance check
             // compares feedback against it.
@@ -237,7 +237,7 @@ namespace Venus_RT.Devices
 
             // Only replies starting with "AA" are parsed. Unknown codes after "AA" are ignored
             // without a log.
-            if (obj.StartsWith("AA"))
+            if (obj.StartsWith("AA") && obj.Length >= 8)
             {
                 var code = obj.Substring(2, 2);
 
