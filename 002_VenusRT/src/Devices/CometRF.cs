@@ -44,6 +44,7 @@ namespace Venus_RT.Devices
         protected bool _exceuteErr;
         protected string _addr;
         private int _currentCommandNumber;
+        private volatile bool _terminated;
         public const string delimiter = "\r";
         protected AsyncSocketDevice _socket;
         private static byte ProtocolIdentifierHighByte = 0X00;
@@ -336,10 +337,15 @@ namespace Venus_RT.Devices
             // 启动读取数据线程
             var threadReadData = new Thread(() =>
             {
-                // This loop has no exit condition and polls for the life of the process. Its
+                // This loop polls until the device is terminated. While connected, its
                 // pacing comes only from the sleep inside SendCmd.
-                while (true)
+                while (!_terminated)
                 {
+                    if (!IsConnected)
+                    {
+                        Thread.Sleep(QUERY_INTERVAL);
+                        continue;
+                    }
                     SendCmd(Mode.Read, 8000, 1);                 // 读取RF状态
                     SendCmd(Mode.Read, 8021, 1);                 // 读取RF前向功率
                     SendCmd(Mode.Read, 8022, 1);                 // 读取RF反射功率
@@ -351,10 +357,9 @@ namespace Venus_RT.Devices
                     SendCmd(Mode.Read, 9251, 1);                 // 读取当前匹配器峰峰值
                 }
             });
-            // The polling thread starts only if the socket is already connected at this point. The
-            // Reconnect operation does not start it later.
-            if (IsConnected)
-                threadReadData.Start();
+            // The polling thread waits while the socket is not connected and polls once it is.
+            threadReadData.IsBackground = true;
+            threadReadData.Start();
 
             return true;
         }
@@ -486,10 +491,13 @@ namespace Venus_RT.Devices
             // it. The 100 ms sleep after each write gives the reply time to arrive before the next
             // command overwrites this value and the transaction id. The eight polling reads
             // therefore take about 800 ms per cycle.
-            _currentCommandNumber = command;
-            _sendData = BuildMessage(mode, command, argument);
-            _socket?.Write(_sendData);
-            Thread.Sleep(100);
+            lock (_locker)
+            {
+                _currentCommandNumber = command;
+                _sendData = BuildMessage(mode, command, argument);
+                _socket?.Write(_sendData);
+                Thread.Sleep(100);
+            }
             return true;
         }
 
@@ -693,7 +701,7 @@ namespace Venus_RT.Devices
                 case 1201:
                     break;
                 case 1206:
-                    PowerSetPoint = (_scEnableCalibration.BoolValue ? value : CalibrationData(value, false)) / 1000f;
+                    PowerSetPoint = CalibrationData(value / 1000f, false);
                     break;
                 case 8202:
                     switch (value)
@@ -784,8 +792,8 @@ namespace Venus_RT.Devices
             {
                 // Elapsed milliseconds are converted to hours. For example, 5,400,000 ms gives
                 // 1.5.
-                TotalDays = Convert.ToSingle(_timerTotal.GetElapseTime() / 1000.0 / 60.0 / 60);
-                DaysFromLastPM = Convert.ToSingle(_timerFromLast.GetElapseTime() / 1000.0 / 60.0 / 60);
+                TotalDays = Convert.ToSingle(_total + _timerTotal.GetElapseTime() / 1000.0 / 60.0 / 60);
+                DaysFromLastPM = Convert.ToSingle(_fromLast + _timerFromLast.GetElapseTime() / 1000.0 / 60.0 / 60);
                 // The forward power band is the set point plus or minus the alarm range. For
                 // example, 500 W with a range of 20 gives 480 to 520. If power stays outside the
                 // band for the alarm time, RF is switched off.
@@ -862,6 +870,7 @@ namespace Venus_RT.Devices
         /// </summary>
         public override void Terminate()
         {
+            _terminated = true;
             _socket?.Dispose();
         }
 
