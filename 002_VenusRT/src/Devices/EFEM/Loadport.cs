@@ -675,8 +675,8 @@ namespace Venus_RT.Devices.EFEM
                 this.CarrierId = data;
             }
             this.SmartTag = data;
-            // The carrier record gets the raw reply, not the parsed ID.
-            Singleton<CarrierManager>.Instance.UpdateCarrierId(Module.ToString(), data);
+            // The carrier record gets the parsed carrier ID.
+            Singleton<CarrierManager>.Instance.UpdateCarrierId(Module.ToString(), CarrierId);
             this._faCallback.IDRead(this);
         }
 
