@@ -227,12 +227,12 @@ namespace Venus_RT.Devices
             {
                 // A reply must end with ">" and starts with the echoed three-character command.
                 // The value is cut from fixed offsets after that, so any other layout is either
-                // dropped by TryParse or throws when the reply is too short.
-                var tag = obj.Substring(0, 3);
+                // dropped by TryParse or skipped when the reply is too short.
+                var tag = obj.Length >= 3 ? obj.Substring(0, 3) : string.Empty;
                 switch (tag)
                 {
                     case "SB\r":
-                        if (int.TryParse(obj.Substring(3, 4), out int st))
+                        if (obj.Length >= 7 && int.TryParse(obj.Substring(3, 4), out int st))
                         {
                             // Only bit 2 (value 4) of the status word is read as the output-on
                             // flag. For example, a status of 0005 gives IsOn true.
@@ -240,19 +240,19 @@ namespace Venus_RT.Devices
                         }
                         break;
                     case "RV\r":
-                        if (int.TryParse(obj.Substring(5, 4), out int ov))
+                        if (obj.Length >= 9 && int.TryParse(obj.Substring(5, 4), out int ov))
                         {
                             OutputVoltage = ov;
                         }
                         break;
                     case "R+\r":
-                        if (int.TryParse(obj.Substring(5, 4), out int pc))
+                        if (obj.Length >= 9 && int.TryParse(obj.Substring(5, 4), out int pc))
                         {
                             PositiveOutputCurrent = pc;
                         }
                         break;
                     case "R-\r":
-                        if (int.TryParse(obj.Substring(5, 4), out int nc))
+                        if (obj.Length >= 9 && int.TryParse(obj.Substring(5, 4), out int nc))
                         {
                             NegativeOutputCurrent = nc;
                         }
