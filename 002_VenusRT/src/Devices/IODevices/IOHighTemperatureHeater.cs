@@ -795,10 +795,13 @@ namespace Venus_RT.Devices.IODevices
                         RangeIndex = -1;
                         break;
                     }
-                    if (_isAutoRatio && HighTemperatureHighHeaterTemperature >= item.MinValue && HighTemperatureHighHeaterTemperature <= item.MaxValue && RangeIndex != index)
+                    if (_isAutoRatio && HighTemperatureHighHeaterTemperature >= item.MinValue && HighTemperatureHighHeaterTemperature <= item.MaxValue)
                     {
-                        HighTemperatureHeaterRatio = item.Ratio;
-                        RangeIndex = index;
+                        if (RangeIndex != index)
+                        {
+                            HighTemperatureHeaterRatio = item.Ratio;
+                            RangeIndex = index;
+                        }
                         break;
                     }
                 }
