@@ -153,7 +153,7 @@ namespace Venus_RT.Devices
         private readonly DeviceTimer _timerTotal = new DeviceTimer();
         private readonly DeviceTimer _timerFromLast = new DeviceTimer();
         private readonly MECF.Framework.Common.Communications.AsyncSerialPort _serial;
-        private static string SendData;
+        private string SendData;
         private double _total = 0;
         private double _fromLast = 0;
         private readonly R_TRIG _trigPumpOn = new R_TRIG();
@@ -326,8 +326,8 @@ namespace Venus_RT.Devices
                 // is parsed, so anything after the first reply line in a chunk is ignored.
                 string str = obj.ToString().Split('\x0A')[0].Split('\x0D')[0];
                 // The reply is matched to the last command sent, not to anything in the reply
-                // itself; SendData is static, so every EdwardsPump instance shares it and a send
-                // from one pump changes how another pump's next reply is read.
+                // itself; SendData belongs to this instance, so only this pump's sends change how
+                // its next reply is read.
                 switch (SendData)
                 {
                     case "!C1":
@@ -547,6 +547,13 @@ namespace Venus_RT.Devices
 
                     _timerQueryStatus.Start(CHK_ST_INTERVAL);
                     i = (i + 1) % searchList.Count;
+                }
+
+                _trigReceiveStatus.CLK = _timerReceiveStatus.IsTimeout();
+                if (_trigReceiveStatus.Q && StatusDry != EdwardsPumpState.Disconnected)
+                {
+                    StatusDry = EdwardsPumpState.Disconnected;
+                    LOG.Write(eEvent.ERR_DRY_PUMP, Module, "Edwards Pump communication timeout");
                 }
 
                 _trigOnOff.CLK = IsRunning;
