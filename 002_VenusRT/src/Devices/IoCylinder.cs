@@ -287,11 +287,13 @@ namespace Venus_RT.Devices
             OFFSetPoint = !isOpen;
             reason += _error;
 
+            bool applied = (_doON == null || _doON.Value == isOpen) && (_doOFF == null || _doOFF.Value == !isOpen);
+
             _operation = isOpen ? CylinderState.Open : CylinderState.Close;
 
             LOG.Write(eEvent.INFO_DEVICE, Module, $"{(isOpen ? "打开" : "关闭")} 气缸 {Name}");
-            // Returns true even when an interlock blocked an output; refusals show only in reason.
-            return true;
+            // Returns false when an interlock blocked an output; the refusal text is in reason.
+            return applied;
         }
 
         public void Monitor()
@@ -388,8 +390,7 @@ namespace Venus_RT.Devices
         {
             // Any value other than "Up" closes the cylinder; param[0] must be a string.
             bool upDown = ((string)param[0] == "Up");
-            SetCylinder(upDown, out reason);
-            return true;
+            return SetCylinder(upDown, out reason);
         }
 
         bool? Open(out string reason, int time, object[] param)
