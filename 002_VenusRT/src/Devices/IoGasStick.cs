@@ -101,7 +101,7 @@ namespace Venus_RT.Devices
                     // While flowing with bypass off, the alarm is a fault: the line is shut and
                     // the MFC zeroed. With bypass on, or no flow, it is only reported as out of
                     // tolerance.
-                    if (_doByPassPressureAlarm?.Value == false)
+                    if (_doByPassPressureAlarm?.Value != true)
                     {
                         switch (_mfc.Display)
                         {
