@@ -226,8 +226,8 @@ namespace Venus_RT.Devices
         }
 
         /// <summary>
-        /// True only when every gas stick is out of range; one stick in range makes this false.
-        /// With an empty array it would be true, but the constructor always creates 8 sticks.
+        /// True when any gas stick is out of range; false only when every stick is in range.
+        /// With an empty array it would be false, but the constructor always creates 8 sticks.
         /// </summary>
         public override bool HasGasOutOfRange
         {
@@ -235,13 +235,13 @@ namespace Venus_RT.Devices
             {
                 foreach (var line in _gasLines)
                 {
-                    if (!line.IsOutOfRange)
+                    if (line.IsOutOfRange)
                     {
-                        return false;
+                        return true;
                     }
                 }
 
-                return true;
+                return false;
             }
         }
 
