@@ -522,10 +522,10 @@ namespace Venus_RT.Devices
             {
                 foreach (var gas in _gasLines)
                 {
-                    if (!gas.IsOutOfRange)
-                        return false;
+                    if (gas.IsOutOfRange)
+                        return true;
                 }
-                return true;
+                return false;
             }
         }
 
@@ -1253,7 +1253,7 @@ namespace Venus_RT.Devices
         /// </summary>
         public override void RTCloseEvent()
         {
-            if (_Generator.IsPowerOn)
+            if (_Generator != null && _Generator.IsPowerOn)
                 GeneratorPowerOn(false);
             if (PendulumValveIsOpen())
                 TurnPendulumValve(false);
