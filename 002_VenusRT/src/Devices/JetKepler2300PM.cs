@@ -178,15 +178,15 @@ namespace Venus_RT.Devices
         {
             get
             {
-                // Returns true only when every gas line is out of range; a single line in range
-                // makes the whole result false.
+                // Returns true when any gas line is out of range; the result is false only when
+                // every line is in range.
                 foreach (var gas in _gasLines)
                 {
-                    if (gas.IsOutOfRange == false)
-                        return false;
+                    if (gas.IsOutOfRange)
+                        return true;
                 }
 
-                return true;
+                return false;
             }
         }
         //mfc
@@ -538,7 +538,7 @@ namespace Venus_RT.Devices
             }
 
             reason = string.Empty;
-            return false;
+            return true;
         }
 
         #region Methods - Gas, Valve
