@@ -91,7 +91,7 @@ namespace Venus_RT.Devices
             UInt16 index = 0x8000;
             // C1 is written to subindex 3 but read back from PDO bit offset 22.
             UInt16 subIndex = 3;
-            UInt32 buffSize = 32;
+            UInt32 buffSize = sizeof(float);
             UInt32 timeout = 10000;
             UInt32 option = 0;
             buff = BitConverter.GetBytes(c1val);
@@ -111,7 +111,7 @@ namespace Venus_RT.Devices
             UInt16 index = 0x8000;
             // C2 is written to subindex 2 but read back from PDO bit offset 18.
             UInt16 subIndex = 2;
-            UInt32 buffSize = 32;
+            UInt32 buffSize = sizeof(float);
             UInt32 timeout = 10000;
             UInt32 option = 0;
             buff = BitConverter.GetBytes(c1va2);
