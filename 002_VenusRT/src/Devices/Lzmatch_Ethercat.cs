@@ -115,14 +115,13 @@ namespace Venus_RT.Devices
 
         private void SetPositionC1(float c1val)
         {
-            // This array is replaced by the 4-byte array from BitConverter, yet Length still says
-            // 32.
+            // This array is replaced by the 4-byte array from BitConverter.
             Byte[] SDO_data = new Byte[32];
             UInt16 SDO_Index = 0x8000;   //Recipe Index
             // The manual C1 setpoint is subindex 3 and C2 is subindex 2, which is not in numeric
             // order.
             UInt16 SDO_subIndex = 0x03;  //Manual Set C1
-            UInt32 Length = 32;   //32bytes
+            UInt32 Length = 4;   //4bytes
             UInt32 Timeout = 10000;
             UInt32 Option = 0;
 
@@ -144,7 +143,7 @@ namespace Venus_RT.Devices
             Byte[] SDO_data = new Byte[32];
             UInt16 SDO_Index = 0x8000;   //Recipe Index
             UInt16 SDO_subIndex = 0x02;  //Manual Set C2
-            UInt32 Length = 32;   //32bytes
+            UInt32 Length = 4;   //4bytes
             UInt32 Timeout = 10000;
             UInt32 Option = 0;
 
