@@ -65,6 +65,7 @@ namespace Venus_RT.Devices
                     var rsp = msg.RawString.Replace("INF", "ACK").ToMessage();
                     rsp.Direct = MsgDirection.To;
                     _msgQueue.Add(rsp);
+                    _msgQueue.Add(msg);
                     OnCommandUpdated(new EfemActionArgs() { Module = msg.Port, CommandType = msg.Operation, Status = ActionStatus.Completed, Data = msg.Data.Count > 0 ? msg.Data.First() : string.Empty});
                     continue;
                 }
@@ -77,9 +78,8 @@ namespace Venus_RT.Devices
 
                 if (msg.Head == EfemMessage.MsgHead.NAK)
                 {
-                    // NAK looks up the factor without a key check, so an unknown factor throws;
-                    // CAN falls back to the raw factor instead.
-                    OnErrorOccurred(new EfemErrorArgs() { Factor = msg.Factor, Description = Constant.FactorString[msg.Factor], CommandType = msg.Operation, Module = msg.Port });
+                    // NAK, like CAN, falls back to the raw factor when it is not in the table.
+                    OnErrorOccurred(new EfemErrorArgs() { Factor = msg.Factor, Description = Constant.FactorString.ContainsKey(msg.Factor) ? Constant.FactorString[msg.Factor] : msg.Factor, CommandType = msg.Operation, Module = msg.Port });
                     continue;
                 }
 
