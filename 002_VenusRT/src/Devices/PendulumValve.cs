@@ -330,10 +330,9 @@ namespace Venus_RT.Devices
 
         public void Terminate()
         {
-            // Closing is queued asynchronously; the port may close before the writer task sends
-            // it.
+            // Closing is written directly to the port so it is sent before the port closes.
             if(IsOpen)
-            TurnValve(false);
+            _serial?.Write(_noneParaCommandOp[Operation.CloseValve] + EOF);
             _serial?.Close();
         }
         private PressureType m_PressureType;
