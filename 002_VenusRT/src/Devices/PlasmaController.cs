@@ -72,6 +72,7 @@ namespace Venus_RT.Devices
         public void SetPosition(byte c1, byte c2)
         {
             _Match.TunePosition1 = c1;
+            _Match.TunePosition2 = c2;
         }
 
         /// <summary>
@@ -91,11 +92,10 @@ namespace Venus_RT.Devices
         /// <returns></returns>
         public bool SetPowerOnOff(bool on, out string str)
         {
-            // The generator's message is passed back through str, but the method returns true
-            // whatever the generator reports.
+            // The generator's message is passed back through str, and the method returns
+            // what the generator reports.
             str = "";
-            _Generator.SetPowerOnOff(on, out str);
-            return true;
+            return _Generator.SetPowerOnOff(on, out str);
         }
 
         /// <summary>
