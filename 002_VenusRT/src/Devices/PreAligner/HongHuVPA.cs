@@ -139,10 +139,9 @@ namespace Venus_RT.Devices.PreAligner
                     while (_lstMessage.Count > 0)
                     {
                         var item = _lstMessage.First.Value;
-                        this.Handlemessage(item);
-                        // Removed after handling, so an exception in Handlemessage leaves the
-                        // entry at the head to be handled again on the next tick.
+                        // Removed before handling, so a reply that cannot be parsed is handled only once.
                         _lstMessage.RemoveFirst();
+                        this.Handlemessage(item);
                     }
 
                 }
