@@ -125,14 +125,14 @@ namespace Venus_RT.Devices.PreAligner
         {
             lock (_locker)
             {
-                // Entries are handled in arrival order and removed only after they are handled.
+                // Entries are handled in arrival order and removed before they are handled.
                 if (_IsAsciiMode)
                 {
                     while (_lstMessage.Count > 0)
                     {
                         var item = _lstMessage.First.Value;
-                        this.Handlemessage(item);
                         _lstMessage.RemoveFirst();
+                        this.Handlemessage(item);
                     }
 
                 }
