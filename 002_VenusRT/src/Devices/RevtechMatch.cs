@@ -258,9 +258,15 @@ namespace Venus_RT.Devices
         public override void SetMatchPosition(float c1, float c2, out string reason)
         {
             base.SetMatchPosition(c1, c2, out reason);
-            // Both values are sent as given, without the RFBox conversion used by
-            // SetMatchPositionC1.
-            executeMatchPostion(c1, c2);
+            // C1 gets the same RFBox conversion as SetMatchPositionC1; C2 is sent as given.
+            float c1Pos = c1;
+            if (Name == "RFBox")
+            {
+                aValue = SC.GetValue<int>($"{Module}.RFBox.CalculationParameterA");
+                kValue = SC.GetValue<double>($"{Module}.RFBox.CalculationParameterK");
+                c1Pos = (float)Math.Min(100, Math.Max(0, Math.Round((c1 + aValue) / kValue, 1)));
+            }
+            executeMatchPostion(c1Pos, c2);
             c1SetPoint = c1;
             c2SetPoint = c2;
         }
