@@ -63,18 +63,18 @@ namespace Venus.Tests
             Assert.True(OP.DoOperation("TM.Pick", Moves(ModuleName.LLA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
             Door("LLATSLITDOOR", true);
-            Answer("PICK 1 SLOT 1 ARM B", "_RDY");
+            Answer("PICK 1 SLOT 1 ARM A", "_RDY");
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
             Door("LLATSLITDOOR", false);
             // No pre-rotation set: the arm turns to the station it picked from.
-            Answer("GOTO N 1 R RE Z DOWN SLOT 1 ARM B", "_RDY");
+            Answer("GOTO N 1 R RE Z DOWN SLOT 1 ARM A", "_RDY");
             Until(() => Tm("Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.LLA, 0), "wafer picked");
 
             // Into the load lock's second slot (LLA.SlotNumber is 2).
             Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 1, Hand.Blade1)));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
             Door("LLATSLITDOOR", true);
-            Answer("PLACE 1 SLOT 2 ARM B", "_RDY");
+            Answer("PLACE 1 SLOT 2 ARM A", "_RDY");
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
             Door("LLATSLITDOOR", false);
             Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 1), "wafer placed");
@@ -267,8 +267,8 @@ namespace Venus.Tests
             Assert.True(OP.DoOperation("TM.Swap", moves));
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
             Door("LLATSLITDOOR", true);
-            Answer("PICK 1 SLOT 1 ARM B", "_RDY");
-            Answer("PLACE 1 SLOT 1 ARM A", "_RDY");
+            Answer("PICK 1 SLOT 1 ARM A", "_RDY");
+            Answer("PLACE 1 SLOT 1 ARM B", "_RDY");
             Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Close"), true), "LLA TM door closed");
             Door("LLATSLITDOOR", false);
             Until(() => Tm("Idle") && Wafers.GetWafer(ModuleName.TM, 0).InnerId.ToString() == fromLoadLock
@@ -291,11 +291,11 @@ namespace Venus.Tests
             Input("PMA.DI_SlitDoor_Opened", true);
             Input("PMA.DI_SlitDoor_Closed", false);
             Assert.True(OP.DoOperation("TM.Extend", ModuleName.PMA, 0, Hand.Blade2));
-            Answer("PICK 3 SLOT 1 ARM A ENRT NR", "_RDY");
+            Answer("PICK 3 SLOT 1 ARM B ENRT NR", "_RDY");
             Until(() => Tm("Idle"), "TM idle after the extend");
             // An empty PM slot: the arm leaves as from a place.
             Assert.True(OP.DoOperation("TM.Retract", ModuleName.PMA, 0, Hand.Blade2));
-            Answer("PLACE 3 SLOT 1 ARM A STRT NR", "_RDY");
+            Answer("PLACE 3 SLOT 1 ARM B STRT NR", "_RDY");
             Until(() => Tm("Idle"), "TM idle after the retract");
         }
 
@@ -379,7 +379,7 @@ namespace Venus.Tests
 
             Robot.ClearWritten();
             Assert.True(OP.DoOperation("TM.PMPick", Moves(ModuleName.PMA, 0, ModuleName.TMRobot, 0, Hand.Blade1)));
-            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM B");
+            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM A");
             Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckNoWafer(ModuleName.PMA, 0), "wafer picked from PMA");
             Clear(ModuleName.TM, 0, 1);
             Lift("PMA", 0);
@@ -396,7 +396,7 @@ namespace Venus.Tests
 
             Robot.ClearWritten();
             Assert.True(OP.DoOperation("TM.PMPlace", Moves(ModuleName.TMRobot, 1, ModuleName.PMB, 0, Hand.Blade2)));
-            ThroughPmDoor("PMB", "PLACE 4 SLOT 1 ARM A");
+            ThroughPmDoor("PMB", "PLACE 4 SLOT 1 ARM B");
             // The place done, the PM takes its heater to the process position.
             Until(() => Equals(Plc.GetVariable("PMB.DO_HT_Lift_Go_Position3"), true), "PMB lift to position 3");
             Lift("PMB", 3);
@@ -425,7 +425,7 @@ namespace Venus.Tests
                 new MoveItem(ModuleName.TMRobot, 0, ModuleName.PMA, 0, Hand.FingerLower),
             });
             Assert.True(Singleton<RouteManager>.Instance.TM.CheckToPostMessage((int)TMEntity.MSG.PMSwap, moves));
-            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM A", "PLACE 3 SLOT 1 ARM B");
+            ThroughPmDoor("PMA", "PICK 3 SLOT 1 ARM B", "PLACE 3 SLOT 1 ARM A");
             Until(() => Equals(Plc.GetVariable("PMA.DO_HT_Lift_Go_Position3"), true), "PMA lift to position 3");
             Lift("PMA", 3);
             Until(() => Tm("Idle") && Pm("PMA", "Idle") && Wafers.GetWafer(ModuleName.TM, 1).InnerId.ToString() == fromPm

@@ -168,12 +168,12 @@ namespace Venus_RT.Devices
         public string WithWaferSpeed => "";
         public string NoWaferSpeed => "";
         /// <summary>
-        /// The controller arm letter is "B" for Blade1 and "A" for any other hand value. This
+        /// The controller arm letter is "B" for Blade2 and "A" for any other hand value. This
         /// includes Both.
         /// </summary>
         private string Hand2Arm(Hand hand)
         {
-            return hand == Hand.Blade1 ? "B" : "A";
+            return hand == Hand.Blade2 ? "B" : "A";
         }
         #endregion Property
 
