@@ -276,8 +276,8 @@ namespace Venus_RT.Devices
         }
 
         /// <summary>
-        /// Once ERROR is set here or by an alarm, Monitor stops sending polls, because it skips the
-        /// query while in ERROR.
+        /// ERROR set here lasts until Monitor maps the state again on its next cycle; polling
+        /// continues while in ERROR so alarm bits and feedback keep refreshing.
         /// </summary>
         private void OnErrorOccurred(string obj)
         {
@@ -294,7 +294,7 @@ namespace Venus_RT.Devices
         {
             try
             {
-                if (_timerQueryStatus.IsTimeout() && StatusSMC != SMCChillerState.ERROR)
+                if (_timerQueryStatus.IsTimeout())
                 {
                     // Address 01, function 03, start register 0000, count 000B: reads the 11
                     // registers the parser expects.
@@ -403,7 +403,17 @@ namespace Venus_RT.Devices
 
         public override bool ReConnect()
         {
-            return _serial.ReConnect(null);
+            bool result = _serial.ReConnect(null);
+            if (result)
+            {
+                StatusSMC = SMCChillerState.Connected;
+                _serial.OnDataChanged -= OnPortDataChanged;
+                _serial.OnDataChanged += OnPortDataChanged;
+                _serial.OnErrorHappened -= OnErrorOccurred;
+                _serial.OnErrorHappened += OnErrorOccurred;
+                _timerQueryStatus.Start(CHK_ST_INTERVAL);
+            }
+            return result;
         }
 
         [Subscription("IsRunning")]
@@ -452,7 +462,7 @@ namespace Venus_RT.Devices
                     ScaleMax = SetPointLimitMax,
                     ScaleMin = SetPointLimitMin,
                     SetPoint = this.ControlTcSetPoint,
-                    FeedBack = this.CoolantOutletTcFeedback,
+                    FeedBack = _controlTcFeedback,
                     CoolantInletFeedBack = this.CoolantInletTcFeedback,
                     CoolantOutletFeedBack = this.CoolantOutletTcFeedback,
                     Unit = "℃"
