@@ -48,8 +48,7 @@ namespace Venus_RT.Devices
         {
             _PortNum = Port;
             StatusSMC = SMCChillerState.Unknown;
-            // If the open fails the state still ends as Connected on the next assignment and the
-            // events are still hooked.
+            // If the open fails the state stays Disconnected and the events are still hooked.
             _serial = new AsyncSerialPort(_PortNum, 9600, 7, Parity.Even, StopBits.One, "\r\n", true);
 
             if (!_serial.Open())
@@ -57,8 +56,10 @@ namespace Venus_RT.Devices
                 StatusSMC = SMCChillerState.Disconnected;
                 LOG.Write(eEvent.ERR_BASECHAMBER, ModuleName.System, "SMC Chiller串口:" + _PortNum + "无法打开");
             }
-
-            StatusSMC = SMCChillerState.Connected;
+            else
+            {
+                StatusSMC = SMCChillerState.Connected;
+            }
             _serial.OnDataChanged += OnPortDataChanged;
             _serial.OnErrorHappened += OnErrorOccurred;
             _address2Module = new Dictionary<string, string>();
