@@ -83,9 +83,9 @@ namespace Venus_RT.Devices
         {
             try
             {
-                // While an alarm holds the state at ERROR no new GET_ALL is sent, so the flags
-                // below keep their last read values until something else changes the state.
-                if (_timerQueryStatus.IsTimeout() && StatusSMC != SMCChillerState.ERROR)
+                // A GET_ALL is sent every CHK_ST_INTERVAL, so the flags below are refreshed even
+                // while an alarm holds the state at ERROR.
+                if (_timerQueryStatus.IsTimeout())
                 {
                     _driver.SendCmd(ChillerMsgType.Get, message.GET_ALL);
                     _timerQueryStatus.Start(CHK_ST_INTERVAL);
@@ -361,7 +361,7 @@ namespace Venus_RT.Devices
                     ScaleMax = SetPointLimitMax,
                     ScaleMin = SetPointLimitMin,
                     SetPoint = ControlTcSetPoint,
-                    Temperature = Convert.ToInt16(ControlTcSetPoint),
+                    Temperature = Convert.ToInt16(_controlTcFeedback),
                     CoolantInletFeedBack = CoolantInletTcFeedback,
                     CoolantOutletFeedBack = CoolantOutletTcFeedback,
                     Unit = "℃"
