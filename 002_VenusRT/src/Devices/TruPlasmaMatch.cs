@@ -80,7 +80,7 @@ namespace Venus_RT.Devices
                     C1 = this.TunePosition1,
                     C2 = this.TunePosition2,
                     VPP = "",
-                    DCBias = this.DCBias.ToString(),
+                    DCBias = this.VDC.ToString(),
                     C1SetPoint = _C1setpoint,
                     C2SetPoint = _C2setpoint,
                 };
@@ -148,9 +148,6 @@ namespace Venus_RT.Devices
             // reflects only the port opening.
             base.Initialize();
 
-            // The 50/50 preset is written before the port is opened in this method, so that write
-            // depends on the port state at this point.
-            preset(50, 50);
             // 訂閱設備資料更新
             Torrozo.Core.RT.DataCenter.DATA.Subscribe(Module + "." + Name + ".DeviceData", () => { return DeviceData; });
 
@@ -161,6 +158,8 @@ namespace Venus_RT.Devices
                 // no responses are ever parsed.
                 _serial.OnBinaryDataChanged += SerialBinaryPortDataReceived;
                 _serial.OnErrorHappened += SerialPortErrorOccurred;
+                // The 50/50 preset is written once the port is open.
+                preset(50, 50);
             }
             else
             {
@@ -310,9 +309,8 @@ namespace Venus_RT.Devices
         /// <param name="message">從串口接收到的二進制資料陣列</param>
         private void SerialBinaryPortDataReceived(byte[] message)
         {
-            // Chunks shorter than 18 bytes are dropped before buffering, so a response split
-            // across reads with a short piece is lost, not reassembled.
-            if (message.Count() < 18)
+            // Empty chunks are ignored; shorter pieces are buffered and reassembled into frames.
+            if (message.Count() == 0)
             {
                 return;
             }
@@ -327,9 +325,12 @@ namespace Venus_RT.Devices
                     // This is a status reply, 29 bytes long, matched on its first two bytes.
                     if (buffer[0] == 0x1D && buffer[1] == 0xE2)     // 功能碼 226，狀態回應訊息，表 1
                     {
+                        if (buffer.Count < 29)
+                        {
+                            break;
+                        }
                         byte[] status = new byte[29];
-                        // This is an 18-to-28 byte buffer matching this header; CopyTo throws, and
-                        // the catch below clears the whole buffer.
+                        // The whole 29-byte status frame is present here.
                         buffer.CopyTo(0, status, 0, 29);            // 複製 29 bytes 從 buffer 到 status
 
                         // The device sends a fraction in machine-order float; multiplying by 100
