@@ -265,11 +265,11 @@ namespace Venus_RT.Devices
             byte[] Value_send = new byte[32];
             ushort Index = 0x7008;
             ushort SubIndex = 0x1;
-            uint ValLength = 0x20;
+            uint ValLength = sizeof(float);
             uint Timeout = 10000;   //10 sec
             uint ErrCode = 0;
-            // GetBytes returns a new 4-byte array that replaces the 32-byte buffer. ValLength 0x20
-            // is still passed with it.
+            // GetBytes returns a new 4-byte array that replaces the 32-byte buffer. ValLength
+            // matches its size.
             Value_send = System.BitConverter.GetBytes(Val1);
             int ret = AdLinkEthercat.APS168.APS_set_field_bus_sdo(v_board_id, BUS_No, Mod_ID, Index, SubIndex, Value_send, ValLength, Timeout, ErrCode);
             if(ret != 0)
@@ -295,7 +295,7 @@ namespace Venus_RT.Devices
             byte[] buffer = new byte[32];
             ushort Index = 0x7008;
             ushort SubIndex = 0x2;
-            uint ValLength = 0x20;
+            uint ValLength = sizeof(float);
             uint Timeout = 10000;   //10 sec
             uint ErrCode = 0;
             buffer = System.BitConverter.GetBytes(Val1);
