@@ -11,6 +11,7 @@ using MECF.Framework.RT.Core.IoProviders;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Xml;
@@ -395,10 +396,9 @@ namespace Venus_RT.Devices
                     var k = dequeueObject.key.Replace(Module + ".", "");
                     var name = GetTwincatVariableName(Module, k);
                     (bool retOK, int retRes) = _adoManager.WriteValue(name, dequeueObject.value);
-                    // Only a failure with result code 1 is requeued, and it goes to the back of
-                    // the queue, so a retried value can land after newer writes to the same
-                    // variable. All other failures are dropped.
-                    if (!retOK && retRes == 1)
+                    // Only a failure with result code 1 is requeued, and only when no newer
+                    // write to the same variable is already queued. All other failures are dropped.
+                    if (!retOK && retRes == 1 && !_writeQueue.Any(w => w.key == dequeueObject.key))
                     {
                         _writeQueue.Enqueue(dequeueObject);
                     }
