@@ -205,15 +205,15 @@ namespace Venus_RT.Modules
                             int process = 0;
                             foreach (var item in SearchWaitInSlots(kv.Key.Module))
                             {
-                                if (_vacModules[item.DestinationModule].MovingStatus != MovingStatus.Idle)
+                                if (_vacModules[item.SourceModule].MovingStatus != MovingStatus.Idle)
                                 {
                                     continue;
                                 }
                                 else
                                 {
                                     // Up to two wafers are queued back into the load lock. Here
-                                    // the destination module is checked for idle, not the source
-                                    // module as in the PM branch.
+                                    // the source module is checked for idle, as in the PM
+                                    // branch.
                                     if (process >= 2)
                                     {
                                         break;
