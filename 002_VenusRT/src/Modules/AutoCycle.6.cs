@@ -326,7 +326,7 @@ namespace Venus_RT.Modules
                                 // In cycle mode the load port is told the job is complete only
                                 // after the last pass, so the cassette stays in place between
                                 // passes.
-                                if (!_isCycleMode || _cycledCount >= _cycleSetPoint)
+                                if (!_isCycleMode || _cycledCount + 1 >= _cycleSetPoint)
                                 {
                                     (TransferModule.Instance.GetScheduler(ModuleHelper.Converter(cj.Module)) as SchedulerLoadPort)
                                         .NoteJobComplete();
