@@ -655,6 +655,7 @@ namespace Venus_RT.Modules.EFEM
                 //Set duplicated wafer
                 Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.EfemRobot, (int)_hand2, _targetModule2, _targetSlot2);
                 LOG.Write(eEvent.WARN_EFEM, Module, $"Efem robot place failed: {_efem.Status}");
+                Runner.Stop(string.Format("EFEM Robot place wafer to {0}.{1} failed, {2}", _targetModule2, _targetSlot2 + 1, _efem.Status));
                 return true;
             }
             else
