@@ -502,11 +502,10 @@ namespace Venus_RT.Modules
                 LOG.Write(eEvent.ERR_SCHEDULER, ModuleName.System, reason);
                 return false;
             }
-            // The heating check runs only when the first process job matched by lot name belongs
-            // to this control job; a lot name shared with another job skips it.
+            // The heating check uses the first process job that belongs to this control job.
             if (RtInstance.ConfigType == ConfigType.Kepler2200)//start job前判断是否满足工艺需要的温度，是否需要加热
             {
-                var pj = _lstProcessJobs.Where(x => x.LotName == cj.LotName).FirstOrDefault();
+                var pj = _lstProcessJobs.Where(x => x.ControlJobName == cj.Name).FirstOrDefault();
                 if (pj != null && pj.ControlJobName == cj.Name &&
                     !CheckSequenceKepler2200TemperatureReady(pj.Sequence))
                     return false;
