@@ -147,7 +147,7 @@ namespace Venus_RT.Modules
             {
                 // An aborted process job only needs its wafers back in their slots. Any other job
                 // also needs every wafer Processed.
-                if (CheckAllWaferReturned(pj, pj.State != EnumProcessJobState.Aborted))
+                if (pj.State != EnumProcessJobState.Complete && CheckAllWaferReturned(pj, pj.State != EnumProcessJobState.Aborted))
                 {
                     pj.SetState(EnumProcessJobState.Complete);
                     JobDataRecorder.EndPJ(pj.InnerId.ToString(), 0, 0);
@@ -382,8 +382,8 @@ namespace Venus_RT.Modules
                 _faCallback.JobFinished(cj, GetFirstProcessJob(cj));
                 _dbCallback.LotFinished(cj);
                 // This check runs before the increment below. So the load port is told the job is
-                // complete only when the count had already reached CycleNumber on entry.
-                if (_lpCycleCount[lp] >= cj.CycleNumber)
+                // complete when the count after that increment reaches CycleNumber.
+                if (_lpCycleCount[lp] + 1 >= cj.CycleNumber)
                 {
                     (Singleton<TransferModule>.Instance.GetScheduler(lp) as SchedulerLoadPort).NoteJobComplete();
                 }
@@ -654,7 +654,7 @@ namespace Venus_RT.Modules
 
         private void WaferLeaved(WaferTask wafer, MoveItem item)
         {
-            _dictModuleTask[item.SourceModule].WaferLeaved(wafer, item.DestinationSlot);
+            _dictModuleTask[item.SourceModule].WaferLeaved(wafer, item.SourceSlot);
             if (ModuleHelper.IsPm(item.SourceModule))
             {
                 // The time the last wafer left each PM is recorded here.
