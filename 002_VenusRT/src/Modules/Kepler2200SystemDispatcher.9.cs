@@ -674,7 +674,7 @@ namespace Venus_RT.Modules
                         (GetLLReadyInOutSlots(ModuleName.LLB).Item2.Count == 1 && llbInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LLB]).ReayForTMInTime(5)))
                     {
                         ModuleName llModule = ModuleName.System;
-                        if (llaInOutSlots.outIdle.Count == 1 && llaInOutSlots.outLoc.Count == 1)
+                        if (llaInOutSlots.outIdle.Count == 1 && llaInOutSlots.outLoc.Count == 1 && ((LoadlockTask)_dictModuleTask[ModuleName.LLA]).ReayForTMInTime(5))
                         {
                             llModule = ModuleName.LLA;
                         }
@@ -795,9 +795,9 @@ namespace Venus_RT.Modules
                     // OIL uses LoadLock1. Every other path, except EOL, uses LoadLock2.
                     ModuleName llModuleName = robotWafers[0].llInOutPath == SequenceLLInOutPath.OIL ? ModuleName.LLA : ModuleName.LLB;
                     (List<int> inIdle, List<int> outIdle, List<int> outLoc) llInOutSlots = GetLLReadyInOutSlots(llModuleName);
-                    // The && binds tighter than ||, so ATM mode alone takes this branch even when
-                    // outLoc is empty. In that case First() throws.
-                    if (llInOutSlots.outIdle.Count == 1 && llInOutSlots.outLoc.Count == 1 && _dictModuleTask[llModuleName].Scheduler.IsVac || RouteManager.IsATMMode)
+                    // In ATM mode the vacuum check is skipped, but the one out-idle and one out
+                    // slot state is still required.
+                    if (llInOutSlots.outIdle.Count == 1 && llInOutSlots.outLoc.Count == 1 && (_dictModuleTask[llModuleName].Scheduler.IsVac || RouteManager.IsATMMode))
                     {
                         List<MoveItem> llActionList = new List<MoveItem>();
                         llActionList.Add(new MoveItem(ModuleName.TMRobot, robotWafers[0].currentSlot, llModuleName, GetLLReadyInOutSlots(llModuleName).Item3.First(), (Hand)robotWafers[0].currentSlot, ModuleName.System));
