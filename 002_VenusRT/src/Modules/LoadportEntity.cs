@@ -123,7 +123,7 @@ namespace Venus_RT.Modules
 
         private bool fnOnline(object[] param)
         {
-            bool isOnline = (bool)param[0];
+            bool isOnline = param != null && param.Length > 0 && (bool)param[0];
             return true;
         }
 
