@@ -335,15 +335,15 @@ namespace Venus_RT.Modules
         }
 
         /// <summary>
-        /// Arm A is preferred; returns None when both EFEM arms hold a wafer.
+        /// Arm A is preferred; returns None when no enabled EFEM arm is empty.
         /// </summary>
         Hand SelectEfemRobotFreeHand()
         {
-            if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEMRobot, 0))
+            if (_efemRobotSingleArmOption != 2 && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEMRobot, 0))
             {
                 return Hand.ROBOT_A;
             }
-            if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEMRobot, 1))
+            if (_efemRobotSingleArmOption != 1 && Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.EFEMRobot, 1))
             {
                 return Hand.ROBOT_B;
             }
