@@ -66,8 +66,8 @@ namespace Venus_RT.Modules.PMs
             }
 
             // Arguments fill set points in order and must be boxed doubles. More arguments than
-            // MFCs throws. With fewer, the remaining entries keep the previous run's values,
-            // because the array lives for the routine's lifetime.
+            // MFCs throws. With fewer, the remaining entries are set to zero.
+            System.Array.Clear(_mfcSetPoint, 0, _mfcSetPoint.Length);
             int index = 0;
             foreach (var obj in objs)
             {
