@@ -319,9 +319,9 @@ namespace Venus_RT.Modules.PMs
             Transition((int)PMState.LaunchingTurboPump, MSG.Abort, FnAbortStartTurboPumping, (int)PMState.Idle);
 
             Transition((int)PMState.Idle, MSG.Vent, FnStartVent, (int)PMState.Venting);
-            // Switching between venting and pumping only aborts the vent routine. The target state
-            // is entered without starting the pump-down or vent routine through these transitions.
-            Transition((int)PMState.Pumping, MSG.Vent, FnVentToPumping, (int)PMState.Venting);
+            // Switching between venting and pumping aborts the running routine and starts the
+            // routine of the target state.
+            Transition((int)PMState.Pumping, MSG.Vent, FnPumpingToVent, (int)PMState.Venting);
             Transition((int)PMState.Venting, FSM_MSG.TIMEOUT, FnVentTimeout, (int)PMState.Idle);
             Transition((int)PMState.Venting, MSG.Abort, FnAbortVent, (int)PMState.Idle);
 
@@ -1072,7 +1072,7 @@ namespace Venus_RT.Modules.PMs
             {
                 _ventRoutine.Abort();
             }
-            return true;
+            return FnStartPumpDown(param);
         }
 
         bool FnAbortVent(object[] param)
