@@ -515,14 +515,14 @@ namespace Venus_RT.Modules.PMs
                 biasRfMatchC1C2Index++;
             }
 
-            if (biasUnit.ToleranceMode != ToleranceMode.Null)
-            {
-                return _BiasRFToleranceChecker.Monitor(Chamber.BiasForwardPower);
-            }
-            else if (biasUnit.EnableRamp && biasUnit.TargetMode == TargetMode.TargetPower && biasRFSetPointFlag)
+            if (biasUnit.EnableRamp && biasUnit.TargetMode == TargetMode.TargetPower && biasRFSetPointFlag)
             {
                 biasRFSetPointFlag = false;
                 Chamber.GeneratorBiasSetpower(biasUnit.BiasRFPower + ((biasUnit.TargetBiasRFPower - biasUnit.BiasRFPower) / ((float)(loopsteps - 1) / currentStepIndex)));
+            }
+            if (biasUnit.ToleranceMode != ToleranceMode.Null)
+            {
+                return _BiasRFToleranceChecker.Monitor(Chamber.BiasForwardPower);
             }
             return State.Running;
         }
