@@ -214,7 +214,7 @@ namespace Venus_RT.Modules.PMs
         }
 
         /// <summary>
-        /// Reports recipe start. When the origin is a known port, CarrierID is always sent empty.
+        /// Reports recipe start. When the origin is a known port, CarrierID is sent, empty if none is tracked.
         /// Otherwise it is left out.
         /// </summary>
         public void RecipeStart(string module, string recipeName)
@@ -236,7 +236,7 @@ namespace Venus_RT.Modules.PMs
                 dic.Add("PortID", PortId[w.OriginStation]);
                 dic.Add("SlotID", (w.OriginSlot + 1).ToString());
                 dic.Add("LotID", w.LotId);
-                dic.Add("CarrierID", "");
+                dic.Add("CarrierID", w.OriginCarrierID == null ? "" : w.OriginCarrierID);
                 EV.Notify(eventName, dic);
             }
             else
