@@ -246,7 +246,7 @@ namespace Venus_RT.Modules
         {
             // Queries WMI again rather than reusing earlier figures, so "used" and "available" in
             // one log line can come from different moments.
-            double? physicalMemory = GetPhysicalMemory();
+            double? physicalMemory = GetPhysicalMemory() / (double)GbDiv;
             double? memoryAvailable = GetMemoryAvailable();
             double? Used = physicalMemory - memoryAvailable;
             return (double)Used; // GB
@@ -263,9 +263,9 @@ namespace Venus_RT.Modules
             {
                 if (mo["TotalPhysicalMemory"] != null)
                 {
-                    // TotalPhysicalMemory is in bytes and is divided down to GB in long
-                    // arithmetic, so the result is a whole number of GB.
-                    return long.Parse(mo["TotalPhysicalMemory"].ToString()) / 1024 / 1024 / 1024 ;//byte/ 1024/ 1024/1024 -> GB
+                    // TotalPhysicalMemory is in bytes and is returned as bytes; callers convert
+                    // it to GB.
+                    return long.Parse(mo["TotalPhysicalMemory"].ToString());//byte
                 }
             }
 
@@ -280,7 +280,7 @@ namespace Venus_RT.Modules
         /// <returns></returns>
         private double? GetMemoryUsedRate()
         {
-            double? physicalMemory = GetPhysicalMemory();
+            double? physicalMemory = GetPhysicalMemory() / (double)GbDiv;
             double? memoryAvailable = GetMemoryAvailable();
             double? Used = physicalMemory - memoryAvailable;
             // The rate is (total - free) / total * 100. A total of 16 and 4 GB free gives 75.00%.
