@@ -502,14 +502,14 @@ namespace Venus.Tests
                 Assert.Equal(1, DATA.Poll("TMCycle.CycleIndex"));
                 Assert.True(OP.DoOperation("DeleteWafer", "LLB", 0));
 
-                // The SE names post the Kepler system's own messages: job creation and start are
-                // not taken in Idle, the SE abort is the system abort, the SE cycle runs the
-                // dispatcher, which has no job and ends.
-                Assert.False(OP.DoOperation("System.CreateSEJob", new Dictionary<string, object>()));
-                Assert.False(OP.DoOperation("System.StartSEJob", "SE1"));
+                // The SE names post the SE messages: job creation and start are taken in Idle, the
+                // SE abort and the SE cycle's stop only while an SE job or cycle runs; the SE cycle
+                // runs the dispatcher, which has no job and ends.
+                Assert.True(OP.DoOperation("System.CreateSEJob", new Dictionary<string, object>()));
+                Assert.True(OP.DoOperation("System.StartSEJob", "SE1"));
                 Assert.False(OP.DoOperation("System.SEAbort"));
                 Assert.False(OP.DoOperation("System.StopSECycle"));
-                foreach (string msg in new[] { "CreateJob", "StartJob", "ABORT", "StopSECycle" })
+                foreach (string msg in new[] { "SEAbort", "StopSECycle" })
                     events.Saw("System is in Idle state，can not do " + msg);
                 Assert.True(OP.DoOperation("SE.AbortJob", "SE1"));
                 events.Saw("abort job rejected, not found job with id SE1");

@@ -284,7 +284,7 @@ namespace Venus_RT.Modules
             DATA.Subscribe("SYSTEM.FsmState", () => ((RtState)fsm.State).ToString());
             DATA.Subscribe("TMCycle.CycleIndex", () => _TMCycle?.CycleIndex);
             DATA.Subscribe("System.IsConnectedWithHost", () => CheckSecsGemOnline(Singleton<SecGemApplication>.Instance.ControlState));
-            DATA.Subscribe("System.IsDisconnectWithHost", () => CheckSecsGemOnline(Singleton<SecGemApplication>.Instance.ControlState));
+            DATA.Subscribe("System.IsDisconnectWithHost", () => !CheckSecsGemOnline(Singleton<SecGemApplication>.Instance.ControlState));
 
 
             OP.Subscribe("ReturnWafer", InvokeReturnWafer);
@@ -377,10 +377,10 @@ namespace Venus_RT.Modules
 
             OP.Subscribe("System.SETMCycle", (cmd, args) => CheckToPostMessage((int)MSG.SETMCycle, args));
 
-            OP.Subscribe("System.CreateSEJob", (cmd, args) => CheckToPostMessage((int)MSG.CreateJob, args));
-            OP.Subscribe("System.StartSEJob", (cmd, args) => CheckToPostMessage((int)MSG.StartJob, args));
+            OP.Subscribe("System.CreateSEJob", (cmd, args) => CheckToPostMessage((int)MSG.CreateSEJob, args));
+            OP.Subscribe("System.StartSEJob", (cmd, args) => CheckToPostMessage((int)MSG.StartSEJob, args));
             OP.Subscribe("System.ReturnAllSEWafer", (cmd, args) => CheckToPostMessage((int)MSG.ReturnAllWafer, args));
-            OP.Subscribe("System.SEAbort", (cmd, args) => CheckToPostMessage((int)MSG.ABORT, args)); 
+            OP.Subscribe("System.SEAbort", (cmd, args) => CheckToPostMessage((int)MSG.SEAbort, args)); 
         }
 
         public bool CheckToPostMessage(int msg, params object[] args)
@@ -652,6 +652,7 @@ namespace Venus_RT.Modules
             Transition(RtState.Idle, MSG.SETMCycle, FsmStartSETMCycle, RtState.RunningScheduling);
             Transition(RtState.RunningScheduling, FSM_MSG.TIMER, FsmMonitorSETMCycle, RtState.Idle);
             Transition(RtState.RunningScheduling, MSG.SEAbort, SEAbort, RtState.Idle);
+            Transition(RtState.RunningScheduling, MSG.StopSECycle, FsmStopSETMCycle, RtState.Idle);
             Transition(RtState.RunningScheduling, MSG.AbortSEJob, SEAbortJob, RtState.Idle);
 
             // Creating an SE job leaves the state at Idle; only StartSEJob moves it to
@@ -776,7 +777,7 @@ namespace Venus_RT.Modules
         bool FsmAbort(object[] objs)
         {
             _manualTransfer?.Clear();
-            _AutoCycle.Clear();
+            _AutoCycle?.Clear();
             return true;
         }
 
