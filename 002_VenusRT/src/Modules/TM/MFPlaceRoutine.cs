@@ -269,11 +269,12 @@ namespace Venus_RT.Modules.TM
             if (_robot.Status == RState.Finished)
             {
                 // Wafer tracking moves from the hand to the slot only on a confirmed finish. A
-                // failed place leaves tracking on the hand.
+                // failed place marks the wafer as duplicated between the hand and the slot.
                 Singleton<WaferManager>.Instance.WaferMoved(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
                 return true;
             }
 
+            Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
             Runner.Stop(string.Format("TM Robot Place failed, {0}", _robot.Status));
             return true;
         }
