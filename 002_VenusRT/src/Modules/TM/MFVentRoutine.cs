@@ -138,6 +138,18 @@ namespace Venus_RT.Modules.TM
 
         private bool CloseExhaustValve()
         {
+            if (_needCooling)
+            {
+                if (Module == ModuleName.LLA)
+                {
+                    _JetTM.SetLLAFlow(0);
+                }
+                else if (Module == ModuleName.LLB)
+                {
+                    _JetTM.SetLLBFlow(0);
+                }
+                _JetTM.TurnPurgeValve(Module, false);
+            }
             _JetTM.TurnExhaustValve(Module, false);
             return true;
         }
