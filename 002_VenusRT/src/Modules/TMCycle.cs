@@ -333,7 +333,7 @@ namespace Venus_RT.Modules
             }
             // While any PM still holds a wafer, only unloading is planned; loading starts after
             // every PM in the sequence is empty, so each pass fully empties the PMs.
-            if (PMsHasWafers())
+            if (_runningItems.Count == 0 && PMsHasWafers())
             {
                 // Dequeue wafers from pm
                 List<ModuleName> readyOutPMs = GetReadyOutPMs();
@@ -346,7 +346,7 @@ namespace Venus_RT.Modules
                     _runningItems.Enqueue(new MoveItem(readyOutPMs[i], 0, _destinationModule, readyInSlots[i], Hand.ARM_WITHOUTWAFER, ModuleName.System)); 
                 }
             }
-            else // Enqeue wafers to PM
+            else if (_runningItems.Count == 0) // Enqeue wafers to PM
             {
                 // Find the idle PM addresses
                 List<ModuleName> readyInPMs = GetReadyInPMs();
