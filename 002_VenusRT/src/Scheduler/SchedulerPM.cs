@@ -509,9 +509,9 @@ namespace Venus_RT.Scheduler
             _lastRunTime = DateTime.Now;
             SC.SetItemValueFromString($"{Module}.IdleClean.LastRunTime", _lastRunTime.ToString());
             _idleCleanWaferCount++;
-            // Written to the IdleCleanWaferCount key, which LoadIdleCleanOpt reads as the set
-            // point, not to WaferCountSinceLastClean.
-            SC.SetItemValue($"{Module}.IdleClean.IdleCleanWaferCount", _idleCleanWaferCount);
+            // Written to the WaferCountSinceLastClean key, which LoadIdleCleanOpt reads back as
+            // the running count.
+            SC.SetItemValue($"{Module}.IdleClean.WaferCountSinceLastClean", _idleCleanWaferCount);
         }
 
         void ResetIdleCleanCounter()
@@ -519,7 +519,7 @@ namespace Venus_RT.Scheduler
             _lastRunTime = DateTime.Now;
             SC.SetItemValueFromString($"{Module}.IdleClean.LastRunTime", _lastRunTime.ToString());
             _idleCleanWaferCount = 0;
-            SC.SetItemValue($"{Module}.IdleClean.IdleCleanWaferCount", _idleCleanWaferCount);
+            SC.SetItemValue($"{Module}.IdleClean.WaferCountSinceLastClean", _idleCleanWaferCount);
         }
 
         /// <summary>
