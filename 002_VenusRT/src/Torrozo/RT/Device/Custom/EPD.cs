@@ -33,7 +33,7 @@ namespace Torrozo.RT.Device.Custom
         /// </summary>
         private int _connectionCounter = 0;
         /// <summary>
-        /// Set by a trigger on this channel and cleared only by the SetConfig operation; Captured
+        /// Set by a trigger on this channel and cleared when a step starts; Captured
         /// reports it.
         /// </summary>
         private bool _isEnd = false;
@@ -108,6 +108,7 @@ namespace Torrozo.RT.Device.Custom
         /// </summary>
         public override void StepStart(string config, int index)
         {
+            _isEnd = false;
             if (!IsEPDConnected)
             {
                 LOG.Write(eEvent.WARN_HARDWARE_ERROR, Module, "EPD not connected, call step start ignored");
