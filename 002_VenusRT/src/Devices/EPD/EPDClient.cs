@@ -145,6 +145,7 @@ namespace Venus_RT.Devices.EPD
 
         public override void StepStart(string cfgName, int Index)
         {
+            _captured = false;
             _socketClient.Start((byte)_channel, cfgName);
             _status = EDPStatus.Running;
         }
