@@ -413,7 +413,7 @@ namespace Venus_RT.Devices.IODevices
             // 3 * 60 * 1000 = 180000. Each new command restarts the timer, which pushes the check
             // back.
             _timer.Start(3 * 60 * 1000);
-            return true;
+            return (_doON == null || _doON.Value == isOpen) && (_doOFF == null || _doOFF.Value == !isOpen);
         }
 
         public void Monitor()
