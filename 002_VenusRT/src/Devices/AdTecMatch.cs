@@ -82,7 +82,7 @@ namespace Venus_RT.Devices
             C1 = TunePosition1,
             C2 = TunePosition2,
             VPP = "",
-            DCBias = DCBias.ToString()
+            DCBias = VDC.ToString()
         };
 
         public override bool Initialize()
@@ -191,7 +191,7 @@ namespace Venus_RT.Devices
                 var msg = original.TrimStart('\n');
                 // Tags are matched with Contains and checked in this order, so a line holding more
                 // than one tag is parsed only as the first one.
-                if (msg.Contains("S3"))
+                if (msg.Contains("S3") && msg.Length >= 47)
                 {
                     // Characters 4–5 are a hex byte. If bit 7 is clear the mode is AUTO, otherwise
                     // MANUAL. Both tune channels take the same mode.
@@ -199,8 +199,8 @@ namespace Venus_RT.Devices
                     WorkMode = sb[7] == false ? EnumRfMatchTuneMode.AUTO : EnumRfMatchTuneMode.MANUAL;
                     TuneMode1 = WorkMode;
                     TuneMode2 = WorkMode;
-                    // VPP and VDC are read at fixed offsets. A line shorter than 47 characters
-                    // makes Substring throw.
+                    // VPP and VDC are read at fixed offsets; a line shorter than 47 characters is
+                    // not parsed as S3.
                     string strVpp = msg.Substring(44, 3);
                     VPP = Convert.ToUInt16(strVpp, 16);
                     string strVdc = msg.Substring(41, 3);
@@ -210,7 +210,7 @@ namespace Venus_RT.Devices
                     // / VDC_DIV.
                     VDC = Convert.ToUInt16(strVdc, 16) > 800 ? (Convert.ToUInt16(strVdc, 16) - 4096) * mulitiply : Convert.ToUInt16(strVdc, 16) * mulitiply;
                 }
-                else if (msg.Contains("$APRR"))
+                else if (msg.Contains("$APRR") && msg.Length >= 11)
                 {
                     var sub = msg.Substring(5);
                     string str1 = sub.Substring(0, 3);
