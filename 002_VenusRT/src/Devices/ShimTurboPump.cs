@@ -92,7 +92,7 @@ namespace Venus_RT.Devices
                     {
                         // The speed reply carries the subfield "03" at 6-7 and four digits at
                         // 8-11. The value is scaled by 10, so "0123" gives 1230.
-                        if (obj.Length > 8 && obj.Substring(6, 2) == "03" && int.TryParse(obj.Substring(8, 4), out int currentTurbopumpSpeed))
+                        if (obj.Length >= 12 && obj.Substring(6, 2) == "03" && int.TryParse(obj.Substring(8, 4), out int currentTurbopumpSpeed))
                         {
                             Speed = (float)(currentTurbopumpSpeed * 10);
                         }
