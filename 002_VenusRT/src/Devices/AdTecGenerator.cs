@@ -360,7 +360,7 @@ namespace Venus_RT.Devices
         {
             if (IsPowerOn)
             {
-                SetPowerOnOff(false, out string reason);
+                _serial?.Write("S\r");
             }
             _serial?.Close();
         }
