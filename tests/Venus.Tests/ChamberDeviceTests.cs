@@ -273,6 +273,10 @@ namespace Venus.Tests
             Becomes("PMC.InnerChiller.IsRunning", true);
             Becomes("PMC.InnerChiller.IsError", true);
             alarms.Expect("PMC", "Low level in tank");
+            // Polling goes on while the alarm holds the chiller in error.
+            Thread.Sleep(1000);
+            chiller = Fresh("COM37");
+            Sees(chiller, ":01030000000BF1\r\n");
             chiller.Reply(":01031600FA0000000000000001000000000000000000000000EA\r\n");
             alarms.Expect("PMC", "LRC check error");
             chiller.Reply(":01031600FA0000000000000000000000000000000000000000EC\r\n");
@@ -296,6 +300,10 @@ namespace Venus.Tests
             alarms.Expect("PMC", "wrong message:ZZ");
             chiller.Reply("AA420000\r");
             Becomes("PMC.OuterChiller.DeviceData", v => !((AITChillerData)v).IsPowerOn);
+
+            // A set point below zero goes out as four hex digits of its 16-bit value.
+            Assert.True(OP.DoOperation("PMC.HeatChiller", "OuterChiller", -20f, 0f));
+            Sees(chiller, "AAB0FF38\r");
         }
 
         [Fact]

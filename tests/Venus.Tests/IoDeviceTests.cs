@@ -181,6 +181,16 @@ namespace Venus.Tests
             Assert.True(OP.DoOperation("PMA.MfcGas3", "0"));
             PlcHas("PMA.DO_MFC3_VALVE", false);
             PlcHas("PMA.AO_MfcGas3_SetPoint", 0f);
+
+            // The pressure switch dropping while flowing shuts the line: the stick has no bypass
+            // output.
+            Input("PMA.DI_MfcGas3_PressureAlarm", true);
+            Assert.True(OP.DoOperation("PMA.MfcGas3", "120"));
+            PlcHas("PMA.DO_MFC3_VALVE", true);
+            Thread.Sleep(300);
+            Input("PMA.DI_MfcGas3_PressureAlarm", false);
+            PlcHas("PMA.DO_MFC3_VALVE", false);
+            PlcHas("PMA.AO_MfcGas3_SetPoint", 0f);
         }
 
         [Fact]

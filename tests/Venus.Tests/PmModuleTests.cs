@@ -216,6 +216,24 @@ namespace Venus.Tests
             Assert.Equal("Pumping", State("PMA"));
             Input("PMA.AI_Chamber_Pressure", 5f);
             Becomes("PMA", "Idle");
+
+            // A vent asked for while pumping stops the pump-down and vents.
+            Input("PMA.DI_SensorCDAPressureOk", true);
+            Input("PMA.AI_Chamber_Pressure", 760000f);
+            using var overVent = new Setting("PMA.OverVentTime", 300);
+            Thread.Sleep(300);
+            Do("PMA.PM_PumpDown");
+            valve.Reply("A:0\r\n");
+            Opens("PMA.DO_SOFT_PUMPING_VALVE");
+            valve.ClearWritten();
+            Do("PMA.PM_VentAtm");
+            Becomes("PMA", "Venting");
+            Opens("PMA.DO_SOFT_PUMPING_VALVE", false);
+            Assert.True(Until(() => valve.WrittenText.Contains("C:")), valve.WrittenText);
+            valve.Reply("C:\r\n");
+            Input("PMA.DI_SensorATMSwitch", true);
+            Becomes("PMA", "Idle");
+            Input("PMA.DI_SensorATMSwitch", false);
         }
 
         /// <summary>Lid and slit door closed, CDA pressure fine, not at atmosphere.</summary>
@@ -321,6 +339,18 @@ namespace Venus.Tests
             Becomes("PMA", "Idle");
             Opens("PMA.DO_MFC1_VALVE", false);
             Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)));
+
+            // A later run given fewer setpoints flows none of the lines it was not given.
+            Do("PMA.PM_GasFlowing", 0.0, 30.0);
+            Opens("PMA.DO_MFC2_VALVE");
+            Do("PMA.PM_GasFlowing");
+            Becomes("PMA", "Idle");
+            Do("PMA.PM_GasFlowing", 50.0);
+            Opens("PMA.DO_MFC1_VALVE");
+            Thread.Sleep(300);
+            Assert.False(Output("PMA.DO_MFC2_VALVE"));
+            Do("PMA.PM_GasFlowing");
+            Becomes("PMA", "Idle");
             DeviceLink.Get("COM13").Reply("A:0\r\n");
         }
 

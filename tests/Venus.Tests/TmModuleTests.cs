@@ -80,6 +80,18 @@ namespace Venus.Tests
             Until(() => Tm("Idle") && Wafers.CheckNoWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 1), "wafer placed");
             Until(() => (string)DATA.Poll("LLA.FsmState") == "Idle", "LLA idle after the exchange");
             Clear(ModuleName.LLA, 0, 2);
+
+            // A place that the robot fails leaves the wafer tracked both on the arm and in the slot.
+            Assert.True(OP.DoOperation("CreateWafer", "TM", 0));
+            Robot.ClearWritten();
+            Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 1, Hand.Blade1)));
+            Until(() => Equals(Plc.GetVariable("TM.DO_LLATSLITDOOR_Open"), true), "LLA TM door opened");
+            Door("LLATSLITDOOR", true);
+            Answer("PLACE 1 SLOT 2 ARM A", "_ERR 840");
+            Until(() => Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 1), "wafer on the arm and in the slot");
+            Door("LLATSLITDOOR", false);
+            Clear(ModuleName.LLA, 0, 2);
+            Clear(ModuleName.TM, 0, 1);
         }
 
         [Fact]
