@@ -531,7 +531,7 @@ namespace Venus_RT.Modules.PMs
         }
         #endregion
 
-        private bool qq()
+        private bool IsPendulumValveClosed()
         {
             return !_chamber.IsPenVOpen;
         }
