@@ -186,7 +186,7 @@ namespace Venus_RT.Devices
             }
             // The returned value is reinterpreted from raw bits even when the read failed, so a
             // failed read gives the bits of whatever value holds.
-            return System.BitConverter.ToSingle(System.BitConverter.GetBytes(value), (int)0);
+            return System.BitConverter.ToSingle(System.BitConverter.GetBytes(value), 0);
         }
 
         /// <summary>
@@ -202,7 +202,7 @@ namespace Venus_RT.Devices
             int ret = AdLinkEthercat.APS168.APS_get_field_bus_pdo(v_board_id, Mod_ID, Index, SubIndex, ref value);
             if(ret == 0)
             {
-                return System.BitConverter.ToSingle(System.BitConverter.GetBytes(value), (int)0);
+                return System.BitConverter.ToSingle(System.BitConverter.GetBytes(value), 0);
             }
             // A failed read returns -1, so callers cannot tell this from a real reading without
             // checking for that value.

@@ -192,8 +192,8 @@ namespace Venus_RT.Devices.EFEM
             DATA.Subscribe(string.Format("{0}.IsDocked", mod), () => IsDocked, SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe(string.Format("{0}.CarrierId", mod), () => CarrierId, SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe(string.Format("{0}.SmartTag", mod), () => SmartTag, SubscriptionAttribute.FLAG.IgnoreSaveDB);
-            DATA.Subscribe($"{mod}.AccessMode", () => (int)GetAccessModel(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
-            DATA.Subscribe($"{mod}.State", () => (int)GetLoadPortState(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
+            DATA.Subscribe($"{mod}.AccessMode", () => GetAccessModel(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
+            DATA.Subscribe($"{mod}.State", () => GetLoadPortState(), SubscriptionAttribute.FLAG.IgnoreSaveDB);
             DATA.Subscribe($"{Module}.WaferThicknessType", () => this._waferThicknessType, SubscriptionAttribute.FLAG.IgnoreSaveDB);
 
             OP.Subscribe(string.Format("{0}.SetThick", Module), (string cmd, object[] args) =>

@@ -212,14 +212,14 @@ namespace Venus_RT.Modules.EFEM
                 //alinger
                 if (waferPresenceStr[2] == '1')
                 {
-                    if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Aligner1, (int)0))
+                    if (Singleton<WaferManager>.Instance.CheckNoWafer(ModuleName.Aligner1, 0))
                     {
-                        Singleton<WaferManager>.Instance.CreateWafer(ModuleName.Aligner1, (int)0, WaferStatus.Normal);
+                        Singleton<WaferManager>.Instance.CreateWafer(ModuleName.Aligner1, 0, WaferStatus.Normal);
                     }
                 }
                 else
                 {
-                    if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Aligner1, (int)0))
+                    if (Singleton<WaferManager>.Instance.CheckHasWafer(ModuleName.Aligner1, 0))
                     {
                         LOG.Write(eEvent.WARN_EFEM, Module, $" {ModuleName.Aligner1} has wafer information, while EFEM return empty, manually delete if really no wafer");
                     }

@@ -240,7 +240,7 @@ namespace Venus_RT.Modules.PMs
         private bool PumpingDown()
         {
             // Sets the pendulum valve position to pump the chamber down before each point.
-            _chamber.SetPVPostion((float)1000);
+            _chamber.SetPVPostion(1000);
             return true;
         }
 

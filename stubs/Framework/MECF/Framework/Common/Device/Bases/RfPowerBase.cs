@@ -162,8 +162,8 @@ namespace MECF.Framework.Common.Device.Bases
                 return value;
             points.Insert(0, Tuple.Create(0.0, 0.0));
             // Item1 = sent, Item2 = delivered.
-            Func<Tuple<double, double>, double> from = output ? (Func<Tuple<double, double>, double>)(p => p.Item2) : p => p.Item1;
-            Func<Tuple<double, double>, double> to = output ? (Func<Tuple<double, double>, double>)(p => p.Item1) : p => p.Item2;
+            Func<Tuple<double, double>, double> from = output ? p => p.Item2 : p => p.Item1;
+            Func<Tuple<double, double>, double> to = output ? p => p.Item1 : p => p.Item2;
             var ordered = points.OrderBy(from).ToList();
             int i = 1;
             while (i < ordered.Count - 1 && from(ordered[i]) < value)
