@@ -41,11 +41,11 @@ namespace Venus_RT.Modules
             WaferTask wafer = _lstWaferTasks.Find(wt => wt.waferId == _qeWaitInWafers.First());
 
             //1-3 前置条件
-            if (efemRobotMovings.Count >= 2 && freeHands.Count == 0 || wafer == null)
+            if (freeHands.Count == 0 || wafer == null)
             {
-                // Checked before indexing freeHands below. Two idle wafers already on the robot or
-                // Aligner with no free hand means nothing can be picked; a null wafer means the
-                // queue head has no task.
+                // Checked before indexing freeHands below. With no free hand nothing can be
+                // picked, however many idle wafers the robot and Aligner hold; a null wafer means
+                // the queue head has no task.
                 return false;
             }
 
@@ -290,10 +290,9 @@ namespace Venus_RT.Modules
                     if (wafer != null)
                     {
                         wafer.RouteTo(wafer.destMod, wafer.destSlot);
-                        // The source slot is read from Item2 by the cursor, not from the loop's
-                        // slot, so with a skipped slot the pick may not come from the slot where
-                        // the wafer was found.
-                        aftPmActions.Add(new MoveItem(ll, llSlots.Item2[i], ModuleName.EfemRobot, (int)aftHands[i], aftHands[i]));
+                        // The pick comes from the slot where the wafer was found; the cursor
+                        // counts only the hands used.
+                        aftPmActions.Add(new MoveItem(ll, slot, ModuleName.EfemRobot, (int)aftHands[i], aftHands[i]));
                         aftMoveAction.Add(new MoveItem(ModuleName.EfemRobot, (int)aftHands[i], wafer.destMod, wafer.destSlot, aftHands[i]));
                         i++;
                     }
