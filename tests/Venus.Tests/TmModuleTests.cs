@@ -91,7 +91,26 @@ namespace Venus.Tests
             Until(() => Wafers.CheckHasWafer(ModuleName.TM, 0) && Wafers.CheckHasWafer(ModuleName.LLA, 1), "wafer on the arm and in the slot");
             Door("LLATSLITDOOR", false);
             Clear(ModuleName.LLA, 0, 2);
-            Clear(ModuleName.TM, 0, 1);
+
+            // A turn ahead of the place (pre-rotation to PMA) that the robot fails leaves the wafer on the arm alone.
+            var preRotation = Torrozo.Core.RT.Device.DEVICE.GetDevice<Venus_RT.Devices.JetTM>("TM").PreRotateModules;
+            preRotation[ModuleName.LLA] = ModuleName.PMA;
+            try
+            {
+                Homed();
+                LoadLockAtVacuum("LLA", "COM52");
+                Robot.ClearWritten();
+                Assert.True(OP.DoOperation("TM.Place", Moves(ModuleName.TMRobot, 0, ModuleName.LLA, 1, Hand.Blade1)));
+                Answer("GOTO N 3 R RE Z DOWN SLOT 1 ARM A", "_ERR 840");
+                Until(() => Tm("Error"), "TM in error after the failed turn");
+                Assert.True(Wafers.CheckHasWafer(ModuleName.TM, 0));
+                Assert.True(Wafers.CheckNoWafer(ModuleName.LLA, 1));
+            }
+            finally
+            {
+                preRotation.Remove(ModuleName.LLA);
+                Clear(ModuleName.TM, 0, 1);
+            }
         }
 
         [Fact]

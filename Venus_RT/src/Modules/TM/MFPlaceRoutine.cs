@@ -296,10 +296,8 @@ namespace Venus_RT.Modules.TM
                 // can fire first if the setting is longer than that.
                 if (Runner.StepElapsedMS > _placingTimeout)
                 {
-                    // A timeout or failure during rotation marks the wafer as duplicated between
-                    // the hand and the target slot, so its real position must be resolved before
-                    // it moves again.
-                    Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
+                    // A timeout or failure during rotation leaves the wafer tracked on the hand:
+                    // the arm has not reached into the target slot yet.
                     Runner.Stop(string.Format("TM Robot place wafer to {0}.{1} timeout, {2}ms", _targetModule, _targetSlot + 1, _placingTimeout));
                     return true;
                 }
@@ -307,7 +305,6 @@ namespace Venus_RT.Modules.TM
             }
             if (_robot.Status == RState.Finished) return true;
 
-            Singleton<WaferManager>.Instance.CreateDuplicatedWafer(ModuleName.TM, (int)_hand, _targetModule, _targetSlot);
             Runner.Stop(string.Format("TM Robot Rotate Arm failed, {0}", _robot.Status));
             return true;
         }
