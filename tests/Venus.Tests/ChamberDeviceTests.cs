@@ -310,17 +310,19 @@ namespace Venus.Tests
         public void SharedSmcChillerTakesItsStateFromRepliesToItsAddressOnly()
         {
             // No operation reaches it (JetKepler2300PM takes only CommunicationType 1 chillers); it
-            // polls address 01 and a poll left unanswered holds the next back. Each poll is answered
-            // (running), and the one left from earlier too.
+            // polls address 01 each second, and a poll left unanswered does not hold the next back.
+            // Each poll is then answered (running).
             const string running = ":01031600FA0000000000000001000000000000000000000000EB\r\n";
-            var port = DeviceLink.Get("COM39");
+            var port = Fresh("COM39");
+            Sees(port, ":01030000000BF1\r\n", 3000);
+            port.ClearWritten();
+            Sees(port, ":01030000000BF1\r\n", 3000);
             using (new Answering(port, (link, data) =>
             {
                 if (DeviceLink.TextEncoding.GetString(data) == ":01030000000BF1\r\n")
                     link.Reply(running);
             }))
             {
-                port.Reply(running);
                 Becomes("PMC.TopChiller.IsRunning", true, 3000);
             }
             using var alarms = new Alarms();

@@ -28,8 +28,7 @@ namespace Venus_RT.Devices
         private Dictionary<string, string> _address2Module;
         private Dictionary<string, ChillerData> _addressQuery;
         /// <summary>
-        /// Per-address queue of outstanding queries; a reply dequeues one entry, which lets a new
-        /// query for that address be sent.
+        /// Per-address queue of outstanding queries; a reply dequeues one entry.
         /// </summary>
         private Dictionary<string, Queue<string>> _addressCmdQueue;
 
@@ -193,9 +192,10 @@ namespace Venus_RT.Devices
         }
 
         /// <summary>
-        /// Set frames go out at once. A Query is written only when nothing is outstanding for its
-        /// address; while one is pending, further queries are dropped. The first two characters of
-        /// str must be a registered address, otherwise the lookup throws.
+        /// Set frames go out at once. A Query is written when nothing else is outstanding for its
+        /// address; one still pending at the next Query is taken as lost, dropped, and the new one
+        /// is written. The first two characters of str must be a registered address, otherwise the
+        /// lookup throws.
         /// </summary>
         public void SendCmd(ChillerMsgType type, string str)
         {
@@ -210,7 +210,6 @@ namespace Venus_RT.Devices
                 if (_addressCmdQueue[str.Substring(0, 2)].Count > 1)
                 {
                     _addressCmdQueue[str.Substring(0, 2)].Dequeue();
-                    return;
                 }
                 blockingCollection.Add(":" + _addressCmdQueue[str.Substring(0, 2)].Peek() + ModbusUtility.CalculateLrc(ModbusUtility.HexToBytes(str)).ToString("X2") + "\r\n");
             }
