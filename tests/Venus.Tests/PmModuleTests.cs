@@ -365,11 +365,15 @@ namespace Venus.Tests
             var rf = DeviceLink.Get("COM15");
             rf.ClearWritten();
 
-            // Source 300 W, no bias, for 1 s, match held.
-            Do("PMA.PM_RFOn", 300.0, 0.0, 1, 0, 0.0, 0.0);
+            // Source 300 W, no bias, for 1.9 s (not 1 s), match held.
+            var on = Stopwatch.StartNew();
+            Do("PMA.PM_RFOn", 300.0, 0.0, 1.9, 0, 0.0, 0.0);
             Becomes("PMA", "RfPowering");
             Assert.True(Until(() => rf.WrittenText.Contains("G\r") && rf.WrittenText.Contains("0300 W\r")), rf.WrittenText);
             Assert.DoesNotContain("S\r", rf.WrittenText);
+            // The routine ends 1 s after the RF time.
+            Thread.Sleep(Math.Max(0, 2400 - (int)on.ElapsedMilliseconds));
+            Assert.Equal("RfPowering", State("PMA"));
             Becomes("PMA", "Idle", 4000);
             Assert.Contains("S\r", rf.WrittenText);
             Do("PMA.ControlValve", "FastPump", false);
@@ -380,7 +384,7 @@ namespace Venus.Tests
         /// <summary>
         /// A JetPM2 process recipe as the recipe editor creates it, its steps timed: the first 600 s
         /// with a chamber pressure setpoint and gas 1 flowing, the second 1 s with the gas off, the
-        /// third 600 s with gas 1 at 20 sccm.
+        /// two run twice, the third 600 s with gas 1 at 20 sccm.
         /// </summary>
         private static string ThreeStepRecipe(string name)
         {
@@ -405,8 +409,11 @@ namespace Venus.Tests
             first["StepNo"] = 1;
             first["Time"] = 600;
             var second = (JObject)first.DeepClone();
+            first["CycleStart"] = true;
+            first["CycleNumber"] = 2;
             second["StepNo"] = 2;
             second["Time"] = 1;
+            second["CycleEnd"] = true;
             ((JArray)second["LstUnit"]).Where(u => (string)u["UnitName"] == "GasUnit").ToList().ForEach(u => u["Gas1"] = 0);
             ((JArray)recipe["Steps"]).Add(second);
             var third = (JObject)first.DeepClone();
@@ -444,13 +451,23 @@ namespace Venus.Tests
                 Assert.True(Until(() => valve.WrittenText.Contains("S:00050000")), valve.WrittenText);
                 Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 4f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
                 Opens("PMA.DO_MFC1_VALVE");
-                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off and ends after its
-                // second; the last step (600 s, gas 1 at 2 % of scale) ended by hand ends the recipe.
-                Thread.Sleep(300);
-                Assert.Equal("Process", State("PMA"));
-                Assert.Equal(4f, Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"));
-                Do("PMA.ManualEndStep");
-                Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                // Step 1 would last 600 s: it is ended by hand; step 2 sets gas 1 off; ended by hand
+                // too, it leads back to step 1, which runs again until it is ended by hand; step 2
+                // then ends after its second; the last step (600 s, gas 1 at 2 % of scale) ended by
+                // hand ends the recipe.
+                for (int pass = 1; pass <= 2; pass++)
+                {
+                    Thread.Sleep(300);
+                    Assert.Equal("Process", State("PMA"));
+                    Assert.Equal(4f, Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"));
+                    Do("PMA.ManualEndStep");
+                    Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 0f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                    if (pass == 1)
+                    {
+                        Do("PMA.ManualEndStep");
+                        Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 4f)), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
+                    }
+                }
                 Assert.True(Until(() => Equals(Plc.GetVariable("PMA.AO_MfcGas1_SetPoint"), 2f), 4000), $"{Plc.GetVariable("PMA.AO_MfcGas1_SetPoint")}");
                 Thread.Sleep(300);
                 Assert.Equal("Process", State("PMA"));

@@ -238,7 +238,7 @@ namespace Venus.Tests
 
                     events.Host("PortJobWaferStart", "JobID=CJ1", "SlotID=1");
                     events.Host("PMARecipeStart", "RecipeID=SysTestEtch", "LotID=" + lot);
-                    events.Host("PMARecipeComplete", "StationName=PMA", "LotID=" + lot);
+                    events.Host("PMARecipeComplete", "RecipeID=SysTestEtch", "StationName=PMA", "LotID=" + lot);
                     events.Host("PortJobWaferEnd", "JobID=CJ1", "SlotID=1", "WaferProcessResult=1");
                     events.Host("PortJobFinished", "LotID=" + lot, "JobID=CJ1", "PortID=1");
 

@@ -654,6 +654,7 @@ namespace Venus_RT.Modules.PMs
                     // here only ends the stage if that step fails to start.
                     if (_loopCounter > 0)
                     {
+                        isMaualEndStep = false;
                         _loopCounter--;
                         currentRecipeResult.RecipeCurrentCounter+=1;
                         _currentStep = _loopStartStep;
@@ -756,7 +757,7 @@ namespace Venus_RT.Modules.PMs
         {
             _currentRecipe.Steps[_currentStep].End();
 
-            _faCallback.RecipeComplete(Module.ToString(), CurrentRunningRecipe);
+            _faCallback.RecipeComplete(Module.ToString(), _currentRecipe.Header.Name);
             Singleton<RecipeFileManager>.Instance.SaveRecipe(Module.ToString(), _currentRecipe.Header.Type.ToString(), _currentRecipe.Header.Name, RecipeUnity.RecipeToString(_currentRecipe),false,false);
             _stepTime.Stop();
 

@@ -59,8 +59,7 @@ namespace Venus_RT.Modules.PMs
                 }
                 _rfPower = Convert.ToDouble(objs[0]);
                 _rfPowerBias = Convert.ToDouble(objs[1]);
-                // The value is cast to int before scaling, so 2.7 s becomes 2000 ms, not 2700.
-                _rfPowerOnTime = (int)Convert.ToDouble(objs[2]) * 1000;
+                _rfPowerOnTime = (int)(Convert.ToDouble(objs[2]) * 1000);
                 _matchMode = Convert.ToInt32(objs[3]) == 1 ? BiasRfMatchMode.ByValue : BiasRfMatchMode.Hold;
                 _matchC1 = Convert.ToDouble(objs[4]);
                 _matchC2 = Convert.ToDouble(objs[5]);
