@@ -80,8 +80,7 @@ namespace Venus_RT.Modules.EFEM
             return _efem.Align(Module, angle, 0, ws);
         }
         /// <summary>
-        /// Any status other than Running or End ends the step, after logging, so the routine still
-        /// reaches End and a failure does not stop it.
+        /// Any status other than Running or End stops the routine as failed.
         /// </summary>
         private bool CheckAlignDone()
         {
@@ -91,7 +90,7 @@ namespace Venus_RT.Modules.EFEM
             }
             else if (_efem.Status != RState.Running)
             {
-                LOG.Write(eEvent.ERR_PM, Module, string.Format("Efem PreAligner align failed: {0}", _efem.Status));
+                Runner.Stop(string.Format("Efem PreAligner align failed: {0}", _efem.Status));
                 return true;
             }
             return false;
