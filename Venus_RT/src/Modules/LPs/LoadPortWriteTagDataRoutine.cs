@@ -59,7 +59,7 @@ namespace Venus_RT.Modules.LPs
         public bool WriteTagData()
         {
             Notify($"Start write tag data {TagDataSetPoint} to {_lpModule.LPDevice.Module}");
-            _lpModule.LPDevice.WriteCarrierID(TagDataSetPoint);
+            _lpModule.LPDevice.WriteTagData(TagDataSetPoint);
             return true;
         }
         /// <summary>
