@@ -94,14 +94,11 @@ namespace Venus_RT.Modules.Schedulers
             }
         }
 
-        /// <summary>
-        /// Returns the same vacuum flag as IsVac.
-        /// </summary>
         public override bool IsAtm
         {
             get
             {
-                return _entity.IsTMVac;
+                return _entity.IsTMATM;
             }
         }
 
