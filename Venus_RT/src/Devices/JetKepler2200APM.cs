@@ -28,10 +28,10 @@ namespace Venus_RT.Devices
         public override bool IsPumpRunning => _MainPump.IsRunning;
         public override bool IsISOOpen => _TurboPumpPumpingValve.Status;
 
-        public override bool IsTurboPumpRunning => _TurboPump.IsRunning;
+        public override bool IsTurboPumpRunning => _TurboPump?.IsRunning == true;
 
-        public override bool IsTurboPumpAtSpeed => _TurboPump.AtSpeed;
-        public override float TurboPumpSpeed => _TurboPump.Speed;
+        public override bool IsTurboPumpAtSpeed => _TurboPump?.AtSpeed == true;
+        public override float TurboPumpSpeed => _TurboPump?.Speed ?? 0;
 
         /// <summary>
         /// A pump that is not running counts as an error, so this is true whenever the pump is
@@ -39,7 +39,7 @@ namespace Venus_RT.Devices
         /// </summary>
         public override bool HasPumpError => _MainPump.IsError || !_MainPump.IsRunning;
 
-        public override bool HasTurboPumpError => _TurboPump.IsError || !_TurboPump.IsRunning;
+        public override bool HasTurboPumpError => _TurboPump?.IsError == true || !IsTurboPumpRunning;
 
 
         public override bool IsCDA_OK => _CDAPressure.Value;
@@ -460,7 +460,7 @@ namespace Venus_RT.Devices
             }
 
             // If TurboPump.MFG is not 1, 2 or 3, _TurboPump stays null. The null-conditional calls
-            // on it are then skipped, but the status properties above would throw.
+            // on it are then skipped, and the status properties above read a stopped pump.
             if (SC.GetValue<int>($"{Module}.TurboPump.MFG") == 1)
             {
                 _TurboPump = DEVICE.GetDevice<AdixenTurboPump>($"{Module}.{VenusDevice.TMP}");

@@ -389,18 +389,18 @@ namespace Venus_RT.Devices
 
         public override bool ScrubberIsOK => _ScrubberIsOK.Value;
 
-        public override bool IsTurboPumpRunning { get { return _TurboPump.IsRunning; } }
+        public override bool IsTurboPumpRunning { get { return _TurboPump?.IsRunning == true; } }
 
-        public override bool IsTurboPumpAtSpeed { get { return _TurboPump.AtSpeed; } }
+        public override bool IsTurboPumpAtSpeed { get { return _TurboPump?.AtSpeed == true; } }
 
-        public override float TurboPumpSpeed { get { return _TurboPump.Speed; } }
+        public override float TurboPumpSpeed { get { return _TurboPump?.Speed ?? 0; } }
 
         /// <summary>
         /// A pump that is not running counts as an error even when it reports no fault.
         /// </summary>
         public override bool HasPumpError { get { return _MainPump.IsError || !_MainPump.IsRunning; } }
 
-        public override bool HasTurboPumpError { get { return _TurboPump.IsError || !_TurboPump.IsRunning; } }
+        public override bool HasTurboPumpError { get { return _TurboPump?.IsError == true || !IsTurboPumpRunning; } }
 
         public override bool IsCDA_OK { get { return _CDAPressure.Value; } }
 
